@@ -1,0 +1,255 @@
+using System;
+using System.Reactive;
+using System.Reactive.Linq;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+
+namespace EvtaTec.RxUiWpf.ViewModels
+{
+    public class CurrentRecordingViewModel : ReactiveObject
+    {
+        #region Fields
+
+        private int _bitRateKb = 64000;
+        private bool _isOnCall;
+        private string _callStatus;
+        private string _recStatus;
+        private string _recSize;
+        private string _recTime;
+        private TimeSpan _recordingTime = TimeSpan.Zero;
+        private DateTime _recStartTime = DateTime.MinValue;
+        private DateTime? _recEndTime = null;
+
+        private readonly ReactiveCommand<Unit, Unit> _pauseCommand;
+        private readonly ReactiveCommand<Unit, Unit> _startCommand;
+        private readonly ReactiveCommand<Unit, Unit> _stopCommand;
+        private readonly ReactiveCommand<Unit, Unit> _muteCommand;
+
+        private bool _pauseVisible;
+        private bool _startVisible;
+        private bool _stopVisible;
+        private bool _muteVisible;
+        private bool _isMicMuted;
+        private double _micLevel;
+        private double _spkLevel;
+
+        #endregion
+
+        public CurrentRecordingViewModel(
+            IObservableState appWatcher,
+            IValueObservable recorderSettingsService)
+        {
+            _pauseCommand = ReactiveCommand.Create(() => { });
+            _startCommand = ReactiveCommand.Create(() => { });
+            _stopCommand = ReactiveCommand.Create(() => { });
+            _muteCommand = ReactiveCommand.Create(() => { });
+
+            // Settings hold the rate in kilobits; stored here in bits per second so GetFileSize
+            // can divide bits by it directly, e.g. 64 becomes 64000.
+            _bitRateKb = recorderSettingsService.GetSettings().BitRateKb * 1000;
+
+            // recorderSettingsService is an observable that emits AppSettings
+            // when those settings are changed. When those settings are changed,
+            // signal a refresh.
+            // 
+            // Observer.Create creates an observer from a callback immplementation.
+            var settingObserver = Observer.Create<AppSettings>(_ => this.RefreshValues());
+            
+            // Subscribe your observer to receive notifications when the data
+            // source (AppSettings) raises events.
+            recorderSettingsService.ObserveOn(RxApp.MainThreadScheduler).Subscribe(settingObserver);
+
+            // appWatcher is an observable that emits SelectionState
+            // when call state changes. When this happens, signal a refresh.
+            var callStateObserver = Observer.Create<SelectionState>(_ => this.RefreshValues());
+            // Both subscriptions marshal onto the UI thread before RefreshValues runs, because it
+            // sets bound properties; neither subscription is kept, so they last as long as the
+            // sources.
+            appWatcher.ObserveOn(RxApp.MainThreadScheduler).Subscribe(callStateObserver);
+        }
+
+        /// <summary>
+        /// Advice that call status is in progress
+        /// </summary>
+        [Reactive] public bool IsOnCall
+        {
+            get => _isOnCall;
+            set => this.RaiseAndSetIfChanged(ref _isOnCall, value);
+        }
+
+        /// <summary>
+        /// Get call status
+        /// </summary>
+        [Reactive] public string CallStatus
+        {
+            get => _callStatus;
+            set => this.RaiseAndSetIfChanged(ref _callStatus, value);
+        }
+
+        /// <summary>
+        /// Get current recording status field
+        /// </summary>
+        [Reactive] public string RecStatus
+        {
+            get => _recStatus;
+            set => this.RaiseAndSetIfChanged(ref _recStatus, value);
+        }
+
+        /// <summary>
+        /// Get the size of the current recording
+        /// </summary>
+        [Reactive] public string RecSize
+        {
+            get => _recSize;
+            set => this.RaiseAndSetIfChanged(ref _recSize, value);
+        }
+
+        /// <summary>
+        /// Get the time of the current recording
+        /// </summary>
+        [Reactive] public string RecTime
+        {
+            get => _recTime;
+            set => this.RaiseAndSetIfChanged(ref _recTime, value);
+        }
+
+        /// <summary>
+        /// Enable/Disable the Pause button
+        /// </summary>
+        [Reactive] public bool PauseVisible
+        {
+            get => _pauseVisible;
+            set => this.RaiseAndSetIfChanged(ref _pauseVisible, value);
+        }
+
+        /// <summary>
+        /// Enable/Disable Start button
+        /// </summary>
+        [Reactive] public bool StartVisible
+        {
+            get => _startVisible;
+            set => this.RaiseAndSetIfChanged(ref _startVisible, value);
+        }
+
+        /// <summary>
+        /// Enable/Disable Stop button
+        /// </summary>
+        [Reactive] public bool StopVisible
+        {
+            get => _stopVisible;
+            set => this.RaiseAndSetIfChanged(ref _stopVisible, value);
+        }
+
+        /// <summary>
+        /// Enable/Disable Mute button
+        /// </summary>
+        [Reactive] public bool MuteVisible
+        {
+            get => _muteVisible;
+            set => this.RaiseAndSetIfChanged(ref _muteVisible, value);
+        }
+        
+        /// <summary>
+        /// Whether we are currently muting the mic
+        /// </summary>
+        [Reactive] public bool IsMicMuted
+        {
+            get => _isMicMuted;
+            set => this.RaiseAndSetIfChanged(ref _isMicMuted, value);
+        }
+        
+        /// <summary>
+        /// Mic level 0-1
+        /// </summary>
+        [Reactive] public double MicLevel
+        {
+            get => _micLevel;
+            set => this.RaiseAndSetIfChanged(ref _micLevel, value);
+        }
+        
+        /// <summary>
+        /// Speaker level 0-1
+        /// </summary>
+        [Reactive] public double SpkLevel
+        {
+            get => _spkLevel;
+            set => this.RaiseAndSetIfChanged(ref _spkLevel, value);
+        }
+        public ReactiveCommand<Unit, Unit> PauseCommand => _pauseCommand;
+        public ReactiveCommand<Unit, Unit> StartCommand => _startCommand;
+        public ReactiveCommand<Unit, Unit> StopCommand => _stopCommand;
+        public ReactiveCommand<Unit, Unit> MuteCommand => _muteCommand;
+
+        /// <summary>
+        /// Get the file size of the current recording
+        /// </summary>
+        private string GetFileSize(long fileSize, int bps)
+        {
+            //compute record time
+            TimeSpan t = TimeSpan.FromSeconds( fileSize * 8 / bps);
+            return this.GetFileLength(t);
+        }
+
+        // hours minutes seconds
+        private string GetFileLength(TimeSpan t)
+        {
+            var sb = @"{0}{1}{2}";
+            // Hours and minutes are tested on Duration() but printed from the signed components,
+            // so a negative span prints negative numbers.
+            var hoursString = (t.Duration().Hours <= 0) ? string.Empty : string.Format("{0} h{1} ", t.Hours, t.Hours == 1 ? string.Empty : "s");
+            var minutesString = (t.Duration().Minutes <= 0) ? string.Empty : string.Format("{0} min{1} ", t.Minutes, t.Minutes == 1 ? string.Empty : "s");
+            // Seconds are left out once the span reaches an hour, so 1:02:05 shows as "1 h 2 mins
+            // ".
+            var secondsString = (t.Duration().Hours > 0 || t.Duration().Seconds <= 0) ? string.Empty : string.Format("{0} sec{1}", t.Seconds, t.Seconds == 1 ? string.Empty : "s");
+            var ret = string.Format(sb, hoursString, minutesString, secondsString);
+            // None of the pieces above ends in ", ", so this trim only matters if the formats
+            // change.
+            if (ret.EndsWith(", ")) { ret = ret.Substring(0, ret.Length - 2); }
+            // An empty result, for a span under one second, reads "0 seconds" rather than blank.
+            if (string.IsNullOrEmpty(ret)) { ret = "0 seconds"; }
+            return ret;
+        }
+
+        /// <summary>
+        /// Puts every display field back to its idle value; both the settings and call-state
+        /// notifications land here whatever they carry.
+        /// </summary>
+        private void RefreshValues()
+        {
+            this.IsOnCall = false;
+            this.CallStatus = "";
+
+            this.RecStatus = string.Empty;
+            this.RecSize = string.Empty;
+            this.RecTime = string.Empty;
+            this.PauseVisible = false;
+            this.StartVisible = false;
+            this.StopVisible = false;
+            this.MuteVisible = false;
+            this.IsMicMuted = false;
+            this.MicLevel = 0;
+            this.SpkLevel = 0;
+        }
+
+        /// <summary>
+        /// Enables/Disables recording
+        /// Sets labels
+        /// </summary>
+        private void SetRecording()
+        {
+            this.RecStatus = "Recording";
+
+            this.PauseVisible = false;
+            this.StartVisible = true;
+            this.StopVisible = false;
+            this.MuteVisible = false;
+            this.IsMicMuted = false;
+
+            //empty the recording status labels
+            this.RecSize = string.Empty;
+            this.RecTime = string.Empty;
+            this.MicLevel = 0;
+            this.SpkLevel = 0;
+       }
+    }
+}

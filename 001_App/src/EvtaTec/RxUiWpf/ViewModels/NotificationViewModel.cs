@@ -1,0 +1,107 @@
+using System;
+using System.Reactive;
+using System.Reactive.Linq;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using EvtaTec.RxUiWpf.Services;
+
+namespace EvtaTec.RxUiWpf.ViewModels
+{
+    /// <summary>
+    /// Wraps one notification entry for display. Action, severity, progress and auto-hide come from
+    /// NotificationViewModel2 when the entry is one. Otherwise the defaults apply.
+    /// </summary>
+    public class NotificationViewModel : ReactiveObject
+    {
+        private readonly HideStatusEntry _inAppClientNotification;
+        private readonly NotificationViewModel2 InAppAdvancedNotification;
+        public string LinkText = string.Empty;
+        public NotificationViewModel(ICacheHost notificationManager, HideStatusEntry inAppClientNotification)
+        {
+            _inAppClientNotification = inAppClientNotification;
+            InAppAdvancedNotification = inAppClientNotification as NotificationViewModel2;
+            // The pattern is false when the entry is not a NotificationViewModel2.
+            HasActionButton = InAppAdvancedNotification is { HasAction: true };
+            Text = _inAppClientNotification.Text;
+            // The link button shows for an action or a non-empty link. When there is an action,
+            // its text labels the button instead of "Open Link".
+            HasLink = HasActionButton || !string.IsNullOrEmpty(_inAppClientNotification.Link);
+            if(HasActionButton)
+                LinkText = InAppAdvancedNotification.ActionText;
+            else if (HasLink)
+                LinkText = "Open Link";
+            // The advanced entry's severity is used when present. Otherwise the Warning flag
+            // selects Warning or Info.
+            Severity = InAppAdvancedNotification != null
+                ? InAppAdvancedNotification.Severity.ToString()
+                : _inAppClientNotification.Warning ? NotificationLevel.Warning.ToString() : NotificationLevel.Info.ToString();
+            HasProgress = InAppAdvancedNotification?.Progress != null;
+            // A null progress shows as 0 with HasProgress false.
+            Progress = InAppAdvancedNotification?.Progress ?? default(int);
+            ProgressText = InAppAdvancedNotification?.ProgressText;
+
+            ActionIsPrimary = InAppAdvancedNotification?.ActionIsPrimary == true;
+
+            // Re-reads the text and progress. It dereferences the advanced entry, so it is wired
+            // up only when that entry is non-null.
+            Action RefreshProgress = () =>
+            {
+                Text = _inAppClientNotification.Text;
+                HasProgress = InAppAdvancedNotification.Progress != null;
+                Progress = InAppAdvancedNotification.Progress ?? default(int);
+                ProgressText = InAppAdvancedNotification.ProgressText;
+            };
+
+            if (InAppAdvancedNotification != null)
+            {
+                InAppAdvancedNotification.PropertyChanged += (_, __) => RefreshProgress();
+                // A positive AutoHideSeconds triggers one refresh after that many seconds on the
+                // UI thread. Null, zero or negative values set no timer.
+                if (InAppAdvancedNotification.AutoHideSeconds is { } a && a > 0)
+                    Observable.Timer(TimeSpan.FromSeconds(a), RxApp.MainThreadScheduler).Subscribe(_ => RefreshProgress());
+            }
+
+            OpenLink = ReactiveCommand.Create(() =>
+            {
+                // When there is both an action and a link, both run, the action first.
+                if(HasActionButton)
+                    InAppAdvancedNotification.InvokeAction();
+                if (!string.IsNullOrEmpty(_inAppClientNotification.Link))
+                    WindowService.OpenLink.Handle(_inAppClientNotification.Link);
+            });
+            Hide = ReactiveCommand.Create(() =>
+            {
+                // Hiding passes this entry's Id to the manager's Cache.
+                notificationManager.Cache(_inAppClientNotification.Id);
+            });
+        }
+        
+        public int Id => _inAppClientNotification.Id;
+        public bool Selected { get; set; }
+        public string Title => _inAppClientNotification.Title;
+        
+        [Reactive]
+        public string Text { get; set; }
+        
+        [Reactive]
+        public bool HasLink { get; set; }
+        
+        public bool Warning => _inAppClientNotification.Warning;
+        public string Severity { get; }
+        public bool HasActionButton { get;  }
+        public bool ActionIsPrimary { get;  }
+        
+        [Reactive]
+        public bool HasProgress { get; set; }
+        
+        [Reactive]
+        public int Progress { get; set; }
+        
+        [Reactive]
+        public string ProgressText { get; set; }
+
+        public ReactiveCommand<Unit, Unit> OpenLink { get; }
+        public ReactiveCommand<Unit, Unit> Hide { get; }
+
+    }
+}

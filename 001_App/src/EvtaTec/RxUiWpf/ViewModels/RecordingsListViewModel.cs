@@ -1,0 +1,69 @@
+using System;
+using MahApps.Metro.Controls.Dialogs;
+using ReactiveUI;
+using EvtaTec.RxUiWpf.Views;
+using System.Collections.ObjectModel;
+using System.Reactive;
+using System.Reactive.Linq;
+using DynamicData;
+using DynamicData.Binding;
+using ReactiveUI.Fody.Helpers;
+
+namespace EvtaTec.RxUiWpf.ViewModels
+{
+    public class RecordingsListViewModel : ReactiveObject
+    {
+        public RecordingsListViewModel(INotifier recordingsManager, IValueObservable? recorderSettingsService)
+        {
+            // Newest recording first; the comparer is applied to every change set coming through
+            // the pipeline below.
+            _sortHandler = DynamicData.Binding.SortExpressionComparer<RecordingViewModel>
+                .Descending(hp => hp.FileDate);
+
+            recordingsManager.Subscribe((_, _) => ListLoaded = true);
+            ShowTips = true;
+
+            // Any change set, including the initial one, hides the tips and shows the list;
+            // nothing here ever switches back when the list empties.
+            recordingsManager.Recordings
+                .Connect()
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Transform(hp => new RecordingViewModel(hp))
+                .Sort(_sortHandler)
+                .Bind(out _recordings)
+                .Do(_ =>
+                {
+                    ShowTips = false;
+                    ShowRecordingList = true;
+                })
+                .Subscribe();
+
+            Recordings.Subscribe(Observer.Create<RecordingViewModel>(_ =>
+            {
+                ShowTips = false;
+                ShowRecordingList = true;
+            }));
+
+            // Bind fills the collection synchronously only if the source emits before ObserveOn
+            // hands off, so a non-empty list at this point still needs the flags set.
+            if (_recordings.Count > 0)
+            {
+                ShowTips = false;
+                ShowRecordingList = true;
+            }
+
+            recorderSettingsService.Subscribe(o => RecPath = o.RecordFolderPath);
+        }
+
+        public ReadOnlyObservableCollection<RecordingViewModel> Recordings => _recordings;
+
+        [Reactive] public bool ShowTips { get; set; }
+        [Reactive] public bool ShowRecordingList { get; set; }
+        [Reactive] public string? RecPath { get; set; }
+        [Reactive] public RecordingViewModel? Selected { get; set; }
+        [Reactive] public bool ListLoaded { get; set; }
+
+        private readonly ReadOnlyObservableCollection<RecordingViewModel> _recordings;
+        private SortExpressionComparer<RecordingViewModel> _sortHandler;
+    }
+}

@@ -1,0 +1,842 @@
+using System;
+using System.Linq;
+using System.Reactive.Linq;
+
+internal sealed class SessionTracker : System.IDisposable {
+	private SettingItem session;
+	private int processId;
+	private string deviceName;
+	private System.IntPtr windowHandle;
+	private string content;
+	private System.Collections.Generic.List<AudioDevice> devices;
+	private System.Collections.Generic.Dictionary<string, JsonListLoader> loaders;
+	private JsonListLoader activeLoader;
+	private string preferredName;
+	private string defaultName;
+	private System.Nullable<ActivationRecord> activation;
+	private System.IDisposable pollSubscription;
+	private bool initialized;
+	private readonly System.TimeSpan pollInterval;
+	public SettingItem GetSession() {
+		return this.session;
+	}
+	private void SetSession(SettingItem item) {
+		this.session = item;
+	}
+	public ActivationRecord GetActivationOrDefault() {
+		return this.activation.GetValueOrDefault();
+	}
+	private void RefreshSession() {
+		SettingItem item = this.FindSession();
+		if (item != null && item.GetFlag()) {
+			this.SetSession(item);
+			item.GetName();
+		}
+	}
+	public SettingItem FindSession() {
+		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.deviceName, this.processId });
+		SettingItem item = null;
+		try {
+			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
+		}
+		catch (System.Exception ex) {
+			DiagnosticLog2.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
+		}
+		if (item != null && item.GetFlag()) {
+			return item;
+		}
+		System.Collections.Generic.List<AudioDevice>.Enumerator enumerator = this.devices.GetEnumerator();
+		while (enumerator.MoveNext()) {
+			AudioDevice current = enumerator.Current;
+			try {
+				item = UiAutomationHelper.ReadWindowInfo(current.__n6460e6ec1258602a1869a6fd(), 20);
+				if (item != null && item.GetFlag()) {
+					this.windowHandle = current.__n6460e6ec1258602a1869a6fd();
+					return item;
+				}
+			}
+			catch (System.Exception ex) {
+				DiagnosticLog2.LogWarning(StringLookup.ape(-666962953), new object[] { ex.Message });
+			}
+		}
+		this.content = null;
+		return null;
+	}
+	public static string ResolveName(string url) {
+		return UiAutomationHelper.GetSecondLevelDomain(url);
+	}
+	private FilterSettings LoadFilterSettings() {
+		this.activeLoader = null;
+		if (!string.IsNullOrEmpty(this.preferredName) && this.loaders.ContainsKey(this.preferredName)) {
+			this.activeLoader = this.loaders[this.preferredName];
+		} else {
+			this.activeLoader = this.loaders.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, JsonListLoader>>(new System.Func<System.Collections.Generic.KeyValuePair<string, JsonListLoader>, bool>(this.MatchesDeviceName)).Value;
+		}
+		if (this.activeLoader == null) {
+			return null;
+		}
+		FilterSettings settings = UiAutomationHelper.ExtractFromJson(this.content, this.activeLoader);
+		if (settings != null) {
+			return settings;
+		}
+		return null;
+	}
+	private void StartPolling() {
+		this.pollSubscription = Observable.Interval(this.pollInterval).Subscribe<long>(new System.Action<long>(this.OnTick));
+	}
+	private void Poll() {
+		if (this.activeLoader == null) {
+			return;
+		}
+		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeLoader);
+		if (settings == null) {
+			System.Collections.Generic.List<AudioDevice>.Enumerator enumerator = this.devices.GetEnumerator();
+			while (enumerator.MoveNext()) {
+				AudioDevice current = enumerator.Current;
+				settings = UiAutomationHelper.ExtractFromWindow(current.__n6460e6ec1258602a1869a6fd(), this.activeLoader);
+				if (settings != null) {
+					break;
+				}
+			}
+		}
+		if (settings != null) {
+			if (!this.initialized) {
+				ActivationRecord created = default(ActivationRecord);
+				created.bab = this.preferredName ?? this.deviceName;
+				created.bac = settings.GetAllowedKeys();
+				created.bae = settings.GetKeyFilter();
+				created.bad = this.activation?.bad ?? this.BuildDefaultName();
+				this.activation = new System.Nullable<ActivationRecord>(created);
+				this.initialized = true;
+				return;
+			}
+			ActivationRecord record = this.activation.Value;
+			if (string.IsNullOrEmpty(record.bab) && !string.IsNullOrEmpty(this.preferredName)) {
+				record.bab = this.preferredName;
+			}
+			if (string.IsNullOrEmpty(record.bae) && !string.IsNullOrEmpty(settings.GetKeyFilter())) {
+				record.bae = settings.GetKeyFilter();
+			}
+			if (settings.GetAllowedKeys() != null && settings.GetAllowedKeys().Count > 0) {
+				if (record.bac == null) {
+					record.bac = new System.Collections.Generic.List<string>();
+				}
+				foreach (string key in settings.GetAllowedKeys()) {
+					if (!record.bac.Contains(key)) {
+						record.bac.Add(key);
+					}
+				}
+			}
+			this.activation = new System.Nullable<ActivationRecord>(record);
+		}
+	}
+	private string BuildDefaultName() {
+		if (!string.IsNullOrEmpty(this.defaultName)) {
+			return this.defaultName;
+		}
+		if (!string.IsNullOrEmpty(this.preferredName)) {
+			return this.preferredName + StringLookup.ape(-666962992);
+		}
+		return this.deviceName + StringLookup.ape(-666962992);
+	}
+	public string GetPreferredName() {
+		return this.preferredName;
+	}
+	public bool HasPreferredName() {
+		return !string.IsNullOrEmpty(this.preferredName);
+	}
+	public string GetDeviceName() {
+		return this.deviceName;
+	}
+	public void Dispose() {
+		this.pollSubscription?.Dispose();
+	}
+	private bool MatchesHandle(AudioDevice device) {
+		return device.__n6460e6ec1258602a1869a6fd() == this.windowHandle;
+	}
+	private bool MatchesDeviceName(System.Collections.Generic.KeyValuePair<string, JsonListLoader> entry) {
+		return string.Equals(entry.Key, this.deviceName, System.StringComparison.OrdinalIgnoreCase);
+	}
+	private void OnTick(long tick) {
+		this.Poll();
+	}
+}
+internal sealed class ProgressEventArgs : System.EventArgs {
+	public int Index;
+	public int Total;
+}
+public sealed class FairUsageMonitor : System.IObservable<StreamOptions>, EvtaTec.RxUiWpf.ActivationPro.IFairUsageCalculator {
+	private System.Collections.Generic.List<System.IObserver<StreamOptions>> observers;
+	private Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> dbOptions;
+	private StreamOptions lastOptions;
+	private IObservableState state;
+	private System.IObserver<SelectionState> changeObserver;
+	public FairUsageMonitor(IValueObservable valueSource, Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> dbOptions, IObservableState state) {
+		this.dbOptions = dbOptions;
+		this.state = state;
+		this.observers = new System.Collections.Generic.List<System.IObserver<StreamOptions>>();
+		this.lastOptions = null;
+		this.Recalculate();
+		this.changeObserver = System.Reactive.Observer.Create<SelectionState>(new System.Action<SelectionState>(this.OnStateChanged));
+		((System.IObservable<SelectionState>)state).ObserveOn(ReactiveUI.RxApp.MainThreadScheduler).Throttle(System.TimeSpan.FromSeconds(15)).Subscribe(this.changeObserver);
+	}
+	private void Recalculate() {
+		try {
+			System.DateTime cutoffDate = System.DateTime.Now - System.TimeSpan.FromDays(30);
+			NotificationDbContext context = new NotificationDbContext(this.dbOptions);
+			try {
+				int used = context.Recordings.Count<EvtaTec.Data.Model.Recording>(recording => recording.DateTimeOfCall > cutoffDate);
+				int remaining = 30 - used;
+				bool withinLimit = used <= 30;
+				this.state.Update(!withinLimit);
+				this.Publish(withinLimit, used, remaining);
+			}
+			finally {
+				((System.IDisposable)context).Dispose();
+			}
+		}
+		catch {
+		}
+	}
+	public void Publish(bool withinLimit, int used, int remaining) {
+		StreamOptions options = new StreamOptions();
+		options.SetEnabled(withinLimit);
+		options.SetRetryCount(used);
+		options.SetPriority(remaining);
+		this.lastOptions = options;
+		foreach (System.IObserver<StreamOptions> observer in this.observers) {
+			observer.OnNext(options);
+		}
+	}
+	public System.IDisposable Subscribe(System.IObserver<StreamOptions> observer) {
+		if (this.lastOptions != null) {
+			observer.OnNext(this.lastOptions);
+		}
+		if (!this.observers.Contains(observer)) {
+			this.observers.Add(observer);
+		}
+		return new FairUsageMonitor.Subscription(this.observers, observer);
+	}
+	private void OnStateChanged(SelectionState change) {
+		this.Recalculate();
+	}
+	public sealed class Subscription : System.IDisposable {
+		private System.Collections.Generic.List<System.IObserver<StreamOptions>> observers;
+		private System.IObserver<StreamOptions> observer;
+		public Subscription(System.Collections.Generic.List<System.IObserver<StreamOptions>> observers, System.IObserver<StreamOptions> observer) {
+			this.observers = observers;
+			this.observer = observer;
+		}
+		public void Dispose() {
+			if (this.observer != null) {
+				this.observers.Remove(this.observer);
+			}
+		}
+	}
+}
+internal static class Mp3Reader {
+	public static double GetDuration(string filename) {
+		double num = 0.0;
+		using (System.IO.FileStream fileStream = System.IO.File.OpenRead(filename)) {
+			NAudio.Wave.Mp3Frame mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
+			while (mp3Frame != null) {
+				num += (double)mp3Frame.SampleCount / (double)mp3Frame.SampleRate;
+				mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
+			}
+		}
+		return num;
+	}
+}
+internal struct EdgeRect {
+	public int Left;
+	public int Top;
+	public int Right;
+	public int Bottom;
+	public EdgeRect(int left, int top, int right, int bottom) {
+		this.Left = left;
+		this.Top = top;
+		this.Right = right;
+		this.Bottom = bottom;
+	}
+	public EdgeRect(System.Drawing.Rectangle rectangle) : this(rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom) {
+	}
+	public int GetLeft() {
+		return this.Left;
+	}
+	public void SetLeft(int value) {
+		this.Right -= this.Left - value;
+		this.Left = value;
+	}
+	public int GetTop() {
+		return this.Top;
+	}
+	public void SetTop(int value) {
+		this.Bottom -= this.Top - value;
+		this.Top = value;
+	}
+	public int GetWidth() {
+		return this.Right - this.Left;
+	}
+	public void SetWidth(int value) {
+		this.Right = value + this.Left;
+	}
+	public int GetHeight() {
+		return this.Bottom - this.Top;
+	}
+	public void SetHeight(int value) {
+		this.Bottom = value + this.Top;
+	}
+	public System.Drawing.Point GetLocation() {
+		return new System.Drawing.Point(this.Left, this.Top);
+	}
+	public void SetLocation(System.Drawing.Point location) {
+		this.SetLeft(location.X);
+		this.SetTop(location.Y);
+	}
+	public System.Drawing.Size GetSize() {
+		return new System.Drawing.Size(this.GetWidth(), this.GetHeight());
+	}
+	public void SetSize(System.Drawing.Size size) {
+		this.SetWidth(size.Width);
+		this.SetHeight(size.Height);
+	}
+	public static implicit operator System.Drawing.Rectangle(EdgeRect rect) {
+		return new System.Drawing.Rectangle(rect.Left, rect.Top, rect.GetWidth(), rect.GetHeight());
+	}
+	public static implicit operator EdgeRect(System.Drawing.Rectangle rectangle) {
+		return new EdgeRect(rectangle);
+	}
+	public static bool operator ==(EdgeRect first, EdgeRect second) {
+		return first.IsSameAs(second);
+	}
+	public static bool operator !=(EdgeRect first, EdgeRect second) {
+		return !first.IsSameAs(second);
+	}
+	public bool IsSameAs(EdgeRect other) {
+		return other.Left == this.Left && other.Top == this.Top && other.Right == this.Right && other.Bottom == this.Bottom;
+	}
+	public override bool Equals(object obj) {
+		if (obj is EdgeRect) {
+			return this.IsSameAs((EdgeRect)obj);
+		}
+		return obj is System.Drawing.Rectangle && this.IsSameAs(new EdgeRect((System.Drawing.Rectangle)obj));
+	}
+	public override int GetHashCode() {
+		return ((System.Drawing.Rectangle)this).GetHashCode();
+	}
+	public override string ToString() {
+		return string.Format(System.Globalization.CultureInfo.CurrentCulture, StringLookup.ape(-666975395), this.Left, this.Top, this.Right, this.Bottom);
+	}
+}
+public static class RecordingStatusResolver {
+	public static readonly System.TimeSpan GracePeriod = System.TimeSpan.FromDays(1);
+	public static RecordingStatus ResolveStatus(System.DateTime expiry, System.Nullable<DateRange> range, System.DateTime now) {
+		if (expiry < now) {
+			return RecordingStatus.Expired;
+		}
+		if (range == null) {
+			return RecordingStatus.Missing;
+		}
+		if (now < range.Value.GetStartTime() - RecordingStatusResolver.GracePeriod) {
+			return RecordingStatus.NotStarted;
+		}
+		if (now > range.Value.GetEndTime()) {
+			return RecordingStatus.Ended;
+		}
+		return RecordingStatus.Current;
+	}
+}
+internal sealed class WaveOutNative {
+	public struct WaveHeader {
+		public System.IntPtr Data;
+		public int BufferLength;
+		public int BytesRecorded;
+		public System.IntPtr UserData;
+		public int Flags;
+		public int Loops;
+		public System.IntPtr NextHeader;
+		public int Reserved;
+	}
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutGetNumDevs")]
+	public static extern int waveOutGetNumDevs();
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutPrepareHeader")]
+	public static extern int waveOutPrepareHeader(System.IntPtr hWaveOut, ref WaveOutNative.WaveHeader lpWaveOutHdr, int uSize);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutUnprepareHeader")]
+	public static extern int waveOutUnprepareHeader(System.IntPtr hWaveOut, ref WaveOutNative.WaveHeader lpWaveOutHdr, int uSize);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutWrite")]
+	public static extern int waveOutWrite(System.IntPtr hWaveOut, ref WaveOutNative.WaveHeader lpWaveOutHdr, int uSize);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutOpen")]
+	public static extern int waveOutOpen(out System.IntPtr hWaveOut, int uDeviceID, WaveFormatHeader lpFormat, WaveOutNative.WaveCallback dwCallback, int dwInstance, int dwFlags);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutReset")]
+	public static extern int waveOutReset(System.IntPtr hWaveOut);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutClose")]
+	public static extern int waveOutClose(System.IntPtr hWaveOut);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutPause")]
+	public static extern int waveOutPause(System.IntPtr hWaveOut);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutRestart")]
+	public static extern int waveOutRestart(System.IntPtr hWaveOut);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutGetPosition")]
+	public static extern int waveOutGetPosition(System.IntPtr hWaveOut, out int pdwPosition, int mmTimeType);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutSetVolume")]
+	public static extern int waveOutSetVolume(System.IntPtr hWaveOut, int dwVolume);
+	[System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "waveOutGetVolume")]
+	public static extern int waveOutGetVolume(System.IntPtr hWaveOut, out int pdwVolume);
+	public delegate void WaveCallback(System.IntPtr hdrvr, int uMsg, int dwUser, ref WaveOutNative.WaveHeader wavhdr, int dwParam2);
+}
+internal struct DrawSize {
+	public int Width;
+	public int Height;
+	public DrawSize(int width, int height) {
+		this.Width = width;
+		this.Height = height;
+	}
+	public static explicit operator System.Drawing.Size(DrawSize size) {
+		return new System.Drawing.Size(size.Width, size.Height);
+	}
+	public static explicit operator DrawSize(System.Drawing.Size size) {
+		return new DrawSize(size.Width, size.Height);
+	}
+	public override string ToString() {
+		return string.Format(StringLookup.ape(-666975315), (object)this.Width, (object)this.Height);
+	}
+}
+internal sealed class RefreshNotifier : IObservableState, System.IObservable<SelectionState> {
+	private bool refreshed;
+	private bool updated;
+	public void Update(bool value) {
+		this.updated = value;
+	}
+	public void Refresh(bool value) {
+		this.refreshed = value;
+	}
+	public void Refresh() {
+	}
+	public void Update() {
+	}
+	public void Notify(bool value) {
+	}
+	public void Update(string first, string second) {
+	}
+	public void Notify() {
+	}
+	public System.IDisposable Subscribe(System.IObserver<SelectionState> observer) {
+		return new RefreshNotifier.Unsubscriber(null, observer);
+	}
+	private sealed class Unsubscriber : System.IDisposable {
+		private System.Collections.Generic.IList<System.IObserver<SelectionState>> observers;
+		private System.IObserver<SelectionState> observer;
+		public Unsubscriber(System.Collections.Generic.IList<System.IObserver<SelectionState>> observers, System.IObserver<SelectionState> observer) {
+			this.observers = observers;
+			this.observer = observer;
+		}
+		public void Dispose() {
+			if (this.observer != null && this.observers != null && this.observers.Contains(this.observer)) {
+				this.observers.Remove(this.observer);
+			}
+		}
+	}
+}
+internal static class SampleMixer {
+	internal static void AverageSamples(short[] left, int leftOffset, short[] right, int rightOffset, short[] output, int outputOffset, int count) {
+		for (int i = 0; i < count; i++) {
+			output[outputOffset + i] = (short)(left[leftOffset + i] + right[rightOffset + i] >> 1);
+		}
+	}
+	internal static void InterleaveSamples(short[] left, int leftOffset, short[] right, int rightOffset, short[] output, int outputOffset, int count) {
+		int position = outputOffset;
+		for (int i = 0; i < count; i++) {
+			output[position++] = left[leftOffset + i];
+			output[position++] = right[rightOffset + i];
+		}
+	}
+	internal static int ZeroTrailingSamples(byte[] first, byte[] second, int firstCount, int secondCount) {
+		int count = System.Math.Max(firstCount, secondCount);
+		int capacity = System.Math.Min(first.Length, second.Length) / 2;
+		if (count > capacity) {
+			count = capacity;
+		}
+		if (firstCount < count) {
+			System.Array.Clear(first, firstCount * 2, (count - firstCount) * 2);
+		}
+		if (secondCount < count) {
+			System.Array.Clear(second, secondCount * 2, (count - secondCount) * 2);
+		}
+		return count;
+	}
+	internal static void ShiftBuffers(byte[] first, byte[] second, ref int firstCount, ref int secondCount, int firstConsumed, int secondConsumed) {
+		int firstRemaining = firstCount > firstConsumed ? firstCount - firstConsumed : 0;
+		int secondRemaining = secondCount > secondConsumed ? secondCount - secondConsumed : 0;
+		System.Buffer.BlockCopy(first, firstConsumed * 2, first, 0, firstRemaining * 2);
+		System.Buffer.BlockCopy(second, secondConsumed * 2, second, 0, secondRemaining * 2);
+		firstCount = firstRemaining;
+		secondCount = secondRemaining;
+	}
+}
+internal struct IntPoint {
+	public int X;
+	public int Y;
+	public IntPoint(int x, int y) {
+		this.X = x;
+		this.Y = y;
+	}
+	public static explicit operator System.Drawing.Point(IntPoint point) {
+		return new System.Drawing.Point(point.X, point.Y);
+	}
+	public static explicit operator IntPoint(System.Drawing.Point point) {
+		return new IntPoint(point.X, point.Y);
+	}
+}
+internal sealed class EchoCancelerDevice : System.IDisposable {
+	private NAudio.Dmo.MediaObject mediaObject;
+	private NAudio.CoreAudioApi.Interfaces.IPropertyStore propertyStore;
+	private PropertyMediaObject comObject;
+	public NAudio.CoreAudioApi.PropertyStore Properties;
+	public EchoCancelerDevice() {
+		this.comObject = new PropertyMediaObject();
+		this.mediaObject = new NAudio.Dmo.MediaObject((NAudio.Dmo.IMediaObject)(object)this.comObject);
+		this.propertyStore = (NAudio.CoreAudioApi.Interfaces.IPropertyStore)(object)this.comObject;
+		this.Properties = new NAudio.CoreAudioApi.PropertyStore(this.propertyStore);
+	}
+	public NAudio.Dmo.MediaObject GetMediaObject() {
+		return this.mediaObject;
+	}
+	public void Dispose() {
+		if (this.propertyStore != null) {
+			System.Runtime.InteropServices.Marshal.ReleaseComObject(this.propertyStore);
+			this.propertyStore = null;
+		}
+		if (this.mediaObject != null) {
+			this.mediaObject.Dispose();
+			this.mediaObject = null;
+		}
+		if (this.comObject != null) {
+			System.Runtime.InteropServices.Marshal.ReleaseComObject(this.comObject);
+			this.comObject = null;
+		}
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetDevicePairProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.aul)) {
+			return this.Properties[PropertyKeys.aul];
+		}
+		return null;
+	}
+	public bool SetDevicePair(string captureId, string renderId) {
+		System.Collections.BitArray bits = this.BuildDevicePairBits(captureId, renderId);
+		if (bits == null) {
+			return false;
+		}
+		int[] packed = new int[1];
+		bits.CopyTo(packed, 0);
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aul;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(packed[0]);
+		try {
+			EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
+		}
+		catch (System.Exception) {
+			return false;
+		}
+		return true;
+	}
+	private System.Collections.BitArray BuildDevicePairBits(string captureId, string renderId) {
+		System.Nullable<ushort> captureIndex = this.FindDeviceIndex(captureId, NAudio.CoreAudioApi.DataFlow.Capture);
+		System.Nullable<ushort> renderIndex = this.FindDeviceIndex(renderId, NAudio.CoreAudioApi.DataFlow.Render);
+		if (captureIndex == null || renderIndex == null) {
+			return null;
+		}
+		bool[] bits = new bool[32];
+		System.Collections.BitArray captureBits = new System.Collections.BitArray(System.BitConverter.GetBytes(captureIndex.Value));
+		System.Collections.BitArray renderBits = new System.Collections.BitArray(System.BitConverter.GetBytes(renderIndex.Value));
+		captureBits.CopyTo(bits, 0);
+		renderBits.CopyTo(bits, 16);
+		return new System.Collections.BitArray(bits);
+	}
+	private System.Nullable<ushort> FindDeviceIndex(string deviceId, NAudio.CoreAudioApi.DataFlow dataFlow) {
+		NAudio.CoreAudioApi.MMDeviceCollection endpoints = new NAudio.CoreAudioApi.MMDeviceEnumerator().EnumerateAudioEndPoints(dataFlow, NAudio.CoreAudioApi.DeviceState.Active);
+		for (int i = 0; i < endpoints.Count; i++) {
+			if (endpoints[i].ID == deviceId) {
+				return (ushort)i;
+			}
+		}
+		return null;
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetModeProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.auk)) {
+			return this.Properties[PropertyKeys.auk];
+		}
+		return null;
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetLevelProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.auj)) {
+			return this.Properties[PropertyKeys.auj];
+		}
+		return null;
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetEnabledProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.aum)) {
+			return this.Properties[PropertyKeys.aum];
+		}
+		return null;
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetFlagProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.auq)) {
+			return this.Properties[PropertyKeys.auq];
+		}
+		return null;
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetThresholdProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.aup)) {
+			return this.Properties[PropertyKeys.aup];
+		}
+		return null;
+	}
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetStrengthProperty() {
+		if (this.Properties == null) {
+			return null;
+		}
+		if (this.Properties.Contains(PropertyKeys.aur)) {
+			return this.Properties[PropertyKeys.aur];
+		}
+		return null;
+	}
+	public void SetEnabled(bool enabled) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aum;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(enabled);
+		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
+	}
+	public void SetFlag(bool flag) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.auq;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(flag);
+		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
+	}
+	public void SetLevel(AudioLevel level) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.auj;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt((int)level);
+		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
+	}
+	public void SetStrength(int strength) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aur;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(strength);
+		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
+	}
+	public void SetThreshold(int threshold) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aup;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(threshold);
+		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
+	}
+	public void SetOutputFormat(int streamIndex, NAudio.Wave.WaveFormat format) {
+		this.mediaObject.SetOutputWaveFormat(streamIndex, format);
+		this.mediaObject.AllocateStreamingResources();
+	}
+	public static void ThrowIfFailed(int result) {
+		if (result > 1) {
+			throw new System.InvalidOperationException(StringLookup.ape(-666976055) + result.ToString(StringLookup.ape(-666975435)));
+		}
+	}
+	private NAudio.Dmo.DmoMediaType CreateMediaType(NAudio.Wave.WaveFormat format) {
+		NAudio.Dmo.DmoMediaType mediaType = default(NAudio.Dmo.DmoMediaType);
+		int size = System.Runtime.InteropServices.Marshal.SizeOf<NAudio.Wave.WaveFormat>(format);
+		NAudio.Dmo.DmoInterop.MoInitMediaType(ref mediaType, size);
+		mediaType.SetWaveFormat(format);
+		return mediaType;
+	}
+}
+internal struct MonitorInfo {
+	public uint Size;
+	public EdgeRect WorkArea;
+	public EdgeRect MonitorArea;
+	public uint Flags;
+	public uint Options;
+	public uint State;
+	public uint Status;
+	public uint Kind;
+	public ushort ColorDepth;
+	public ushort Planes;
+	public MonitorInfo(System.Nullable<bool> initialize) {
+		this = default(MonitorInfo);
+		this.Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(MonitorInfo));
+	}
+}
+internal sealed partial class DiagnosticsReporter {
+	internal static ReportData BuildReport() {
+		System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+		ReportData report = new ReportData();
+		report.Product = StringLookup.ape(-666976980);
+		report.Version = assembly.GetName().Version.Major.ToString() + StringLookup.ape(-666969288) + assembly.GetName().Version.Minor.ToString() + StringLookup.ape(-666969288) + assembly.GetName().Version.Build.ToString();
+		try {
+			report.Log = DiagnosticsReporter.GetLogText();
+		}
+		catch (System.Exception ex) {
+			report.Log = StringLookup.ape(-666976998) + ex.Message;
+		}
+		try {
+			report.OS = System.Environment.OSVersion.ToString();
+		}
+		catch (System.Exception) {
+			report.OS = StringLookup.ape(-666977024);
+		}
+		try {
+			report.WasapiDevices = AudioDeviceList.DescribeRenderDevices();
+			report.WasapiDevices += AudioDeviceList.DescribeCaptureDevices();
+		}
+		catch (System.Exception ex) {
+			report.WasapiDevices = ex.Message;
+		}
+		return report;
+	}
+	public static string GetLogText() {
+		System.Text.StringBuilder builder = new System.Text.StringBuilder();
+		string currentMessage = DiagnosticLog2.GetCurrentMessage();
+		if (currentMessage != null) {
+			builder.AppendLine(StringLookup.ape(-666976925));
+			builder.AppendLine(currentMessage);
+			builder.AppendLine(StringLookup.ape(-666976841));
+		}
+		foreach (string entry in DiagnosticLog2.GetEntries()) {
+			builder.AppendLine(entry);
+		}
+		return builder.ToString();
+	}
+	internal static System.IObservable<string> SendReport(ReportData report) {
+		DiagnosticsReporter.UploadState state = new DiagnosticsReporter.UploadState();
+		state.resultSubject = new System.Reactive.Subjects.Subject<string>();
+		System.Uri uri = new System.Uri(StringLookup.ape(-666976879));
+		state.webClient = new System.Net.WebClient();
+		state.webClient.Headers[System.Net.HttpRequestHeader.ContentType] = StringLookup.ape(-666976811);
+		state.webClient.Encoding = System.Text.Encoding.UTF8;
+		string body = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(report);
+		state.webClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler(state.bdz);
+		try {
+			state.webClient.UploadStringAsync(uri, body);
+		}
+		catch (System.Net.WebException ex) {
+			state.resultSubject.OnNext(StringLookup.ape(-666977233) + ex.Message);
+			state.resultSubject.OnCompleted();
+			state.webClient.Dispose();
+		}
+		return state.resultSubject;
+	}
+	private sealed partial class UploadState {
+		public System.Reactive.Subjects.Subject<string> resultSubject;
+		public System.Net.WebClient webClient;
+	}
+}
+internal sealed class TextPair {
+	private string first;
+	private string second;
+	public string GetFirst() {
+		return this.first;
+	}
+	public void SetFirst(string value) {
+		this.first = value;
+	}
+	public string GetSecond() {
+		return this.second;
+	}
+	public void SetSecond(string value) {
+		this.second = value;
+	}
+}
+internal struct DrawExtent {
+	public int Width;
+	public int Height;
+	public DrawExtent(int width, int height) {
+		this.Width = width;
+		this.Height = height;
+	}
+	public static explicit operator System.Drawing.Size(DrawExtent extent) {
+		return new System.Drawing.Size(extent.Width, extent.Height);
+	}
+	public static explicit operator DrawExtent(System.Drawing.Size size) {
+		return new DrawExtent(size.Width, size.Height);
+	}
+	public override string ToString() {
+		return string.Format(StringLookup.ape(-666975315), (object)this.Width, (object)this.Height);
+	}
+}
+[System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
+[System.Diagnostics.DebuggerNonUserCode]
+internal sealed class Resources2 {
+	private static System.Resources.ResourceManager resourceManager;
+	private static System.Globalization.CultureInfo resourceCulture;
+	internal Resources2() {
+	}
+	internal static System.Resources.ResourceManager GetResourceManager() {
+		if (Resources2.resourceManager == null) {
+			Resources2.resourceManager = new System.Resources.ResourceManager(StringLookup.ape(-666976296), typeof(Resources2).Assembly);
+		}
+		return Resources2.resourceManager;
+	}
+	internal static System.Globalization.CultureInfo GetCulture() {
+		return Resources2.resourceCulture;
+	}
+	internal static void SetCulture(System.Globalization.CultureInfo culture) {
+		Resources2.resourceCulture = culture;
+	}
+}
+[Marker]
+internal sealed class MarkerAttribute : System.Attribute {
+}
+internal sealed class PipelineStep {
+	private string id;
+	private RuleSet find;
+	private System.Collections.Generic.List<PipelineStep> then;
+	private TemplateField returnField;
+	public PipelineStep() {
+	}
+	public PipelineStep(string id, RuleSet find, System.Collections.Generic.IEnumerable<PipelineStep> then = null, TemplateField @return = null) {
+		this.Id = id;
+		this.Find = find;
+		this.Then = then != null ? new System.Collections.Generic.List<PipelineStep>(then) : null;
+		this.Return = @return;
+	}
+	public string Id {
+		get {
+			return this.id;
+		}
+		set {
+			this.id = value;
+		}
+	}
+	public RuleSet Find {
+		get {
+			return this.find;
+		}
+		set {
+			this.find = value;
+		}
+	}
+	public System.Collections.Generic.List<PipelineStep> Then {
+		get {
+			return this.then;
+		}
+		set {
+			this.then = value;
+		}
+	}
+	public TemplateField Return {
+		get {
+			return this.returnField;
+		}
+		set {
+			this.returnField = value;
+		}
+	}
+}

@@ -1,0 +1,15 @@
+using System.Windows;
+using Newtonsoft.Json;
+
+namespace EvtaTec.RecorderPlayer.Views
+{
+    public enum AccentTheme
+    {
+        /// <summary>
+        /// Default entry: a value of 0 resolves to Navy.
+        /// </summary>
+        Navy,
+        Teal,
+        Dark
+    }
+}

@@ -1,0 +1,14 @@
+namespace EvtaTec.Transcription.Models
+{
+    public sealed class TranscriptionJob
+    {
+        public int RecordingId { get; set; }
+        public string AudioPath { get; set; }
+        /// <summary>
+        /// Default labels used when the caller sets none.
+        /// </summary>
+        public string MeLabel { get; set; } = "Me";
+        public string ContactLabel { get; set; } = "Contact";
+        public object UserState { get; set; }
+    }
+}
