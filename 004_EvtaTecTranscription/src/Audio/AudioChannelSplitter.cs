@@ -9,6 +9,8 @@ namespace EvtaTec.Transcription.Audio
     {
         private const int BlockSamples = 16384;
 
+        public const int TargetSampleRate = SplitAudio.SampleRate;
+
         public SplitAudio Split(string path)
         {
             return Split(path, null);
