@@ -1,7 +1,7 @@
 namespace EvtaTec.Transcription
 {
 public enum TranscriptionEngine { Whisper, Sherpa }
-public enum DownloadOrigin { OnDemand, Auto, Manual }
+public enum DownloadOrigin { OnDemand, Auto, Manual, Launch, AutoStartup }
 /// <summary>
 /// Written only when a transcript is saved; the other values report why nothing was written.
 /// </summary>

@@ -14,7 +14,17 @@ namespace EvtaTec.Transcription.Tests
     {
         private const int Vocab = 51865, AudioCtx = 1500, TextCtx = 448, State = 64, Mels = 80;
 
-        public static void Write(string path)
+        private static readonly Lazy<string> Shared = new Lazy<string>(() =>
+        {
+            string path = System.IO.Path.Combine(TestAudio.NewFolder(), "ggml-tiny-random.bin");
+            Write(path);
+            return path;
+        });
+
+        /// <summary>One model file for every test of the run.</summary>
+        public static string Path => Shared.Value;
+
+        private static void Write(string path)
         {
             var random = new Random(7);
             using var w = new BinaryWriter(File.Create(path));

@@ -12,12 +12,10 @@ namespace EvtaTec.Transcription.Tests
         public async Task StereoCallBecomesSrtAndTxtWithOneSpeakerPerChannel()
         {
             string folder = TestAudio.NewFolder();
-            string model = Path.Combine(folder, "ggml-tiny-random.bin");
-            TinyWhisperModel.Write(model);
             string audio = Path.Combine(folder, "Ann | Skype recording.wav");
             TestAudio.WriteWav(audio, 48000, 20, 220, 330);
 
-            var options = new TranscriptionOptions { ModelPath = model, CallLanguages = new[] { "en" } };
+            var options = new TranscriptionOptions { ModelPath = TinyWhisperModel.Path, CallLanguages = new[] { "en" } };
             using var service = new WhisperTranscriptionService(options);
             var result = await service.TranscribeAsync(audio, "Me", "Ann", maxAudioSeconds: 10);
             var files = new TranscriptWriter().WriteAll(audio, result);
