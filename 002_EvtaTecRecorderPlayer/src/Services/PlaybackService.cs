@@ -218,8 +218,8 @@ namespace EvtaTec.RecorderPlayer.Services
         {
             if (_output == null) return;
             // Suppresses the PlaybackStopped event this Stop will raise, so it is not taken for
-            // the end of the file.
-            _manualStop = true;
+            // the end of the file. An output that is already stopped raises none.
+            _manualStop = _output.PlaybackState != PlaybackState.Stopped;
             TryOutput(o => o.Stop());
             _reader.CurrentTime = TimeSpan.Zero;
             // Drops audio SoundTouch still holds from before the rewind.
@@ -237,7 +237,7 @@ namespace EvtaTec.RecorderPlayer.Services
             bool was = IsPlaying;
             // Same suppression as in Stop; the output is stopped so its buffer and position
             // restart from the new point.
-            _manualStop = true;
+            _manualStop = _output != null && _output.PlaybackState != PlaybackState.Stopped;
             TryOutput(o => o.Stop());
             _tempo.Reset();
             seconds = Math.Max(0, Math.Min(seconds, _reader.TotalTime.TotalSeconds));

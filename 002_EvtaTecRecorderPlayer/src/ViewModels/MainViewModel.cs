@@ -500,7 +500,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
                 // its callback updates the bound properties there.
                 var result = await Task.Run(() => service.TranscribeAsync(run.AudioPath, settings.EffectiveMyName, run.StartContactLabel,
                                                                           progress, run.Token, TranscriptionLimitSeconds));
-                if (TranscriptCommit.Commit(run, result, null) == TranscriptCommitOutcome.Committed)
+                if (TranscriptCommit.Commit(run, result, null) == TranscriptCommitOutcome.Written)
                 {
                     Log(string.Format("Transcription finished in {0:0} s: '{1}'", stopwatch.Elapsed.TotalSeconds, run.AudioPath));
                     return;
@@ -1377,7 +1377,9 @@ namespace EvtaTec.RecorderPlayer.ViewModels
             // Only audio and transcript files affect the list; all other file activity in the
             // folder is ignored.
             string ext = Path.GetExtension(e.Name ?? "").ToLowerInvariant();
-            if (ext != ".mp3" && ext != ".srt") return;
+            // A rename counts when either its old or its new name is a recording or transcript.
+            string oldExt = Path.GetExtension((e as RenamedEventArgs)?.OldName ?? "").ToLowerInvariant();
+            if (ext != ".mp3" && ext != ".srt" && oldExt != ".mp3" && oldExt != ".srt") return;
 
             Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -245,9 +245,8 @@ public partial class TranscriptionSettingsPanel : UserControl
         SetupButton.FontSize = 12.5;
 
         ModelPanel.Children.Clear();
-        var modelType = default(GgmlModelType);
-        // If parsing fails, modelType keeps its default value and the chip shows that model.
-        WhisperModels.TryParse(_settings.Model, ref modelType);
+        // If parsing fails, modelType is Base and the chip shows that model.
+        WhisperModels.TryParse(_settings.Model, out var modelType);
         var model = WhisperModels.Get(modelType);
         ModelPanel.Children.Add(Chip(model.Id, "Mica.ChipBackground", "Mica.TextBody", bold: true));
         var pendingType = default(GgmlModelType);
@@ -255,7 +254,7 @@ public partial class TranscriptionSettingsPanel : UserControl
         {
             // Fall back to a coarse on-disk size poll so the percentage shows up even when no download
             // event has reached this instance yet (e.g. the panel was opened mid-download).
-            if (pendingPercent is null && WhisperModels.TryParse(_settings.PendingModel, ref pendingType)
+            if (pendingPercent is null && WhisperModels.TryParse(_settings.PendingModel, out pendingType)
                 && WhisperModelProvider.TryGetProgress(pendingType, _modelDirectory, out var bytes, out var total)
                 && total is > 0)
             {
