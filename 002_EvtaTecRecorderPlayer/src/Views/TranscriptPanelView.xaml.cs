@@ -58,6 +58,16 @@ namespace EvtaTec.RecorderPlayer.Views
             Dispatcher.BeginInvoke(new Action(() => TranscriptListBox.ScrollIntoView(line)));
         }
 
+        /// <summary>Double-click on a line seeks playback to it (the view model ignores it while editing).</summary>
+        private void TranscriptListBox_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (!(DataContext is MainViewModel vm)) return;
+            // Only a click on a line counts, not one on the scroll bar or the empty space below.
+            var container = ItemsControl.ContainerFromElement(TranscriptListBox, e.OriginalSource as DependencyObject) as ListBoxItem;
+            if (container?.DataContext is TranscriptLineViewModel line && vm.SeekToLineCommand.CanExecute(line))
+                vm.SeekToLineCommand.Execute(line);
+        }
+
         private void EditBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (e.NewValue is bool vis && vis && sender is TextBox box)
