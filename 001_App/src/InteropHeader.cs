@@ -7,7 +7,7 @@ internal struct InteropHeader
 	public IntPtr Handle;
 	public int Flags;
 	public int Count;
-	public ScreenRect Bounds;
+	public EdgeRect Bounds;
 	public IntPtr Pointer;
 	/// <summary>
 	/// Size follows the marshaled layout; adding or reordering fields changes it.

@@ -18,7 +18,7 @@ internal static class ShareLinkOpener
         var guid = new Guid(value);
         var encryptedString = Encrypt(guid);
 
-        System.Diagnostics.Process.Start("http://www.recorder-site.example/#/desktop-ai-call-recorder/privacy?license=" + encryptedString);
+        Recorder.Toaster.ProcessLauncher.OpenUrl("http://www.recorder-site.example/#/desktop-ai-call-recorder/privacy?license=" + encryptedString);
     }
     private static string Encrypt(Guid guid)
     {

@@ -7,14 +7,14 @@ namespace App.Views
     /// <summary>
     ///     Interaction logic for AboutDialog.xaml
     /// </summary>
-    public sealed partial class AboutView : ReactiveUserControl<ViewModel2>
+    public sealed partial class AboutView : ReactiveUserControl<ActivationViewModel>
     {
         public AboutView() => InitializeComponent();
 
         private void OnRequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Hands the address to the shell, which opens it in the default browser.
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            Recorder.Toaster.ProcessLauncher.OpenUrl(e.Uri.AbsoluteUri);
             // Marks the event handled so the hyperlink does no navigation of its own.
             e.Handled = true;
         }

@@ -213,7 +213,7 @@ namespace App.Views
         {
             try
             {
-                Process.Start(StringTable.ape(-666989296));
+                Recorder.Toaster.ProcessLauncher.OpenUrl(StringTable.ape(-666989296));
             }
             catch
             {
@@ -224,7 +224,7 @@ namespace App.Views
         {
             try
             {
-                Process.Start(StringTable.ape(-666989296));
+                Recorder.Toaster.ProcessLauncher.OpenUrl(StringTable.ape(-666989296));
             }
             catch
             {
@@ -235,7 +235,7 @@ namespace App.Views
         {
             try
             {
-                Process.Start(StringTable.ape(-666989296));
+                Recorder.Toaster.ProcessLauncher.OpenUrl(StringTable.ape(-666989296));
             }
             catch
             {

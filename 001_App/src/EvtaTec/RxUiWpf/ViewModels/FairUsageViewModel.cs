@@ -4,7 +4,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using EvtaTec.RxUiWpf.ActivationPro;
 
 namespace EvtaTec.RxUiWpf.ViewModels
@@ -27,7 +27,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 return;
             }
 
-            Process.Start("https://recorder.example");
+            Recorder.Toaster.ProcessLauncher.OpenUrl("https://recorder.example");
         }
 
         private readonly ReactiveCommand<Unit, Unit> _getSubscription;

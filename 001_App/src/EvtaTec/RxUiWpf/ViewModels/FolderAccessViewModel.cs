@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Reactive;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace EvtaTec.RxUiWpf.ViewModels
 {
@@ -45,7 +45,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         {
             // Starting a folder path opens it through the shell; a null or empty FolderPath throws
             // here.
-            Process.Start(FolderPath);
+            Recorder.Toaster.ProcessLauncher.OpenUrl(FolderPath);
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System.Reactive.Linq;
 using System.Reactive;
 using System.Diagnostics;
@@ -69,7 +69,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             });
 
             GoToWebsiteCommand = ReactiveCommand.Create(() =>
-            { System.Diagnostics.Process.Start("http://activation.example/"); });
+            { Recorder.Toaster.ProcessLauncher.OpenUrl("http://activation.example/"); });
 
 
             // Recheck is enabled only while IsChecking is false, which keeps two forced checks
@@ -117,20 +117,20 @@ namespace EvtaTec.RxUiWpf.ViewModels
 
 
         [Reactive]
-        public string ActivationCode { get; set; }
+        public partial string ActivationCode { get; set; }
 
         [Reactive]
-        public bool IsPro { get; set; }
+        public partial bool IsPro { get; set; }
 
         [Reactive]
-        public string ExpirationDateString { get; set; }
+        public partial string ExpirationDateString { get; set; }
 
 
         [Reactive]
-        public string ActivationLog { get; set; }
+        public partial string ActivationLog { get; set; }
 
         [Reactive]
-        public bool ActivationLogVisible { get; set; }
+        public partial bool ActivationLogVisible { get; set; }
 
 
         public ReactiveCommand<Unit, Unit> ShowManualActivation
@@ -146,35 +146,35 @@ namespace EvtaTec.RxUiWpf.ViewModels
 
 
         [Reactive]
-        public bool ManualActivationOptionVisisble { get; set; }
+        public partial bool ManualActivationOptionVisisble { get; set; }
 
         [Reactive]
-        public bool ManualActivationFieldsVisible { get; set; }
+        public partial bool ManualActivationFieldsVisible { get; set; }
         [Reactive]
-        public string ManualActivationRequestString { get; set; }
-
-        [Reactive]
-        public string ManualActivationResponseString { get; set; }
-
-
-
+        public partial string ManualActivationRequestString { get; set; }
 
         [Reactive]
-        public string ManualActivationResultMessage { get; set; }
+        public partial string ManualActivationResponseString { get; set; }
 
-        [Reactive]
-        public bool IsRecheckVisible { get; set; }
+
 
 
         [Reactive]
-        public bool IsDeleteVisible { get; set; }
+        public partial string ManualActivationResultMessage { get; set; }
+
+        [Reactive]
+        public partial bool IsRecheckVisible { get; set; }
 
 
         [Reactive]
-        public int DaysLeft { get; set; }
+        public partial bool IsDeleteVisible { get; set; }
+
 
         [Reactive]
-        public int PlanMonths { get; set; }
+        public partial int DaysLeft { get; set; }
+
+        [Reactive]
+        public partial int PlanMonths { get; set; }
 
 
 
@@ -182,26 +182,26 @@ namespace EvtaTec.RxUiWpf.ViewModels
         public ReactiveCommand<Unit, Unit> GoToWebsiteCommand { get; }
 
         [Reactive]
-        public RenewAlertViewModel RenewAlertViewModelProp { get; set; }
+        public partial RenewAlertViewModel RenewAlertViewModelProp { get; set; }
 
         public ReactiveCommand<Unit, Unit> Recheck { get; }
 
         public ReactiveCommand<Unit, Unit> Delete { get; }
 
         [Reactive]
-        public bool IsExpired { get; set; }
+        public partial bool IsExpired { get; set; }
 
 
 
         [Reactive]
-        public bool IsPaused { get; set; }
+        public partial bool IsPaused { get; set; }
 
 
         [Reactive]
-        public string PausedMessage { get; set; }
+        public partial string PausedMessage { get; set; }
 
         [Reactive]
-        public bool IsChecking { get; set; }
+        public partial bool IsChecking { get; set; }
 
     }
 }

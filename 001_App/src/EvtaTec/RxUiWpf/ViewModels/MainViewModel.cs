@@ -2,7 +2,7 @@ using System;
 using EvtaTec.RxUiWpf.Models;
 using EvtaTec.RxUiWpf.Services;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using EvtaTec.RxUiWpf.ActivationPro;
 using System.Reactive;
 using System.Reactive.Linq;
@@ -12,7 +12,7 @@ using SearchOption = Microsoft.VisualBasic.FileIO.SearchOption;
 
 namespace EvtaTec.RxUiWpf.ViewModels
 {
-    public class MainViewModel : ReactiveObject
+    public partial class MainViewModel : ReactiveObject
     {
         /// <summary>
         /// Major and minor are zero-padded to two digits, so version 3.5 shows as "v03.05".
@@ -31,41 +31,41 @@ namespace EvtaTec.RxUiWpf.ViewModels
         private StreamOptions fairUsageInfo;
 
         [Reactive]
-        public FairUsageViewModel FairUsageViewModelProp { get; set; }
+        public partial FairUsageViewModel FairUsageViewModelProp { get; set; }
 
         [Reactive]
-        public RenewAlertViewModel RenewAlertViewModelProp { get; set; }
+        public partial RenewAlertViewModel RenewAlertViewModelProp { get; set; }
 
         [Reactive]
-        public NotificationsListViewModel NotificationsListViewModel { get; set; }
+        public partial NotificationsListViewModel NotificationsListViewModel { get; set; }
 
         [Reactive]
-        public MenuViewModel MenuViewModelProp { get; set; }
+        public partial MenuViewModel MenuViewModelProp { get; set; }
 
         [Reactive]
-        public SettingsViewModel SettingsModelProp { get; set; }
+        public partial SettingsViewModel SettingsModelProp { get; set; }
 
         [Reactive]
-        public ManualRecordingControlsViewModel ManualRecordingControlsViewModelProp { get; set; }
+        public partial ManualRecordingControlsViewModel ManualRecordingControlsViewModelProp { get; set; }
 
         [Reactive]
-        public CurrentRecordingViewModel CurrentRecordingViewModelProp { get; set; }
+        public partial CurrentRecordingViewModel CurrentRecordingViewModelProp { get; set; }
 
         [Reactive]
-        public FolderAccessViewModel FolderAccessViewModelProp { get; set; }
+        public partial FolderAccessViewModel FolderAccessViewModelProp { get; set; }
 
         public bool Outdated => _outdated;
 
         [Reactive]
-        public bool IsPro { get; set; }
+        public partial bool IsPro { get; set; }
 
 
 
         [Reactive]
-        public bool ShowFairUsage { get; set; }
+        public partial bool ShowFairUsage { get; set; }
 
         [Reactive]
-        public bool FairUsageRestrictionsNotApplied { get; set; }
+        public partial bool FairUsageRestrictionsNotApplied { get; set; }
 
         public bool HideRecordings => _hideRecordings;
 

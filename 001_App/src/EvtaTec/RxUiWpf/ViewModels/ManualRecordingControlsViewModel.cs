@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using EvtaTec.RecorderPlayer;
 using EvtaTec.RxUiWpf.Services;
 
@@ -13,19 +13,19 @@ namespace EvtaTec.RxUiWpf.ViewModels
     /// View model for picking the microphone and speaker and starting a recording by hand. The
     /// device lists and the HasMic and HasSpk flags are refreshed from several sources.
     /// </summary>
-    public class ManualRecordingControlsViewModel : ReactiveObject
+    public partial class ManualRecordingControlsViewModel : ReactiveObject
     {
         [Reactive]
-        public List<string> micList { get; set; }
+        public partial List<string> micList { get; set; }
 
         [Reactive]
-        public List<string> spkList { get; set; }
+        public partial List<string> spkList { get; set; }
 
         [Reactive]
-        public bool HasMic { get; set; }
+        public partial bool HasMic { get; set; }
 
         [Reactive]
-        public bool HasSpk { get; set; }
+        public partial bool HasSpk { get; set; }
 
         private bool _isVisible;
         public bool IsVisible
@@ -35,13 +35,13 @@ namespace EvtaTec.RxUiWpf.ViewModels
         }
 
         [Reactive]
-        public bool RecorderOn { get; set; }
+        public partial bool RecorderOn { get; set; }
 
         [Reactive]
-        public string SelectedMic { get; set; }
+        public partial string SelectedMic { get; set; }
 
         [Reactive]
-        public string SelectedSpk { get; set; }
+        public partial string SelectedSpk { get; set; }
 
         private ReactiveCommand<Unit, Unit> _startRecordingManually;
 

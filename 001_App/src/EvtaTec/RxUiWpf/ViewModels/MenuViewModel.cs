@@ -1,7 +1,8 @@
+using System;
 using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using EvtaTec.RxUiWpf.Services;
 
 namespace EvtaTec.RxUiWpf.ViewModels
@@ -10,7 +11,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
     /// Menu commands that open the settings, licence and bug-report windows, plus an on/off switch.
     /// The switch label follows the recorder settings stream.
     /// </summary>
-    public class MenuViewModel : ReactiveObject
+    public partial class MenuViewModel : ReactiveObject
     {
         private readonly ReactiveCommand<Unit, Unit> _settingsCommand;
         private readonly ReactiveCommand<Unit, Unit> _licenseCommand;
@@ -47,7 +48,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         }
 
         [Reactive]
-        public string RecorderOn { get; set; }
+        public partial string RecorderOn { get; set; }
             
         public ReactiveCommand<Unit, Unit> OpenSettingsWindow => _settingsCommand;
         public ReactiveCommand<Unit, Unit> OpenLicenseWindow => _licenseCommand;

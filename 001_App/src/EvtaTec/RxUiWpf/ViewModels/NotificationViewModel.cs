@@ -2,7 +2,7 @@ using System;
 using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using EvtaTec.RxUiWpf.Services;
 
 namespace EvtaTec.RxUiWpf.ViewModels
@@ -11,7 +11,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
     /// Wraps one notification entry for display. Action, severity, progress and auto-hide come from
     /// NotificationViewModel2 when the entry is one. Otherwise the defaults apply.
     /// </summary>
-    public class NotificationViewModel : ReactiveObject
+    public partial class NotificationViewModel : ReactiveObject
     {
         private readonly HideStatusEntry _inAppClientNotification;
         private readonly NotificationViewModel2 InAppAdvancedNotification;
@@ -55,10 +55,10 @@ namespace EvtaTec.RxUiWpf.ViewModels
             if (InAppAdvancedNotification != null)
             {
                 InAppAdvancedNotification.PropertyChanged += (_, __) => RefreshProgress();
-                // A positive AutoHideSeconds triggers one refresh after that many seconds on the
-                // UI thread. Null, zero or negative values set no timer.
+                // A positive AutoHideSeconds hides the card after that many seconds on the UI
+                // thread. Null, zero or negative values set no timer.
                 if (InAppAdvancedNotification.AutoHideSeconds is { } a && a > 0)
-                    Observable.Timer(TimeSpan.FromSeconds(a), RxApp.MainThreadScheduler).Subscribe(_ => RefreshProgress());
+                    Observable.Timer(TimeSpan.FromSeconds(a), RxApp.MainThreadScheduler).Subscribe(_ => notificationManager.Cache(_inAppClientNotification.Id));
             }
 
             OpenLink = ReactiveCommand.Create(() =>
@@ -81,10 +81,10 @@ namespace EvtaTec.RxUiWpf.ViewModels
         public string Title => _inAppClientNotification.Title;
         
         [Reactive]
-        public string Text { get; set; }
+        public partial string Text { get; set; }
         
         [Reactive]
-        public bool HasLink { get; set; }
+        public partial bool HasLink { get; set; }
         
         public bool Warning => _inAppClientNotification.Warning;
         public string Severity { get; }
@@ -92,13 +92,13 @@ namespace EvtaTec.RxUiWpf.ViewModels
         public bool ActionIsPrimary { get;  }
         
         [Reactive]
-        public bool HasProgress { get; set; }
+        public partial bool HasProgress { get; set; }
         
         [Reactive]
-        public int Progress { get; set; }
+        public partial int Progress { get; set; }
         
         [Reactive]
-        public string ProgressText { get; set; }
+        public partial string ProgressText { get; set; }
 
         public ReactiveCommand<Unit, Unit> OpenLink { get; }
         public ReactiveCommand<Unit, Unit> Hide { get; }

@@ -4,16 +4,16 @@ using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace EvtaTec.RxUiWpf.ViewModels
 {
-    public class NotificationsListViewModel : ReactiveObject
+    public partial class NotificationsListViewModel : ReactiveObject
     {
         private readonly ReadOnlyObservableCollection<NotificationViewModel> _notifications;
         public ReadOnlyObservableCollection<NotificationViewModel> Notifications => _notifications;
         [Reactive] 
-        public bool Visible { get; set; }
+        public partial bool Visible { get; set; }
         /// <summary>
         /// Orders notifications by ascending Id.
         /// </summary>
@@ -23,14 +23,14 @@ namespace EvtaTec.RxUiWpf.ViewModels
         {
             // Each cached entry becomes a NotificationViewModel on the UI thread. The list is
             // sorted by Id and bound into Notifications, and the view models are rebuilt through
-            // Transform as the cache changes.
+            // Transform as the cache changes. The list shows while it holds a card.
             notificationManager.Cache().Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform(n => new NotificationViewModel(notificationManager, n))
                 .Do(_ => {})
                 .Sort(_sorter)
                 .Bind(out _notifications)
-                .Subscribe();
+                .Subscribe(_ => Visible = _notifications.Count > 0);
         }
     }
 }

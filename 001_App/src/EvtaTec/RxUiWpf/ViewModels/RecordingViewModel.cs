@@ -2,7 +2,7 @@ using System;
 using System.Reactive;
 using System.Windows.Input;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using EvtaTec.RxUiWpf.Services;
 
 namespace EvtaTec.RxUiWpf.ViewModels
@@ -11,12 +11,12 @@ namespace EvtaTec.RxUiWpf.ViewModels
     /// One recording row. It has two comment states: CommentBoxVisibility for the editor and
     /// CommentFieldVisibility for the saved text. At most one of them is true.
     /// </summary>
-    public class RecordingViewModel : ReactiveObject
+    public partial class RecordingViewModel : ReactiveObject
     {
         private readonly RecordingItem _recording;
 
         [Reactive]
-        public bool Selected { get; set; }
+        public partial bool Selected { get; set; }
         
         public string Title => _recording.Title;
         public string App => _recording.App;
@@ -29,13 +29,13 @@ namespace EvtaTec.RxUiWpf.ViewModels
         public string LengthStr => MyToString(_recording.Length);
         
         [Reactive]
-        public string Comment { get; set; }
+        public partial string Comment { get; set; }
         
         [Reactive]
-        public bool CommentFieldVisibility { get; set; }
+        public partial bool CommentFieldVisibility { get; set; }
         
         [Reactive]
-        public bool CommentBoxVisibility { get; set; }
+        public partial bool CommentBoxVisibility { get; set; }
         
         private ReactiveCommand<KeyEventArgs,Unit> _commentBoxKeyDown;
         public ReactiveCommand<KeyEventArgs, Unit> CommentBoxKeyDown => _commentBoxKeyDown;

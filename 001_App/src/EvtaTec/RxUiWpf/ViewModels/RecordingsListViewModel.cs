@@ -7,11 +7,11 @@ using System.Reactive;
 using System.Reactive.Linq;
 using DynamicData;
 using DynamicData.Binding;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace EvtaTec.RxUiWpf.ViewModels
 {
-    public class RecordingsListViewModel : ReactiveObject
+    public partial class RecordingsListViewModel : ReactiveObject
     {
         public RecordingsListViewModel(INotifier recordingsManager, IValueObservable? recorderSettingsService)
         {
@@ -57,11 +57,11 @@ namespace EvtaTec.RxUiWpf.ViewModels
 
         public ReadOnlyObservableCollection<RecordingViewModel> Recordings => _recordings;
 
-        [Reactive] public bool ShowTips { get; set; }
-        [Reactive] public bool ShowRecordingList { get; set; }
-        [Reactive] public string? RecPath { get; set; }
-        [Reactive] public RecordingViewModel? Selected { get; set; }
-        [Reactive] public bool ListLoaded { get; set; }
+        [Reactive] public partial bool ShowTips { get; set; }
+        [Reactive] public partial bool ShowRecordingList { get; set; }
+        [Reactive] public partial string? RecPath { get; set; }
+        [Reactive] public partial RecordingViewModel? Selected { get; set; }
+        [Reactive] public partial bool ListLoaded { get; set; }
 
         private readonly ReadOnlyObservableCollection<RecordingViewModel> _recordings;
         private SortExpressionComparer<RecordingViewModel> _sortHandler;

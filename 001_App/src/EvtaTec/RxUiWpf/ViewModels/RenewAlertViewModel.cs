@@ -3,11 +3,11 @@ using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Linq;
 using EvtaTec.RxUiWpf.ActivationPro;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace EvtaTec.RxUiWpf.ViewModels
 {
-    public class RenewAlertViewModel : ReactiveObject
+    public partial class RenewAlertViewModel : ReactiveObject
     {
         // Annual plans: catch expirations ~10 days ahead.
         public const int DAYS_BEFORE_EXPIRATION_ANNUAL = 10;
@@ -94,12 +94,12 @@ namespace EvtaTec.RxUiWpf.ViewModels
             });
         }
 
-        [Reactive] public bool IsExpiring { get; set; }
-        [Reactive] public bool IsExpired { get; set; }
-        [Reactive] public bool IsAutoRenewing { get; set; }
-        [Reactive] public string? DaysLeft { get; set; }
-        [Reactive] public string? ExpirationDate { get; set; }
-        [Reactive] public string? RenewNowButtonText { get; set; }
+        [Reactive] public partial bool IsExpiring { get; set; }
+        [Reactive] public partial bool IsExpired { get; set; }
+        [Reactive] public partial bool IsAutoRenewing { get; set; }
+        [Reactive] public partial string? DaysLeft { get; set; }
+        [Reactive] public partial string? ExpirationDate { get; set; }
+        [Reactive] public partial string? RenewNowButtonText { get; set; }
 
         public ReactiveCommand<Unit, Unit> GotoRenewCommand { get; }
         public ReactiveCommand<Unit, Unit> GotoAccountCommand { get; }
