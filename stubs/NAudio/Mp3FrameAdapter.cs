@@ -1,7 +1,7 @@
 // Stand-in for part of the NAudio package's AudioFileReader (that package can't be used here: on a
-// Windows target it needs NAudio.WinForms, which is not served). This file shows one MP3 frame read by
-// NAudio.Core's Mp3FileReaderBase to NLayer's MpegFrameDecoder, which decodes frames through
-// NLayer's IMpegFrame. Written from the MPEG audio header layout, not from any NAudio or NLayer source.
+// Windows target it needs NAudio.WinForms, which is not served). This file hands one MP3 frame, as
+// NAudio.Core's Mp3FileReaderBase reads it, to NLayer's MpegFrameDecoder through NLayer's IMpegFrame.
+// Written from the MPEG audio frame layout, not from any NAudio or NLayer source.
 using System;
 using NLayer;
 
@@ -10,7 +10,7 @@ namespace NAudio.Wave
     /// <summary>
     /// One MPEG audio frame (as NAudio.Core's Mp3Frame holds it: header, optional CRC, side
     /// information and main data in RawData) seen through NLayer's IMpegFrame. ReadBits reads
-    /// the bytes after the 4-byte header most significant bit first.
+    /// the bytes after the 4-byte header and the CRC, most significant bit first.
     /// </summary>
     internal sealed class Mp3FrameAdapter : IMpegFrame
     {
@@ -156,7 +156,7 @@ namespace NAudio.Wave
 
         public int ReadBits(int bitCount)
         {
-            if (bitCount < 1 || bitCount > 32)
+            if (bitCount < 0 || bitCount > 32)
                 throw new ArgumentOutOfRangeException(nameof(bitCount));
             int limit = _length * 8;
             long value = 0;

@@ -30,7 +30,7 @@ namespace NAudio.Wave
         private readonly float[] _decoded = new float[MaxSamplesPerChannel * 2];
         private readonly float[] _converted;
         private readonly int _channels;
-        /// <summary>Main data bytes handed to the decoder since the last Reset, or -1 before the first frame after it.</summary>
+        /// <summary>Main data bytes of the frames handed to the decoder since the last Reset (zero bytes put in front not counted), or -1 before the first frame after it.</summary>
         private long _seenMainData = -1;
         /// <summary>The next frame comes out as silence: the frame before it was decoded from incomplete data.</summary>
         private bool _muteNext;
@@ -54,6 +54,7 @@ namespace NAudio.Wave
             if (frame == null) return 0;
             var adapter = new Mp3FrameAdapter(frame);
             int reachBack = adapter.MainDataBegin;
+            int ownMainData = adapter.MainDataLength;
             // Data from before the Reset was never given to the decoder: this frame decodes wrong.
             bool complete = _seenMainData < 0 ? reachBack == 0 : reachBack <= _seenMainData;
             if (_seenMainData < 0)
@@ -61,25 +62,31 @@ namespace NAudio.Wave
                 if (reachBack > 0) adapter = new Mp3FrameAdapter(frame, new byte[reachBack]);
                 _seenMainData = 0;
             }
-            _seenMainData += adapter.MainDataLength;
+            _seenMainData += ownMainData;
 
             int written;
             try
             {
                 written = _decoder.DecodeFrame(adapter, _decoded, 0);
             }
-            catch (Exception) when (!complete)
+            catch (Exception)
             {
-                // Bits that belong to other frames can make the decoder run off its tables.
+                // Bits that belong to other frames, or a damaged frame, can make the decoder run
+                // off its tables. It starts over as after a seek.
                 written = 0;
+                _decoder.Reset();
+                _seenMainData = -1;
+                complete = false;
             }
             bool mute = !complete || _muteNext;
             _muteNext = !complete;
             int frameChannels = frame.ChannelMode == ChannelMode.Mono ? 1 : 2;
             if (written <= 0)
             {
-                if (complete) return 0;
-                written = frame.SampleCount * frameChannels;
+                // A frame that gives nothing still takes its time, as silence, so positions
+                // stay where the reader's frame table puts them.
+                written = Math.Min(frame.SampleCount * frameChannels, _decoded.Length);
+                mute = true;
             }
             if (mute) Array.Clear(_decoded, 0, written);
 

@@ -20,8 +20,10 @@ namespace SoundTouch
     /// (segment - overlap) frames of output while the nominal position moves on by Tempo times as
     /// many input frames, so the length changes by 1/Tempo and the waveform, hence the pitch, is
     /// kept. At Tempo 1 the exact continuation is always among the candidates and matches
-    /// perfectly, so the audio passes through unchanged (apart from float rounding in the fade),
-    /// only delayed. The processor holds back about 55 ms of input (more above Tempo 1.7); Flush pushes it out.
+    /// perfectly, so the audio passes through unchanged (apart from float rounding in the fade).
+    /// The processor holds back about 55 ms of input (more above Tempo 1.7); Flush pushes it out.
+    /// Below Tempo 1 the last few tens of milliseconds of a flushed stream fade towards silence,
+    /// as the last segment runs past the end of the input.
     /// </remarks>
     public sealed class SoundTouchProcessor
     {
