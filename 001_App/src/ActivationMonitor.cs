@@ -279,6 +279,16 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         this.ResolveExpiredCheckActivation(keyId, r, lastSeen);
     }
 
+    /// <summary>The licence window's names for the requests above.</summary>
+    public Task RemoteActivate(string code) => ActivateAsync(code);
+
+    public Task ForceCheckNow(string code) => StartCheckAsync();
+
+    public Task ForceSuspend(string code) => DeactivateAsync();
+
+    public IObservable<bool> GetFreshIsPausedObservable() =>
+        this.Select(state => state.ActivationStatus == ActivationStateStatus.Paused).DistinctUntilChanged();
+
     public async Task DeactivateAsync()
     {
         DiagnosticLog2.LogFormat($"{nameof(DeactivateAsync)} BACKUP");

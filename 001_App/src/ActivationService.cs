@@ -93,7 +93,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
                 Console.WriteLine(string.Format("🔍 DEBUG: Plan ARn: {0}", license.Plan.ARn));
                 Console.WriteLine(string.Format("🔍 DEBUG: Properties Count: {0}", license.Properties?.Count ?? 0));
 
-                // Passes the licence id here, whereas RefreshAsync and ActivateAsync pass the
+                // Passes the licence id here, whereas RefreshActivationKeyStatus and ActivateKeyAsync pass the
                 // device id, so the printed period can differ from what those methods return.
                 DateRange? dateRange = LicenseValidator.TryLoadLicense(deserializedResponse, license.LicenseId);
                 Console.WriteLine(dateRange.HasValue
@@ -112,7 +112,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
     /// Returns Error status with no date range when the request throws. A non-success HTTP status
     /// also returns the initial Error record, because nothing in the success branch runs.
     /// </summary>
-    public async Task<(LicenseRecord license, DateRange? dateRange)> RefreshAsync(Guid deviceId)
+    public async Task<(LicenseRecord license, DateRange? dateRange)> RefreshActivationKeyStatus(Guid deviceId)
     {
         var license = default(LicenseRecord);
         // Starts as Error so every path that does not reach the Activated branch reports failure
@@ -126,7 +126,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
             ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) =>
             {
                 // Accepts only certificates with no policy errors and applies no issuer or subject
-                // checks, unlike ActivateAsync.
+                // checks, unlike ActivateKeyAsync.
                 Trace.WriteLine($"[REFRESH] SSL/TLS Certificate validation for {message.RequestUri}. Errors: {sslPolicyErrors}");
                 return sslPolicyErrors == SslPolicyErrors.None;
             }
@@ -198,10 +198,10 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
     }
 
     /// <summary>
-    /// Unlike RefreshAsync, this sets Error explicitly and notifies observers when the HTTP status
+    /// Unlike RefreshActivationKeyStatus, this sets Error explicitly and notifies observers when the HTTP status
     /// is not a success.
     /// </summary>
-    public async Task<(LicenseRecord license, DateRange? dateRange)> ActivateAsync(Guid deviceId)
+    public async Task<(LicenseRecord license, DateRange? dateRange)> ActivateKeyAsync(Guid deviceId)
     {
         NotifyObservers("[ACTIVATION] Starting ActivateLicense for device " + deviceId.ToString());
         var license = default(LicenseRecord);
@@ -344,7 +344,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
     /// Returns true only when the server replies with Deactivated status. HTTP failures and
     /// exceptions both return false.
     /// </summary>
-    public async Task<bool> DeactivateAsync(Guid deviceId)
+    public async Task<bool> DeactivateKeyAsync(Guid deviceId)
     {
         DiagnosticLog2.LogFormat("[DEACTIVATION] Starting deactivation for device {0}", new object[] { deviceId.ToString() });
 

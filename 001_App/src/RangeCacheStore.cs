@@ -19,7 +19,7 @@ internal sealed class RangeCacheStore : ActivationCache
     /// Returns null when there is no cache file, or when reading or parsing it fails, so a corrupt
     /// cache counts as missing.
     /// </summary>
-    public DateRange? Load(Guid id)
+    public DateRange? TryGetLastSeen(Guid id)
     {
         if (!Exists())
         {
@@ -38,7 +38,7 @@ internal sealed class RangeCacheStore : ActivationCache
         }
     }
 
-    public void Save(ActivationResponse response)
+    public void Store(ActivationResponse response)
     {
         // The folder under ApplicationData may not exist on first use. WriteAllText would throw
         // without it.
@@ -51,7 +51,7 @@ internal sealed class RangeCacheStore : ActivationCache
         File.WriteAllText(GetCacheFilePath(), s);
     }
 
-    public void Delete()
+    public void Clear()
     {
         // A missing file or a failed delete is ignored, so Delete never throws.
         try
@@ -60,6 +60,25 @@ internal sealed class RangeCacheStore : ActivationCache
         }
         catch
         {
+        }
+    }
+
+    /// <summary>The licence the cached answer carries; null when there is none or it can't be read.</summary>
+    public LicenseRecord? TryRetrieve()
+    {
+        if (!Exists())
+        {
+            return null;
+        }
+
+        try
+        {
+            return LicenseCrypto.ConvertToLicense(JsonConvert.DeserializeObject<ActivationResponse>(File.ReadAllText(GetCacheFilePath())));
+        }
+        catch (Exception ex)
+        {
+            DiagnosticLog2.LogWarning(StringLookup.ape(-666971704), new object[] { ex.Message });
+            return null;
         }
     }
 

@@ -328,24 +328,6 @@ internal struct EdgeRect {
 		return string.Format(System.Globalization.CultureInfo.CurrentCulture, StringLookup.ape(-666975395), this.Left, this.Top, this.Right, this.Bottom);
 	}
 }
-public static class RecordingStatusResolver {
-	public static readonly System.TimeSpan GracePeriod = System.TimeSpan.FromDays(1);
-	public static RecordingStatus ResolveStatus(System.DateTime expiry, System.Nullable<DateRange> range, System.DateTime now) {
-		if (expiry < now) {
-			return RecordingStatus.Expired;
-		}
-		if (range == null) {
-			return RecordingStatus.Missing;
-		}
-		if (now < range.Value.GetStartTime() - RecordingStatusResolver.GracePeriod) {
-			return RecordingStatus.NotStarted;
-		}
-		if (now > range.Value.GetEndTime()) {
-			return RecordingStatus.Ended;
-		}
-		return RecordingStatus.Current;
-	}
-}
 internal sealed class WaveOutNative {
 	public struct WaveHeader {
 		public System.IntPtr Data;
@@ -398,42 +380,6 @@ internal struct DrawSize {
 	}
 	public override string ToString() {
 		return string.Format(StringLookup.ape(-666975315), (object)this.Width, (object)this.Height);
-	}
-}
-internal sealed class RefreshNotifier : IObservableState, System.IObservable<SelectionState> {
-	private bool refreshed;
-	private bool updated;
-	public void Update(bool value) {
-		this.updated = value;
-	}
-	public void Refresh(bool value) {
-		this.refreshed = value;
-	}
-	public void Refresh() {
-	}
-	public void Update() {
-	}
-	public void Notify(bool value) {
-	}
-	public void Update(string first, string second) {
-	}
-	public void Notify() {
-	}
-	public System.IDisposable Subscribe(System.IObserver<SelectionState> observer) {
-		return new RefreshNotifier.Unsubscriber(null, observer);
-	}
-	private sealed class Unsubscriber : System.IDisposable {
-		private System.Collections.Generic.IList<System.IObserver<SelectionState>> observers;
-		private System.IObserver<SelectionState> observer;
-		public Unsubscriber(System.Collections.Generic.IList<System.IObserver<SelectionState>> observers, System.IObserver<SelectionState> observer) {
-			this.observers = observers;
-			this.observer = observer;
-		}
-		public void Dispose() {
-			if (this.observer != null && this.observers != null && this.observers.Contains(this.observer)) {
-				this.observers.Remove(this.observer);
-			}
-		}
 	}
 }
 internal static class SampleMixer {

@@ -51,6 +51,10 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(e => this.IsPaused = e);
 
+            proActivatorObservable.IsBusy
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(busy => this.IsChecking = busy);
+
 
             // ActivateCommand has no canExecute gate, so it can run whenever the code changes,
             // even while an earlier activation is still pending.
@@ -60,10 +64,11 @@ namespace EvtaTec.RxUiWpf.ViewModels
             });
 
             // WhenAnyValue fires once at subscription with the current code, which is null at
-            // construction, and again on every edit. Each time it clears the log and starts an
-            // activation. This subscription must follow the ActivateCommand assignment, because
-            // the first call happens immediately.
-            this.WhenAnyValue(x => x.ActivationCode).Subscribe(e =>
+            // construction, and again on every edit. A blank code (at construction and after
+            // Reset) starts nothing; any other edit clears the log and starts an activation. This
+            // subscription must follow the ActivateCommand assignment, because the first call
+            // happens immediately.
+            this.WhenAnyValue(x => x.ActivationCode).Where(code => !string.IsNullOrWhiteSpace(code)).Subscribe(e =>
             {
                this.ActivationLog=String.Empty; ActivateCommand.Execute(System.Reactive.Unit.Default);
             });
@@ -93,8 +98,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         }
 
         /// <summary>
-        /// Returns the screen to its blank state. Clearing ActivationCode also triggers the
-        /// code-change subscription, which runs an activation with an empty code.
+        /// Returns the screen to its blank state. Clearing ActivationCode starts no activation.
         /// </summary>
         public void Reset()
         {

@@ -6,7 +6,6 @@ using ReactiveUI.SourceGenerators;
 using EvtaTec.RxUiWpf.ActivationPro;
 using System.Reactive;
 using System.Reactive.Linq;
-using EvtaTec.MellaTor;
 using Microsoft.VisualBasic.FileIO;
 using SearchOption = Microsoft.VisualBasic.FileIO.SearchOption;
 
