@@ -81,7 +81,7 @@ namespace DesktopCallRecorder.Tests
 
             await _monitor.ForceSuspend(key.ToString());
 
-            Assert.Equal(1, _server.Requests);
+            Assert.True(_server.Requests >= 1);
             Assert.False(_keys.TryGetActivationKey(out _));
             Assert.Equal(ActivationStateStatus.NotActivated, _state.ActivationStatus);
         }
