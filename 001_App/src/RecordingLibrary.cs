@@ -56,7 +56,7 @@ internal sealed partial class RecordingLibrary : INotifier {
             this.watcher.Dispose();
         }
         this.watcher = new System.IO.FileSystemWatcher(path);
-        this.watcher.Filter = "*.m4a";
+        this.watcher.Filter = "*.mp3";
         this.watcher.EnableRaisingEvents = true;
         this.watcher.Created += this.OnFileCreated;
         this.watcher.Deleted += this.OnFileDeleted;
@@ -181,9 +181,9 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        // The comparison is exact and case-sensitive, so ".M4A" is not handled, even though the
+        // The comparison is exact and case-sensitive, so ".MP3" is not handled, even though the
         // watcher filter lets it through.
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".m4a";
+        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
         if (flag)
         {
             try {
@@ -223,7 +223,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".m4a";
+        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
         if (flag)
         {
             try {
@@ -263,7 +263,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".m4a";
+        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
         if (flag)
         {
             try {
@@ -296,7 +296,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".m4a";
+        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
         if (flag)
         {
             this.ImportFile(e);

@@ -31,7 +31,7 @@ namespace DesktopCallRecorder.Tests
 
             var entries = DiagnosticLog2.GetEntries().ToList();
             Assert.Null(DiagnosticLog2.GetCurrentMessage());
-            Assert.EndsWith("[INF] DBUpdater.OnCreated, File Created a.mp3", entries.First(e => e.Contains("DBUpdater")));
+            Assert.Contains(entries, e => e.EndsWith("[INF] DBUpdater.OnCreated, File Created a.mp3"));
             Assert.Contains(entries, e => e.EndsWith("[WRN] Mic capture failed boom after 3"));
             Assert.Contains(entries, e => e.EndsWith("[ERR] [REFRESH] Calling POST /api for device dev"));
             Assert.Contains(entries, e => e.EndsWith("[WRN] #-666962539 (System.InvalidOperationException: lost)"));

@@ -1,7 +1,6 @@
 using System;
 using MahApps.Metro.Controls.Dialogs;
 using ReactiveUI;
-using EvtaTec.RxUiWpf.Views;
 using System.Collections.ObjectModel;
 using System.Reactive;
 using System.Reactive.Linq;
@@ -18,7 +17,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             // Newest recording first; the comparer is applied to every change set coming through
             // the pipeline below.
             _sortHandler = DynamicData.Binding.SortExpressionComparer<RecordingViewModel>
-                .Descending(hp => hp.FileDate);
+                .Descending(hp => hp.DateTimeOfCall);
 
             recordingsManager.Subscribe((_, _) => ListLoaded = true);
             ShowTips = true;
@@ -38,7 +37,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 })
                 .Subscribe();
 
-            Recordings.Subscribe(Observer.Create<RecordingViewModel>(_ =>
+            Recordings.ToObservableChangeSet().Subscribe(Observer.Create<IChangeSet<RecordingViewModel>>(_ =>
             {
                 ShowTips = false;
                 ShowRecordingList = true;
