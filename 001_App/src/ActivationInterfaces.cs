@@ -121,6 +121,10 @@ public interface IObservableState : IObservable<SelectionState>
     void Notify(bool value);
     void Update(string first, string second);
     void Notify();
+    /// <summary>Whether a recording may start: with an active licence, or within the free limit.</summary>
+    bool RecordingAllowed();
+    /// <summary>Sends what is being recorded to every subscriber.</summary>
+    void Publish(SelectionState state);
 }
 
 /// <summary>The track being recorded, if any.</summary>

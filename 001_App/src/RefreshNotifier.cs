@@ -1,6 +1,26 @@
+/// <summary>
+/// The program's recording state: what the recorder records, sent to every subscriber, and what the
+/// licence (Refresh) and the fair usage (Update) allow.
+/// </summary>
 internal sealed class RefreshNotifier : IObservableState, System.IObservable<SelectionState> {
 	private bool refreshed;
 	private bool updated;
+	private readonly System.Collections.Generic.List<System.IObserver<SelectionState>> observers = new System.Collections.Generic.List<System.IObserver<SelectionState>>();
+	/// <summary>
+	/// An active licence allows recording; without one, recording stops at the free limit.
+	/// </summary>
+	public bool RecordingAllowed() {
+		return this.refreshed || !this.updated;
+	}
+	public void Publish(SelectionState state) {
+		System.IObserver<SelectionState>[] current;
+		lock (this.observers) {
+			current = this.observers.ToArray();
+		}
+		foreach (System.IObserver<SelectionState> observer in current) {
+			observer.OnNext(state);
+		}
+	}
 	public void Update(bool value) {
 		this.updated = value;
 	}
@@ -18,7 +38,10 @@ internal sealed class RefreshNotifier : IObservableState, System.IObservable<Sel
 	public void Notify() {
 	}
 	public System.IDisposable Subscribe(System.IObserver<SelectionState> observer) {
-		return new RefreshNotifier.Unsubscriber(null, observer);
+		lock (this.observers) {
+			this.observers.Add(observer);
+		}
+		return new RefreshNotifier.Unsubscriber(this.observers, observer);
 	}
 	private sealed class Unsubscriber : System.IDisposable {
 		private System.Collections.Generic.IList<System.IObserver<SelectionState>> observers;
@@ -28,8 +51,10 @@ internal sealed class RefreshNotifier : IObservableState, System.IObservable<Sel
 			this.observer = observer;
 		}
 		public void Dispose() {
-			if (this.observer != null && this.observers != null && this.observers.Contains(this.observer)) {
-				this.observers.Remove(this.observer);
+			if (this.observer != null && this.observers != null) {
+				lock (this.observers) {
+					this.observers.Remove(this.observer);
+				}
 			}
 		}
 	}
