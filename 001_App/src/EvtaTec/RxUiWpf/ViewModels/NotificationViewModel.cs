@@ -15,7 +15,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
     {
         private readonly HideStatusEntry _inAppClientNotification;
         private readonly NotificationViewModel2 InAppAdvancedNotification;
-        public string LinkText = string.Empty;
+        public string LinkText { get; } = string.Empty;
         public NotificationViewModel(ICacheHost notificationManager, HideStatusEntry inAppClientNotification)
         {
             _inAppClientNotification = inAppClientNotification;
