@@ -1,0 +1,33 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Design;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+public sealed partial class AppDbContextFactory : IDesignTimeDbContextFactory<NotificationDbContext>
+{
+	private DbContextOptions<NotificationDbContext> options;
+
+	/// <summary>
+	/// Options are built once per factory and shared by every context it creates. The configure
+	/// delegate is cached in a static field and created on first use.
+	/// </summary>
+	public AppDbContextFactory()
+	{
+		DbContextOptionsBuilder<NotificationDbContext> dbContextOptionsBuilder = new DbContextOptionsBuilder<NotificationDbContext>();
+		dbContextOptionsBuilder.UseSqlite(StringLookup.ape(-666982658) + AppSettings.dlf(), SqliteConfigCache.ConfigureAction ?? (SqliteConfigCache.ConfigureAction = SqliteConfigCache.Instance.chb));
+		options = dbContextOptionsBuilder.Options;
+	}
+
+	public NotificationDbContext CreateDbContext(string[] args)
+	{
+		return new NotificationDbContext(options);
+	}
+
+	[Serializable]
+	private sealed partial class SqliteConfigCache
+	{
+		public static Action<SqliteDbContextOptionsBuilder> ConfigureAction;
+
+		public static readonly SqliteConfigCache Instance = new SqliteConfigCache();
+	}
+}
