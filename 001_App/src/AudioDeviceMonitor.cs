@@ -13,6 +13,11 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
     private DeviceChangeNotifier mDeviceNotificationClient;
     private IList<IObserver<AudioDeviceSnapshot>> observers = new List<IObserver<AudioDeviceSnapshot>>();
 
+    public List<string> MicDevList => status.RecordingDeviceList;
+    public List<string> SpkDevList => status.PlaybackDeviceList;
+    public bool HasMic => MicDevList.Count > 0;
+    public bool HasSpk => SpkDevList.Count > 0;
+
     public AudioDeviceMonitor()
     {
         // Runs before any observer exists, so this first snapshot is only stored, then delivered

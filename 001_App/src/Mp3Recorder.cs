@@ -443,7 +443,8 @@ internal sealed class Mp3Recorder
 		}
 		if (this.settings.Mono)
 		{
-			this.WriteWaveData(firstBuffer, secondBuffer, processed);
+			// processed counts the samples of each source; the WAV writers take bytes.
+			this.WriteWaveData(firstBuffer, secondBuffer, processed * 2);
 		}
 		this.TrackOverrun(firstCount, secondCount, firstOffset, secondOffset);
 		SampleMixer.ShiftBuffers(firstBytes, secondBytes, ref firstCount, ref secondCount, firstOffset, secondOffset);

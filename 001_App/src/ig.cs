@@ -1,3 +1,4 @@
+using AudioStreamer.Mp3;
 using System;
 using System.Linq;
 using System.Reactive.Linq;
@@ -364,26 +365,27 @@ internal struct IntPoint {
 	}
 }
 internal sealed class EchoCancelerDevice : System.IDisposable {
-	private NAudio.Dmo.MediaObject mediaObject;
-	private NAudio.CoreAudioApi.Interfaces.IPropertyStore propertyStore;
+	private IMediaObject mediaObject;
+	private IPropertyStore propertyStore;
 	private PropertyMediaObject comObject;
 	public NAudio.CoreAudioApi.PropertyStore Properties;
 	public EchoCancelerDevice() {
 		this.comObject = new PropertyMediaObject();
-		this.mediaObject = new NAudio.Dmo.MediaObject((NAudio.Dmo.IMediaObject)(object)this.comObject);
-		this.propertyStore = (NAudio.CoreAudioApi.Interfaces.IPropertyStore)(object)this.comObject;
-		this.Properties = new NAudio.CoreAudioApi.PropertyStore(this.propertyStore);
+		this.mediaObject = (IMediaObject)(object)this.comObject;
+		this.propertyStore = (IPropertyStore)(object)this.comObject;
+		// NAudio makes a PropertyStore only from its own internal interface, which the DSP answers to as well.
+		this.Properties = (NAudio.CoreAudioApi.PropertyStore)System.Activator.CreateInstance(typeof(NAudio.CoreAudioApi.PropertyStore), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { this.comObject }, null);
 	}
-	public NAudio.Dmo.MediaObject GetMediaObject() {
+	public IMediaObject GetMediaObject() {
 		return this.mediaObject;
 	}
 	public void Dispose() {
+		// The property store and the media object are the DSP itself, released once as comObject.
 		if (this.propertyStore != null) {
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(this.propertyStore);
 			this.propertyStore = null;
 		}
 		if (this.mediaObject != null) {
-			this.mediaObject.Dispose();
+			this.mediaObject.FreeStreamingResources();
 			this.mediaObject = null;
 		}
 		if (this.comObject != null) {
@@ -519,18 +521,20 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
 	public void SetOutputFormat(int streamIndex, NAudio.Wave.WaveFormat format) {
-		this.mediaObject.SetOutputWaveFormat(streamIndex, format);
-		this.mediaObject.AllocateStreamingResources();
+		NAudio.Dmo.DmoMediaType mediaType = this.CreateMediaType(format);
+		EchoCancelerDevice.ThrowIfFailed(this.mediaObject.SetOutputType(streamIndex, ref mediaType, 0));
+		DmoInterop.MoFreeMediaType(ref mediaType);
+		EchoCancelerDevice.ThrowIfFailed(this.mediaObject.AllocateStreamingResources());
 	}
 	public static void ThrowIfFailed(int result) {
-		if (result > 1) {
+		if (result < 0) {
 			throw new System.InvalidOperationException(StringLookup.ape(-666976055) + result.ToString(StringLookup.ape(-666975435)));
 		}
 	}
 	private NAudio.Dmo.DmoMediaType CreateMediaType(NAudio.Wave.WaveFormat format) {
 		NAudio.Dmo.DmoMediaType mediaType = default(NAudio.Dmo.DmoMediaType);
 		int size = System.Runtime.InteropServices.Marshal.SizeOf<NAudio.Wave.WaveFormat>(format);
-		NAudio.Dmo.DmoInterop.MoInitMediaType(ref mediaType, size);
+		DmoInterop.MoInitMediaType(ref mediaType, size);
 		mediaType.SetWaveFormat(format);
 		return mediaType;
 	}

@@ -558,7 +558,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			report.IsCleared = false;
 			report.IsRevoked = (buffer == null);
 			report.IsBlocked = !num;
-			report.message = report.GetMessage();
+			report.message = DescribeDeviceFailure(report);
 		}
 		else
 		{
@@ -596,12 +596,25 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			report.IsCleared = false;
 			report.IsRevoked = !num;
 			report.IsBlocked = !num2;
-			report.message = report.GetMessage();
+			report.message = DescribeDeviceFailure(report);
 		}
 		else
 		{
 			StartWriting(captureRecorder.GetPlaybackHandle(), renderRecorder.GetPlaybackHandle(), reuseExisting);
 		}
+	}
+
+	/// <summary>
+	/// The start report's message when a device failed: IsRevoked stands for the microphone and
+	/// IsBlocked for the speakers here, so the report's own GetMessage would give licence texts.
+	/// </summary>
+	private static string DescribeDeviceFailure(ActivationReport failed)
+	{
+		if (failed.IsRevoked && failed.IsBlocked)
+		{
+			return "Neither the microphone " + failed.key + " nor the speakers " + failed.machineName + " could be recorded.";
+		}
+		return failed.IsRevoked ? ("The microphone " + failed.key + " could not be recorded.") : ("The speakers " + failed.machineName + " could not be recorded.");
 	}
 
 	/// <summary>
