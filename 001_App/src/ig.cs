@@ -1,3 +1,4 @@
+using AudioStreamer.Mp3;
 using System;
 using System.Linq;
 using System.Reactive.Linq;
@@ -164,75 +165,6 @@ internal sealed class SessionTracker : System.IDisposable {
 internal sealed class ProgressEventArgs : System.EventArgs {
 	public int Index;
 	public int Total;
-}
-public sealed class FairUsageMonitor : System.IObservable<StreamOptions>, EvtaTec.RxUiWpf.ActivationPro.IFairUsageCalculator {
-	private System.Collections.Generic.List<System.IObserver<StreamOptions>> observers;
-	private Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> dbOptions;
-	private StreamOptions lastOptions;
-	private IObservableState state;
-	private System.IObserver<SelectionState> changeObserver;
-	public FairUsageMonitor(IValueObservable valueSource, Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> dbOptions, IObservableState state) {
-		this.dbOptions = dbOptions;
-		this.state = state;
-		this.observers = new System.Collections.Generic.List<System.IObserver<StreamOptions>>();
-		this.lastOptions = null;
-		this.Recalculate();
-		this.changeObserver = System.Reactive.Observer.Create<SelectionState>(new System.Action<SelectionState>(this.OnStateChanged));
-		((System.IObservable<SelectionState>)state).ObserveOn(ReactiveUI.RxApp.MainThreadScheduler).Throttle(System.TimeSpan.FromSeconds(15)).Subscribe(this.changeObserver);
-	}
-	private void Recalculate() {
-		try {
-			System.DateTime cutoffDate = System.DateTime.Now - System.TimeSpan.FromDays(30);
-			NotificationDbContext context = new NotificationDbContext(this.dbOptions);
-			try {
-				int used = context.Recordings.Count<EvtaTec.Data.Model.Recording>(recording => recording.DateTimeOfCall > cutoffDate);
-				int remaining = 30 - used;
-				bool withinLimit = used <= 30;
-				this.state.Update(!withinLimit);
-				this.Publish(withinLimit, used, remaining);
-			}
-			finally {
-				((System.IDisposable)context).Dispose();
-			}
-		}
-		catch {
-		}
-	}
-	public void Publish(bool withinLimit, int used, int remaining) {
-		StreamOptions options = new StreamOptions();
-		options.SetEnabled(withinLimit);
-		options.SetRetryCount(used);
-		options.SetPriority(remaining);
-		this.lastOptions = options;
-		foreach (System.IObserver<StreamOptions> observer in this.observers) {
-			observer.OnNext(options);
-		}
-	}
-	public System.IDisposable Subscribe(System.IObserver<StreamOptions> observer) {
-		if (this.lastOptions != null) {
-			observer.OnNext(this.lastOptions);
-		}
-		if (!this.observers.Contains(observer)) {
-			this.observers.Add(observer);
-		}
-		return new FairUsageMonitor.Subscription(this.observers, observer);
-	}
-	private void OnStateChanged(SelectionState change) {
-		this.Recalculate();
-	}
-	public sealed class Subscription : System.IDisposable {
-		private System.Collections.Generic.List<System.IObserver<StreamOptions>> observers;
-		private System.IObserver<StreamOptions> observer;
-		public Subscription(System.Collections.Generic.List<System.IObserver<StreamOptions>> observers, System.IObserver<StreamOptions> observer) {
-			this.observers = observers;
-			this.observer = observer;
-		}
-		public void Dispose() {
-			if (this.observer != null) {
-				this.observers.Remove(this.observer);
-			}
-		}
-	}
 }
 internal static class Mp3Reader {
 	public static double GetDuration(string filename) {
@@ -433,26 +365,27 @@ internal struct IntPoint {
 	}
 }
 internal sealed class EchoCancelerDevice : System.IDisposable {
-	private NAudio.Dmo.MediaObject mediaObject;
-	private NAudio.CoreAudioApi.Interfaces.IPropertyStore propertyStore;
+	private IMediaObject mediaObject;
+	private IPropertyStore propertyStore;
 	private PropertyMediaObject comObject;
 	public NAudio.CoreAudioApi.PropertyStore Properties;
 	public EchoCancelerDevice() {
 		this.comObject = new PropertyMediaObject();
-		this.mediaObject = new NAudio.Dmo.MediaObject((NAudio.Dmo.IMediaObject)(object)this.comObject);
-		this.propertyStore = (NAudio.CoreAudioApi.Interfaces.IPropertyStore)(object)this.comObject;
-		this.Properties = new NAudio.CoreAudioApi.PropertyStore(this.propertyStore);
+		this.mediaObject = (IMediaObject)(object)this.comObject;
+		this.propertyStore = (IPropertyStore)(object)this.comObject;
+		// NAudio makes a PropertyStore only from its own internal interface, which the DSP answers to as well.
+		this.Properties = (NAudio.CoreAudioApi.PropertyStore)System.Activator.CreateInstance(typeof(NAudio.CoreAudioApi.PropertyStore), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { this.comObject }, null);
 	}
-	public NAudio.Dmo.MediaObject GetMediaObject() {
+	public IMediaObject GetMediaObject() {
 		return this.mediaObject;
 	}
 	public void Dispose() {
+		// The property store and the media object are the DSP itself, released once as comObject.
 		if (this.propertyStore != null) {
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(this.propertyStore);
 			this.propertyStore = null;
 		}
 		if (this.mediaObject != null) {
-			this.mediaObject.Dispose();
+			this.mediaObject.FreeStreamingResources();
 			this.mediaObject = null;
 		}
 		if (this.comObject != null) {
@@ -588,18 +521,20 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
 	public void SetOutputFormat(int streamIndex, NAudio.Wave.WaveFormat format) {
-		this.mediaObject.SetOutputWaveFormat(streamIndex, format);
-		this.mediaObject.AllocateStreamingResources();
+		NAudio.Dmo.DmoMediaType mediaType = this.CreateMediaType(format);
+		EchoCancelerDevice.ThrowIfFailed(this.mediaObject.SetOutputType(streamIndex, ref mediaType, 0));
+		DmoInterop.MoFreeMediaType(ref mediaType);
+		EchoCancelerDevice.ThrowIfFailed(this.mediaObject.AllocateStreamingResources());
 	}
 	public static void ThrowIfFailed(int result) {
-		if (result > 1) {
+		if (result < 0) {
 			throw new System.InvalidOperationException(StringLookup.ape(-666976055) + result.ToString(StringLookup.ape(-666975435)));
 		}
 	}
 	private NAudio.Dmo.DmoMediaType CreateMediaType(NAudio.Wave.WaveFormat format) {
 		NAudio.Dmo.DmoMediaType mediaType = default(NAudio.Dmo.DmoMediaType);
 		int size = System.Runtime.InteropServices.Marshal.SizeOf<NAudio.Wave.WaveFormat>(format);
-		NAudio.Dmo.DmoInterop.MoInitMediaType(ref mediaType, size);
+		DmoInterop.MoInitMediaType(ref mediaType, size);
 		mediaType.SetWaveFormat(format);
 		return mediaType;
 	}
@@ -618,70 +553,6 @@ internal struct MonitorInfo {
 	public MonitorInfo(System.Nullable<bool> initialize) {
 		this = default(MonitorInfo);
 		this.Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(MonitorInfo));
-	}
-}
-internal sealed partial class DiagnosticsReporter {
-	internal static ReportData BuildReport() {
-		System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-		ReportData report = new ReportData();
-		report.Product = StringLookup.ape(-666976980);
-		report.Version = assembly.GetName().Version.Major.ToString() + StringLookup.ape(-666969288) + assembly.GetName().Version.Minor.ToString() + StringLookup.ape(-666969288) + assembly.GetName().Version.Build.ToString();
-		try {
-			report.Log = DiagnosticsReporter.GetLogText();
-		}
-		catch (System.Exception ex) {
-			report.Log = StringLookup.ape(-666976998) + ex.Message;
-		}
-		try {
-			report.OS = System.Environment.OSVersion.ToString();
-		}
-		catch (System.Exception) {
-			report.OS = StringLookup.ape(-666977024);
-		}
-		try {
-			report.WasapiDevices = AudioDeviceList.DescribeRenderDevices();
-			report.WasapiDevices += AudioDeviceList.DescribeCaptureDevices();
-		}
-		catch (System.Exception ex) {
-			report.WasapiDevices = ex.Message;
-		}
-		return report;
-	}
-	public static string GetLogText() {
-		System.Text.StringBuilder builder = new System.Text.StringBuilder();
-		string currentMessage = DiagnosticLog2.GetCurrentMessage();
-		if (currentMessage != null) {
-			builder.AppendLine(StringLookup.ape(-666976925));
-			builder.AppendLine(currentMessage);
-			builder.AppendLine(StringLookup.ape(-666976841));
-		}
-		foreach (string entry in DiagnosticLog2.GetEntries()) {
-			builder.AppendLine(entry);
-		}
-		return builder.ToString();
-	}
-	internal static System.IObservable<string> SendReport(ReportData report) {
-		DiagnosticsReporter.UploadState state = new DiagnosticsReporter.UploadState();
-		state.resultSubject = new System.Reactive.Subjects.Subject<string>();
-		System.Uri uri = new System.Uri(StringLookup.ape(-666976879));
-		state.webClient = new System.Net.WebClient();
-		state.webClient.Headers[System.Net.HttpRequestHeader.ContentType] = StringLookup.ape(-666976811);
-		state.webClient.Encoding = System.Text.Encoding.UTF8;
-		string body = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(report);
-		state.webClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler(state.bdz);
-		try {
-			state.webClient.UploadStringAsync(uri, body);
-		}
-		catch (System.Net.WebException ex) {
-			state.resultSubject.OnNext(StringLookup.ape(-666977233) + ex.Message);
-			state.resultSubject.OnCompleted();
-			state.webClient.Dispose();
-		}
-		return state.resultSubject;
-	}
-	private sealed partial class UploadState {
-		public System.Reactive.Subjects.Subject<string> resultSubject;
-		public System.Net.WebClient webClient;
 	}
 }
 internal sealed class TextPair {

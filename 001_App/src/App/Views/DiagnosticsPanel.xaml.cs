@@ -558,7 +558,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			report.IsCleared = false;
 			report.IsRevoked = (buffer == null);
 			report.IsBlocked = !num;
-			report.message = report.GetMessage();
+			report.message = DescribeDeviceFailure(report);
 		}
 		else
 		{
@@ -596,12 +596,25 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			report.IsCleared = false;
 			report.IsRevoked = !num;
 			report.IsBlocked = !num2;
-			report.message = report.GetMessage();
+			report.message = DescribeDeviceFailure(report);
 		}
 		else
 		{
 			StartWriting(captureRecorder.GetPlaybackHandle(), renderRecorder.GetPlaybackHandle(), reuseExisting);
 		}
+	}
+
+	/// <summary>
+	/// The start report's message when a device failed: IsRevoked stands for the microphone and
+	/// IsBlocked for the speakers here, so the report's own GetMessage would give licence texts.
+	/// </summary>
+	private static string DescribeDeviceFailure(ActivationReport failed)
+	{
+		if (failed.IsRevoked && failed.IsBlocked)
+		{
+			return "Neither the microphone " + failed.key + " nor the speakers " + failed.machineName + " could be recorded.";
+		}
+		return failed.IsRevoked ? ("The microphone " + failed.key + " could not be recorded.") : ("The speakers " + failed.machineName + " could not be recorded.");
 	}
 
 	/// <summary>
@@ -915,35 +928,6 @@ internal static partial class ShellHostHelper
 	}
 }
 
-public sealed partial class AppDbContextFactory : IDesignTimeDbContextFactory<NotificationDbContext>
-{
-	private DbContextOptions<NotificationDbContext> options;
-
-	/// <summary>
-	/// Options are built once per factory and shared by every context it creates. The configure
-	/// delegate is cached in a static field and created on first use.
-	/// </summary>
-	public AppDbContextFactory()
-	{
-		DbContextOptionsBuilder<NotificationDbContext> dbContextOptionsBuilder = new DbContextOptionsBuilder<NotificationDbContext>();
-		dbContextOptionsBuilder.UseSqlite(StringLookup.ape(-666982658) + AppSettings.dlf(), SqliteConfigCache.ConfigureAction ?? (SqliteConfigCache.ConfigureAction = SqliteConfigCache.Instance.chb));
-		options = dbContextOptionsBuilder.Options;
-	}
-
-	public NotificationDbContext CreateDbContext(string[] args)
-	{
-		return new NotificationDbContext(options);
-	}
-
-	[Serializable]
-	private sealed partial class SqliteConfigCache
-	{
-		public static Action<SqliteDbContextOptionsBuilder> ConfigureAction;
-
-		public static readonly SqliteConfigCache Instance = new SqliteConfigCache();
-	}
-}
-
 internal static class WindowStyleNative
 {
 	[DllImport("user32.dll", EntryPoint = "SetWindowLong")]
@@ -970,135 +954,5 @@ internal static class WindowStyleNative
 		num &= -129;
 		num |= 262144;
 		SetWindowLong(hWnd, -20, num);
-	}
-}
-
-namespace App.Views
-{
-	public sealed partial class FocusDismissWindow : MetroWindow, IViewFor<ActivationViewModel>, IViewFor, IActivatableView
-	{
-		private bool isClosing;
-
-		object IViewFor.ViewModel
-		{
-			get
-			{
-				return ViewModel;
-			}
-			set
-			{
-				ViewModel = (ActivationViewModel)value;
-			}
-		}
-
-		public ActivationViewModel ViewModel { get; set; }
-
-		public FocusDismissWindow()
-		{
-			InitializeComponent();
-		}
-
-		private void OnWindowClosing(object sender, CancelEventArgs e)
-		{
-			isClosing = true;
-		}
-
-		/// <summary>
-		/// Calling Close while the window is already closing throws in WPF, so the flag set in
-		/// OnWindowClosing blocks a second close.
-		/// </summary>
-		private void OnWindowLostFocus(object sender, RoutedEventArgs e)
-		{
-			if (!isClosing)
-			{
-				Close();
-			}
-		}
-
-		/// <summary>
-		/// Focus moving to an element inside this window does not close it; only focus leaving the
-		/// window's visual tree does.
-		/// </summary>
-		private void OnWindowLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
-		{
-			if (!IsDescendantOf(e.NewFocus as DependencyObject, this) && !isClosing)
-			{
-				Close();
-			}
-		}
-
-		/// <summary>
-		/// Walks visual parents up to the root; a null element gives false.
-		/// </summary>
-		private bool IsDescendantOf(DependencyObject element, DependencyObject ancestor)
-		{
-			if (element == null || ancestor == null)
-			{
-				return false;
-			}
-			if (element == ancestor)
-			{
-				return true;
-			}
-			return IsDescendantOf(VisualTreeHelper.GetParent(element), ancestor);
-		}
-	}
-
-	public sealed partial class PasswordPromptWindow : MetroWindow
-	{
-		private string password;
-
-		public string Password()
-		{
-			return password;
-		}
-
-		private void SetPassword(string value)
-		{
-			password = value;
-		}
-
-		public PasswordPromptWindow()
-		{
-			InitializeComponent();
-			base.WindowStyle = WindowStyle.ToolWindow;
-			base.ResizeMode = ResizeMode.NoResize;
-			base.ShowInTaskbar = false;
-			base.Topmost = true;
-			Activate();
-			Focus();
-		}
-
-		private void OnPasswordKeyDown(object sender, KeyEventArgs e)
-		{
-			if (e.Key == Key.Return)
-			{
-				SetPassword(passwordBox.Password);
-				SetPassword(passwordBox.Password);
-				base.DialogResult = true;
-				Close();
-			}
-		}
-
-		private void OnOkClick(object sender, RoutedEventArgs e)
-		{
-			SetPassword(passwordBox.Password);
-			base.DialogResult = true;
-			Close();
-		}
-
-		private void OnDeactivated(object sender, EventArgs e)
-		{
-			if (IsLoaded)
-			{
-				IsVisible.ToString();
-			}
-		}
-
-		private void OnLoaded(object sender, RoutedEventArgs e)
-		{
-			Focus();
-			passwordBox.Focus();
-		}
 	}
 }
