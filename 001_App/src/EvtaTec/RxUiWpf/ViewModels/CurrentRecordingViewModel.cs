@@ -32,17 +32,19 @@ namespace EvtaTec.RxUiWpf.ViewModels
         private bool _isMicMuted;
         private double _micLevel;
         private double _spkLevel;
+        private SelectionState _selection;
 
         #endregion
 
         public CurrentRecordingViewModel(
             IObservableState appWatcher,
-            IValueObservable recorderSettingsService)
+            IValueObservable recorderSettingsService,
+            CallRecorder recorder)
         {
-            _pauseCommand = ReactiveCommand.Create(() => { });
-            _startCommand = ReactiveCommand.Create(() => { });
-            _stopCommand = ReactiveCommand.Create(() => { });
-            _muteCommand = ReactiveCommand.Create(() => { });
+            _pauseCommand = ReactiveCommand.Create(recorder.TogglePause);
+            _startCommand = ReactiveCommand.Create(() => { recorder.Start(); });
+            _stopCommand = ReactiveCommand.Create(() => { recorder.Stop(); });
+            _muteCommand = ReactiveCommand.Create(recorder.ToggleMicMute);
 
             // Settings hold the rate in kilobits; stored here in bits per second so GetFileSize
             // can divide bits by it directly, e.g. 64 becomes 64000.
@@ -61,7 +63,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
 
             // appWatcher is an observable that emits SelectionState
             // when call state changes. When this happens, signal a refresh.
-            var callStateObserver = Observer.Create<SelectionState>(_ => this.RefreshValues());
+            var callStateObserver = Observer.Create<SelectionState>(selection => { _selection = selection; this.RefreshValues(); });
             // Both subscriptions marshal onto the UI thread before RefreshValues runs, because it
             // sets bound properties; neither subscription is kept, so they last as long as the
             // sources.
@@ -211,8 +213,8 @@ namespace EvtaTec.RxUiWpf.ViewModels
         }
 
         /// <summary>
-        /// Puts every display field back to its idle value; both the settings and call-state
-        /// notifications land here whatever they carry.
+        /// Puts every display field back to its idle value, then shows the recording the last
+        /// call state carries, if any; both the settings and call-state notifications land here.
         /// </summary>
         private void RefreshValues()
         {
@@ -229,6 +231,25 @@ namespace EvtaTec.RxUiWpf.ViewModels
             this.IsMicMuted = false;
             this.MicLevel = 0;
             this.SpkLevel = 0;
+
+            if (!(_selection.Selected?.state is TrackInfo track))
+            {
+                this.StartVisible = true;
+                return;
+            }
+            SetRecording();
+            this.IsOnCall = true;
+            this.CallStatus = _selection.Selected.Value.name;
+            this.RecStatus = track.IsMuted ? "Paused" : "Recording";
+            this.RecTime = GetFileSize(track.Offset, _bitRateKb);
+            this.RecSize = string.Format("{0:0.0} MB", track.Offset / (1024.0 * 1024.0));
+            this.StartVisible = false;
+            this.PauseVisible = true;
+            this.StopVisible = true;
+            this.MuteVisible = true;
+            this.IsMicMuted = track.IsEnabled;
+            this.MicLevel = track.Volume;
+            this.SpkLevel = track.Gain;
         }
 
         /// <summary>

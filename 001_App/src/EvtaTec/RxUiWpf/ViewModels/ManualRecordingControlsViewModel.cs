@@ -51,7 +51,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             set => _startRecordingManually = value;
         }
 
-        public ManualRecordingControlsViewModel(AudioDeviceSource audioLister, IValueObservable recorderSettingsService, IObservableState appWatcher)
+        public ManualRecordingControlsViewModel(AudioDeviceSource audioLister, IValueObservable recorderSettingsService, IObservableState appWatcher, CallRecorder recorder)
         {
             IsVisible = true;
             micList = new List<string>();
@@ -95,7 +95,8 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 (hasMic, hasSpk) => hasMic && hasSpk);
 
             // Both sources are switched on and both chosen devices are set before SaveSettings.
-            // The saved settings therefore always hold the full manual selection.
+            // The saved settings therefore always hold the full manual selection the recording
+            // then starts with.
             StartRecordingManually = ReactiveCommand.Create(() =>
             {
                 recorderSettingsService.SetRecordMicrophone(true);
@@ -103,6 +104,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 recorderSettingsService.SetMicSourceDevice(SelectedMic);
                 recorderSettingsService.SetSpkSourceDevice(SelectedSpk);
                 recorderSettingsService.SaveSettings();
+                recorder.Start();
             }, canRecord);
         }
     }
