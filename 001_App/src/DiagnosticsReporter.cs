@@ -47,7 +47,7 @@ internal sealed partial class DiagnosticsReporter {
 		state.webClient = new System.Net.WebClient();
 		state.webClient.Headers[System.Net.HttpRequestHeader.ContentType] = StringLookup.ape(-666976811);
 		state.webClient.Encoding = System.Text.Encoding.UTF8;
-		string body = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(report);
+		string body = Newtonsoft.Json.JsonConvert.SerializeObject(report);
 		state.webClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler(state.bdz);
 		try {
 			state.webClient.UploadStringAsync(uri, body);
@@ -62,5 +62,16 @@ internal sealed partial class DiagnosticsReporter {
 	private sealed partial class UploadState {
 		public System.Reactive.Subjects.Subject<string> resultSubject;
 		public System.Net.WebClient webClient;
+	}
+}
+
+internal sealed partial class DiagnosticsReporter {
+	private sealed partial class UploadState {
+		/// <summary>The server's answer, or what went wrong, is the one result; then the client goes.</summary>
+		public void bdz(object sender, System.Net.UploadStringCompletedEventArgs e) {
+			this.resultSubject.OnNext(e.Error != null ? StringLookup.ape(-666977233) + e.Error.Message : e.Result);
+			this.resultSubject.OnCompleted();
+			this.webClient.Dispose();
+		}
 	}
 }

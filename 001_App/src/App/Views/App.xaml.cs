@@ -59,6 +59,30 @@ namespace App.Views
             }
         }
 
+        /// <summary>
+        /// An installed update stops the daily checks, and the running version is outdated until
+        /// the program restarts.
+        /// </summary>
+        private void OnUpdateCompleted(Task<ReleaseEntry> task)
+        {
+            if (task.IsFaulted)
+            {
+                DiagnosticLog2.LogWarning("App.AutoUpdate: Update failed. {message}", task.Exception?.GetBaseException().Message);
+                return;
+            }
+            if (task.Result == null) return;
+            updateApplied = true;
+            if (bootstrapper.GetContainer().Resolve<EvtaTec.RxUiWpf.Models.IActivatable>() is EvtaTec.RxUiWpf.Models.CurrentVersion version)
+                version.NewerVersionFound = true;
+            DiagnosticLog2.LogFormat("App.AutoUpdate: Updated to {version}; it runs from the next start.", task.Result.Version);
+        }
+
+        private void OpenSetupFromCard(ICacheHost notificationCenter)
+        {
+            // The setup window raises SetupChanged when it is confirmed, which hides the card.
+            Current.Dispatcher.BeginInvoke(new Action(() => TranscriptionSetupWindow.Open(Current.MainWindow)));
+        }
+
         private void RetryModelDownload()
         {
             StartModelDownload(monthly_update: true);
@@ -68,29 +92,23 @@ namespace App.Views
         {
             // https://github.com/Squirrel/Squirrel.Windows/issues/602#issuecomment-508083621
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            try
+            // The manager is disposed once its update has run, not when the check is scheduled.
+            _ = Task.Run(async () =>
             {
-                using (var updateManager = new UpdateManager(StringTable.ape(-666984301)))
+                try
                 {
-                    try
+                    using (var updateManager = new UpdateManager(StringTable.ape(-666984301)))
                     {
-                        _ = Task.Run(async () =>
-                        {
-                            await updateManager.UpdateApp()
-                                .ContinueWith(task => OnUpdateCompleted(task));
-                        });
+                        await updateManager.UpdateApp()
+                            .ContinueWith(task => OnUpdateCompleted(task));
                     }
-                    finally
-                    {
-                        updateManager.Dispose();
-                        DiagnosticLog2.LogFormat("App.AutoUpdate: Check update done.");
-                    }
+                    DiagnosticLog2.LogFormat("App.AutoUpdate: Check update done.");
                 }
-            }
-            catch (Exception ex)
-            {
-                DiagnosticLog2.LogWarning("App.AutoUpdate: Check update error. {message}", ex.InnerException?.Message);
-            }
+                catch (Exception ex)
+                {
+                    DiagnosticLog2.LogWarning("App.AutoUpdate: Check update error. {message}", ex.Message);
+                }
+            });
         }
 
         private void StartModelDownload(bool monthly_update)
@@ -134,7 +152,7 @@ namespace App.Views
                 // repeated retries never leave several handlers updating old cards.
                 EventHandler<ModelDownloadEventArgs> onProgress = (_, ea) =>
                 {
-                    UpdateProgressNotification(message, ea);
+                    if (ea.Origin == DownloadOrigin.AutoStartup) UpdateProgressNotification(message, ea);
                 };
 
                 WhisperModelProvider.DownloadProgress += onProgress;
@@ -346,36 +364,41 @@ namespace App.Views
                 // Cards are keyed by model name, ignoring case. The dictionary is concurrent
                 // because the download events can be raised from worker threads.
                 var notifications = new ConcurrentDictionary<string, NotificationViewModel2>(StringComparer.OrdinalIgnoreCase);
+                // The startup download posts its own cards (StartModelDownload), so it is left out
+                // here: one progress and one result card for each download.
                 WhisperModelProvider.DownloadStarted += (sender, e) =>
                 {
-                    var notification = CreateProgressNotification(e.ModelName);
-                    notifications[e.ModelName] = notification;
+                    if (e.Origin == DownloadOrigin.AutoStartup) return;
+                    var notification = CreateProgressNotification(e.ModelFileName);
+                    notifications[e.ModelFileName] = notification;
                     notificationCenter.Cache(notification);
                 };
                 WhisperModelProvider.DownloadProgress += (sender, e) =>
                 {
-                    if (notifications.TryGetValue(e.ModelName, out var notification))
+                    if (notifications.TryGetValue(e.ModelFileName, out var notification))
                     {
                         UpdateProgressNotification(notification, e);
                     }
                 };
                 WhisperModelProvider.DownloadCompleted += (sender, e) =>
                 {
+                    if (e.Origin == DownloadOrigin.AutoStartup) return;
                     // TryRemove forgets the progress card, so a later download of the same model
                     // starts with a fresh card.
-                    if (notifications.TryRemove(e.ModelName, out var notification))
+                    if (notifications.TryRemove(e.ModelFileName, out var notification))
                     {
                         notificationCenter.Cache(notification.Id);
                     }
-                    notificationCenter.Cache(CreateCompletedNotification(e.ModelName));
+                    notificationCenter.Cache(CreateCompletedNotification(e.ModelFileName));
                 };
                 WhisperModelProvider.DownloadFailed += (sender, e) =>
                 {
-                    if (notifications.TryRemove(e.ModelName, out var notification))
+                    if (e.Origin == DownloadOrigin.AutoStartup) return;
+                    if (notifications.TryRemove(e.ModelFileName, out var notification))
                     {
                         notificationCenter.Cache(notification.Id);
                     }
-                    notificationCenter.Cache(CreateErrorNotification(e.Exception, null));
+                    notificationCenter.Cache(CreateErrorNotification(e.Error, null));
                 };
             }
             catch (Exception ex)
@@ -612,8 +635,7 @@ namespace App.Views
 
         private void OnTrayIconClick(object sender, EventArgs e)
         {
-            MainWindow.WindowState = WindowState.Normal;
-            MainWindow.Activate();
+            (MainWindow as MainWindow2)?.ActivateOrRestore();
         }
 
         private bool EnsureSingleInstance()
@@ -688,15 +710,7 @@ namespace App.Views
                 // instead of running on the listener thread.
                 Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Window val = System.Windows.Application.Current.MainWindow;
-                    if (val != null)
-                    {
-                        // Going through Minimized means setting Normal is always a real state
-                        // change, even when the window is already Normal.
-                        val.WindowState = System.Windows.WindowState.Minimized;
-                    }
-                    System.Windows.Application.Current.MainWindow.WindowState = System.Windows.WindowState.Normal;
-                    System.Windows.Application.Current.MainWindow.Activate();
+                    (System.Windows.Application.Current.MainWindow as MainWindow2)?.ActivateOrRestore();
                 }));
             }
         }
