@@ -39,8 +39,10 @@ internal sealed partial class RecordingLibrary : INotifier {
     }
     public void Start() {
         // Each settings value is passed to OnPathChanged, and only a change of folder starts a new
-        // watch and scan.
+        // watch and scan. The current settings are published at once, so the first watch starts
+        // now rather than at the next change.
         System.ObservableExtensions.Subscribe<AppSettings>(this.pathSource, new System.Action<AppSettings>(this.OnPathChanged));
+        this.pathSource.Publish();
     }
     private async System.Threading.Tasks.Task WatchFolder(string path) {
         DiagnosticLog2.LogFormat(StringLookup.ape(-666968247), new object[]
@@ -55,6 +57,8 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             this.watcher.Dispose();
         }
+        // The recorder makes the folder with its first recording; it is watched from the start.
+        System.IO.Directory.CreateDirectory(path);
         this.watcher = new System.IO.FileSystemWatcher(path);
         this.watcher.Filter = "*.mp3";
         this.watcher.EnableRaisingEvents = true;

@@ -29,7 +29,6 @@ namespace DesktopCallRecorder.Tests
             var scanned = new ManualResetEventSlim();
             library.Subscribe((_, _) => scanned.Set());
             library.__n20df37c91ce35de4c8cb1461();
-            settings.Publish();
             Assert.True(scanned.Wait(TimeSpan.FromSeconds(10)));
             return library;
         }
