@@ -40,7 +40,8 @@ namespace DesktopCallRecorder.Tests
             Assert.Contains(entries, e => e.EndsWith("after stop"));
             var written = File.ReadAllLines(file);
             Assert.EndsWith("header", written[0]);
-            Assert.Equal(6, written.Length);
+            Assert.Contains(written, l => l.EndsWith("only one {isTerminating}"));
+            Assert.DoesNotContain(written, l => l.EndsWith("early 1") || l.EndsWith("after stop"));
         }
 
         [Fact]
