@@ -25,6 +25,7 @@ namespace DesktopCallRecorder.Tests
         private readonly ActivationService _service;
         private readonly ActivationMonitor _monitor;
         private ActivationRecord2 _state;
+        private int _published;
 
         public LicenseTests()
         {
@@ -36,7 +37,14 @@ namespace DesktopCallRecorder.Tests
             var identity = new MachineIdentity();
             _service = new ActivationService(_cache, identity);
             _monitor = new ActivationMonitor(new ActivationStateFile(), _keys, _service, _cache, identity, new RefreshNotifier());
-            _monitor.Subscribe(s => _state = s);
+            _monitor.Subscribe(s => { _state = s; System.Threading.Interlocked.Increment(ref _published); });
+        }
+
+        /// <summary>The monitor checks by itself a second after it starts; the tests act after that.</summary>
+        private void WaitForFirstCheck()
+        {
+            for (int i = 0; i < 100 && System.Threading.Volatile.Read(ref _published) < 2; i++)
+                System.Threading.Thread.Sleep(50);
         }
 
         public void Dispose()
@@ -54,6 +62,7 @@ namespace DesktopCallRecorder.Tests
         public async Task AWellFormedKeyRefusedByTheServerLeavesTheProgramUnlicensed()
         {
             var main = new MainViewModel(new RefreshNotifier(), new CurrentVersion(), _monitor, new NoRecordings(), new RecorderSettingsService());
+            WaitForFirstCheck();
 
             await _monitor.RemoteActivate(Guid.NewGuid().ToString());
 
@@ -67,6 +76,7 @@ namespace DesktopCallRecorder.Tests
         [Fact]
         public async Task AMalformedKeyIsRefusedWithoutARequest()
         {
+            WaitForFirstCheck();
             await _monitor.RemoteActivate("not-a-key");
 
             Assert.Equal(0, _server.Requests);
@@ -89,6 +99,7 @@ namespace DesktopCallRecorder.Tests
         [Fact]
         public async Task OpeningTheLicenceWindowLeavesTheStateAsItIs()
         {
+            WaitForFirstCheck();
             await _monitor.RemoteActivate("not-a-key");
             var before = _state;
 
