@@ -38,14 +38,7 @@ namespace EvtaTec.Transcription
 
             _log($"Transcribing '{Path.GetFileName(audioPath)}' ...");
             var audio = new AudioChannelSplitter().Split(audioPath, maxAudioSeconds);
-            var wasLimited = audio.WasCapped;
-            for (int i = 0; i < audio.Channels.Length; i++)
-            {
-                var trimmed = WhisperTranscriptionService.TrimToMaxSeconds(audio.Channels[i], maxAudioSeconds);
-                wasLimited |= trimmed.Length < audio.Channels[i].Length;
-                audio.Channels[i] = trimmed;
-            }
-            if (wasLimited) _log($"Free-version limit: transcribing only the first {maxAudioSeconds} s.");
+            var wasLimited = WhisperTranscriptionService.TrimToLimit(audio, maxAudioSeconds, _log);
 
             var speakers = audio.IsStereo
                 ? new[] { meLabel ?? ContactLabels.DefaultOwnLabel, contactLabel ?? ContactLabels.DefaultContactLabel }

@@ -61,19 +61,7 @@ namespace EvtaTec.Transcription
             cancellationToken.ThrowIfCancellationRequested();
 
             // When a limit is set, only the start of the recording is used by everything below.
-            var wasLimited = audio.WasCapped;
-            for (int i = 0; i < audio.Channels.Length; i++)
-            {
-                var trimmed = TrimToMaxSeconds(audio.Channels[i], maxAudioSeconds);
-                // A channel shorter than the one before it can still have been trimmed, so each
-                // channel's result is folded in.
-                wasLimited |= trimmed.Length < audio.Channels[i].Length;
-                audio.Channels[i] = trimmed;
-            }
-            if (wasLimited)
-            {
-                _log($"Free-version limit: transcribing only the first {maxAudioSeconds} s.");
-            }
+            var wasLimited = TrimToLimit(audio, maxAudioSeconds, _log);
 
             _diag($"Audio decoded: {(audio.IsStereo ? "stereo" : "mono")}, " +
                   $"{audio.Channels[0].Length / (double)AudioChannelSplitter.TargetSampleRate:0} s.");
@@ -139,6 +127,28 @@ namespace EvtaTec.Transcription
                 ChannelLanguages = languages,
                 WasLimited = wasLimited
             };
+        }
+
+        /// <summary>
+        /// Cuts every channel to the free version's limit, when one is set; true when audio was cut
+        /// off. Both engines transcribe only what this leaves.
+        /// </summary>
+        internal static bool TrimToLimit(SplitAudio audio, int? maxAudioSeconds, Action<string> log)
+        {
+            var wasLimited = audio.WasCapped;
+            for (int i = 0; i < audio.Channels.Length; i++)
+            {
+                var trimmed = TrimToMaxSeconds(audio.Channels[i], maxAudioSeconds);
+                // A channel shorter than the one before it can still have been trimmed, so each
+                // channel's result is folded in.
+                wasLimited |= trimmed.Length < audio.Channels[i].Length;
+                audio.Channels[i] = trimmed;
+            }
+            if (wasLimited)
+            {
+                log($"Free-version limit: transcribing only the first {maxAudioSeconds} s.");
+            }
+            return wasLimited;
         }
 
         /// <summary>The start of a recording when it is limited to that length; otherwise the whole thing.</summary>
