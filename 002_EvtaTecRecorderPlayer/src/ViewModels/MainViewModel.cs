@@ -2018,7 +2018,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
             RaiseLimitNotice();
         }
 
-        private static string Fmt(double seconds)
+        internal static string Fmt(double seconds)
         {
             var time = TimeSpan.FromSeconds(Math.Max(0, seconds));
             // Hours appear only for calls of 1 hour or more: 75 s gives 1:15, 3725 s gives

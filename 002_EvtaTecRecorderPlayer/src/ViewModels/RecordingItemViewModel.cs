@@ -75,9 +75,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
 
         public string DateLabel => DateTimeOfCall.ToString(ShowTimeOnly ? "t" : "g", CultureInfo.CurrentCulture);
 
-        public string LengthLabel => Info.Length.TotalHours >= 1
-            ? Info.Length.ToString(@"h\:mm\:ss")
-            : Info.Length.ToString(@"m\:ss");
+        public string LengthLabel => MainViewModel.Fmt(Info.Length.TotalSeconds);
 
         public void SetDayGroup(DateTime today)
         {
