@@ -110,7 +110,7 @@ public interface DeviceIdentityProvider
 /// <summary>
 /// The recording state the program follows (SelectionState), and what the licence and the fair
 /// usage allow: Refresh(bool) whether the licence is active, Update(bool) whether the free limit is
-/// reached.
+/// exceeded.
 /// </summary>
 public interface IObservableState : IObservable<SelectionState>
 {

@@ -45,7 +45,9 @@ public sealed class AppBootstrapper : IDisposable
         builder.RegisterType<MachineIdentity>().As<DeviceIdentityProvider>().SingleInstance();
         builder.RegisterType<ActivationService>().AsSelf().As<ActivationClient>().SingleInstance();
         builder.RegisterType<ActivationMonitor>().AsSelf().As<ActivationSource>().SingleInstance();
-        builder.RegisterType<FairUsageMonitor>().AsSelf().As<IFairUsageCalculator>().SingleInstance();
+        // The recording state follows the fair usage's readings: a recording starts while some are left.
+        builder.RegisterType<FairUsageMonitor>().AsSelf().As<IFairUsageCalculator>().SingleInstance()
+            .OnActivated(e => e.Instance.Subscribe(e.Context.Resolve<RefreshNotifier>()));
         builder.RegisterType<RecordingLibrary>().As<INotifier>().SingleInstance();
         builder.RegisterType<AudioDeviceMonitor>().As<AudioDeviceSource>().SingleInstance();
         builder.RegisterType<CallRecorder>().SingleInstance();

@@ -7,9 +7,9 @@ using Recorder.Toaster;
 
 /// <summary>
 /// The program's recorder: records a call from the chosen microphone and speakers into an MP3 in
-/// the recordings folder, when the licence or the free limit allows it, and sends what it records
-/// to the program's recording state, which the tray icon, the taskbar, the recording panel and the
-/// fair usage follow. A finished recording carries the title and app tags the library reads.
+/// the recordings folder, when the recorder is on and the licence or the free limit allows it, and
+/// sends what it records to the program's recording state, which the tray icon, the taskbar, the
+/// recording panel and the fair usage follow. A finished recording carries the title and app tags the library reads.
 /// </summary>
 public sealed class CallRecorder : IDisposable
 {
@@ -18,6 +18,7 @@ public sealed class CallRecorder : IDisposable
 
     private readonly IValueObservable settings;
     private readonly IObservableState state;
+    private readonly FairUsageMonitor fairUsage;
     private readonly Func<EncoderSettings, AudioEncoder> createEncoder;
     private readonly object gate = new object();
     private AudioEncoder encoder;
@@ -26,15 +27,16 @@ public sealed class CallRecorder : IDisposable
     private DateTime pausedAt;
     private TimeSpan pausedFor;
 
-    public CallRecorder(IValueObservable settings, IObservableState state)
-        : this(settings, state, encoderSettings => new AudioCaptureManager(encoderSettings))
+    public CallRecorder(IValueObservable settings, IObservableState state, FairUsageMonitor fairUsage)
+        : this(settings, state, fairUsage, encoderSettings => new AudioCaptureManager(encoderSettings))
     {
     }
 
-    internal CallRecorder(IValueObservable settings, IObservableState state, Func<EncoderSettings, AudioEncoder> createEncoder)
+    internal CallRecorder(IValueObservable settings, IObservableState state, FairUsageMonitor fairUsage, Func<EncoderSettings, AudioEncoder> createEncoder)
     {
         this.settings = settings;
         this.state = state;
+        this.fairUsage = fairUsage;
         this.createEncoder = createEncoder;
     }
 
@@ -51,6 +53,15 @@ public sealed class CallRecorder : IDisposable
         lock (gate)
         {
             if (encoder != null) return null;
+            AppSettings current = settings.GetSettings();
+            if (!current.toRecord)
+            {
+                const string off = "Recording is not possible: the recorder is off. Turn it on in the menu or the settings to record.";
+                DiagnosticLog2.LogWarning("Recorder: {message}", off);
+                return off;
+            }
+            // The recordings in the database now, the one just finished included.
+            fairUsage.Recalculate();
             if (!state.RecordingAllowed())
             {
                 const string refused = "Recording is not possible: the free version's 30 recordings in 30 days are used up. Activate a licence to record again.";
@@ -58,7 +69,6 @@ public sealed class CallRecorder : IDisposable
                 return refused;
             }
 
-            AppSettings current = settings.GetSettings();
             DateTime started = DateTime.Now;
             Directory.CreateDirectory(current.Folder);
             string path = RecordingFileNames.BuildRenamedPath(Path.Combine(current.Folder, ".mp3"), appName + " recording", started);
@@ -143,6 +153,8 @@ public sealed class CallRecorder : IDisposable
                 file.Tag.DateTagged = StartedAt;
                 file.Save();
             }
+            // Once more after the tags are in: the library's read on the tagging can meet the file still held.
+            File.SetLastWriteTime(path, DateTime.Now);
         }
         catch (Exception ex)
         {
@@ -182,6 +194,8 @@ public sealed class CallRecorder : IDisposable
 
     private static void Toast(Action show)
     {
+        // Toasts are Windows' own; elsewhere (the tests) touching WinRT ends the process at exit.
+        if (!OperatingSystem.IsWindows()) return;
         try { show(); }
         catch (Exception ex) { DiagnosticLog2.LogWarning("Recorder: no toast. {message}", ex.Message); }
     }

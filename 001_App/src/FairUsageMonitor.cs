@@ -17,7 +17,7 @@ public sealed class FairUsageMonitor : System.IObservable<StreamOptions>, EvtaTe
 		this.changeObserver = System.Reactive.Observer.Create<SelectionState>(new System.Action<SelectionState>(this.OnStateChanged));
 		((System.IObservable<SelectionState>)state).ObserveOn(ReactiveUI.RxApp.MainThreadScheduler).Throttle(System.TimeSpan.FromSeconds(15)).Subscribe(this.changeObserver);
 	}
-	private void Recalculate() {
+	internal void Recalculate() {
 		try {
 			System.DateTime cutoffDate = System.DateTime.Now - System.TimeSpan.FromDays(30);
 			NotificationDbContext context = new NotificationDbContext(this.dbOptions);

@@ -1,16 +1,17 @@
 /// <summary>
 /// The program's recording state: what the recorder records, sent to every subscriber, and what the
-/// licence (Refresh) and the fair usage (Update) allow.
+/// licence (Refresh) and the fair usage (its readings, as their observer) allow.
 /// </summary>
-internal sealed class RefreshNotifier : IObservableState, System.IObservable<SelectionState> {
+internal sealed class RefreshNotifier : IObservableState, System.IObservable<SelectionState>, System.IObserver<StreamOptions> {
 	private bool refreshed;
-	private bool updated;
+	private int left;
 	private readonly System.Collections.Generic.List<System.IObserver<SelectionState>> observers = new System.Collections.Generic.List<System.IObserver<SelectionState>>();
 	/// <summary>
-	/// An active licence allows recording; without one, recording stops at the free limit.
+	/// An active licence allows recording; without one, a recording starts only while free recordings
+	/// of the last 30 days are left.
 	/// </summary>
 	public bool RecordingAllowed() {
-		return this.refreshed || !this.updated;
+		return this.refreshed || this.left > 0;
 	}
 	public void Publish(SelectionState state) {
 		System.IObserver<SelectionState>[] current;
@@ -22,7 +23,13 @@ internal sealed class RefreshNotifier : IObservableState, System.IObservable<Sel
 		}
 	}
 	public void Update(bool value) {
-		this.updated = value;
+	}
+	public void OnNext(StreamOptions options) {
+		this.left = options.GetPriority();
+	}
+	public void OnError(System.Exception error) {
+	}
+	public void OnCompleted() {
 	}
 	public void Refresh(bool value) {
 		this.refreshed = value;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reactive.Concurrency;
+using Autofac;
 using EvtaTec.Data.Model;
 using EvtaTec.RxUiWpf.Models;
 using EvtaTec.RxUiWpf.ViewModels;
@@ -76,23 +77,38 @@ namespace DesktopCallRecorder.Tests
         }
 
         [Fact]
-        public void TheRecorderDoesNotStartOverTheFreeLimitWithoutALicence()
+        public void The31stRecordingIn30DaysIsRefusedAlsoRightAfterThe30thAndEachRowCarriesItsTags()
         {
-            Recordings(31);
-            new FairUsageMonitor(new RecorderSettingsService(), _db, _state);
-            var recorder = new CallRecorder(new RecorderSettingsService(), _state);
+            Recordings(28);
+            using var bootstrapper = new AppBootstrapper();
+            bootstrapper.InitializeState();
+            var container = bootstrapper.GetContainer();
+            string folder = TestEnvironment.NewFolder();
+            var recorder = ToneEncoder.Recorder(container, folder);
+            var library = container.Resolve<INotifier>();
+            library.__n20df37c91ce35de4c8cb1461();
 
+            // The 29th and the 30th, one right after the other.
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Null(recorder.Start());
+                recorder.Stop();
+            }
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (library.Recordings.Items.Count(r => r.Title == "Manual recording" && r.Length > TimeSpan.FromSeconds(0.9)) < 2 && DateTime.UtcNow < deadline)
+                System.Threading.Thread.Sleep(50);
             string refused = recorder.Start();
 
-            Assert.StartsWith("Recording is not possible", refused);
+            Assert.StartsWith("Recording is not possible: the free version's 30 recordings", refused);
             Assert.False(recorder.IsRecording);
-
-            // Within the limit the recorder goes on to the devices (which this machine lacks).
-            Recordings(3);
-            new FairUsageMonitor(new RecorderSettingsService(), _db, _state);
-            string failed = recorder.Start();
-            Assert.DoesNotContain("Recording is not possible", failed);
-            Assert.False(recorder.IsRecording);
+            using var db = new NotificationDbContext(_db);
+            var rows = db.Recordings.Where(r => r.Path.StartsWith(folder)).ToList();
+            Assert.Equal(2, rows.Count);
+            Assert.All(rows, row =>
+            {
+                Assert.Equal(("Manual recording", "mic+loopback|Manual"), (row.Title, row.App));
+                Assert.InRange(row.Length.TotalSeconds, 0.9, 1.2);
+            });
         }
     }
 }

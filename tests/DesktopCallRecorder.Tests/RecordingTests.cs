@@ -4,6 +4,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Reactive.Concurrency;
+using Autofac;
+using EvtaTec.RxUiWpf.ViewModels;
+using Microsoft.EntityFrameworkCore;
+using ReactiveUI;
 using AudioStreamer.Mp3;
 using NAudio.Wave;
 using NLayer;
@@ -21,7 +26,7 @@ namespace DesktopCallRecorder.Tests
     {
         private const int Rate = ReconnectingRecorder.SampleRate;
 
-        private static RecordingBuffer NewBuffer(WaveFormat format = null)
+        internal static RecordingBuffer NewBuffer(WaveFormat format = null)
         {
             var buffer = new RecordingBuffer(format ?? new WaveFormat(Rate, 16, 1));
             buffer.SetMaxDuration(TimeSpan.FromMinutes(1));
@@ -30,7 +35,7 @@ namespace DesktopCallRecorder.Tests
         }
 
         /// <summary>Writes a sine as a device would, in 100 ms blocks of 16-bit samples.</summary>
-        private static void WriteTone(RecordingBuffer buffer, double frequency, double seconds, double amplitude = 0.5)
+        internal static void WriteTone(RecordingBuffer buffer, double frequency, double seconds, double amplitude = 0.5)
         {
             int total = (int)(seconds * Rate);
             for (int start = 0; start < total; start += Rate / 10)
@@ -44,7 +49,7 @@ namespace DesktopCallRecorder.Tests
         }
 
         /// <summary>Starts the writer on the two buffers as AudioCaptureManager.StartWriting does.</summary>
-        private static Mp3Recorder StartWriting(EncoderSettings settings, RecordingBuffer mic, RecordingBuffer speakers, string path)
+        internal static Mp3Recorder StartWriting(EncoderSettings settings, RecordingBuffer mic, RecordingBuffer speakers, string path)
         {
             var recorder = new Mp3Recorder();
             recorder.SetOutputPaths(Path.ChangeExtension(path, ".mic.wav"), Path.ChangeExtension(path, ".spk.wav"));
@@ -196,5 +201,77 @@ namespace DesktopCallRecorder.Tests
             Assert.Null(CandidateSelector.SelectFirstUnlisted("b", new[] { "a", "B" }));
             Assert.Equal("a", CandidateSelector.SelectFirstUnlisted("c", new[] { "a", "b" }));
         }
+
+        [Fact]
+        public void WhileTheMenuHasTheRecorderOffNothingIsRecorded()
+        {
+            RxApp.MainThreadScheduler = ImmediateScheduler.Instance;
+            using var bootstrapper = new AppBootstrapper();
+            bootstrapper.InitializeState();
+            var container = bootstrapper.GetContainer();
+            var settings = container.Resolve<IValueObservable>();
+            var menu = container.Resolve<MenuViewModel>();
+            using (var db = new NotificationDbContext(container.Resolve<DbContextOptions<NotificationDbContext>>()))
+            {
+                db.Recordings.RemoveRange(db.Recordings);
+                db.SaveChanges();
+            }
+            int started = 0;
+            var recorder = ToneEncoder.Recorder(container, TestEnvironment.NewFolder(), () => started++);
+            try
+            {
+                menu.ToggleOnOffRecorder.Execute().Subscribe();
+
+                Assert.Equal("Recorder ON", menu.RecorderOn);
+                Assert.Contains("the recorder is off", recorder.Start());
+                Assert.Equal((0, false), (started, recorder.IsRecording));
+            }
+            finally
+            {
+                if (!settings.GetSettings().toRecord) settings.SwitchOnOff();
+            }
+            Assert.Null(recorder.Start());
+            recorder.Stop();
+            Assert.Equal(1, started);
+        }
+    }
+
+    /// <summary>
+    /// A call's devices as the tests have them: a second of tone on each side, written by the
+    /// program's own Mp3Recorder as AudioCaptureManager writes what its devices give.
+    /// </summary>
+    internal sealed class ToneEncoder : AudioEncoder
+    {
+        private Mp3Recorder writer;
+
+        /// <summary>The program's recorder on the container's settings, recording state and fair usage, recording into folder.</summary>
+        public static CallRecorder Recorder(IContainer container, string folder, Action started = null)
+        {
+            var settings = (RecorderSettingsService)container.Resolve<IValueObservable>();
+            settings.Change(s => s.Folder = folder);
+            settings.SaveSettings();
+            return new CallRecorder(settings, container.Resolve<IObservableState>(), container.Resolve<FairUsageMonitor>(), _ =>
+            {
+                started?.Invoke();
+                return new ToneEncoder();
+            });
+        }
+
+        public ActivationReport StartCapture(string captureName, string renderName, string captureId, string renderId, string path, bool resume = false, IStringListSource names = null)
+        {
+            RecordingBuffer mic = RecordingTests.NewBuffer(), speakers = RecordingTests.NewBuffer();
+            RecordingTests.WriteTone(mic, 440, 1);
+            RecordingTests.WriteTone(speakers, 1000, 1);
+            writer = RecordingTests.StartWriting(new EncoderSettings { Bitrate = 64, Mode = MpegMode.STEREO }, mic, speakers, path);
+            return new ActivationReport { IsCleared = true };
+        }
+
+        public void Shutdown() => writer?.StopRecording();
+        public void Pause() { }
+        public void Resume() { }
+        public bool IsPaused { get; set; }
+        public bool IsSuspended { get; set; }
+        public float GetCaptureVolume() => 0;
+        public float GetRenderVolume() => 0;
     }
 }
