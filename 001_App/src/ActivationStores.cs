@@ -52,7 +52,7 @@ internal sealed class ActivationKeyStore : KeyStore
     /// </summary>
     public void ClearActivation()
     {
-        if (TryGetActivationKey(out Guid key) && cache.TryGetLastSeen(key) != null) return;
+        if (!File.Exists(path) || TryGetActivationKey(out Guid key) && cache.TryGetLastSeen(key) != null) return;
         try { File.Delete(path); }
         catch (Exception ex) { DiagnosticLog2.LogWarning("KeyStore: could not clear the key. {message}", ex.Message); }
     }

@@ -76,7 +76,12 @@ public sealed class RecorderSettingsService : IValueObservable
         _settings = Load(_path);
     }
 
-    public IDisposable Subscribe(IObserver<AppSettings> observer) => _subject.Subscribe(observer);
+    /// <summary>A new subscriber gets the current settings at once, then every change.</summary>
+    public IDisposable Subscribe(IObserver<AppSettings> observer)
+    {
+        observer.OnNext(GetSettings());
+        return _subject.Subscribe(observer);
+    }
 
     public AppSettings GetSettings()
     {

@@ -39,10 +39,8 @@ internal sealed partial class RecordingLibrary : INotifier {
     }
     public void Start() {
         // Each settings value is passed to OnPathChanged, and only a change of folder starts a new
-        // watch and scan. The current settings are published at once, so the first watch starts
-        // now rather than at the next change.
+        // watch and scan.
         System.ObservableExtensions.Subscribe<AppSettings>(this.pathSource, new System.Action<AppSettings>(this.OnPathChanged));
-        this.pathSource.Publish();
     }
     private async System.Threading.Tasks.Task WatchFolder(string path) {
         DiagnosticLog2.LogFormat(StringLookup.ape(-666968247), new object[]

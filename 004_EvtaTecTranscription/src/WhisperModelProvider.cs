@@ -28,9 +28,18 @@ namespace EvtaTec.Transcription
         private static readonly Dictionary<string, InFlight> Downloads =
             new Dictionary<string, InFlight>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The model server; the DRAVEVEL_MODELS_URL setting points the downloads at another one.</summary>
         private static string BaseUrl
         {
-            get { return "https://download.example/transcribe/"; }
+            get
+            {
+                string url = Environment.GetEnvironmentVariable("DRAVEVEL_MODELS_URL");
+                if (string.IsNullOrWhiteSpace(url))
+                {
+                    return "https://download.example/transcribe/";
+                }
+                return url.EndsWith("/") ? url : url + "/";
+            }
         }
 
         public static event EventHandler<ModelDownloadEventArgs> DownloadStarted;

@@ -59,6 +59,20 @@ namespace DesktopCallRecorder.Tests
         }
 
         [Fact]
+        public void TheTrayIconIsShownAtStartForItsLateSubscriptionGetsTheCurrentSettings()
+        {
+            using var bootstrapper = new AppBootstrapper();
+            bootstrapper.InitializeState();
+            var settings = bootstrapper.GetContainer().Resolve<IValueObservable>();
+            bool? iconVisible = null;
+
+            // As App.InitializeAsync subscribes, after the services have published.
+            settings.Subscribe(s => iconVisible = !s.bid());
+
+            Assert.True(iconVisible);
+        }
+
+        [Fact]
         public void ABugReportCarriesTheLogAndShowsWhatSendingGave()
         {
             RxApp.MainThreadScheduler = ImmediateScheduler.Instance;

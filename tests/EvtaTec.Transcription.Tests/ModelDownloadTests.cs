@@ -69,8 +69,10 @@ namespace EvtaTec.Transcription.Tests
             try
             {
                 using var server = new ModelServer(200, body);
-                var first = Ensure(folder, server.Url);
-                var second = Ensure(folder, server.Url);
+                // The setting points the downloads at the server, as a run points them at stubs/ModelServer.
+                Environment.SetEnvironmentVariable("DRAVEVEL_MODELS_URL", server.Url.TrimEnd('/'));
+                var first = WhisperModelProvider.EnsureModelAsync(GgmlModelType.Base, folder, origin: DownloadOrigin.Manual);
+                var second = WhisperModelProvider.EnsureModelAsync(GgmlModelType.Base, folder);
                 string[] paths = await Task.WhenAll(first, second);
 
                 Assert.Equal(1, server.Requests);
@@ -84,6 +86,7 @@ namespace EvtaTec.Transcription.Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("DRAVEVEL_MODELS_URL", null);
                 WhisperModelProvider.DownloadStarted -= started;
                 WhisperModelProvider.DownloadProgress -= progress;
                 WhisperModelProvider.DownloadCompleted -= completed;
