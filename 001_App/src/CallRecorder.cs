@@ -9,7 +9,8 @@ using Recorder.Toaster;
 /// The program's recorder: records a call from the chosen microphone and speakers into an MP3 in
 /// the recordings folder, when the recorder is on and the licence or the free limit allows it, and
 /// sends what it records to the program's recording state, which the tray icon, the taskbar, the
-/// recording panel and the fair usage follow. A finished recording carries the title and app tags the library reads.
+/// recording panel and the fair usage follow. A finished recording carries the title and app tags
+/// the library reads.
 /// </summary>
 public sealed class CallRecorder : IDisposable
 {
