@@ -572,8 +572,10 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         // Denormalized information export
         this.actStateProvider_.Refresh(status == ActivationStateStatus.Activated);
 
-        // Get notification
-        foreach (var observer in this.observers_)
+        // Get notification, from a copy, so observers may subscribe or dispose meanwhile.
+        IObserver<ActivationRecord2>[] current;
+        lock (this.observers_) current = this.observers_.ToArray();
+        foreach (var observer in current)
         {
             observer.OnNext(s);
         }
@@ -591,9 +593,12 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         }
         // A duplicate observer is not added twice, but each Subscribe returns its own Subscription
         // and any one of them removes it.
-        if (!this.observers_.Contains(observer))
+        lock (this.observers_)
         {
-            this.observers_.Add(observer);
+            if (!this.observers_.Contains(observer))
+            {
+                this.observers_.Add(observer);
+            }
         }
         return new Subscription(observers_, observer);
     }
@@ -610,7 +615,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         {
             if (this._observer != null)
             {
-                this._observers.Remove(this._observer);
+                lock (this._observers) this._observers.Remove(this._observer);
             }
         }
     }

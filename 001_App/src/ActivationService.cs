@@ -396,9 +396,11 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
 
     private void NotifyObservers(string message)
     {
-        // Iterates the live list, so an observer that subscribes or disposes during OnNext will
-        // throw InvalidOperationException.
-        foreach (var observer in observers)
+        // Iterates a copy, so an observer may subscribe or dispose during OnNext or from another
+        // thread.
+        IObserver<string>[] current;
+        lock (observers) current = observers.ToArray();
+        foreach (var observer in current)
         {
             observer.OnNext(message);
         }
@@ -408,9 +410,12 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
     {
         // Duplicate subscriptions are ignored, but each call still returns a disposer that removes
         // the single shared entry.
-        if (!observers.Contains(observer))
+        lock (observers)
         {
-            observers.Add(observer);
+            if (!observers.Contains(observer))
+            {
+                observers.Add(observer);
+            }
         }
         return new ObserverSubscription(observers, observer);
     }
@@ -433,7 +438,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
         public void Dispose()
         {
             if (_observer != null)
-                _observers.Remove(_observer);
+                lock (_observers) _observers.Remove(_observer);
         }
     }
 }

@@ -16,7 +16,7 @@ internal static class AudioDeviceLocator
 
 	private static string GetDeviceName(DataFlow flow, string friendlyName, string deviceId)
 	{
-		return FindDevice(flow, friendlyName, deviceId).FriendlyName;
+		return FindDevice(flow, friendlyName, deviceId)?.FriendlyName;
 	}
 
 	/// <summary>

@@ -11,6 +11,8 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
 {
     private AudioDeviceSnapshot status;
     private DeviceChangeNotifier mDeviceNotificationClient;
+    // The enumerator holds the endpoint registration, so it is kept as long as the monitor.
+    private MMDeviceEnumerator deviceEnumerator;
     private IList<IObserver<AudioDeviceSnapshot>> observers = new List<IObserver<AudioDeviceSnapshot>>();
 
     public List<string> MicDevList => status.RecordingDeviceList;
@@ -23,7 +25,7 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
         // Runs before any observer exists, so this first snapshot is only stored, then delivered
         // later by Subscribe.
         GetAudioDevices();
-        var deviceEnumerator = new MMDeviceEnumerator();
+        deviceEnumerator = new MMDeviceEnumerator();
         mDeviceNotificationClient = new DeviceChangeNotifier();
         // The notifier is kept in a field so it stays referenced while registered for callbacks.
         mDeviceNotificationClient.Subscribe(new EventHandler(OnDevicesChanged));
@@ -55,9 +57,12 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
         status.DefaultSpeakers = GetDefaultRenderDeviceName();
         status.DefaultMicrophone = GetDefaultCaptureDeviceName();
 
-        foreach (var observer in observers)
+        lock (observers)
         {
-            observer.OnNext(status);
+            foreach (var observer in observers)
+            {
+                observer.OnNext(status);
+            }
         }
     }
 
@@ -126,12 +131,15 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
 
     public IDisposable Subscribe(IObserver<AudioDeviceSnapshot> observer)
     {
-        if (!observers.Contains(observer))
+        lock (observers)
         {
-            observers.Add(observer);
-            // Only new subscribers get the current snapshot straight away. A duplicate call gets
-            // nothing.
-            observer.OnNext(status);
+            if (!observers.Contains(observer))
+            {
+                observers.Add(observer);
+                // Only new subscribers get the current snapshot straight away. A duplicate call gets
+                // nothing.
+                observer.OnNext(status);
+            }
         }
         return new AudioDeviceUnsubscriber(observers, observer);
     }
@@ -157,8 +165,11 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
 
         public void Dispose()
         {
-            if (_observer != null && _observers.Contains(_observer))
-                _observers.Remove(_observer);
+            lock (_observers)
+            {
+                if (_observer != null && _observers.Contains(_observer))
+                    _observers.Remove(_observer);
+            }
         }
     }
 }

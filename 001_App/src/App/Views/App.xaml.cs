@@ -566,9 +566,8 @@ namespace App.Views
                     $"Exception: {e.Exception.GetType().Name}\n" +
                     $"Message: {e.Exception.Message}",
                     "Application Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                DiagnosticLog2.Stop();
                 // Marking the exception handled stops WPF from terminating the app after the
-                // message box.
+                // message box, so the log stays open.
                 e.Handled = true;
             };
 
@@ -587,11 +586,10 @@ namespace App.Views
 
             TaskScheduler.UnobservedTaskException += (sender, e) =>
             {
-                LogUnhandledException(e.Exception.Message, e.Exception, true);
+                LogUnhandledException(e.Exception.Message, e.Exception, false);
                 // SetObserved stops the unobserved task exception from being escalated by the
-                // runtime.
+                // runtime, so the app and its log go on.
                 e.SetObserved();
-                DiagnosticLog2.Stop();
             };
         }
 

@@ -221,8 +221,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			captureRole = FindRole(DataFlow.Capture, captureName, captureId);
 			renderRole = FindRole(DataFlow.Render, renderName, renderId);
 			// Either setting sends capture through the combined path. If that path throws, it logs
-			// the error and falls back to separate recorders started fresh, so a new file is
-			// created.
+			// the error, stops the combined capture, closes its file and falls back to separate
+			// recorders started fresh, so a new file is created.
 			if (this.settings.HighQualityResample || this.settings.NoiseShaping)
 			{
 				try
@@ -232,6 +232,9 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				catch (Exception ex)
 				{
 					DiagnosticLog2.LogWarning(StringLookup.ape(-666972976) + ex.Message + ex.InnerException?.ToString());
+					combinedCapture?.Dispose();
+					combinedCapture = null;
+					outputStream?.Close();
 					StartRecorders(false);
 				}
 			}
