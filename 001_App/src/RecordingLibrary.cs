@@ -111,6 +111,8 @@ internal sealed partial class RecordingLibrary : INotifier {
                         DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(recording));
                     }
                     catch (System.Exception ex) {
+                        // The failed row is let go, so the saves of the files after it do not retry it.
+                        db.ChangeTracker.Clear();
                         DiagnosticLog2.LogWarning(StringLookup.ape(-666968213), new object[]
                         {
                             ex.Message
@@ -183,9 +185,8 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        // The comparison is exact and case-sensitive, so ".MP3" is not handled, even though the
-        // watcher filter lets it through.
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
+        // The comparison ignores case, as the watcher filter does, so ".MP3" is handled too.
+        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
         if (flag)
         {
             try {
@@ -225,7 +226,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
+        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
         if (flag)
         {
             try {
@@ -239,7 +240,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                         bool flag3 = !db.Recordings.Any((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
                         if (flag3)
                         {
-                            db.Add<EvtaTec.Data.Model.Recording>(RecordingLibrary.ReadRecording(e.FullPath));
+                            db.Add<EvtaTec.Data.Model.Recording>(recording = RecordingLibrary.ReadRecording(e.FullPath));
                         }
                     }
                     else
@@ -250,6 +251,12 @@ internal sealed partial class RecordingLibrary : INotifier {
                         db.Update<EvtaTec.Data.Model.Recording>(recording);
                     }
                     db.SaveChanges();
+                    // The list drops the old path and shows the row under the new one.
+                    if (recording != null)
+                    {
+                        DynamicData.ObservableCacheEx.RemoveKey<RecordingItem, string>(this.cache, e.OldFullPath);
+                        DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(recording));
+                    }
                 }
             }
             catch (System.Exception ex) {
@@ -265,7 +272,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
+        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
         if (flag)
         {
             try {
@@ -298,7 +305,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = System.IO.Path.GetExtension(e.FullPath) == ".mp3";
+        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
         if (flag)
         {
             this.ImportFile(e);
@@ -327,9 +334,9 @@ internal sealed partial class RecordingLibrary : INotifier {
                         db.Update<EvtaTec.Data.Model.Recording>(existing);
                     }
                     db.SaveChanges();
-                    // The item is built from the freshly read file, not from the stored row, so a
-                    // comment on an existing row is absent from it.
-                    DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(recording));
+                    // The item is built from the stored row when there is one, so it keeps the row's
+                    // Id and comment.
+                    DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(existing ?? recording));
                 }
             }
             catch (System.Exception ex) {
@@ -378,7 +385,14 @@ internal sealed partial class RecordingLibrary : INotifier {
         if (flag)
         {
             System.Threading.Tasks.Task.Run(async () => {
-                await this.WatchFolder(dirChanged.bhu);
+                try {
+                    await this.WatchFolder(dirChanged.bhu);
+                }
+                catch (System.Exception ex) {
+                    // A folder that cannot be watched is tried again with the next settings value.
+                    this.folder = string.Empty;
+                    DiagnosticLog2.LogWarning(ex.Message, System.Array.Empty<object>());
+                }
             });
         }
     }

@@ -114,5 +114,48 @@ namespace DesktopCallRecorder.Tests
             using var db = new NotificationDbContext(options);
             Assert.Equal(2, db.Recordings.Count());
         }
+
+        [Fact]
+        public void ARenamedOrArrivingFileIsListedUnderItsPathWithItsStoredRow()
+        {
+            var options = NewDatabase();
+            string folder = TestEnvironment.NewFolder();
+            string ann = TestEnvironment.CopyCall(folder, "ann.mp3"), bob = Path.Combine(folder, "bob.mp3"), cid = Path.Combine(folder, "cid.mp3");
+            var library = Start(options, folder);
+
+            File.Move(ann, bob);
+            WaitFor(() => library.Recordings.Lookup(bob).HasValue && !library.Recordings.Lookup(ann).HasValue);
+
+            RecorderDatabase.SaveComment(new RecordingInfo { Path = cid, Title = "Cid", Comment = "keep" });
+            File.Move(TestEnvironment.CopyCall(TestEnvironment.NewFolder(), "cid.mp3"), cid);
+            WaitFor(() => library.Recordings.Lookup(cid).HasValue);
+            using var db = new NotificationDbContext(options);
+            Assert.Equal((db.Recordings.Single(r => r.Path == cid).Id, "keep"), (library.Recordings.Lookup(cid).Value.baf, library.Recordings.Lookup(cid).Value.Comment));
+            Assert.Equal(db.Recordings.Single(r => r.Path == bob).Id, library.Recordings.Lookup(bob).Value.baf);
+        }
+
+        [Fact]
+        public void AFileTheScanCannotAddLeavesTheOthersToBeAdded()
+        {
+            var options = NewDatabase();
+            string folder = TestEnvironment.NewFolder();
+            // A deleted recording's file put back: its track tag holds its row's Id, so its insert fails.
+            string restored = TestEnvironment.CopyCall(folder, "ann.mp3");
+            using (var file = TagLib.File.Create(restored))
+            {
+                file.Tag.Track = 42;
+                file.Save();
+            }
+            using (var db = new NotificationDbContext(options))
+            {
+                db.Recordings.Add(new EvtaTec.Data.Model.Recording { Id = 42, Path = restored, IsDeleted = true });
+                db.SaveChanges();
+            }
+            string[] others = new[] { "bob.mp3", "cid.mp3", "dan.mp3" }.Select(name => TestEnvironment.CopyCall(folder, name)).ToArray();
+
+            var library = Start(options, folder);
+
+            Assert.Equal(others.OrderBy(p => p), library.Recordings.Keys.OrderBy(p => p));
+        }
     }
 }
