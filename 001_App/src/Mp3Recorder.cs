@@ -123,7 +123,19 @@ internal sealed class Mp3Recorder
 		}
 		this.settings = encoderSettings;
 		this.InitEncoder();
-		this.OpenWaveWriters();
+		try
+		{
+			this.OpenWaveWriters();
+		}
+		catch
+		{
+			// Closes what InitEncoder and the first wave writer opened, so nothing is left open
+			// when Start throws.
+			this.firstWaveWriter?.Close();
+			LameNative.CloseStream(this.encoderHandle);
+			this.outputWriter.Close();
+			throw;
+		}
 		this.isRecording = true;
 		this.isStopped = false;
 		this.stopwatch.Start();
@@ -380,9 +392,11 @@ internal sealed class Mp3Recorder
 				break;
 			}
 			this.LogRatesPeriodically();
-			if (this.progressHandler != null)
+			// Read once, so a handler removed on another thread cannot leave a null to call.
+			Mp3Recorder.ProgressHandler handler = this.progressHandler;
+			if (handler != null)
 			{
-				this.progressHandler(this, new ProgressEventArgs()
+				handler(this, new ProgressEventArgs()
 				{
 					Total = firstRead + secondRead
 				});
