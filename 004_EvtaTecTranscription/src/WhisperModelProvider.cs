@@ -20,6 +20,8 @@ namespace EvtaTec.Transcription
         /// when the copy ends, so a fast link does not flood subscribers.
         /// </summary>
         private static readonly TimeSpan ProgressInterval = TimeSpan.FromMilliseconds(250);
+        /// <summary>The whole transfer, body included, must end within this; a seam for tests.</summary>
+        internal static TimeSpan DownloadTimeout = TimeSpan.FromMinutes(60);
         private static readonly object Gate = new object();
         /// <summary>
         /// Keyed by full model path, ignoring case as Windows paths do, so two spellings of one
@@ -286,8 +288,9 @@ namespace EvtaTec.Transcription
                     // it.
                     using (HttpClient http = handler == null ? new HttpClient() : new HttpClient(handler, false))
                     {
-                        http.Timeout = TimeSpan.FromMinutes(60); // whole transfer, but body read stays streaming
-
+                        http.Timeout = DownloadTimeout; // headers only, since the body read streams after them
+                        // The whole transfer: a body that stalls fails the download instead of hanging it.
+                        using (CancellationTokenSource whole = new CancellationTokenSource(DownloadTimeout))
                         using (HttpResponseMessage response = await http
                             .GetAsync(url, HttpCompletionOption.ResponseHeadersRead)
                             .ConfigureAwait(false))
@@ -302,7 +305,7 @@ namespace EvtaTec.Transcription
                                 tmp, FileMode.Create, FileAccess.Write, FileShare.None,
                                 bufferSize: 1024 * 1024, useAsync: true)))
                             {
-                                await CopyWithProgressAsync(f, src, dst).ConfigureAwait(false);
+                                await CopyWithProgressAsync(f, src, dst, whole.Token).ConfigureAwait(false);
                             }
                         }
                     }
@@ -444,13 +447,13 @@ namespace EvtaTec.Transcription
             }
         }
 
-        private static async Task CopyWithProgressAsync(InFlight f, Stream src, Stream dst)
+        private static async Task CopyWithProgressAsync(InFlight f, Stream src, Stream dst, CancellationToken timeout)
         {
             byte[] buffer = new byte[64 * 1024];
             Stopwatch sinceReport = Stopwatch.StartNew();
             long read = 0;
             int n;
-            while ((n = await src.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+            while ((n = await src.ReadAsync(buffer, 0, buffer.Length, timeout).ConfigureAwait(false)) > 0)
             {
                 // Write failures become ModelFileException; read failures from the network pass
                 // through as they are.

@@ -12,14 +12,15 @@ namespace EvtaTec.Transcription.Tests
 {
     public class ModelDownloadTests
     {
-        /// <summary>A model server on 127.0.0.1 that answers every request with one status and body.</summary>
+        /// <summary>A model server on 127.0.0.1 that answers every request with one status and body;
+        /// with <c>missing</c> bytes it announces more than it sends and then stalls.</summary>
         private sealed class ModelServer : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
             public int Requests;
             public string Url { get; }
 
-            public ModelServer(int status, byte[] body)
+            public ModelServer(int status, byte[] body, int missing = 0)
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
@@ -39,9 +40,9 @@ namespace EvtaTec.Transcription.Tests
                         // Slow enough that the second caller arrives while the first download runs.
                         await Task.Delay(300);
                         context.Response.StatusCode = status;
-                        context.Response.ContentLength64 = body.Length;
+                        context.Response.ContentLength64 = body.Length + missing;
                         await context.Response.OutputStream.WriteAsync(body);
-                        context.Response.Close();
+                        if (missing == 0) context.Response.Close();
                     }
                 });
             }
@@ -90,6 +91,25 @@ namespace EvtaTec.Transcription.Tests
                 WhisperModelProvider.DownloadStarted -= started;
                 WhisperModelProvider.DownloadProgress -= progress;
                 WhisperModelProvider.DownloadCompleted -= completed;
+            }
+        }
+
+        [Fact]
+        public async Task ABodyThatStallsFailsTheDownloadAndFreesIt()
+        {
+            string folder = TestAudio.NewFolder();
+            TimeSpan timeout = WhisperModelProvider.DownloadTimeout;
+            WhisperModelProvider.DownloadTimeout = TimeSpan.FromSeconds(2);
+            try
+            {
+                using var server = new ModelServer(200, new byte[1000], missing: 1000);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(
+                    () => Ensure(folder, server.Url).WaitAsync(TimeSpan.FromSeconds(30)));
+                Assert.False(WhisperModelProvider.IsDownloading(GgmlModelType.Base, folder));
+            }
+            finally
+            {
+                WhisperModelProvider.DownloadTimeout = timeout;
             }
         }
 
