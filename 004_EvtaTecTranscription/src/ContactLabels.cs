@@ -15,11 +15,10 @@ namespace EvtaTec.Transcription
 
             // The form with a contact: the contact is everything before the first pipe.
             var bar = t.IndexOf('|');
-            if (bar > 0)
+            if (bar >= 0)
             {
                 var contact = t.Substring(0, bar).Trim();
-                // A title such as "| x" has no pipe at index 0 here, since bar > 0 is required. A
-                // blank contact before a later pipe falls back to the default.
+                // A blank contact before the pipe, as in "| x", falls back to the default.
                 return contact.Length > 0 ? contact : DefaultContactLabel;
             }
 
@@ -47,7 +46,7 @@ namespace EvtaTec.Transcription
             var bar = t.IndexOf('|');
             // Keeps everything after the first pipe. Example: "Ann | Skype recording" renamed to
             // "Bob" becomes "Bob | Skype recording".
-            if (bar > 0) return name + " | " + t.Substring(bar + 1).Trim();
+            if (bar >= 0) return name + " | " + t.Substring(bar + 1).Trim();
 
             // Title with no contact name in it: put the new name in front.
             var furniture = string.IsNullOrWhiteSpace(messengerName) ? null : messengerName.Trim() + " recording";

@@ -111,8 +111,8 @@ namespace EvtaTec.Transcription
                 var tok = tokens[j] ?? string.Empty;
                 if (tok.Length == 0 || Array.IndexOf(SentenceEnds, tok[tok.Length - 1]) < 0) continue;
 
-                // A cut must not leave a chunk shorter than a usable line.
-                if (ends[j] - ts[start] < MinLineSec) continue;
+                // A cut must not leave a chunk shorter than a usable line, on either side.
+                if (ends[j] - ts[start] < MinLineSec || ends[n - 1] - ts[j + 1] < MinLineSec) continue;
 
                 chunks.Add(new[] { start, j + 1 });
                 start = j + 1;
