@@ -45,7 +45,7 @@ internal sealed partial class RecordingLibrary
         public string bkh(RecordingItem item) => item.bai;
 
         /// <summary>The files the recorder writes.</summary>
-        public bool bkh(System.IO.FileInfo file) => file.Extension == ".mp3";
+        public bool bkh(System.IO.FileInfo file) => string.Equals(file.Extension, ".mp3", System.StringComparison.OrdinalIgnoreCase);
     }
 
     private sealed partial class FileState
