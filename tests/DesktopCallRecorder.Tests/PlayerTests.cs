@@ -121,6 +121,21 @@ namespace DesktopCallRecorder.Tests
             Assert.All(waveform.LeftPeaks.Skip(5).Take(90), p => Assert.InRange(p, 0.5f, 1f));
         }
 
+        [Fact]
+        public void ASettingsFileThatIsBrieflyLockedIsNotOverwrittenWithDefaults()
+        {
+            string path = Path.Combine(TestEnvironment.NewFolder(), "PlayerSettings.json");
+            new PlayerSettings { MixToMono = false, PlaybackDeviceId = "{speakers}", PlaybackDeviceName = "Speakers" }.Save(path);
+            var held = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
+            // The lock is let go while the change is applied, before the save.
+            Assert.ThrowsAny<IOException>(() => PlayerSettings.Update(s => { held.Dispose(); s.MixToMono = true; }, path));
+            held.Dispose();
+
+            var saved = PlayerSettings.Load(path);
+            Assert.Equal((false, "{speakers}", "Speakers"), (saved.MixToMono, saved.PlaybackDeviceId, saved.PlaybackDeviceName));
+        }
+
         /// <summary>Renders the player's chain (PlaybackService.Open builds the same one) without a device.</summary>
         private static (float[] Samples, int Channels, int Rate) Render(double tempo, bool mono, double gain)
         {

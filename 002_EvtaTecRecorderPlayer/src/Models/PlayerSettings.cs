@@ -57,7 +57,10 @@ namespace EvtaTec.RecorderPlayer.Models
         public static PlayerSettings Update(Action<PlayerSettings> change, string path = null)
         {
             // Reads the file again rather than using a cached copy, so the change is applied to
-            // the latest saved values.
+            // the latest saved values. A file that is there but can't be read just now throws
+            // here instead of loading as defaults that the save would write over it.
+            path = path ?? DefaultPath;
+            if (File.Exists(path)) File.ReadAllText(path);
             var settings = Load(path);
             change(settings);
             settings.Save(path);

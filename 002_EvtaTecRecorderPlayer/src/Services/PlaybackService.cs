@@ -188,6 +188,8 @@ namespace EvtaTec.RecorderPlayer.Services
             // switched yet.
             if (!string.Equals(PlayerSettings.Load().PlaybackDeviceId, _savedDeviceId, StringComparison.OrdinalIgnoreCase))
                 ReopenOutput("playback device setting changed", false, false);
+            // A reopen that found no device has already ended playback.
+            if (_output == null) return;
             try { _output.Play(); }
             catch (Exception ex)
             {
@@ -196,7 +198,8 @@ namespace EvtaTec.RecorderPlayer.Services
                 ReopenOutput("play failed", false, true);
                 if (!TryOutput(o => o.Play()))
                 {
-                    Ended();
+                    // With no output left the reopen has already ended playback.
+                    if (_output != null) Ended();
                     return;
                 }
             }
@@ -544,8 +547,10 @@ namespace EvtaTec.RecorderPlayer.Services
         public void Dispose()
         {
             CloseCurrent();
-            // The device notification callback is not unregistered here.
             PlayerSettings.Changed -= OnPlayerSettingsChanged;
+            // Device events stop reaching this service once it is disposed.
+            if (_deviceNotifications != null) _deviceEnumerator.UnregisterEndpointNotificationCallback(_deviceNotifications);
+            _deviceEnumerator?.Dispose();
         }
 
         /// <summary>Forwards Windows audio endpoint events to the owner's UI thread.</summary>

@@ -785,17 +785,25 @@ namespace EvtaTec.RecorderPlayer.ViewModels
                 CancelTranscriptionFor(running.AudioPath);
 
             var previousPaths = new HashSet<string>(_allItems.Select(r => r.Path), StringComparer.OrdinalIgnoreCase);
+            var transcribing = _allItems.FirstOrDefault(r => r.IsTranscribing);
             _allItems.Clear();
             foreach (var info in infos)
             {
                 // The selected row object is reused only when both the audio path and the .srt
                 // path are unchanged. When a transcript appears or moves, a new object is made, so
-                // the selection changes and the call is loaded again.
+                // the selection changes and the call is loaded again. The row being transcribed is
+                // kept the same way, because the running transcription reports its progress to it.
                 if (Selected != null
                     && string.Equals(info.Path, Selected.Path, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(info.SrtPath, Selected.SrtPath, StringComparison.OrdinalIgnoreCase))
                 {
                     _allItems.Add(Selected);
+                }
+                else if (transcribing != null
+                    && string.Equals(info.Path, transcribing.Path, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(info.SrtPath, transcribing.SrtPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    _allItems.Add(transcribing);
                 }
                 else
                 {
