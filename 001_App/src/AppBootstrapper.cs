@@ -115,7 +115,7 @@ public sealed class AppBootstrapper : IDisposable
         try
         {
             ToasterMethods.Initialize(
-                () => recorder.Stop(),
+                () => OnUi(() => recorder.Stop()),
                 path => OnUi(() => WindowService.DeleteRecording.Handle(path)),
                 path => OnUi(() => WindowService.OpenRecording.Handle(path)));
         }

@@ -1,5 +1,6 @@
 using Microsoft.Toolkit.Uwp.Notifications;
 using System;
+using System.Collections.Generic;
 
 namespace Recorder.Toaster
 {
@@ -75,7 +76,7 @@ namespace Recorder.Toaster
                     }
                 }
 
-                catch (Exception) { }
+                catch (KeyNotFoundException) { }
             };
         }
     }
