@@ -95,9 +95,8 @@ namespace EvtaTec.RecorderPlayer.Models
                     info.Title = f.Tag.Title;
                     info.App = f.Tag.Album;
                     info.Length = f.Properties?.Duration ?? TimeSpan.Zero;
-                    // The cast makes a non-null tag date win; only a null DateTagged falls back to
-                    // creation time.
-                    info.DateTimeOfCall = (DateTime?)f.Tag.DateTagged ?? file.CreationTime;
+                    // A non-null tag date wins; only a null DateTagged falls back to creation time.
+                    info.DateTimeOfCall = f.Tag.DateTagged ?? file.CreationTime;
                 }
             }
             catch

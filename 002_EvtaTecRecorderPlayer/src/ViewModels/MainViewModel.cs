@@ -63,7 +63,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
         private double _durationSec;
         private bool _mixToMono;
         private bool _suppressSeek;
-        private Models.WaveformData _waveform;
+        private WaveformData _waveform;
         private bool _isWaveformLoading;
         private CancellationTokenSource _waveformCts;
         private bool _isEditMode;
@@ -565,7 +565,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
         }
 
         // ----- waveform -----
-        public Models.WaveformData Waveform
+        public WaveformData Waveform
         {
             get { return _waveform; }
             private set => Set(ref _waveform, value, nameof(Waveform));
@@ -1907,7 +1907,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
             {
                 foreach (var line in TranscriptLines)
                 {
-                    var ranges = EvtaTec.Transcription.Srt.TranscriptSearchService.FindRanges(line.Text, _findQuery);
+                    var ranges = TranscriptSearchService.FindRanges(line.Text, _findQuery);
                     if (ranges.Count == 0) continue;
 
                     for (int k = 0; k < ranges.Count; k++)

@@ -79,12 +79,12 @@ namespace EvtaTec.RecorderPlayer.Views
         {
             // Null and unknown values, including "Navy" itself, fall through to Navy.
             string text = value == null ? "" : value.Trim();
-            if (string.Equals(text, "Teal", System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(text, "Teal", StringComparison.OrdinalIgnoreCase))
             {
                 return AccentTheme.Teal;
             }
 
-            if (string.Equals(text, "Dark", System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(text, "Dark", StringComparison.OrdinalIgnoreCase))
             {
                 return AccentTheme.Dark;
             }
@@ -183,7 +183,7 @@ namespace EvtaTec.RecorderPlayer.Views
 
             // Returns the first enum value whose palette file matches the merged one; a palette
             // file for no known theme gives null.
-            foreach (AccentTheme theme in System.Enum.GetValues(typeof(AccentTheme)))
+            foreach (AccentTheme theme in Enum.GetValues(typeof(AccentTheme)))
             {
                 if (SameSource(current, SourceFor(theme)))
                 {

@@ -31,8 +31,8 @@ namespace EvtaTec.RecorderPlayer.Views
             // another button takes over.
             return value is bool && (bool)value && parameter is string
                 && int.TryParse((string)parameter, out int target)
-                    ? (object)target
-                    : System.Windows.Data.Binding.DoNothing;
+                    ? target
+                    : Binding.DoNothing;
         }
     }
 }

@@ -229,7 +229,7 @@ public partial class TranscriptionSettingsPanel : UserControl
             LanguagesPanel.Children.Add(Chip("Not set",
                 "Mica.StatusWarningBackground", "Mica.StatusWarningChipText", "Mica.StatusWarningBorder",
                 PackIconMaterialKind.AlertCircleOutline, "Mica.StatusWarningIcon"));
-            LanguagesPanel.Children.Add(Note($"each call's language is detected automatically"));
+            LanguagesPanel.Children.Add(Note("each call's language is detected automatically"));
         }
         else
         {
@@ -249,12 +249,11 @@ public partial class TranscriptionSettingsPanel : UserControl
         WhisperModels.TryParse(_settings.Model, out var modelType);
         var model = WhisperModels.Get(modelType);
         ModelPanel.Children.Add(Chip(model.Id, "Mica.ChipBackground", "Mica.TextBody", bold: true));
-        var pendingType = default(GgmlModelType);
         if (!string.IsNullOrEmpty(_settings.PendingModel))
         {
             // Fall back to a coarse on-disk size poll so the percentage shows up even when no download
             // event has reached this instance yet (e.g. the panel was opened mid-download).
-            if (pendingPercent is null && WhisperModels.TryParse(_settings.PendingModel, out pendingType)
+            if (pendingPercent is null && WhisperModels.TryParse(_settings.PendingModel, out var pendingType)
                 && WhisperModelProvider.TryGetProgress(pendingType, _modelDirectory, out var bytes, out var total)
                 && total is > 0)
             {

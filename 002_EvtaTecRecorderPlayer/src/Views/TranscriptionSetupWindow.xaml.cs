@@ -30,7 +30,7 @@ namespace EvtaTec.RecorderPlayer.Views
 
             // First run pre-fills from Windows; coming back to change a language keeps them.
             IEnumerable<string> initial = _settings.SetupDone
-                ? (IEnumerable<string>)_settings.CallLanguages
+                ? _settings.CallLanguages
                 : WindowsLanguageSources.Detect(_settings.CallLanguages);
             foreach (string code in CallLanguageCatalogue.Normalize(initial))
                 _chips.Add(new LanguageChip { Code = code });
