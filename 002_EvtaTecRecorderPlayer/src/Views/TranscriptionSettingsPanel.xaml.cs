@@ -101,7 +101,7 @@ public partial class TranscriptionSettingsPanel : UserControl
         _subscribed = false;
     }
 
-    private void OnProviderProgress(object? sender, ModelDownloadEventArgs e)
+    private void OnProviderProgress(object sender, ModelDownloadEventArgs e)
     {
         // Download events may arrive on a worker thread; UI elements can only be touched on the
         // dispatcher thread.
@@ -116,7 +116,7 @@ public partial class TranscriptionSettingsPanel : UserControl
         }));
     }
 
-    private void OnProviderFinished(object? sender, ModelDownloadEventArgs e)
+    private void OnProviderFinished(object sender, ModelDownloadEventArgs e)
     {
         Dispatcher.BeginInvoke(new Action(() =>
         {
@@ -135,7 +135,7 @@ public partial class TranscriptionSettingsPanel : UserControl
     // ---- Summary rendering ---------------------------------------------------
 
     private FrameworkElement Chip(string text, string backgroundKey, string foregroundKey,
-        string? borderKey = null, PackIconMaterialKind? icon = null, string? iconKey = null, bool bold = false)
+        string borderKey = null, PackIconMaterialKind? icon = null, string iconKey = null, bool bold = false)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         // The pattern binds the value of the nullable enum only when it has one.

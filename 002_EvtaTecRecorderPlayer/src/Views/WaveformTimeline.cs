@@ -57,16 +57,16 @@ namespace EvtaTec.RecorderPlayer.Views
         public Brush CaretBrush { get => (Brush)GetValue(CaretBrushProperty); set => SetValue(CaretBrushProperty, value); }
 
         /// <summary>Raised while the user clicks/drags along the waveform - the requested time in seconds.</summary>
-        public event Action<double>? SeekRequested;
+        public event Action<double> SeekRequested;
 
-        public WaveformData? Waveform { get => (WaveformData?)GetValue(WaveformProperty); set => SetValue(WaveformProperty, value); }
+        public WaveformData Waveform { get => (WaveformData)GetValue(WaveformProperty); set => SetValue(WaveformProperty, value); }
         public double PositionSec { get => (double)GetValue(PositionSecProperty); set => SetValue(PositionSecProperty, value); }
         public double DurationSec { get => (double)GetValue(DurationSecProperty); set => SetValue(DurationSecProperty, value); }
         public bool IsLoading { get => (bool)GetValue(IsLoadingProperty); set => SetValue(IsLoadingProperty, value); }
 
         // geometry cache - rebuild the L+R polyline only when the waveform data or drawn width changes
-        private StreamGeometry? _cachedGeometry;
-        private WaveformData? _cachedWaveform;
+        private StreamGeometry _cachedGeometry;
+        private WaveformData _cachedWaveform;
         private double _cachedWidth;
         private double _cachedMid;
         private double _cachedHalfSpan;
