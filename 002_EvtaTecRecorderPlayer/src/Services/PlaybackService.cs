@@ -237,7 +237,7 @@ namespace EvtaTec.RecorderPlayer.Services
         public void Seek(double seconds)
         {
             if (_reader == null) return;
-            bool was = IsPlaying;
+            bool wasPlaying = IsPlaying;
             // Same suppression as in Stop; the output is stopped so its buffer and position
             // restart from the new point.
             _manualStop = _output != null && _output.PlaybackState != PlaybackState.Stopped;
@@ -248,7 +248,7 @@ namespace EvtaTec.RecorderPlayer.Services
             _baseSourceSec = seconds;
             // The device position restarts at zero after Stop, so the played base does too.
             _basePlayedSec = 0.0;
-            if (was) Play();
+            if (wasPlaying) Play();
             PositionChanged?.Invoke(PositionSec);
         }
 

@@ -1531,14 +1531,14 @@ namespace EvtaTec.RecorderPlayer.ViewModels
             RecomputeFindMatches();
 
             // A search text in the filter opens the find bar on the transcript with the same text.
-            var free = (_filterText ?? "").Trim();
+            var searchText = (_filterText ?? "").Trim();
             // Seeds the transcript find bar with the filter text, so the matches that put this
             // call in the list are highlighted.
-            if (free.Length > 0 && HasTranscript)
+            if (searchText.Length > 0 && HasTranscript)
             {
                 _findSeededFromSearch = true;
                 IsFindOpen = true;
-                if (_findQuery != free) FindQuery = free; else RecomputeFindMatches();
+                if (_findQuery != searchText) FindQuery = searchText; else RecomputeFindMatches();
             }
             ConsumePendingFindTarget();
         }
