@@ -1,6 +1,3 @@
-using EvtaTec.RecorderPlayer.Models;
-using EvtaTec.Transcription.Models;
-
 namespace EvtaTec.RecorderPlayer.ViewModels
 {
     public enum SearchSnippetKind

@@ -1,6 +1,3 @@
-using System.Windows;
-using Newtonsoft.Json;
-
 namespace EvtaTec.RecorderPlayer.Views
 {
     public enum AccentTheme
