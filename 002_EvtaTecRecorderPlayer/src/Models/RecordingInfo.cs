@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 
 namespace EvtaTec.RecorderPlayer.Models
 {
@@ -95,9 +94,8 @@ namespace EvtaTec.RecorderPlayer.Models
                     info.Title = f.Tag.Title;
                     info.App = f.Tag.Album;
                     info.Length = f.Properties?.Duration ?? TimeSpan.Zero;
-                    // The cast makes a non-null tag date win; only a null DateTagged falls back to
-                    // creation time.
-                    info.DateTimeOfCall = (DateTime?)f.Tag.DateTagged ?? file.CreationTime;
+                    // A non-null tag date wins; only a null DateTagged falls back to creation time.
+                    info.DateTimeOfCall = f.Tag.DateTagged ?? file.CreationTime;
                 }
             }
             catch

@@ -101,7 +101,7 @@ public partial class TranscriptionSettingsPanel : UserControl
         _subscribed = false;
     }
 
-    private void OnProviderProgress(object? sender, ModelDownloadEventArgs e)
+    private void OnProviderProgress(object sender, ModelDownloadEventArgs e)
     {
         // Download events may arrive on a worker thread; UI elements can only be touched on the
         // dispatcher thread.
@@ -116,7 +116,7 @@ public partial class TranscriptionSettingsPanel : UserControl
         }));
     }
 
-    private void OnProviderFinished(object? sender, ModelDownloadEventArgs e)
+    private void OnProviderFinished(object sender, ModelDownloadEventArgs e)
     {
         Dispatcher.BeginInvoke(new Action(() =>
         {
@@ -135,7 +135,7 @@ public partial class TranscriptionSettingsPanel : UserControl
     // ---- Summary rendering ---------------------------------------------------
 
     private FrameworkElement Chip(string text, string backgroundKey, string foregroundKey,
-        string? borderKey = null, PackIconMaterialKind? icon = null, string? iconKey = null, bool bold = false)
+        string borderKey = null, PackIconMaterialKind? icon = null, string iconKey = null, bool bold = false)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         // The pattern binds the value of the nullable enum only when it has one.
@@ -229,7 +229,7 @@ public partial class TranscriptionSettingsPanel : UserControl
             LanguagesPanel.Children.Add(Chip("Not set",
                 "Mica.StatusWarningBackground", "Mica.StatusWarningChipText", "Mica.StatusWarningBorder",
                 PackIconMaterialKind.AlertCircleOutline, "Mica.StatusWarningIcon"));
-            LanguagesPanel.Children.Add(Note($"each call's language is detected automatically"));
+            LanguagesPanel.Children.Add(Note("each call's language is detected automatically"));
         }
         else
         {
@@ -249,12 +249,11 @@ public partial class TranscriptionSettingsPanel : UserControl
         WhisperModels.TryParse(_settings.Model, out var modelType);
         var model = WhisperModels.Get(modelType);
         ModelPanel.Children.Add(Chip(model.Id, "Mica.ChipBackground", "Mica.TextBody", bold: true));
-        var pendingType = default(GgmlModelType);
         if (!string.IsNullOrEmpty(_settings.PendingModel))
         {
             // Fall back to a coarse on-disk size poll so the percentage shows up even when no download
             // event has reached this instance yet (e.g. the panel was opened mid-download).
-            if (pendingPercent is null && WhisperModels.TryParse(_settings.PendingModel, out pendingType)
+            if (pendingPercent is null && WhisperModels.TryParse(_settings.PendingModel, out var pendingType)
                 && WhisperModelProvider.TryGetProgress(pendingType, _modelDirectory, out var bytes, out var total)
                 && total is > 0)
             {
