@@ -345,7 +345,7 @@ namespace EvtaTec.Transcription
             string previousText = null;
 
             // Silence placed between the speech pieces of a chunk.
-            int gapSamples = (int)(ChunkGapSeconds * 16000);
+            int gapSamples = (int)(ChunkGapSeconds * AudioChannelSplitter.TargetSampleRate);
 
             for (int ci = 0; ci < chunks.Count; ci++)
             {
@@ -362,13 +362,13 @@ namespace EvtaTec.Transcription
                 foreach (var run in chunk)
                 {
                     Array.Copy(samples, run.StartSample, buffer, offset, run.Length);
-                    map.Add((offset / 16000.0, (offset + run.Length) / 16000.0, run.StartSeconds));
+                    map.Add((offset / (double)AudioChannelSplitter.TargetSampleRate, (offset + run.Length) / (double)AudioChannelSplitter.TargetSampleRate, run.StartSeconds));
                     // The gap is added after every piece, but nothing is written into it, so the
                     // buffer keeps zeros there and the last gap falls past its end.
                     offset += run.Length + gapSamples;
                 }
 
-                var chunkSeconds = total / 16000.0;
+                var chunkSeconds = total / (double)AudioChannelSplitter.TargetSampleRate;
 
                 // Token timestamps are needed so the text can be split back onto the speech pieces
                 // it came from.

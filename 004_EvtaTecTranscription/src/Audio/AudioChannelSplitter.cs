@@ -40,25 +40,23 @@ namespace EvtaTec.Transcription.Audio
         /// </summary>
         internal static SplitAudio Split(ISampleSource source, int? maxSeconds)
         {
-            const int SampleRate = 16000;
-
             int sourceChannels = source.Channels;
 
             bool isStereo = sourceChannels > 1;
             int outputChannels = isStereo ? 2 : 1;
 
             long limit = (maxSeconds.HasValue && maxSeconds.Value > 0)
-                ? (long)maxSeconds.Value * SampleRate
+                ? (long)maxSeconds.Value * TargetSampleRate
                 : long.MaxValue;
 
             var resamplers = new StreamingLinearResampler[outputChannels];
             var buffers = new FloatBuffer[outputChannels];
             // Upsampling can emit several samples per input sample, so the estimate is scaled.
-            long perChannel = (long)(source.EstimatedFrames * ((double)SampleRate / source.SampleRate)) + 1024;
+            long perChannel = (long)(source.EstimatedFrames * ((double)TargetSampleRate / source.SampleRate)) + 1024;
             perChannel = Math.Min(perChannel, limit);
             for (int c = 0; c < outputChannels; c++)
             {
-                resamplers[c] = new StreamingLinearResampler(source.SampleRate, SampleRate);
+                resamplers[c] = new StreamingLinearResampler(source.SampleRate, TargetSampleRate);
                 buffers[c] = new FloatBuffer(perChannel);
             }
 

@@ -17,7 +17,7 @@ namespace EvtaTec.Transcription.Audio
         /// <summary>
         /// 0.02 s at 16 kHz. Callers must pass 16 kHz audio for the seconds figures to hold.
         /// </summary>
-        public const double WindowSec = WindowSamples / 16000.0;
+        public const double WindowSec = WindowSamples / (double)SplitAudio.SampleRate;
 
         // Reference level: the 99th percentile, so a few loud outliers cannot set it.
         private const double ReferencePercentile = 0.99;

@@ -8,10 +8,6 @@ namespace EvtaTec.Transcription.Audio
     // little padding, and drops segments that hold no speech at all.
     internal static class SpeechBoundarySnapper
     {
-        /// <summary>
-        /// Must equal EnergyProfile.WindowSec, or segment times index the wrong windows.
-        /// </summary>
-        private const double WindowSec = 0.02;
         private const double PadSec = 0.12;
         private const double MinSegmentSec = 0.15;
 
@@ -41,9 +37,9 @@ namespace EvtaTec.Transcription.Audio
 
             foreach (TranscriptSegment segment in segments)
             {
-                int first = EnergyProfile.Clamp((int)(segment.Start.TotalSeconds / WindowSec), 0, windows - 1);
+                int first = EnergyProfile.Clamp((int)(segment.Start.TotalSeconds / EnergyProfile.WindowSec), 0, windows - 1);
                 // End is at least first + 1, so a zero-length segment still checks one window.
-                int last = EnergyProfile.Clamp((int)Math.Ceiling(segment.End.TotalSeconds / WindowSec), first + 1, windows);
+                int last = EnergyProfile.Clamp((int)Math.Ceiling(segment.End.TotalSeconds / EnergyProfile.WindowSec), first + 1, windows);
 
                 int speechStart = -1;
                 int speechEnd = -1;
@@ -63,8 +59,8 @@ namespace EvtaTec.Transcription.Audio
 
                 // Example: speech in windows 50 to 60 gives 0.88 s to 1.34 s, bounded by the
                 // original segment.
-                double start = Math.Max(segment.Start.TotalSeconds, speechStart * WindowSec - PadSec);
-                double end = Math.Min(segment.End.TotalSeconds, (speechEnd + 1) * WindowSec + PadSec);
+                double start = Math.Max(segment.Start.TotalSeconds, speechStart * EnergyProfile.WindowSec - PadSec);
+                double end = Math.Min(segment.End.TotalSeconds, (speechEnd + 1) * EnergyProfile.WindowSec + PadSec);
                 if (end - start < MinSegmentSec)
                     end = Math.Min(segment.End.TotalSeconds, start + MinSegmentSec);
 

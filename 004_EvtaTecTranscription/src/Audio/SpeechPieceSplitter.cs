@@ -9,8 +9,8 @@ namespace EvtaTec.Transcription.Audio
         public int StartSample { get; internal set; }
         public int EndSample { get; internal set; }
 
-        public double StartSeconds { get { return StartSample / 16000.0; } }
-        public double EndSeconds { get { return EndSample / 16000.0; } }
+        public double StartSeconds { get { return StartSample / (double)SplitAudio.SampleRate; } }
+        public double EndSeconds { get { return EndSample / (double)SplitAudio.SampleRate; } }
         public double DurationSeconds { get { return EndSeconds - StartSeconds; } }
         public int Length { get { return EndSample - StartSample; } }
 
@@ -88,7 +88,7 @@ namespace EvtaTec.Transcription.Audio
             // Example with the defaults: a 10 s cut search is 500 windows, inside the range 1 to
             // 999 when the max piece is 1000 windows.
             int cutSearchFrom = EnergyProfile.Clamp((int)Math.Round(cutSearchFromSec / EnergyProfile.WindowSec), 1, maxPieceWindows - 1);
-            int pad = (int)Math.Round(padSec * 16000.0);
+            int pad = (int)Math.Round(padSec * SplitAudio.SampleRate);
 
             // Pass 1: regions as window intervals, silences shorter than the minimum bridged.
             var regions = new List<int[]>();

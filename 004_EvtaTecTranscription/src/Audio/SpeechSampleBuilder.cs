@@ -44,11 +44,11 @@ namespace EvtaTec.Transcription.Audio
                 collected += piece.Length;
 
             // Less than two seconds of speech gives no sample at all.
-            if (collected < MinSpeechSeconds * 16000)
+            if (collected < MinSpeechSeconds * SplitAudio.SampleRate)
                 return null;
 
             // Pieces are taken in order until full, so the last one may be cut short.
-            int cap = (int)Math.Min(MaxSeconds * 16000, collected);
+            int cap = (int)Math.Min(MaxSeconds * SplitAudio.SampleRate, collected);
             var built = new float[cap];
             int written = 0;
 

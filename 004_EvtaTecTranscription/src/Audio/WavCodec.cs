@@ -193,7 +193,7 @@ int dataBytes = samples.Length * 2;
 var ms = new MemoryStream(44 + dataBytes);
 using (var bw = new BinaryWriter(ms, System.Text.Encoding.ASCII, leaveOpen: true))
 {
-int byteRate = 16000 * 2;
+int byteRate = SplitAudio.SampleRate * 2;
 short blockAlign = 2;
 bw.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
 // RIFF size excludes the 8-byte RIFF header: 36 header bytes plus the sample data.
@@ -203,7 +203,7 @@ bw.Write(System.Text.Encoding.ASCII.GetBytes("fmt "));
 bw.Write(16); // fmt chunk size
 bw.Write((short)1); // audioFormat = PCM
 bw.Write((short)1); // channels
-bw.Write(16000); // sampleRate
+bw.Write(SplitAudio.SampleRate);
 bw.Write(byteRate);
 bw.Write(blockAlign);
 bw.Write((short)16); // bitsPerSample
