@@ -14,7 +14,7 @@ Task<TranscriptResult> TranscribeAsync(
 string audioPath,
 string meLabel,
 string contactLabel,
-IProgress<int>? progress = null,
+IProgress<int> progress = null,
 CancellationToken cancellationToken = default,
 int? maxAudioSeconds = null);
 }

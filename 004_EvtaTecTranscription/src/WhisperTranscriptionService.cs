@@ -67,7 +67,7 @@ namespace EvtaTec.Transcription
                   $"{audio.Channels[0].Length / (double)AudioChannelSplitter.TargetSampleRate:0} s.");
 
             // Only stereo audio has a known speaker per channel; mono gets a single null speaker.
-            var speakers = audio.IsStereo ? new[] { meLabel ?? "Me", contactLabel ?? "Contact" } : new[] { (string)null };
+            var speakers = audio.IsStereo ? new[] { meLabel ?? ContactLabels.DefaultOwnLabel, contactLabel ?? ContactLabels.DefaultContactLabel } : new[] { (string)null };
 
             // Each side gets its own language, unless the legacy behaviour is chosen in the settings.
             ChannelLanguage[] languages;
@@ -92,7 +92,7 @@ namespace EvtaTec.Transcription
 
             var segments = new List<TranscriptSegment>();
             // The contact's own name, when one is known, can be given to the model as a prompt.
-            var promptName = contactLabel != null && contactLabel != "Contact" ? contactLabel : null;
+            var promptName = contactLabel != null && contactLabel != ContactLabels.DefaultContactLabel ? contactLabel : null;
 
             if (audio.IsStereo)
             {

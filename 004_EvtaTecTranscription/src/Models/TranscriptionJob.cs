@@ -7,8 +7,8 @@ namespace EvtaTec.Transcription.Models
         /// <summary>
         /// Default labels used when the caller sets none.
         /// </summary>
-        public string MeLabel { get; set; } = "Me";
-        public string ContactLabel { get; set; } = "Contact";
+        public string MeLabel { get; set; } = ContactLabels.DefaultOwnLabel;
+        public string ContactLabel { get; set; } = ContactLabels.DefaultContactLabel;
         public object UserState { get; set; }
     }
 }

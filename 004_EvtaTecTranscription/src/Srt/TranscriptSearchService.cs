@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using EvtaTec.Transcription.Srt;
 
 namespace EvtaTec.Transcription.Srt
 {
