@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -356,7 +355,7 @@ namespace EvtaTec.Transcription
                 // in it so the transcriber's timings can be put back onto the call afterwards.
                 var total = chunk.Sum(r => r.Length) + gapSamples * (chunk.Count - 1);
                 var buffer = new float[total];
-                var map = new List<(double BufStart, double BufEnd, double ChunkStart)>();
+                var map = new List<(double BufStart, double BufEnd, double RecordingStart)>();
 
                 int offset = 0;
                 foreach (var run in chunk)
@@ -428,7 +427,7 @@ namespace EvtaTec.Transcription
         /// segment's own timing is used.
         /// </summary>
         private static List<TranscriptSegment> SplitSegmentByRun(SegmentData segment,
-            List<(double BufStart, double BufEnd, double ChunkStart)> map, double chunkSeconds, string fallbackText) =>
+            List<(double BufStart, double BufEnd, double RecordingStart)> map, double chunkSeconds, string fallbackText) =>
             SplitLines(segment.Tokens?
                     .Where(t => !string.IsNullOrEmpty(t.Text) && !t.Text.StartsWith("[_", StringComparison.Ordinal) && !t.Text.StartsWith("<|", StringComparison.Ordinal))
                     .Select(t => (t.Text, Start: t.Start / 100.0, End: t.End / 100.0))
@@ -440,7 +439,7 @@ namespace EvtaTec.Transcription
         /// <see cref="LineGapSeconds"/> apart, keeping closing punctuation with the line it ends.
         /// </summary>
         internal static List<TranscriptSegment> SplitLines(IReadOnlyList<(string Text, double Start, double End)> tokens,
-            List<(double BufStart, double BufEnd, double ChunkStart)> map, double chunkSeconds,
+            List<(double BufStart, double BufEnd, double RecordingStart)> map, double chunkSeconds,
             double segmentStart, double segmentEnd, string fallbackText)
         {
             var pieces = new List<TranscriptSegment>();
@@ -514,18 +513,18 @@ namespace EvtaTec.Transcription
         }
 
         /// <summary>The silence in the recording between the end of one speech piece and the start of a later one.</summary>
-        private static double GapBetween(List<(double BufStart, double BufEnd, double ChunkStart)> map, int from, int to)
+        private static double GapBetween(List<(double BufStart, double BufEnd, double RecordingStart)> map, int from, int to)
         {
             if (from < 0 || to <= from) return 0;
             var before = map[from];
             // The piece's end in the recording is its start plus its length in the buffer, since
             // pieces are copied unchanged.
-            double beforeEnd = before.ChunkStart + (before.BufEnd - before.BufStart);
-            return Math.Max(0, map[to].ChunkStart - beforeEnd);
+            double beforeEnd = before.RecordingStart + (before.BufEnd - before.BufStart);
+            return Math.Max(0, map[to].RecordingStart - beforeEnd);
         }
 
         /// <summary>The index of the speech piece a position in the chunk buffer falls in.</summary>
-        private static int RunAt(List<(double BufStart, double BufEnd, double ChunkStart)> map, double local)
+        private static int RunAt(List<(double BufStart, double BufEnd, double RecordingStart)> map, double local)
         {
             int index = 0;
             for (int i = 0; i < map.Count; i++)
@@ -537,7 +536,7 @@ namespace EvtaTec.Transcription
         }
 
         /// <summary>Maps a position in the chunk buffer back to its position in the recording.</summary>
-        internal static double MapBack(List<(double BufStart, double BufEnd, double ChunkStart)> map, double local)
+        internal static double MapBack(List<(double BufStart, double BufEnd, double RecordingStart)> map, double local)
         {
             var current = map[0];
             foreach (var run in map)
@@ -549,7 +548,7 @@ namespace EvtaTec.Transcription
             // one before the first piece is held at its start, so mapped times never land inside
             // the inserted gaps.
             var within = Math.Min(Math.Max(0, local - current.BufStart), current.BufEnd - current.BufStart);
-            return current.ChunkStart + within;
+            return current.RecordingStart + within;
         }
 
         #endregion
