@@ -49,18 +49,18 @@ namespace EvtaTec.Transcription
             if (bar >= 0) return name + " | " + t.Substring(bar + 1).Trim();
 
             // Title with no contact name in it: put the new name in front.
-            var furniture = string.IsNullOrWhiteSpace(messengerName) ? null : messengerName.Trim() + " recording";
+            var recordingPart = string.IsNullOrWhiteSpace(messengerName) ? null : messengerName.Trim() + " recording";
             // The title has no contact in it. Keep the existing " recording" part, else build one
             // from the messenger name, else keep the title itself.
             if (FromTitle(t, messengerName) == DefaultContactLabel)
             {
-                var rest = t.EndsWith(" recording", System.StringComparison.OrdinalIgnoreCase) ? t : furniture ?? (t.Length > 0 ? t : null);
+                var rest = t.EndsWith(" recording", System.StringComparison.OrdinalIgnoreCase) ? t : recordingPart ?? (t.Length > 0 ? t : null);
                 return rest != null ? name + " | " + rest : name;
             }
 
             // The whole title was a contact name without a pipe, so it is replaced. The messenger
             // part is added only when a messenger name is given.
-            return furniture != null ? name + " | " + furniture : name;
+            return recordingPart != null ? name + " | " + recordingPart : name;
         }
     }
 }

@@ -91,10 +91,10 @@ namespace EvtaTec.Transcription
             {
                 // A single chunk keeps the original text rather than rejoined tokens, so the
                 // model's own spacing survives.
-                var ct = chunks.Count == 1 ? text : JoinTokens(tokens, chunk[0], chunk[1]);
+                var chunkText = chunks.Count == 1 ? text : JoinTokens(tokens, chunk[0], chunk[1]);
                 // A chunk made only of control tokens joins to empty and is skipped.
-                if (ct.Length == 0) continue;
-                lines.Add(Line(pieceStartSec + timestamps[chunk[0]], pieceStartSec + ends[chunk[1] - 1], ct));
+                if (chunkText.Length == 0) continue;
+                lines.Add(Line(pieceStartSec + timestamps[chunk[0]], pieceStartSec + ends[chunk[1] - 1], chunkText));
             }
             return lines;
         }

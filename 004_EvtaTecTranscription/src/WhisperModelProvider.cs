@@ -349,10 +349,10 @@ namespace EvtaTec.Transcription
             {
                 return false;
             }
-            long now = new FileInfo(zipPath).Length;
+            long length = new FileInfo(zipPath).Length;
             // Example: the Parakeet archive counts only at exactly 478123854 bytes; without a
             // recorded size, anything over 1 MiB (1048576 bytes) counts.
-            return model.DownloadBytes > 0 ? now == model.DownloadBytes : now > 1048576;
+            return model.DownloadBytes > 0 ? length == model.DownloadBytes : length > 1048576;
         }
 
         /// <summary>
