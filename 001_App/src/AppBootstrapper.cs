@@ -85,7 +85,7 @@ public sealed class AppBootstrapper : IDisposable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static void RegisterWindows(ContainerBuilder builder, System.Collections.Generic.List<Type> locatorTypes)
     {
-        builder.RegisterType<MainWindow2>().SingleInstance();
+        builder.RegisterType<MainWindow>().SingleInstance();
         builder.RegisterType<LicenseWindow>();
         builder.RegisterType<SettingsWindow>();
         builder.RegisterType<BugReportWindow>();
@@ -129,7 +129,7 @@ public sealed class AppBootstrapper : IDisposable
     /// <summary>Shows the main window as the application's main window.</summary>
     public void ShowMainWindow(Action<double> progress)
     {
-        var window = container.Resolve<MainWindow2>();
+        var window = container.Resolve<MainWindow>();
         // The splash was the first window, so WPF took it for the main window.
         Application.Current.MainWindow = window;
         window.Show();
@@ -151,7 +151,7 @@ public sealed class AppBootstrapper : IDisposable
         WindowService.OpenLink.Register(ProcessLauncher.OpenUrl);
         WindowService.OpenRecording.Register(path =>
         {
-            var main = Application.Current.MainWindow as MainWindow2;
+            var main = Application.Current.MainWindow as MainWindow;
             var player = main?.PlayerView?.ViewModel;
             if (player == null) return;
             main.ActivateOrRestore();
@@ -161,7 +161,7 @@ public sealed class AppBootstrapper : IDisposable
         });
         WindowService.DeleteRecording.Register(path =>
         {
-            var player = (Application.Current.MainWindow as MainWindow2)?.PlayerView?.ViewModel;
+            var player = (Application.Current.MainWindow as MainWindow)?.PlayerView?.ViewModel;
             var row = player?.Recordings.FirstOrDefault(r => string.Equals(r.Path, path, StringComparison.OrdinalIgnoreCase));
             if (row != null) player.DeleteCommand.Execute(row);
         });

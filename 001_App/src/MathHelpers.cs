@@ -1,6 +1,6 @@
 using System;
 
-/// <summary>The main window's width fit (MainWindow2.FitToContent).</summary>
+/// <summary>The main window's width fit (MainWindow.FitToContent).</summary>
 internal static class MathHelpers
 {
     /// <summary>

@@ -310,7 +310,7 @@ namespace App.Views
 
         private EvtaTec.RecorderPlayer.ViewModels.MainViewModel GetMainViewModel()
         {
-            return (Current?.MainWindow as MainWindow2)?.PlayerView?.ViewModel;
+            return (Current?.MainWindow as MainWindow)?.PlayerView?.ViewModel;
         }
 
         private bool HasAnyRecordings()
@@ -633,7 +633,7 @@ namespace App.Views
 
         private void OnTrayIconClick(object sender, EventArgs e)
         {
-            (MainWindow as MainWindow2)?.ActivateOrRestore();
+            (MainWindow as MainWindow)?.ActivateOrRestore();
         }
 
         private bool EnsureSingleInstance()
@@ -708,7 +708,7 @@ namespace App.Views
                 // instead of running on the listener thread.
                 Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    (System.Windows.Application.Current.MainWindow as MainWindow2)?.ActivateOrRestore();
+                    (System.Windows.Application.Current.MainWindow as MainWindow)?.ActivateOrRestore();
                 }));
             }
         }

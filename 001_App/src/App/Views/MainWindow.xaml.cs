@@ -20,7 +20,7 @@ using Splat;
 namespace App.Views
 {
     // Main program window
-    public sealed partial class MainWindow2 : MahApps.Metro.Controls.MetroWindow, IViewFor<MainViewModel>
+    public sealed partial class MainWindow : MahApps.Metro.Controls.MetroWindow, IViewFor<MainViewModel>
     {
         private const uint MonitorDefaultToNearest = 2u;
         private const double DesignWidth = 960d;
@@ -43,7 +43,7 @@ namespace App.Views
 
         // Using a DependencyProperty as the backing store for ViewModel.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty ViewModelProperty =
-            DependencyProperty.Register(nameof(ViewModel), typeof(MainViewModel), typeof(MainWindow2), new PropertyMetadata(null));
+            DependencyProperty.Register(nameof(ViewModel), typeof(MainViewModel), typeof(MainWindow), new PropertyMetadata(null));
 
         // Taskbar overlays for the recording state: red while recording, amber while paused.
         private static readonly ImageSource RecOverlayIcon = CreateStateOverlay(System.Windows.Media.Color.FromRgb(0xE5, 0x48, 0x4D));
@@ -104,7 +104,7 @@ namespace App.Views
             }
         }
 
-        public MainWindow2(MainViewModel viewModel, IHotKeySource hotKeySource, IValueObservable settingsSource)
+        public MainWindow(MainViewModel viewModel, IHotKeySource hotKeySource, IValueObservable settingsSource)
         {
             _settingsSource = settingsSource;
 
@@ -154,7 +154,7 @@ namespace App.Views
             InitializeComponent();
             
             DependencyPropertyDescriptor
-                .FromProperty(TitleProperty, typeof(MainWindow2))
+                .FromProperty(TitleProperty, typeof(MainWindow))
                 .AddValueChanged(this, (sender, args) => ShowTitle());
             ShowTitle();
 
