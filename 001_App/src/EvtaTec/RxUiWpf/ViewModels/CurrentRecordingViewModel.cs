@@ -10,7 +10,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
     {
         #region Fields
 
-        private int _bitRateKb = 64000;
+        private int _bitsPerSecond = 64000;
         private bool _isOnCall;
         private string _callStatus;
         private string _recStatus;
@@ -46,9 +46,9 @@ namespace EvtaTec.RxUiWpf.ViewModels
             _stopCommand = ReactiveCommand.Create(() => { recorder.Stop(); });
             _muteCommand = ReactiveCommand.Create(recorder.ToggleMicMute);
 
-            // Settings hold the rate in kilobits; stored here in bits per second so GetFileSize
+            // Settings hold the rate in kilobits; stored here in bits per second so GetRecordingTime
             // can divide bits by it directly, e.g. 64 becomes 64000.
-            _bitRateKb = recorderSettingsService.GetSettings().BitRateKb * 1000;
+            _bitsPerSecond = recorderSettingsService.GetSettings().BitRateKb * 1000;
 
             // recorderSettingsService is an observable that emits AppSettings
             // when those settings are changed. When those settings are changed,
@@ -183,17 +183,17 @@ namespace EvtaTec.RxUiWpf.ViewModels
         public ReactiveCommand<Unit, Unit> MuteCommand => _muteCommand;
 
         /// <summary>
-        /// Get the file size of the current recording
+        /// Get the recording time that the current file size stands for at the bit rate
         /// </summary>
-        private string GetFileSize(long fileSize, int bps)
+        private string GetRecordingTime(long fileSize, int bps)
         {
             //compute record time
             TimeSpan t = TimeSpan.FromSeconds( fileSize * 8 / bps);
-            return this.GetFileLength(t);
+            return this.FormatDuration(t);
         }
 
         // hours minutes seconds
-        private string GetFileLength(TimeSpan t)
+        private string FormatDuration(TimeSpan t)
         {
             var sb = @"{0}{1}{2}";
             // Hours and minutes are tested on Duration() but printed from the signed components,
@@ -241,7 +241,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             this.IsOnCall = true;
             this.CallStatus = _selection.Selected.Value.name;
             this.RecStatus = track.IsMuted ? "Paused" : "Recording";
-            this.RecTime = GetFileSize(track.Offset, _bitRateKb);
+            this.RecTime = GetRecordingTime(track.Offset, _bitsPerSecond);
             this.RecSize = string.Format("{0:0.0} MB", track.Offset / (1024.0 * 1024.0));
             this.StartVisible = false;
             this.PauseVisible = true;
