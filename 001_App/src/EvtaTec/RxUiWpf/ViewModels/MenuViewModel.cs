@@ -27,7 +27,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             // The label is recomputed from toRecord on each settings value.
             recorderSettingsService.Subscribe(recorderSettings =>
             {
-                RecorderOn = SetOnOff(recorderSettings.toRecord);
+                RecorderOn = OnOffLabel(recorderSettings.toRecord);
             });
             _recorderSwitch = ReactiveCommand.Create(() =>
             {
@@ -42,7 +42,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         /// The label names the action the switch would take. true gives "Recorder OFF" and false
         /// gives "Recorder ON".
         /// </summary>
-        string SetOnOff(bool state)
+        string OnOffLabel(bool state)
         {
             return state ? "Recorder OFF" : "Recorder ON";
         }

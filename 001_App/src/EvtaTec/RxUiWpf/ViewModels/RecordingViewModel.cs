@@ -24,9 +24,9 @@ namespace EvtaTec.RxUiWpf.ViewModels
         public DateTime DateTimeOfCall => _recording.DateTimeOfCall;
         public string DateStr => _recording.DateStr;
         /// <summary>
-        /// Length as readable text, built by MyToString.
+        /// Length as readable text, built by FormatLength.
         /// </summary>
-        public string LengthStr => MyToString(_recording.Length);
+        public string LengthStr => FormatLength(_recording.Length);
         
         [Reactive]
         public partial string Comment { get; set; }
@@ -144,7 +144,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         /// gives "1 hr2 mins5 secs" and 90 seconds gives "1 min30 secs". A single unit drops the
         /// "s".
         /// </summary>
-        private string MyToString(TimeSpan ltime)
+        private string FormatLength(TimeSpan ltime)
         {
             string tformat = "{0}{1}{2}";
             string hr = ltime.Duration().Hours == 0 ? string.Empty :
