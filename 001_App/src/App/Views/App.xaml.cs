@@ -85,7 +85,7 @@ namespace App.Views
 
         private void RetryModelDownload()
         {
-            StartModelDownload(monthly_update: true);
+            StartModelDownload(isRetry: true);
         }
 
         private void CheckForUpdates()
@@ -111,7 +111,7 @@ namespace App.Views
             });
         }
 
-        private void StartModelDownload(bool monthly_update)
+        private void StartModelDownload(bool isRetry)
         {
             try
             {
@@ -121,7 +121,7 @@ namespace App.Views
 
                 // Only the startup path is gated. A retry from the error card skips both the
                 // "already downloaded" check and the attempt cap.
-                if (!monthly_update)
+                if (!isRetry)
                 {
                     if (WhisperModels.AnyModelDownloaded(model_directory))
                     {
@@ -131,8 +131,8 @@ namespace App.Views
                     // Automatic downloads are capped at five attempts across launches. The counter
                     // is saved before the download starts, so a launch that crashes mid-download
                     // still counts.
-                    const int retry = 5;
-                    if (transcription_settings.AutoDownloadAttempts >= retry)
+                    const int maxAttempts = 5;
+                    if (transcription_settings.AutoDownloadAttempts >= maxAttempts)
                     {
                         return;
                     }
@@ -141,18 +141,18 @@ namespace App.Views
                     transcription_settings.Save();
                 }
 
-                var msg = bootstrapper.GetCoreService();
+                var notificationCenter = bootstrapper.GetCoreService();
 
-                var message = CreateProgressNotification(StringTable.ape(-666980660));
-                msg.Cache(message);
+                var progressCard = CreateProgressNotification(StringTable.ape(-666980660));
+                notificationCenter.Cache(progressCard);
 
-                var id = message.Id;
+                var id = progressCard.Id;
 
                 // The handler is added for this one download and removed in the finally, so
                 // repeated retries never leave several handlers updating old cards.
                 EventHandler<ModelDownloadEventArgs> onProgress = (_, ea) =>
                 {
-                    if (ea.Origin == DownloadOrigin.AutoStartup) UpdateProgressNotification(message, ea);
+                    if (ea.Origin == DownloadOrigin.AutoStartup) UpdateProgressNotification(progressCard, ea);
                 };
 
                 WhisperModelProvider.DownloadProgress += onProgress;
@@ -168,8 +168,8 @@ namespace App.Views
 
                         // The progress card's id is passed before the completed card is posted.
                         // The failure path below does the same with the error card.
-                        msg.Cache(id);
-                        msg.Cache(CreateCompletedNotification(StringTable.ape(-666980660)));
+                        notificationCenter.Cache(id);
+                        notificationCenter.Cache(CreateCompletedNotification(StringTable.ape(-666980660)));
 
                         // This runs on a pool thread. ShowSetupRecommendation moves itself onto
                         // the UI thread.
@@ -179,10 +179,10 @@ namespace App.Views
                     {
                         DiagnosticLog2.LogWarning("App.Model: Startup download failed. {message}", ex.Message);
 
-                        msg.Cache(id);
+                        notificationCenter.Cache(id);
                         // The error card's action calls StartModelDownload again with
-                        // monthly_update set to true.
-                        msg.Cache(CreateErrorNotification(ex, RetryModelDownload));
+                        // isRetry set to true.
+                        notificationCenter.Cache(CreateErrorNotification(ex, RetryModelDownload));
                     }
                     finally
                     {
@@ -277,7 +277,7 @@ namespace App.Views
                 // startup download to finish.
                 if (!WhisperModels.AnyModelDownloaded(options.ModelDirectory)) return;
 
-                var msg = bootstrapper.GetCoreService();
+                var notificationCenter = bootstrapper.GetCoreService();
 
                 var card = new NotificationViewModel2()
                 {
@@ -287,10 +287,10 @@ namespace App.Views
                            "録音後すぐに文字起こしが始まり、第三者に通知音を出さずに録音する機能や、文字起こし活用の方法を1枚に案内しています。",
                     ActionText = "案内を見る",
                     ActionIsPrimary = true,
-                    OnAction = () => OpenSetupFromCard(msg),
+                    OnAction = () => OpenSetupFromCard(notificationCenter),
                     OnHide = OnSetupCardHidden,
                 };
-                msg.Cache(card);
+                notificationCenter.Cache(card);
                 setupCardId = card.Id;
             }
             catch (Exception ex)
@@ -344,10 +344,10 @@ namespace App.Views
         {
             try
             {
-                var msg = bootstrapper.GetCoreService();
+                var notificationCenter = bootstrapper.GetCoreService();
                 TranscriptionSetupWindow.SetupChanged += (sender, e) =>
                 {
-                    HideSetupCard(msg);
+                    HideSetupCard(notificationCenter);
                 };
             }
             catch (Exception ex)
