@@ -140,8 +140,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	public float GetRenderVolume()
 	{
-		float? num = renderRecorder?.GetCurrentBuffer()?.TakePeak();
-		return num.GetValueOrDefault();
+		float? peak = renderRecorder?.GetCurrentBuffer()?.TakePeak();
+		return peak.GetValueOrDefault();
 	}
 
 	public bool IsPaused
@@ -181,11 +181,11 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private void ApplyMute()
 	{
-		bool flag = IsMuted();
-		captureRecorder?.SetMuted(flag);
+		bool muted = IsMuted();
+		captureRecorder?.SetMuted(muted);
 		if (captureBuffer != null)
 		{
-			captureBuffer.muted = flag;
+			captureBuffer.muted = muted;
 		}
 	}
 
@@ -321,22 +321,22 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	private static MMDevice ResolveDevice(DataFlow flow, string label, DeviceTarget target, TimeSpan waited)
 	{
-		MMDevice mMDevice = AudioDeviceLocator.TryFindActiveDevice(flow, target.deviceName, target.deviceId);
-		if (mMDevice != null)
+		MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, target.deviceName, target.deviceId);
+		if (device != null)
 		{
-			target.deviceId = mMDevice.ID;
-			return mMDevice;
+			target.deviceId = device.ID;
+			return device;
 		}
 		if (waited < DeviceWaitTimeout)
 		{
 			return null;
 		}
-		mMDevice = AudioDeviceLocator.GetDefaultDevice(flow, Role.Communications) ?? AudioDeviceLocator.GetDefaultDevice(flow, Role.Multimedia);
-		if (mMDevice != null)
+		device = AudioDeviceLocator.GetDefaultDevice(flow, Role.Communications) ?? AudioDeviceLocator.GetDefaultDevice(flow, Role.Multimedia);
+		if (device != null)
 		{
-			DiagnosticLog2.LogFormat(StringLookup.ape(-666972330), label, target.deviceName, mMDevice.FriendlyName);
+			DiagnosticLog2.LogFormat(StringLookup.ape(-666972330), label, target.deviceName, device.FriendlyName);
 		}
-		return mMDevice;
+		return device;
 	}
 
 	private static MMDevice FindListedDevice(DataFlow flow, IStringListSource names, string currentId)
@@ -345,10 +345,10 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		selection.targetId = currentId;
 		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.cge))
 		{
-			MMDevice mMDevice = AudioDeviceLocator.TryFindActiveDevice(flow, null, item);
-			if (mMDevice != null)
+			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, item);
+			if (device != null)
 			{
-				return mMDevice;
+				return device;
 			}
 		}
 		return null;
@@ -361,8 +361,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		try
 		{
-			MMDevice mMDevice = AudioDeviceLocator.FindDevice(flow, name, id);
-			return (mMDevice != null) ? AudioDeviceLocator.FindRoleByDeviceId(flow, mMDevice.ID) : null;
+			MMDevice device = AudioDeviceLocator.FindDevice(flow, name, id);
+			return (device != null) ? AudioDeviceLocator.FindRoleByDeviceId(flow, device.ID) : null;
 		}
 		catch (Exception ex)
 		{
@@ -427,15 +427,15 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		if (source != null && target != null)
 		{
-			string text = source.GetSourceName();
-			if (text != null)
+			string currentId = source.GetSourceName();
+			if (currentId != null)
 			{
-				string text2 = null;
-				if (!string.Equals(text, target.deviceId, StringComparison.OrdinalIgnoreCase))
+				string newId = null;
+				if (!string.Equals(currentId, target.deviceId, StringComparison.OrdinalIgnoreCase))
 				{
-					text2 = AudioDeviceLocator.TryFindActiveDevice(flow, target.deviceName, target.deviceId)?.ID;
+					newId = AudioDeviceLocator.TryFindActiveDevice(flow, target.deviceName, target.deviceId)?.ID;
 				}
-				source.OnTitleChanged(text2, (text2 == null) ? null : (StringLookup.ape(-666972639) + target.deviceName + StringLookup.ape(-666972658)));
+				source.OnTitleChanged(newId, (newId == null) ? null : (StringLookup.ape(-666972639) + target.deviceName + StringLookup.ape(-666972658)));
 			}
 		}
 	}
@@ -456,8 +456,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				readOnlyList = readOnlyList.Where(lookup.cgi).ToList();
 			}
-			string text = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
-			source.OnTitleChanged(text, (text == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(text)));
+			string nextId = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
+			source.OnTitleChanged(nextId, (nextId == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(nextId)));
 			TrackDefaultDevice(source, lookup.flow, role, tracker);
 		}
 	}
@@ -471,15 +471,15 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	private static void TrackDefaultDevice(ReconnectingRecorder source, DataFlow flow, Role? role, DeviceChangeTracker tracker)
 	{
 		// A null role, for example when FindRole failed, falls back to the enum's zero value.
-		MMDevice mMDevice = AudioDeviceLocator.GetDefaultDevice(flow, role.GetValueOrDefault());
-		if (mMDevice == null)
+		MMDevice device = AudioDeviceLocator.GetDefaultDevice(flow, role.GetValueOrDefault());
+		if (device == null)
 		{
 			return;
 		}
-		if (!string.Equals(mMDevice.ID, tracker.lastDeviceId, StringComparison.OrdinalIgnoreCase))
+		if (!string.Equals(device.ID, tracker.lastDeviceId, StringComparison.OrdinalIgnoreCase))
 		{
 			tracker.stableCount = ((tracker.lastDeviceId == null) ? (-1) : 0);
-			tracker.lastDeviceId = mMDevice.ID;
+			tracker.lastDeviceId = device.ID;
 			return;
 		}
 		// The count stops mattering after 5, so the message is written only once for each stable
@@ -488,10 +488,10 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			return;
 		}
-		string text = source.GetSourceName();
-		if (text != null && !string.Equals(mMDevice.ID, text, StringComparison.OrdinalIgnoreCase))
+		string recordedId = source.GetSourceName();
+		if (recordedId != null && !string.Equals(device.ID, recordedId, StringComparison.OrdinalIgnoreCase))
 		{
-			DiagnosticLog2.LogFormat(StringLookup.ape(-666972582), (flow == DataFlow.Capture) ? StringLookup.ape(-666964578) : StringLookup.ape(-666964576), mMDevice.FriendlyName, GetDeviceName(text));
+			DiagnosticLog2.LogFormat(StringLookup.ape(-666972582), (flow == DataFlow.Capture) ? StringLookup.ape(-666964578) : StringLookup.ape(-666964576), device.FriendlyName, GetDeviceName(recordedId));
 		}
 	}
 
@@ -535,13 +535,13 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		IObserver<CaptureState> observer = Observer.Create<CaptureState>(OnCaptureStateChanged);
 		if (captureDeviceId == null)
 		{
-			MMDevice mMDevice = AudioDeviceLocator.FindDevice(DataFlow.Capture, captureDeviceName, captureDeviceId);
-			captureDeviceId = mMDevice.ID;
+			MMDevice device = AudioDeviceLocator.FindDevice(DataFlow.Capture, captureDeviceName, captureDeviceId);
+			captureDeviceId = device.ID;
 		}
 		if (renderDeviceId == null)
 		{
-			MMDevice mMDevice = AudioDeviceLocator.FindDevice(DataFlow.Render, renderDeviceName, renderDeviceId);
-			renderDeviceId = mMDevice.ID;
+			MMDevice device = AudioDeviceLocator.FindDevice(DataFlow.Render, renderDeviceName, renderDeviceId);
+			renderDeviceId = device.ID;
 		}
 		combinedCapture = new AudioCapture2(captureDeviceName, renderDeviceName, captureDeviceId, renderDeviceId, settings);
 		combinedCapture.GetStateChanges().ObserveOn(Scheduler.CurrentThread).Subscribe(observer);
@@ -555,12 +555,12 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		captureBuffer = buffer;
 		captureRecorder = null;
 		renderRecorder = CreateRecorder(DataFlow.Render, false);
-		bool num = renderRecorder.TryConnect(false);
-		if (buffer == null || !num)
+		bool renderConnected = renderRecorder.TryConnect(false);
+		if (buffer == null || !renderConnected)
 		{
 			report.IsCleared = false;
 			report.IsRevoked = (buffer == null);
-			report.IsBlocked = !num;
+			report.IsBlocked = !renderConnected;
 			report.message = DescribeDeviceFailure(report);
 		}
 		else
@@ -592,13 +592,13 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		renderRecorder = CreateRecorder(DataFlow.Render, reuseExisting);
 		// Both recorders are always tried, so the report can flag capture (IsRevoked) and render
 		// (IsBlocked) failures together.
-		bool num = captureRecorder.TryConnect(reuseExisting);
-		bool num2 = renderRecorder.TryConnect(reuseExisting);
-		if (!num || !num2)
+		bool captureConnected = captureRecorder.TryConnect(reuseExisting);
+		bool renderConnected = renderRecorder.TryConnect(reuseExisting);
+		if (!captureConnected || !renderConnected)
 		{
 			report.IsCleared = false;
-			report.IsRevoked = !num;
-			report.IsBlocked = !num2;
+			report.IsRevoked = !captureConnected;
+			report.IsBlocked = !renderConnected;
 			report.message = DescribeDeviceFailure(report);
 		}
 		else
@@ -945,17 +945,17 @@ internal static class WindowStyleNative
 	/// </summary>
 	public static void MakeToolWindow(IntPtr hWnd)
 	{
-		int num = GetWindowLong(hWnd, -20);
-		num &= -262145;
-		num |= 128;
-		SetWindowLong(hWnd, -20, num);
+		int style = GetWindowLong(hWnd, -20);
+		style &= -262145;
+		style |= 128;
+		SetWindowLong(hWnd, -20, style);
 	}
 
 	public static void MakeAppWindow(IntPtr hWnd)
 	{
-		int num = GetWindowLong(hWnd, -20);
-		num &= -129;
-		num |= 262144;
-		SetWindowLong(hWnd, -20, num);
+		int style = GetWindowLong(hWnd, -20);
+		style &= -129;
+		style |= 262144;
+		SetWindowLong(hWnd, -20, style);
 	}
 }
