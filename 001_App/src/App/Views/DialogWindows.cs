@@ -107,7 +107,6 @@ namespace App.Views
 			if (e.Key == Key.Return)
 			{
 				SetPassword(passwordBox.Password);
-				SetPassword(passwordBox.Password);
 				base.DialogResult = true;
 				Close();
 			}

@@ -27,7 +27,6 @@ namespace EvtaTec.RxUiWpf.ViewModels
             notificationManager.Cache().Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform(n => new NotificationViewModel(notificationManager, n))
-                .Do(_ => {})
                 .Sort(_sorter)
                 .Bind(out _notifications)
                 .Subscribe(_ => Visible = _notifications.Count > 0);

@@ -1,5 +1,4 @@
 using System;
-using MahApps.Metro.Controls.Dialogs;
 using ReactiveUI;
 using System.Collections.ObjectModel;
 using System.Reactive;
