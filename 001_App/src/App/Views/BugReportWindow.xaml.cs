@@ -4,7 +4,7 @@ using System.Reactive.Disposables;
 namespace App.Views;
 
 /// <summary>
-/// Interaction logic for BugReportDialog.xaml.
+/// Interaction logic for BugReportWindow.xaml.
 /// </summary>
 public sealed partial class BugReportWindow : MahApps.Metro.Controls.MetroWindow, ReactiveUI.IViewFor<EvtaTec.RxUiWpf.ViewModels.BugReportViewModel>
 {

@@ -5,7 +5,7 @@ using ReactiveUI;
 namespace App.Views
 {
     /// <summary>
-    ///     Interaction logic for AboutDialog.xaml
+    ///     Interaction logic for AboutView.xaml
     /// </summary>
     public sealed partial class AboutView : ReactiveUserControl<ActivationViewModel>
     {

@@ -8,7 +8,7 @@ using System.Windows.Threading;
 namespace App.Views
 {
     /// <summary>
-    ///     Interaction logic for ProgressWindow.xaml
+    ///     Interaction logic for SplashWindow.xaml
     /// </summary>
     public sealed partial class SplashWindow : Window
     {
