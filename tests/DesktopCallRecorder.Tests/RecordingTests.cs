@@ -222,7 +222,7 @@ namespace DesktopCallRecorder.Tests
             {
                 menu.ToggleOnOffRecorder.Execute().Subscribe();
 
-                Assert.Equal("Recorder ON", menu.RecorderOn);
+                Assert.Equal("Recorder ON", menu.RecorderSwitchLabel);
                 Assert.Contains("the recorder is off", recorder.Start());
                 Assert.Equal((0, false), (started, recorder.IsRecording));
             }

@@ -18,7 +18,7 @@ namespace App.Views
                 this.BindCommand(ViewModel, vm => vm.OpenBugReportWindow, v => v.BugReportButton).DisposeWith(disposables);
                 this.BindCommand(ViewModel, vm => vm.ToggleOnOffRecorder, v => v.RecorderOnOffButton).DisposeWith(disposables);
                 // The label names the action the switch takes ("Recorder OFF" while it records).
-                this.OneWayBind(ViewModel, vm => vm.RecorderOn, v => v.RecorderOnOffButton.Content).DisposeWith(disposables);
+                this.OneWayBind(ViewModel, vm => vm.RecorderSwitchLabel, v => v.RecorderOnOffButton.Content).DisposeWith(disposables);
             });
         }
     }

@@ -27,7 +27,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             // The label is recomputed from toRecord on each settings value.
             recorderSettingsService.Subscribe(recorderSettings =>
             {
-                RecorderOn = OnOffLabel(recorderSettings.toRecord);
+                RecorderSwitchLabel = OnOffLabel(recorderSettings.toRecord);
             });
             _recorderSwitch = ReactiveCommand.Create(() =>
             {
@@ -48,7 +48,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         }
 
         [Reactive]
-        public partial string RecorderOn { get; set; }
+        public partial string RecorderSwitchLabel { get; set; }
             
         public ReactiveCommand<Unit, Unit> OpenSettingsWindow => _settingsCommand;
         public ReactiveCommand<Unit, Unit> OpenLicenseWindow => _licenseCommand;
