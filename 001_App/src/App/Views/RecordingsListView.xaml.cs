@@ -54,17 +54,17 @@ public sealed partial class RecordingsListView : ReactiveUserControl<RecordingsL
         // single call.
         _scrollDebouncer = notifyChanged
             .Throttle(TimeSpan.FromSeconds(5))
-            .Subscribe(_ => ScrollRecordingsIfCallExpanded());
+            .Subscribe(_ => StartScrollingToNewRecordings());
     }
 
-    private void ScrollRecordingsIfCallExpanded()
+    private void StartScrollingToNewRecordings()
     {
-        ((INotifyCollectionChanged)RecordingsListBox.Items).CollectionChanged += ScrollRecordingsIfCallExpanded;
+        ((INotifyCollectionChanged)RecordingsListBox.Items).CollectionChanged += ScrollToAddedRecording;
         // Ends the throttled subscription, so the handler above is attached once per control.
         _scrollDebouncer?.Dispose();
     }
 
-    private void ScrollRecordingsIfCallExpanded(object? sender, NotifyCollectionChangedEventArgs e)
+    private void ScrollToAddedRecording(object? sender, NotifyCollectionChangedEventArgs e)
     {
         if (e.Action == NotifyCollectionChangedAction.Add)
         {
