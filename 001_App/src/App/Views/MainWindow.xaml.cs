@@ -620,9 +620,9 @@ namespace App.Views
 
         private void PlayerView_ChangeFolderRequested()
         {
-            var change = (Window)Locator.Current.GetService<SettingsWindow>();
-            change.Owner = this;
-            change.Show();
+            var settingsWindow = Locator.Current.GetService<SettingsWindow>();
+            settingsWindow.Owner = this;
+            settingsWindow.Show();
         }
         
         /// <summary>

@@ -195,7 +195,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
         // hours minutes seconds
         private string FormatDuration(TimeSpan t)
         {
-            var sb = @"{0}{1}{2}";
+            var format = @"{0}{1}{2}";
             // Hours and minutes are tested on Duration() but printed from the signed components,
             // so a negative span prints negative numbers.
             var hoursString = (t.Duration().Hours <= 0) ? string.Empty : string.Format("{0} h{1} ", t.Hours, t.Hours == 1 ? string.Empty : "s");
@@ -203,7 +203,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             // Seconds are left out once the span reaches an hour, so 1:02:05 shows as "1 h 2 mins
             // ".
             var secondsString = (t.Duration().Hours > 0 || t.Duration().Seconds <= 0) ? string.Empty : string.Format("{0} sec{1}", t.Seconds, t.Seconds == 1 ? string.Empty : "s");
-            var ret = string.Format(sb, hoursString, minutesString, secondsString);
+            var ret = string.Format(format, hoursString, minutesString, secondsString);
             // None of the pieces above ends in ", ", so this trim only matters if the formats
             // change.
             if (ret.EndsWith(", ")) { ret = ret.Substring(0, ret.Length - 2); }
