@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using MahApps.Metro.IconPacks;
 using ReactiveUI;
 using EvtaTec.RxUiWpf.ViewModels;
-using DisposableMixins = System.Reactive.Disposables.DisposableMixins;
 
 namespace App.Views
 {
