@@ -59,10 +59,10 @@ internal sealed class EncoderSettings
     /// <summary>Also writes each side, as it is read, to its own WAV file beside the MP3.</summary>
     public bool Mono { get; set; }
 
-    /// <summary>Either this or NoiseShaping records the microphone through the echo canceller (AudioCapture2).</summary>
+    /// <summary>Either this or NoiseShaping records the microphone through the echo canceller (EchoCancelledCapture).</summary>
     public bool HighQualityResample { get; set; }
 
-    /// <summary>Either this or HighQualityResample records the microphone through the echo canceller (AudioCapture2).</summary>
+    /// <summary>Either this or HighQualityResample records the microphone through the echo canceller (EchoCancelledCapture).</summary>
     public bool NoiseShaping { get; set; }
 }
 

@@ -83,7 +83,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private ReconnectingRecorder renderRecorder;
 
-	private AudioCapture2 combinedCapture;
+	private EchoCancelledCapture combinedCapture;
 
 	private RecordingBuffer captureBuffer;
 
@@ -543,7 +543,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			MMDevice mMDevice = AudioDeviceLocator.FindDevice(DataFlow.Render, renderDeviceName, renderDeviceId);
 			renderDeviceId = mMDevice.ID;
 		}
-		combinedCapture = new AudioCapture2(captureDeviceName, renderDeviceName, captureDeviceId, renderDeviceId, settings);
+		combinedCapture = new EchoCancelledCapture(captureDeviceName, renderDeviceName, captureDeviceId, renderDeviceId, settings);
 		combinedCapture.GetStateChanges().ObserveOn(Scheduler.CurrentThread).Subscribe(observer);
 		RecordingBuffer buffer = combinedCapture.Start();
 		if (buffer != null)

@@ -12,7 +12,7 @@ using NAudio.Wave;
 /// the cleaned microphone, 16 kHz 16-bit mono, into a RecordingBuffer. Windows only. A device lost
 /// while capturing is reported as state 4, outside NAudio's CaptureState values.
 /// </summary>
-internal sealed class AudioCapture2 : IDisposable
+internal sealed class EchoCancelledCapture : IDisposable
 {
     private const CaptureState DeviceLost = (CaptureState)4;
 
@@ -39,7 +39,7 @@ internal sealed class AudioCapture2 : IDisposable
     private volatile bool paused;
 
     /// <param name="settings">Not read: the DSP gives its own format, which the writer resamples.</param>
-    public AudioCapture2(string captureName, string renderName, string captureId, string renderId, EncoderSettings settings)
+    public EchoCancelledCapture(string captureName, string renderName, string captureId, string renderId, EncoderSettings settings)
     {
         this.captureName = captureName;
         this.renderName = renderName;
