@@ -4,9 +4,9 @@ using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Dmo;
 
-// What EchoCancelerDevice (ig.cs) calls that NAudio 2.2.1 keeps internal or lacks: the COM
-// interfaces of the Voice Capture DSP, the DSP itself, its property keys and the PropVariant
-// setters. Windows only.
+// What EchoCancelerDevice (SessionTrackerAndHelpers.cs) calls that NAudio 2.2.1 keeps internal
+// or lacks: the COM interfaces of the Voice Capture DSP, the DSP itself, its property keys and the
+// PropVariant setters. Windows only.
 
 /// <summary>The DMO interface (mediaobj.h), as far as the echo canceller uses it.</summary>
 [ComImport]

@@ -1,7 +1,7 @@
 // Stand-in for the AudioStreamer LAME wrapper, which is not served: the PCM format header that
 // BE_CONFIG's constructor takes (001 Mp3Recorder.cs:515). It has the WAVEFORMATEX layout, and is a
-// class so that a P/Invoke taking it by value (such as winmm's waveOutOpen, 001 ig.cs:369) passes a
-// pointer to it.
+// class so that a P/Invoke taking it by value (such as winmm's waveOutOpen, WaveOutNative in 001
+// SessionTrackerAndHelpers.cs) passes a pointer to it.
 using System;
 using System.Runtime.InteropServices;
 
