@@ -9,13 +9,13 @@ internal sealed partial class RecordingLibrary : INotifier {
     private bool showDeleted;
     private readonly DynamicData.SourceCache<RecordingItem, string> cache;
     private event System.EventHandler scanCompleted;
-    public RecordingLibrary(IValueObservable a, Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> b) {
-        this.pathSource = a;
+    public RecordingLibrary(IValueObservable settings, Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> options) {
+        this.pathSource = settings;
         this.folder = string.Empty;
         // The key selector is built once and kept in a static field, so every library instance
         // keys its cache the same way.
-        this.cache = new DynamicData.SourceCache<RecordingItem, string>(RecordingLibrary.Selectors.keySelector ?? (RecordingLibrary.Selectors.keySelector = new System.Func<RecordingItem, string>(RecordingLibrary.Selectors.instance.bkh)));
-        this.options = b;
+        this.cache = new DynamicData.SourceCache<RecordingItem, string>(RecordingLibrary.Selectors.keySelector ?? (RecordingLibrary.Selectors.keySelector = new System.Func<RecordingItem, string>(RecordingLibrary.Selectors.instance.GetPath)));
+        this.options = options;
     }
     public DynamicData.IObservableCache<RecordingItem, string> Items() {
         // Callers get a read-only view, so only this class can add or remove items.
@@ -93,14 +93,14 @@ internal sealed partial class RecordingLibrary : INotifier {
                     }
                 }
                 System.IO.DirectoryInfo directory = new System.IO.DirectoryInfo(this.folder);
-                System.Collections.Generic.IEnumerable<System.IO.FileInfo> files = directory.GetFiles().Where(RecordingLibrary.Selectors.fileFilter ?? (RecordingLibrary.Selectors.fileFilter = new System.Func<System.IO.FileInfo, bool>(RecordingLibrary.Selectors.instance.bkh)));
+                System.Collections.Generic.IEnumerable<System.IO.FileInfo> files = directory.GetFiles().Where(RecordingLibrary.Selectors.fileFilter ?? (RecordingLibrary.Selectors.fileFilter = new System.Func<System.IO.FileInfo, bool>(RecordingLibrary.Selectors.instance.IsRecordingFile)));
                 foreach (System.IO.FileInfo file in files)
                 {
                     RecordingLibrary.FileState state = new RecordingLibrary.FileState();
                     state.file = file;
                     // A file that already matches a loaded recording is skipped, so it is not
                     // added a second time.
-                    if (recordings.FirstOrDefault(new System.Func<EvtaTec.Data.Model.Recording, bool>(state.bkq)) != null)
+                    if (recordings.FirstOrDefault(new System.Func<EvtaTec.Data.Model.Recording, bool>(state.IsOfFile)) != null)
                     {
                         continue;
                     }
@@ -165,19 +165,19 @@ internal sealed partial class RecordingLibrary : INotifier {
         state.recording = recording;
         state.owner = this;
         RecordingItem item = new RecordingItem();
-        item.baf = state.recording.Id;
-        item.bag = state.recording.Title;
-        item.bah = state.recording.App;
-        item.bai = state.recording.Path;
-        item.baj = state.recording.DateTimeOfCall;
+        item.id = state.recording.Id;
+        item.title = state.recording.Title;
+        item.app = state.recording.App;
+        item.path = state.recording.Path;
+        item.dateTimeOfCall = state.recording.DateTimeOfCall;
         // "{0:D}" is the long date pattern of the current culture, so the text depends on the
         // user's locale.
-        item.bak = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:D}", state.recording.DateTimeOfCall);
-        item.bal = state.recording.Length;
-        item.bam = state.recording.Comment;
+        item.dateStr = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:D}", state.recording.DateTimeOfCall);
+        item.length = state.recording.Length;
+        item.comment = state.recording.Comment;
         // Both delegates capture this recording and this library through the state object.
-        item.ban = new System.Action(state.bld);
-        item.bao = new System.Action<string>(state.bld);
+        item.writeTrackNumber = new System.Action(state.WriteTrackNumber);
+        item.saveComment = new System.Action<string>(state.SaveComment);
         return item;
     }
     private void OnFileChanged(object source, System.IO.FileSystemEventArgs e) {

@@ -86,7 +86,7 @@ namespace DesktopCallRecorder.Tests
             string folder = TestEnvironment.NewFolder();
             var recorder = ToneEncoder.Recorder(container, folder);
             var library = container.Resolve<INotifier>();
-            library.__n20df37c91ce35de4c8cb1461();
+            library.Start();
 
             // The 29th and the 30th, one right after the other.
             for (int i = 0; i < 2; i++)

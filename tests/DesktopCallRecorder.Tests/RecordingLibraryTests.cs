@@ -28,7 +28,7 @@ namespace DesktopCallRecorder.Tests
             var library = new RecordingLibrary(settings, options);
             var scanned = new ManualResetEventSlim();
             library.Subscribe((_, _) => scanned.Set());
-            library.__n20df37c91ce35de4c8cb1461();
+            library.Start();
             Assert.True(scanned.Wait(TimeSpan.FromSeconds(10)));
             return library;
         }
@@ -90,7 +90,7 @@ namespace DesktopCallRecorder.Tests
             TestEnvironment.CopyCall(folder, "ann.mp3");
             var library = Start(options, folder);
 
-            library.Recordings.Items.Single().bao("call back on Monday");
+            library.Recordings.Items.Single().saveComment("call back on Monday");
 
             Assert.Equal("call back on Monday", RecorderDatabase.LoadRecordings().Single().Comment);
             Assert.Equal("call back on Monday", library.Recordings.Items.Single().Comment);
@@ -130,8 +130,8 @@ namespace DesktopCallRecorder.Tests
             File.Move(TestEnvironment.CopyCall(TestEnvironment.NewFolder(), "cid.mp3"), cid);
             WaitFor(() => library.Recordings.Lookup(cid).HasValue);
             using var db = new NotificationDbContext(options);
-            Assert.Equal((db.Recordings.Single(r => r.Path == cid).Id, "keep"), (library.Recordings.Lookup(cid).Value.baf, library.Recordings.Lookup(cid).Value.Comment));
-            Assert.Equal(db.Recordings.Single(r => r.Path == bob).Id, library.Recordings.Lookup(bob).Value.baf);
+            Assert.Equal((db.Recordings.Single(r => r.Path == cid).Id, "keep"), (library.Recordings.Lookup(cid).Value.id, library.Recordings.Lookup(cid).Value.Comment));
+            Assert.Equal(db.Recordings.Single(r => r.Path == bob).Id, library.Recordings.Lookup(bob).Value.id);
         }
 
         [Fact]

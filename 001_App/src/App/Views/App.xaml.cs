@@ -473,7 +473,7 @@ namespace App.Views
                 splashWindow?.SetProgress(100);
                 splashWindow?.BeginFadeOut();
 
-                bootstrapper.GetContainer().Resolve<INotifier>().__n20df37c91ce35de4c8cb1461();
+                bootstrapper.GetContainer().Resolve<INotifier>().Start();
 
                 bootstrapper.GetContainer().Resolve<IValueObservable>()
                     .Subscribe(Observer.Create<AppSettings>(settings =>
