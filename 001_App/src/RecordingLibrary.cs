@@ -31,8 +31,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         // Copying the handler to a local first means an unsubscribe on another thread between the
         // null check and the call cannot cause a null call.
         System.EventHandler eventHandler = this.scanCompleted;
-        bool flag = eventHandler != null;
-        if (flag)
+        if (eventHandler != null)
         {
             eventHandler(this, System.EventArgs.Empty);
         }
@@ -50,8 +49,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         this.folder = path;
         // The old watcher is disposed before the new one is made, so events from the previous
         // folder stop arriving.
-        bool flag = this.watcher != null;
-        if (flag)
+        if (this.watcher != null)
         {
             this.watcher.Dispose();
         }
@@ -133,9 +131,7 @@ internal sealed partial class RecordingLibrary : INotifier {
             TagLib.File file = TagLib.File.Create(recording.Path);
             // The track number is written only when the tag holds zero, so an existing number is
             // never overwritten.
-            bool flag = file.Tag.Track != 0u;
-            bool flag2 = !flag;
-            if (flag2)
+            if (file.Tag.Track == 0u)
             {
                 file.Tag.Track = (uint)recording.Id;
                 file.Save();
@@ -186,8 +182,7 @@ internal sealed partial class RecordingLibrary : INotifier {
             e.Name
         });
         // The comparison ignores case, as the watcher filter does, so ".MP3" is handled too.
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             try {
                 EvtaTec.Data.Model.Recording fromFile = RecordingLibrary.ReadRecording(e.FullPath);
@@ -195,8 +190,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                     // The lookup matches on the full path, so the same file under another path
                     // counts as a new row.
                     EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                    bool flag2 = existing == null;
-                    if (flag2)
+                    if (existing == null)
                     {
                         db.Add<EvtaTec.Data.Model.Recording>(fromFile);
                     }
@@ -226,19 +220,16 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             try {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     // The row is found by its old path. When no row has that path, one is read
                     // from the new file, but only if no row already holds the new path.
                     EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.OldFullPath);
-                    bool flag2 = recording == null;
-                    if (flag2)
+                    if (recording == null)
                     {
-                        bool flag3 = !db.Recordings.Any((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                        if (flag3)
+                        if (!db.Recordings.Any((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath))
                         {
                             db.Add<EvtaTec.Data.Model.Recording>(recording = RecordingLibrary.ReadRecording(e.FullPath));
                         }
@@ -272,14 +263,12 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             try {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                    bool flag2 = recording != null;
-                    if (flag2)
+                    if (recording != null)
                     {
                         // The row is only flagged as deleted, never removed, so a full sync will
                         // not load it again.
@@ -305,8 +294,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             this.ImportFile(e);
         }
@@ -321,8 +309,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                 EvtaTec.Data.Model.Recording recording = RecordingLibrary.ReadRecording(e.FullPath);
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                    bool flag = existing == null;
-                    if (flag)
+                    if (existing == null)
                     {
                         db.Add<EvtaTec.Data.Model.Recording>(recording);
                     }
@@ -347,8 +334,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                     ex.Message
                 });
                 attempts--;
-                bool flag2 = attempts > 0;
-                if (flag2)
+                if (attempts > 0)
                 {
                     // This blocks the watcher's event thread for the delay.
                     System.Threading.Tasks.Task.Delay(500).Wait();
@@ -368,8 +354,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         using (NotificationDbContext db = new NotificationDbContext(this.options)) {
             // An unknown id changes nothing and raises no error.
             EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Id == id);
-            bool flag = recording != null;
-            if (flag)
+            if (recording != null)
             {
                 recording.Comment = comment;
                 db.SaveChanges();
@@ -381,8 +366,7 @@ internal sealed partial class RecordingLibrary : INotifier {
     private void OnPathChanged(AppSettings dirChanged) {
         // The same folder again is ignored. A new folder is watched on the thread pool, so the
         // settings callback returns at once.
-        bool flag = dirChanged.bhu != this.folder;
-        if (flag)
+        if (dirChanged.bhu != this.folder)
         {
             System.Threading.Tasks.Task.Run(async () => {
                 try {
