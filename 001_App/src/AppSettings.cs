@@ -7,14 +7,13 @@ using EvtaTec.RecorderPlayer.Models;
 using Newtonsoft.Json;
 
 /// <summary>
-/// The recorder's settings. The recordings folder has three names, one per caller (Folder,
-/// RecordFolderPath, bhu); they are one value.
+/// The recorder's settings. The recordings folder has two names, one per caller (Folder,
+/// RecordFolderPath); they are one value.
 /// </summary>
 public sealed class AppSettings
 {
     public string Folder { get; set; }
     public string RecordFolderPath => Folder;
-    public string bhu => Folder;
 
     public bool RecordMicrophone { get; set; } = true;
     public bool RecordSpeakers { get; set; } = true;
@@ -31,11 +30,8 @@ public sealed class AppSettings
 
     public bool MinimizeToTray() => MinimizeToTrayEnabled;
 
-    /// <summary>The tray icon is hidden.</summary>
-    public bool bid() => TrayIconHidden;
-
     /// <summary>The recordings database, the one the player reads.</summary>
-    public static string dlf() => RecorderPaths.DatabasePath;
+    public static string DatabasePath() => RecorderPaths.DatabasePath;
 
     public AppSettings Copy() => (AppSettings)MemberwiseClone();
 }

@@ -33,7 +33,7 @@ public class NotificationDbContext : DbContext
     public DbSet<EvtaTec.Data.Model.Recording> Recordings { get; set; }
 }
 
-/// <summary>The database file the player reads (AppSettings.dlf()).</summary>
+/// <summary>The database file the player reads (AppSettings.DatabasePath()).</summary>
 public static class RecordingDatabase
 {
     /// <summary>
@@ -42,9 +42,9 @@ public static class RecordingDatabase
     /// </summary>
     public static DbContextOptions<NotificationDbContext> EnsureCreated()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(AppSettings.dlf()));
+        Directory.CreateDirectory(Path.GetDirectoryName(AppSettings.DatabasePath()));
         DbContextOptions<NotificationDbContext> options = new DbContextOptionsBuilder<NotificationDbContext>()
-            .UseSqlite(new SqliteConnectionStringBuilder { DataSource = AppSettings.dlf() }.ToString()).Options;
+            .UseSqlite(new SqliteConnectionStringBuilder { DataSource = AppSettings.DatabasePath() }.ToString()).Options;
         using (NotificationDbContext db = new NotificationDbContext(options))
         {
             db.Database.EnsureCreated();

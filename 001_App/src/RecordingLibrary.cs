@@ -366,11 +366,11 @@ internal sealed partial class RecordingLibrary : INotifier {
     private void OnPathChanged(AppSettings dirChanged) {
         // The same folder again is ignored. A new folder is watched on the thread pool, so the
         // settings callback returns at once.
-        if (dirChanged.bhu != this.folder)
+        if (dirChanged.Folder != this.folder)
         {
             System.Threading.Tasks.Task.Run(async () => {
                 try {
-                    await this.WatchFolder(dirChanged.bhu);
+                    await this.WatchFolder(dirChanged.Folder);
                 }
                 catch (System.Exception ex) {
                     // A folder that cannot be watched is tried again with the next settings value.

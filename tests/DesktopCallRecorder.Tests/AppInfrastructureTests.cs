@@ -75,7 +75,7 @@ namespace DesktopCallRecorder.Tests
             Assert.Equal(folder, RecorderPaths.GetCurrentRecordingsPath());
             Assert.False(published.toRecord);
             var again = new RecorderSettingsService().GetSettings();
-            Assert.Equal((folder, folder, folder, 128, "Headset", false), (again.Folder, again.RecordFolderPath, again.bhu, again.BitRateKb, again.MicSourceDevice, again.toRecord));
+            Assert.Equal((folder, folder, 128, "Headset", false), (again.Folder, again.RecordFolderPath, again.BitRateKb, again.MicSourceDevice, again.toRecord));
             Assert.True(service.RequiresPassword());
             Assert.True(service.CheckPassword("pw"));
             Assert.False(service.CheckPassword("PW"));

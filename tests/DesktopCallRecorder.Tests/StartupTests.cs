@@ -67,7 +67,7 @@ namespace DesktopCallRecorder.Tests
             bool? iconVisible = null;
 
             // As App.InitializeAsync subscribes, after the services have published.
-            settings.Subscribe(s => iconVisible = !s.bid());
+            settings.Subscribe(s => iconVisible = !s.TrayIconHidden);
 
             Assert.True(iconVisible);
         }

@@ -478,7 +478,7 @@ namespace App.Views
                 bootstrapper.GetContainer().Resolve<IValueObservable>()
                     .Subscribe(Observer.Create<AppSettings>(settings =>
                     {
-                        if (settings.bid())
+                        if (settings.TrayIconHidden)
                         {
                             notifyIcon.Visible = false;
                             return;
