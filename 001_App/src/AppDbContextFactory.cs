@@ -14,7 +14,7 @@ public sealed partial class AppDbContextFactory : IDesignTimeDbContextFactory<No
 	public AppDbContextFactory()
 	{
 		DbContextOptionsBuilder<NotificationDbContext> dbContextOptionsBuilder = new DbContextOptionsBuilder<NotificationDbContext>();
-		dbContextOptionsBuilder.UseSqlite(StringLookup.ape(-666982658) + AppSettings.DatabasePath(), SqliteConfigCache.ConfigureAction ?? (SqliteConfigCache.ConfigureAction = SqliteConfigCache.Instance.chb));
+		dbContextOptionsBuilder.UseSqlite(StringLookup.ape(-666982658) + AppSettings.DatabasePath(), SqliteConfigCache.ConfigureAction ?? (SqliteConfigCache.ConfigureAction = SqliteConfigCache.Instance.Configure));
 		options = dbContextOptionsBuilder.Options;
 	}
 

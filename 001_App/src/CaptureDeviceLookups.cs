@@ -9,13 +9,13 @@ internal sealed partial class AudioCaptureManager
     private sealed partial class CaptureContext
     {
         /// <summary>The device to record: the first active one of the preferred IDs (the one last recorded first), or the target device.</summary>
-        public MMDevice cgc(TimeSpan waited)
+        public MMDevice SelectDevice(TimeSpan waited)
         {
             return (preference != null) ? FindListedDevice(flow, preference, selectedId) : ResolveDevice(flow, label, Volatile.Read(ref target), waited);
         }
 
         /// <summary>A capture of the device: the microphone itself, or what the speakers play (loopback).</summary>
-        public ITaskRunner cgc(MMDevice device)
+        public ITaskRunner CreateCapture(MMDevice device)
         {
             selectedId = device.ID;
             return new AudioCapture
@@ -29,7 +29,7 @@ internal sealed partial class AudioCaptureManager
     private sealed partial class DeviceSelection
     {
         /// <summary>Sorts the target ID first (false before true).</summary>
-        public bool cge(string id)
+        public bool IsNotTarget(string id)
         {
             return !string.Equals(id, targetId, StringComparison.OrdinalIgnoreCase);
         }
@@ -38,13 +38,13 @@ internal sealed partial class AudioCaptureManager
     private sealed partial class DefaultDeviceLookup
     {
         /// <summary>Whether the ID is the device being recorded.</summary>
-        public bool cgh(string id)
+        public bool IsRecordedDevice(string id)
         {
             return string.Equals(id, deviceId, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Whether the device with the ID is active.</summary>
-        public bool cgi(string id)
+        public bool IsActiveDevice(string id)
         {
             return AudioDeviceLocator.TryFindActiveDevice(flow, null, id) != null;
         }

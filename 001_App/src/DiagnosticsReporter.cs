@@ -48,7 +48,7 @@ internal sealed partial class DiagnosticsReporter {
 		state.webClient.Headers[System.Net.HttpRequestHeader.ContentType] = StringLookup.ape(-666976811);
 		state.webClient.Encoding = System.Text.Encoding.UTF8;
 		string body = Newtonsoft.Json.JsonConvert.SerializeObject(report);
-		state.webClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler(state.bdz);
+		state.webClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler(state.OnUploadCompleted);
 		try {
 			state.webClient.UploadStringAsync(uri, body);
 		}
@@ -68,7 +68,7 @@ internal sealed partial class DiagnosticsReporter {
 internal sealed partial class DiagnosticsReporter {
 	private sealed partial class UploadState {
 		/// <summary>The server's answer, or what went wrong, is the one result; then the client goes.</summary>
-		public void bdz(object sender, System.Net.UploadStringCompletedEventArgs e) {
+		public void OnUploadCompleted(object sender, System.Net.UploadStringCompletedEventArgs e) {
 			this.resultSubject.OnNext(e.Error != null ? StringLookup.ape(-666977233) + e.Error.Message : e.Result);
 			this.resultSubject.OnCompleted();
 			this.webClient.Dispose();

@@ -145,7 +145,7 @@ public sealed partial class AppDbContextFactory
     private sealed partial class SqliteConfigCache
     {
         /// <summary>The SQLite provider's own settings are kept as they are.</summary>
-        public void chb(SqliteDbContextOptionsBuilder sqlite)
+        public void Configure(SqliteDbContextOptionsBuilder sqlite)
         {
         }
     }

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 /// <summary>The taskbar button's progress state (TBPFLAG).</summary>
-internal enum df
+internal enum TaskbarProgressState
 {
     NoProgress = 0,
     Indeterminate = 1,
@@ -14,7 +14,7 @@ internal enum df
 [ComImport]
 [Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
 [ClassInterface(ClassInterfaceType.None)]
-internal class se
+internal class TaskbarList
 {
 }
 

@@ -304,7 +304,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			renderTarget = context.target;
 		}
 		DiagnosticLog2.LogFormat(StringLookup.ape(-666972353), context.label, ((context.preference != null) ? StringLookup.ape(-666972302) : (StringLookup.ape(-666972388) + context.target.deviceName)));
-		ReconnectingRecorder source = new ReconnectingRecorder(context.label, context.cgc, context.cgc, null);
+		ReconnectingRecorder source = new ReconnectingRecorder(context.label, context.SelectDevice, context.CreateCapture, null);
 		// A new capture recorder inherits the current pause or suspend state at once, so no
 		// unmuted audio slips through between creation and the next ApplyMute.
 		if (context.isCapture)
@@ -343,7 +343,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		DeviceSelection selection = new DeviceSelection();
 		selection.targetId = currentId;
-		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.cge))
+		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
 		{
 			MMDevice mMDevice = AudioDeviceLocator.TryFindActiveDevice(flow, null, item);
 			if (mMDevice != null)
@@ -452,9 +452,9 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				return;
 			}
 			IReadOnlyList<string> readOnlyList = names.GetNames(lookup.flow == DataFlow.Capture);
-			if (!readOnlyList.Any(lookup.cgh))
+			if (!readOnlyList.Any(lookup.IsRecordedDevice))
 			{
-				readOnlyList = readOnlyList.Where(lookup.cgi).ToList();
+				readOnlyList = readOnlyList.Where(lookup.IsActiveDevice).ToList();
 			}
 			string text = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
 			source.OnTitleChanged(text, (text == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(text)));
@@ -863,7 +863,7 @@ internal static partial class ShellHostHelper
 		void InitializeAt(IntPtr hwnd, ulong first, ulong second);
 
 		[PreserveSig]
-		void InitializeWithStyle(IntPtr hwnd, df style);
+		void InitializeWithStyle(IntPtr hwnd, TaskbarProgressState style);
 	}
 
 	private static IShellComObject comObject;
@@ -886,7 +886,7 @@ internal static partial class ShellHostHelper
 			{
 				if (comObject == null)
 				{
-					comObject = (IShellComObject)new se();
+					comObject = (IShellComObject)new TaskbarList();
 					comObject.Initialize();
 				}
 			}
