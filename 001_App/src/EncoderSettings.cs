@@ -2,9 +2,9 @@ using AudioStreamer.Mp3;
 
 /// <summary>
 /// How a call is recorded and encoded. Mp3Recorder.InitEncoder copies the members into the LAME
-/// encoder's BE_CONFIG (lhv1) under other names, so each member means the field it lands in, told
-/// below. For an MPEG-1 MP3: Channels 1, SampleRate 0 (the encoder's choice: 32 kHz for the
-/// recorder's 16 kHz input) or 32000, 44100 or 48000, and a Bitrate in kbit/s.
+/// encoder's BE_CONFIG (lhv1); each member's field is told below. For an MPEG-1 MP3: MpegVersion 1,
+/// SampleRate 0 (the encoder's choice: 32 kHz for the recorder's 16 kHz input) or 32000, 44100 or
+/// 48000, and a Bitrate in kbit/s.
 /// </summary>
 internal sealed class EncoderSettings
 {
@@ -15,7 +15,7 @@ internal sealed class EncoderSettings
     public int SampleRate { get; set; }
 
     /// <summary>lhv1.dwMpegVersion: the MPEG version, 1 for MPEG-1 (0 for MPEG-2).</summary>
-    public int Channels { get; set; } = 1;
+    public int MpegVersion { get; set; } = 1;
 
     /// <summary>lhv1.nMode: MONO records the microphone and the speakers mixed; any other mode in stereo, the microphone left and the speakers right.</summary>
     public MpegMode Mode { get; set; }
@@ -24,19 +24,19 @@ internal sealed class EncoderSettings
     public LAME_QUALITY_PRESET Preset { get; set; } = LAME_QUALITY_PRESET.NOPRESET;
 
     /// <summary>lhv1.nQuality: the encoder quality word (0 leaves it to the preset).</summary>
-    public int VbrQuality { get; set; }
-
-    /// <summary>lhv1.nVBRQuality: the VBR quality, 0 (best) to 9.</summary>
     public int Quality { get; set; }
 
-    /// <summary>lhv1.bEnableVBR: encode with VbrMode.</summary>
-    public bool PaddingFlag { get; set; }
+    /// <summary>lhv1.nVBRQuality: the VBR quality, 0 (best) to 9.</summary>
+    public int VbrQuality { get; set; }
 
-    /// <summary>lhv1.nVbrMethod, used with PaddingFlag.</summary>
+    /// <summary>lhv1.bEnableVBR: encode with VbrMode.</summary>
+    public bool EnableVbr { get; set; }
+
+    /// <summary>lhv1.nVbrMethod, used with EnableVbr.</summary>
     public VBRMETHOD VbrMode { get; set; } = VBRMETHOD.VBR_METHOD_NONE;
 
     /// <summary>lhv1.bCRC: CRC error protection.</summary>
-    public bool FreeFormat { get; set; }
+    public bool Crc { get; set; }
 
     /// <summary>lhv1.bCopyright.</summary>
     public bool CopyrightFlag { get; set; }
@@ -45,19 +45,19 @@ internal sealed class EncoderSettings
     public bool OriginalFlag { get; set; }
 
     /// <summary>lhv1.bPrivate: the frames' private bit.</summary>
-    public bool ForceMs { get; set; }
+    public bool PrivateFlag { get; set; }
 
     /// <summary>lhv1.bNoRes: no bit reservoir.</summary>
-    public bool WriteVbrTag { get; set; }
+    public bool NoBitReservoir { get; set; }
 
     /// <summary>lhv1.bStrictIso.</summary>
     public bool StrictIso { get; set; }
 
     /// <summary>lhv1.bWriteVBRHeader.</summary>
-    public bool ErrorProtection { get; set; }
+    public bool WriteVbrHeader { get; set; }
 
     /// <summary>Also writes each side, as it is read, to its own WAV file beside the MP3.</summary>
-    public bool Mono { get; set; }
+    public bool WriteWaveCopies { get; set; }
 
     /// <summary>Either this or NoiseShaping records the microphone through the echo canceller (EchoCancelledCapture).</summary>
     public bool HighQualityResample { get; set; }
@@ -67,16 +67,16 @@ internal sealed class EncoderSettings
 }
 
 /// <summary>The state of AudioCaptureManager's recording.</summary>
-internal enum cx
+internal enum RecordingState
 {
     /// <summary>Stopped, or failed to start: a lost combined capture is not replaced.</summary>
-    dci = 0,
+    Stopped = 0,
 
     /// <summary>Recording.</summary>
-    dcn = 1,
+    Recording = 1,
 
     /// <summary>Paused.</summary>
-    don = 2,
+    Paused = 2,
 }
 
 /// <summary>Records a call: the microphone and the speakers into one MP3 (AudioCaptureManager).</summary>

@@ -101,9 +101,9 @@ internal sealed class Mp3Recorder
 
 	private void OpenWaveWriters()
 	{
-		// Separate wave copies are written only when the Mono setting is on, and then one file is
-		// written per source in that source's own format.
-		if (this.settings.Mono)
+		// Separate wave copies are written only when the WriteWaveCopies setting is on, and then one
+		// file is written per source in that source's own format.
+		if (this.settings.WriteWaveCopies)
 		{
 			this.firstWaveWriter = new WaveFileWriter(this.firstWavePath, this.firstSource.WaveFormat);
 			this.secondWaveWriter = new WaveFileWriter(this.secondWavePath, this.secondSource.WaveFormat);
@@ -201,7 +201,7 @@ internal sealed class Mp3Recorder
 
 	private void WriteWaveData(WaveBuffer firstBuffer, WaveBuffer secondBuffer, int count)
 	{
-		if (this.settings.Mono)
+		if (this.settings.WriteWaveCopies)
 		{
 			this.firstWaveWriter.Write(firstBuffer, 0, count);
 			this.secondWaveWriter.Write(secondBuffer, 0, count);
@@ -428,7 +428,7 @@ internal sealed class Mp3Recorder
 			this.EncodeChunk();
 			processed = processed + (int)this.samplesPerChunk;
 		}
-		if (this.settings.Mono)
+		if (this.settings.WriteWaveCopies)
 		{
 			this.WriteWaveData(firstBuffer, secondBuffer, processed);
 		}
@@ -455,7 +455,7 @@ internal sealed class Mp3Recorder
 			this.EncodeChunk();
 			processed = processed + (int)this.samplesPerChunk;
 		}
-		if (this.settings.Mono)
+		if (this.settings.WriteWaveCopies)
 		{
 			// processed counts the samples of each source; the WAV writers take bytes.
 			this.WriteWaveData(firstBuffer, secondBuffer, processed * 2);
@@ -532,19 +532,19 @@ internal sealed class Mp3Recorder
 		config.format.lhv1.dwBitrate = (uint)this.settings.Bitrate;
 		config.format.lhv1.dwReSampleRate = (uint)this.settings.SampleRate;
 		config.format.lhv1.nMode = this.settings.Mode;
-		config.format.lhv1.nQuality = (ushort)this.settings.VbrQuality;
-		config.format.lhv1.bCRC = (this.settings.FreeFormat ? 1 : 0);
+		config.format.lhv1.nQuality = (ushort)this.settings.Quality;
+		config.format.lhv1.bCRC = (this.settings.Crc ? 1 : 0);
 		config.format.lhv1.bCopyright = (this.settings.CopyrightFlag ? 1 : 0);
-		config.format.lhv1.bEnableVBR = (this.settings.PaddingFlag ? 1 : 0);
-		config.format.lhv1.dwMpegVersion = (uint)this.settings.Channels;
-		config.format.lhv1.bNoRes = (this.settings.WriteVbrTag ? 1 : 0);
+		config.format.lhv1.bEnableVBR = (this.settings.EnableVbr ? 1 : 0);
+		config.format.lhv1.dwMpegVersion = (uint)this.settings.MpegVersion;
+		config.format.lhv1.bNoRes = (this.settings.NoBitReservoir ? 1 : 0);
 		config.format.lhv1.bOriginal = (this.settings.OriginalFlag ? 1 : 0);
 		config.format.lhv1.nPreset = this.settings.Preset;
-		config.format.lhv1.bPrivate = (this.settings.ForceMs ? 1 : 0);
+		config.format.lhv1.bPrivate = (this.settings.PrivateFlag ? 1 : 0);
 		config.format.lhv1.bStrictIso = (this.settings.StrictIso ? 1 : 0);
 		config.format.lhv1.nVbrMethod = this.settings.VbrMode;
-		config.format.lhv1.nVBRQuality = this.settings.Quality;
-		config.format.lhv1.bWriteVBRHeader = (this.settings.ErrorProtection ? 1 : 0);
+		config.format.lhv1.nVBRQuality = this.settings.VbrQuality;
+		config.format.lhv1.bWriteVBRHeader = (this.settings.WriteVbrHeader ? 1 : 0);
 		try
 		{
 			uint result = LameNative.InitStream(config, ref this.samplesPerChunk, ref this.mp3BufferSize, ref this.encoderHandle);

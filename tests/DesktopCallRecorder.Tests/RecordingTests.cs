@@ -115,7 +115,7 @@ namespace DesktopCallRecorder.Tests
             WriteTone(mic, 440, 3);
             WriteTone(speakers, 1000, 3);
 
-            StartWriting(new EncoderSettings { Bitrate = 32, Mode = MpegMode.MONO, Mono = true }, mic, speakers, path).StopRecording();
+            StartWriting(new EncoderSettings { Bitrate = 32, Mode = MpegMode.MONO, WriteWaveCopies = true }, mic, speakers, path).StopRecording();
 
             float[] samples = Decode(path, out int rate, out int channels, out TimeSpan duration);
             Assert.Equal(32000, rate);

@@ -77,7 +77,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private FileStream outputStream;
 
-	public cx Status;
+	public RecordingState Status;
 
 	private ReconnectingRecorder captureRecorder;
 
@@ -205,7 +205,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	public ActivationReport StartCapture(string captureName, string renderName, string captureId, string renderId, string path, bool resume = false, IStringListSource names = null)
 	{
-		Status = cx.dcn;
+		Status = RecordingState.Recording;
 		isPaused = false;
 		isSuspended = false;
 		try
@@ -253,7 +253,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				outputStream.Close();
 			}
-			Status = cx.dci;
+			Status = RecordingState.Stopped;
 			if (report == null)
 			{
 				report = new ActivationReport
@@ -660,7 +660,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				recorder.StopRecording();
 			}
-			Status = cx.dci;
+			Status = RecordingState.Stopped;
 		}
 		catch (Exception ex)
 		{
@@ -676,7 +676,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			renderRecorder?.RequestRestart();
 			combinedCapture?.Pause();
 			recorder?.StopTimer();
-			Status = cx.don;
+			Status = RecordingState.Paused;
 		}
 		catch (Exception ex)
 		{
@@ -692,7 +692,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			renderRecorder?.StartSource();
 			combinedCapture?.Resume();
 			recorder?.ResumeTimer();
-			Status = cx.dcn;
+			Status = RecordingState.Recording;
 		}
 		catch (Exception ex)
 		{
