@@ -3,14 +3,14 @@
 /// </summary>
 internal sealed class FilterSettings
 {
-    private System.Collections.Generic.List<string> CustomDeviceNames;
-    private string HoursToStartPause;
+    private System.Collections.Generic.List<string> allowedKeys;
+    private string keyFilter;
     public FilterSettings() { }
     /// <summary>
     /// Returns the stored list itself, so changes by the caller show up here.
     /// </summary>
-    public System.Collections.Generic.List<string> GetAllowedKeys() => this.CustomDeviceNames;
-    public void SetAllowedKeys(System.Collections.Generic.List<string> value) => this.CustomDeviceNames = value;
-    public string GetKeyFilter() => this.HoursToStartPause;
-    public void SetKeyFilter(string value) => this.HoursToStartPause = value;
+    public System.Collections.Generic.List<string> GetAllowedKeys() => this.allowedKeys;
+    public void SetAllowedKeys(System.Collections.Generic.List<string> value) => this.allowedKeys = value;
+    public string GetKeyFilter() => this.keyFilter;
+    public void SetKeyFilter(string value) => this.keyFilter = value;
 }

@@ -4,55 +4,55 @@ using System.Linq;
 using System.Reactive.Linq;
 
 internal sealed class SessionTracker : System.IDisposable {
-	private SettingItem session;
+	private WindowInfo session;
 	private int processId;
 	private string deviceName;
 	private System.IntPtr windowHandle;
 	private string content;
-	private System.Collections.Generic.List<AudioDevice> devices;
+	private System.Collections.Generic.List<CallWindow> windows;
 	private System.Collections.Generic.Dictionary<string, JsonListLoader> loaders;
 	private JsonListLoader activeLoader;
 	private string preferredName;
 	private string defaultName;
-	private System.Nullable<ActivationRecord> activation;
+	private System.Nullable<CallInfo> call;
 	private System.IDisposable pollSubscription;
 	private bool initialized;
 	private readonly System.TimeSpan pollInterval;
-	public SettingItem GetSession() {
+	public WindowInfo GetSession() {
 		return this.session;
 	}
-	private void SetSession(SettingItem item) {
+	private void SetSession(WindowInfo item) {
 		this.session = item;
 	}
-	public ActivationRecord GetActivationOrDefault() {
-		return this.activation.GetValueOrDefault();
+	public CallInfo GetCallOrDefault() {
+		return this.call.GetValueOrDefault();
 	}
 	private void RefreshSession() {
-		SettingItem item = this.FindSession();
-		if (item != null && item.GetFlag()) {
+		WindowInfo item = this.FindSession();
+		if (item != null && item.IsUsable()) {
 			this.SetSession(item);
-			item.GetName();
+			item.GetTitle();
 		}
 	}
-	public SettingItem FindSession() {
+	public WindowInfo FindSession() {
 		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.deviceName, this.processId });
-		SettingItem item = null;
+		WindowInfo item = null;
 		try {
 			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
 		}
 		catch (System.Exception ex) {
 			DiagnosticLog2.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
 		}
-		if (item != null && item.GetFlag()) {
+		if (item != null && item.IsUsable()) {
 			return item;
 		}
-		System.Collections.Generic.List<AudioDevice>.Enumerator enumerator = this.devices.GetEnumerator();
+		System.Collections.Generic.List<CallWindow>.Enumerator enumerator = this.windows.GetEnumerator();
 		while (enumerator.MoveNext()) {
-			AudioDevice current = enumerator.Current;
+			CallWindow current = enumerator.Current;
 			try {
-				item = UiAutomationHelper.ReadWindowInfo(current.__n6460e6ec1258602a1869a6fd(), 20);
-				if (item != null && item.GetFlag()) {
-					this.windowHandle = current.__n6460e6ec1258602a1869a6fd();
+				item = UiAutomationHelper.ReadWindowInfo(current.GetHandle(), 20);
+				if (item != null && item.IsUsable()) {
+					this.windowHandle = current.GetHandle();
 					return item;
 				}
 			}
@@ -91,10 +91,10 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeLoader);
 		if (settings == null) {
-			System.Collections.Generic.List<AudioDevice>.Enumerator enumerator = this.devices.GetEnumerator();
+			System.Collections.Generic.List<CallWindow>.Enumerator enumerator = this.windows.GetEnumerator();
 			while (enumerator.MoveNext()) {
-				AudioDevice current = enumerator.Current;
-				settings = UiAutomationHelper.ExtractFromWindow(current.__n6460e6ec1258602a1869a6fd(), this.activeLoader);
+				CallWindow current = enumerator.Current;
+				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeLoader);
 				if (settings != null) {
 					break;
 				}
@@ -102,33 +102,33 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 		if (settings != null) {
 			if (!this.initialized) {
-				ActivationRecord created = default(ActivationRecord);
-				created.bab = this.preferredName ?? this.deviceName;
-				created.bac = settings.GetAllowedKeys();
-				created.bae = settings.GetKeyFilter();
-				created.bad = this.activation?.bad ?? this.BuildDefaultName();
-				this.activation = new System.Nullable<ActivationRecord>(created);
+				CallInfo created = default(CallInfo);
+				created.AppName = this.preferredName ?? this.deviceName;
+				created.Keys = settings.GetAllowedKeys();
+				created.KeyFilter = settings.GetKeyFilter();
+				created.Title = this.call?.Title ?? this.BuildDefaultName();
+				this.call = new System.Nullable<CallInfo>(created);
 				this.initialized = true;
 				return;
 			}
-			ActivationRecord record = this.activation.Value;
-			if (string.IsNullOrEmpty(record.bab) && !string.IsNullOrEmpty(this.preferredName)) {
-				record.bab = this.preferredName;
+			CallInfo record = this.call.Value;
+			if (string.IsNullOrEmpty(record.AppName) && !string.IsNullOrEmpty(this.preferredName)) {
+				record.AppName = this.preferredName;
 			}
-			if (string.IsNullOrEmpty(record.bae) && !string.IsNullOrEmpty(settings.GetKeyFilter())) {
-				record.bae = settings.GetKeyFilter();
+			if (string.IsNullOrEmpty(record.KeyFilter) && !string.IsNullOrEmpty(settings.GetKeyFilter())) {
+				record.KeyFilter = settings.GetKeyFilter();
 			}
 			if (settings.GetAllowedKeys() != null && settings.GetAllowedKeys().Count > 0) {
-				if (record.bac == null) {
-					record.bac = new System.Collections.Generic.List<string>();
+				if (record.Keys == null) {
+					record.Keys = new System.Collections.Generic.List<string>();
 				}
 				foreach (string key in settings.GetAllowedKeys()) {
-					if (!record.bac.Contains(key)) {
-						record.bac.Add(key);
+					if (!record.Keys.Contains(key)) {
+						record.Keys.Add(key);
 					}
 				}
 			}
-			this.activation = new System.Nullable<ActivationRecord>(record);
+			this.call = new System.Nullable<CallInfo>(record);
 		}
 	}
 	private string BuildDefaultName() {
@@ -152,8 +152,8 @@ internal sealed class SessionTracker : System.IDisposable {
 	public void Dispose() {
 		this.pollSubscription?.Dispose();
 	}
-	private bool MatchesHandle(AudioDevice device) {
-		return device.__n6460e6ec1258602a1869a6fd() == this.windowHandle;
+	private bool MatchesHandle(CallWindow window) {
+		return window.GetHandle() == this.windowHandle;
 	}
 	private bool MatchesDeviceName(System.Collections.Generic.KeyValuePair<string, JsonListLoader> entry) {
 		return string.Equals(entry.Key, this.deviceName, System.StringComparison.OrdinalIgnoreCase);

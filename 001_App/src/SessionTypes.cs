@@ -6,34 +6,34 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 
 /// <summary>A window the session tracker read: whether it is a usable call window, and its title.</summary>
-internal sealed class SettingItem
+internal sealed class WindowInfo
 {
-    private readonly bool flag;
-    private readonly string name;
+    private readonly bool usable;
+    private readonly string title;
 
-    public SettingItem(bool flag, string name)
+    public WindowInfo(bool usable, string title)
     {
-        this.flag = flag;
-        this.name = name;
+        this.usable = usable;
+        this.title = title;
     }
 
-    public bool GetFlag() => flag;
+    public bool IsUsable() => usable;
 
-    public string GetName() => name;
+    public string GetTitle() => title;
 }
 
 /// <summary>One of the call app's windows.</summary>
-internal sealed class AudioDevice
+internal sealed class CallWindow
 {
     private readonly IntPtr handle;
 
-    public AudioDevice(IntPtr handle)
+    public CallWindow(IntPtr handle)
     {
         this.handle = handle;
     }
 
     /// <summary>The window handle.</summary>
-    public IntPtr __n6460e6ec1258602a1869a6fd() => handle;
+    public IntPtr GetHandle() => handle;
 }
 
 /// <summary>A call app's rules, as loaded from its JSON rule list: the keys that name a call's details.</summary>
@@ -48,22 +48,22 @@ internal sealed class TemplateField
 }
 
 /// <summary>The call a session tracker found: app name, participant keys, title and key filter.</summary>
-internal struct ActivationRecord
+internal struct CallInfo
 {
-    public string bab;
-    public List<string> bac;
-    public string bad;
-    public string bae;
+    public string AppName;
+    public List<string> Keys;
+    public string Title;
+    public string KeyFilter;
 }
 
 /// <summary>Reads call windows for the session tracker.</summary>
 internal static class UiAutomationHelper
 {
     /// <summary>The window's title; its flag is set when the window is visible and has one.</summary>
-    public static SettingItem ReadWindowInfo(IntPtr window, int maxLength)
+    public static WindowInfo ReadWindowInfo(IntPtr window, int maxLength)
     {
         string title = WindowTitle(window, Math.Max(maxLength, 256));
-        return new SettingItem(IsWindowVisible(window) && title.Length > 0, title);
+        return new WindowInfo(IsWindowVisible(window) && title.Length > 0, title);
     }
 
     /// <summary>"https://teams.microsoft.com/x" gives "microsoft".</summary>
