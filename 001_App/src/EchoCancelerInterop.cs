@@ -106,30 +106,30 @@ internal static class PropertyKeys
 {
     private static readonly Guid Aec = new Guid("6f52c567-0360-4bd2-9617-ccbf1421c939");
 
-    /// <summary>SYSTEM_MODE (VT_I4, an AudioLevel).</summary>
-    public static readonly PropertyKey auj = new PropertyKey(Aec, 2);
+    /// <summary>SYSTEM_MODE (VT_I4, an AecSystemMode).</summary>
+    public static readonly PropertyKey SystemMode = new PropertyKey(Aec, 2);
 
     /// <summary>DMO_SOURCE_MODE (VT_BOOL): the DSP captures the devices itself (the default).</summary>
-    public static readonly PropertyKey auk = new PropertyKey(Aec, 3);
+    public static readonly PropertyKey SourceMode = new PropertyKey(Aec, 3);
 
     /// <summary>DEVICE_INDEXES (VT_I4): the capture device's index in the low word, the render device's in the high word.</summary>
-    public static readonly PropertyKey aul = new PropertyKey(Aec, 4);
+    public static readonly PropertyKey DeviceIndexes = new PropertyKey(Aec, 4);
 
     /// <summary>FEATURE_MODE (VT_BOOL): the FEATR_* properties apply.</summary>
-    public static readonly PropertyKey aum = new PropertyKey(Aec, 5);
+    public static readonly PropertyKey FeatureMode = new PropertyKey(Aec, 5);
 
     /// <summary>FEATR_NS (VT_I4): noise suppression, 0 or 1.</summary>
-    public static readonly PropertyKey aup = new PropertyKey(Aec, 8);
+    public static readonly PropertyKey NoiseSuppression = new PropertyKey(Aec, 8);
 
     /// <summary>FEATR_AGC (VT_BOOL): automatic gain control.</summary>
-    public static readonly PropertyKey auq = new PropertyKey(Aec, 9);
+    public static readonly PropertyKey GainControl = new PropertyKey(Aec, 9);
 
     /// <summary>FEATR_AES (VT_I4): echo suppression passes, 0 to 2.</summary>
-    public static readonly PropertyKey aur = new PropertyKey(Aec, 10);
+    public static readonly PropertyKey EchoSuppression = new PropertyKey(Aec, 10);
 }
 
 /// <summary>The Voice Capture DSP's processing mode (AEC_SYSTEM_MODE).</summary>
-internal enum AudioLevel
+internal enum AecSystemMode
 {
     SingleChannelAec = 0,
     AdaptiveArrayOnly = 1,

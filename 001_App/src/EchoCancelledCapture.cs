@@ -90,7 +90,7 @@ internal sealed class EchoCancelledCapture : IDisposable
     private void Open()
     {
         device = new EchoCancelerDevice();
-        device.SetLevel(AudioLevel.SingleChannelAec);
+        device.SetSystemMode(AecSystemMode.SingleChannelAec);
         if (!device.SetDevicePair(captureId, renderId))
         {
             throw new InvalidOperationException("The echo canceller does not take the devices " + captureName + " and " + renderName + ".");

@@ -397,8 +397,8 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aul)) {
-			return this.Properties[PropertyKeys.aul];
+		if (this.Properties.Contains(PropertyKeys.DeviceIndexes)) {
+			return this.Properties[PropertyKeys.DeviceIndexes];
 		}
 		return null;
 	}
@@ -409,7 +409,7 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		}
 		int[] packed = new int[1];
 		bits.CopyTo(packed, 0);
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aul;
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.DeviceIndexes;
 		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(packed[0]);
 		try {
 			EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
@@ -441,83 +441,83 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetModeProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetSourceModeProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.auk)) {
-			return this.Properties[PropertyKeys.auk];
+		if (this.Properties.Contains(PropertyKeys.SourceMode)) {
+			return this.Properties[PropertyKeys.SourceMode];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetLevelProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetSystemModeProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.auj)) {
-			return this.Properties[PropertyKeys.auj];
+		if (this.Properties.Contains(PropertyKeys.SystemMode)) {
+			return this.Properties[PropertyKeys.SystemMode];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetEnabledProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetFeatureModeProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aum)) {
-			return this.Properties[PropertyKeys.aum];
+		if (this.Properties.Contains(PropertyKeys.FeatureMode)) {
+			return this.Properties[PropertyKeys.FeatureMode];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetFlagProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetGainControlProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.auq)) {
-			return this.Properties[PropertyKeys.auq];
+		if (this.Properties.Contains(PropertyKeys.GainControl)) {
+			return this.Properties[PropertyKeys.GainControl];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetThresholdProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetNoiseSuppressionProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aup)) {
-			return this.Properties[PropertyKeys.aup];
+		if (this.Properties.Contains(PropertyKeys.NoiseSuppression)) {
+			return this.Properties[PropertyKeys.NoiseSuppression];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetStrengthProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetEchoSuppressionProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aur)) {
-			return this.Properties[PropertyKeys.aur];
+		if (this.Properties.Contains(PropertyKeys.EchoSuppression)) {
+			return this.Properties[PropertyKeys.EchoSuppression];
 		}
 		return null;
 	}
-	public void SetEnabled(bool enabled) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aum;
+	public void SetFeatureMode(bool enabled) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.FeatureMode;
 		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(enabled);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetFlag(bool flag) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.auq;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(flag);
+	public void SetGainControl(bool enabled) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.GainControl;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(enabled);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetLevel(AudioLevel level) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.auj;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt((int)level);
+	public void SetSystemMode(AecSystemMode mode) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.SystemMode;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt((int)mode);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetStrength(int strength) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aur;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(strength);
+	public void SetEchoSuppression(int passes) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.EchoSuppression;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(passes);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetThreshold(int threshold) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aup;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(threshold);
+	public void SetNoiseSuppression(int level) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.NoiseSuppression;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(level);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
 	public void SetOutputFormat(int streamIndex, NAudio.Wave.WaveFormat format) {
