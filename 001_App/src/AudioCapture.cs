@@ -2,7 +2,7 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using System;
 
-internal sealed class AudioCapture : ITaskRunner
+internal sealed class AudioCapture : IDeviceCapture
 {
 	public bool LoopbackMode;
 

@@ -15,7 +15,7 @@ internal sealed partial class AudioCaptureManager
         }
 
         /// <summary>A capture of the device: the microphone itself, or what the speakers play (loopback).</summary>
-        public ITaskRunner CreateCapture(MMDevice device)
+        public IDeviceCapture CreateCapture(MMDevice device)
         {
             selectedId = device.ID;
             return new AudioCapture

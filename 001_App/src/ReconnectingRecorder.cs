@@ -5,7 +5,7 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
 /// <summary>A capture of one device into a RecordingBuffer (AudioCapture).</summary>
-internal interface ITaskRunner
+internal interface IDeviceCapture
 {
     /// <summary>Raised, off the capture thread, when the device stops with an error it was not asked for.</summary>
     event Action<Exception> OnError;
@@ -40,13 +40,13 @@ internal sealed class ReconnectingRecorder
 
     private readonly Func<TimeSpan, MMDevice> resolveDevice;
 
-    private readonly Func<MMDevice, ITaskRunner> createCapture;
+    private readonly Func<MMDevice, IDeviceCapture> createCapture;
 
     private readonly Func<RecordingBuffer, IWaveProvider> convert;
 
     private readonly object sync = new object();
 
-    private ITaskRunner capture;
+    private IDeviceCapture capture;
 
     private RecordingBuffer buffer;
 
@@ -61,7 +61,7 @@ internal sealed class ReconnectingRecorder
     /// <param name="resolveDevice">The device to record, given how long it has been missing; null while there is none.</param>
     /// <param name="createCapture">A capture of the device.</param>
     /// <param name="convert">Makes a device's buffer the 16-bit mono stream at SampleRate; null for Media Foundation's resampler.</param>
-    public ReconnectingRecorder(string label, Func<TimeSpan, MMDevice> resolveDevice, Func<MMDevice, ITaskRunner> createCapture, Func<RecordingBuffer, IWaveProvider> convert)
+    public ReconnectingRecorder(string label, Func<TimeSpan, MMDevice> resolveDevice, Func<MMDevice, IDeviceCapture> createCapture, Func<RecordingBuffer, IWaveProvider> convert)
     {
         this.label = label;
         this.resolveDevice = resolveDevice;
@@ -106,7 +106,7 @@ internal sealed class ReconnectingRecorder
 
     private bool Connect(MMDevice device)
     {
-        ITaskRunner next = createCapture(device);
+        IDeviceCapture next = createCapture(device);
         RecordingBuffer nextBuffer = next.Run(!paused);
         if (nextBuffer == null)
         {
@@ -116,7 +116,7 @@ internal sealed class ReconnectingRecorder
         next.OnError += OnCaptureError;
         lock (sync)
         {
-            ITaskRunner previous = capture;
+            IDeviceCapture previous = capture;
             nextBuffer.muted = muted;
             capture = next;
             buffer = nextBuffer;
@@ -142,15 +142,15 @@ internal sealed class ReconnectingRecorder
     }
 
     /// <summary>The ID of the device being recorded.</summary>
-    public string GetSourceName()
+    public string GetDeviceId()
     {
         return capture?.DeviceId;
     }
 
     /// <summary>Moves to the device with the given ID; null, or the current device, changes nothing.</summary>
-    public void OnTitleChanged(string deviceId, string reason)
+    public void SwitchToDevice(string deviceId, string reason)
     {
-        if (deviceId == null || stopped || string.Equals(deviceId, GetSourceName(), StringComparison.OrdinalIgnoreCase))
+        if (deviceId == null || stopped || string.Equals(deviceId, GetDeviceId(), StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -175,7 +175,7 @@ internal sealed class ReconnectingRecorder
     }
 
     /// <summary>Stops the device until StartSource, as for a pause; a device found meanwhile is opened stopped.</summary>
-    public void RequestRestart()
+    public void StopSource()
     {
         paused = true;
         lock (sync)

@@ -427,7 +427,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		if (source != null && target != null)
 		{
-			string text = source.GetSourceName();
+			string text = source.GetDeviceId();
 			if (text != null)
 			{
 				string text2 = null;
@@ -435,7 +435,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				{
 					text2 = AudioDeviceLocator.TryFindActiveDevice(flow, target.deviceName, target.deviceId)?.ID;
 				}
-				source.OnTitleChanged(text2, (text2 == null) ? null : (StringLookup.ape(-666972639) + target.deviceName + StringLookup.ape(-666972658)));
+				source.SwitchToDevice(text2, (text2 == null) ? null : (StringLookup.ape(-666972639) + target.deviceName + StringLookup.ape(-666972658)));
 			}
 		}
 	}
@@ -446,7 +446,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			DefaultDeviceLookup lookup = new DefaultDeviceLookup();
 			lookup.flow = flow;
-			lookup.deviceId = source.GetSourceName();
+			lookup.deviceId = source.GetDeviceId();
 			if (lookup.deviceId == null)
 			{
 				return;
@@ -457,7 +457,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				readOnlyList = readOnlyList.Where(lookup.IsActiveDevice).ToList();
 			}
 			string text = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
-			source.OnTitleChanged(text, (text == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(text)));
+			source.SwitchToDevice(text, (text == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(text)));
 			TrackDefaultDevice(source, lookup.flow, role, tracker);
 		}
 	}
@@ -488,7 +488,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			return;
 		}
-		string text = source.GetSourceName();
+		string text = source.GetDeviceId();
 		if (text != null && !string.Equals(mMDevice.ID, text, StringComparison.OrdinalIgnoreCase))
 		{
 			DiagnosticLog2.LogFormat(StringLookup.ape(-666972582), (flow == DataFlow.Capture) ? StringLookup.ape(-666964578) : StringLookup.ape(-666964576), mMDevice.FriendlyName, GetDeviceName(text));
@@ -672,8 +672,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		try
 		{
-			captureRecorder?.RequestRestart();
-			renderRecorder?.RequestRestart();
+			captureRecorder?.StopSource();
+			renderRecorder?.StopSource();
 			combinedCapture?.Pause();
 			recorder?.StopTimer();
 			Status = RecordingState.Paused;
