@@ -590,22 +590,22 @@ internal struct DrawExtent {
 }
 [System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
 [System.Diagnostics.DebuggerNonUserCode]
-internal sealed class Resources2 {
+internal sealed class Resources {
 	private static System.Resources.ResourceManager resourceManager;
 	private static System.Globalization.CultureInfo resourceCulture;
-	internal Resources2() {
+	internal Resources() {
 	}
 	internal static System.Resources.ResourceManager GetResourceManager() {
-		if (Resources2.resourceManager == null) {
-			Resources2.resourceManager = new System.Resources.ResourceManager(StringLookup.ape(-666976296), typeof(Resources2).Assembly);
+		if (Resources.resourceManager == null) {
+			Resources.resourceManager = new System.Resources.ResourceManager(StringLookup.ape(-666976296), typeof(Resources).Assembly);
 		}
-		return Resources2.resourceManager;
+		return Resources.resourceManager;
 	}
 	internal static System.Globalization.CultureInfo GetCulture() {
-		return Resources2.resourceCulture;
+		return Resources.resourceCulture;
 	}
 	internal static void SetCulture(System.Globalization.CultureInfo culture) {
-		Resources2.resourceCulture = culture;
+		Resources.resourceCulture = culture;
 	}
 }
 [Marker]
