@@ -174,27 +174,20 @@ internal sealed class Mp3Recorder
 
 	private void LogSummary(string label, long samplesRead, long overrun, ConcatenatedWaveProvider source)
 	{
-		double elapsedSeconds;
 		int sampleRate = source.WaveFormat.SampleRate;
 		double audioSeconds = (double)samplesRead / (double)sampleRate;
 		double overrunSeconds = (double)overrun / (double)sampleRate;
-		TimeSpan timeSpan = this.GetElapsed();
-		elapsedSeconds = timeSpan.TotalSeconds;
+		double elapsedSeconds = this.GetElapsed().TotalSeconds;
 		// Guards against a zero elapsed time. For example, 60 s of audio over 62 s of wall time
 		// gives a ratio of about 0.97.
 		double ratio = (elapsedSeconds > 0 ? audioSeconds / elapsedSeconds : 0);
-		string format = StringLookup.ape(-666962034);
-		object[] arguments = new object[] { label, audioSeconds, elapsedSeconds, ratio, overrunSeconds, source.GetSwitchCount(), null };
-		timeSpan = source.GetOffset();
-		arguments[6] = timeSpan.TotalSeconds;
-		DiagnosticLog2.LogFormat(format, arguments);
+		DiagnosticLog2.LogFormat(StringLookup.ape(-666962034), new object[] { label, audioSeconds, elapsedSeconds, ratio, overrunSeconds, source.GetSwitchCount(), source.GetOffset().TotalSeconds });
 	}
 
 	private void LogRate(string label, long samplesRead, int sampleRate)
 	{
 		double audioSeconds = (double)samplesRead / (double)sampleRate;
-		TimeSpan timeSpan = this.GetElapsed();
-		double totalSeconds = timeSpan.TotalSeconds;
+		double totalSeconds = this.GetElapsed().TotalSeconds;
 		double ratio = (totalSeconds > 0 ? audioSeconds / totalSeconds : 0);
 		DiagnosticLog2.LogFormat(StringLookup.ape(-666962085), new object[] { label, audioSeconds, totalSeconds, ratio });
 	}
@@ -241,16 +234,8 @@ internal sealed class Mp3Recorder
 			}
 			try
 			{
-				Stream stream = this.firstWaveWriter;
-				if (stream != null)
-				{
-					stream.Flush();
-				}
-				Stream stream1 = this.firstWaveWriter;
-				if (stream1 != null)
-				{
-					stream1.Close();
-				}
+				this.firstWaveWriter?.Flush();
+				this.firstWaveWriter?.Close();
 			}
 			catch (Exception exception)
 			{
@@ -258,16 +243,8 @@ internal sealed class Mp3Recorder
 			}
 			try
 			{
-				Stream stream2 = this.secondWaveWriter;
-				if (stream2 != null)
-				{
-					stream2.Flush();
-				}
-				Stream stream3 = this.secondWaveWriter;
-				if (stream3 != null)
-				{
-					stream3.Close();
-				}
+				this.secondWaveWriter?.Flush();
+				this.secondWaveWriter?.Close();
 			}
 			catch (Exception exception)
 			{
@@ -292,24 +269,20 @@ internal sealed class Mp3Recorder
 	private void ProcessAudio()
 	{
 		double firstBytesPerSecond = this.firstSource.WaveFormat.AverageBytesPerSecond;
-		TimeSpan timeSpan = this.firstSource.GetCurrentTime();
 		// Each buffer holds as many bytes as the source's current time span at its byte rate.
 		// Reads are clamped to this size below, so it is never grown.
-		byte[] firstBytes = new byte[(int)(firstBytesPerSecond * timeSpan.TotalSeconds)];
+		byte[] firstBytes = new byte[(int)(firstBytesPerSecond * this.firstSource.GetCurrentTime().TotalSeconds)];
 		double secondBytesPerSecond = this.secondSource.WaveFormat.AverageBytesPerSecond;
-		timeSpan = this.secondSource.GetCurrentTime();
-		byte[] secondBytes = new byte[(int)(secondBytesPerSecond * timeSpan.TotalSeconds)];
+		byte[] secondBytes = new byte[(int)(secondBytesPerSecond * this.secondSource.GetCurrentTime().TotalSeconds)];
 		WaveBuffer firstBuffer = new WaveBuffer(firstBytes);
 		WaveBuffer secondBuffer = new WaveBuffer(secondBytes);
 		int firstCount = 0;
 		int secondCount = 0;
 		while (true)
 		{
-			TimeSpan duration = this.firstSource.GetTotalDuration();
-			double firstMilliseconds = duration.TotalMilliseconds;
-			duration = this.secondSource.GetTotalDuration();
+			double firstMilliseconds = this.firstSource.GetTotalDuration().TotalMilliseconds;
 			// Decisions use whichever source has the most data buffered.
-			int availableMilliseconds = (int)Math.Max(firstMilliseconds, duration.TotalMilliseconds);
+			int availableMilliseconds = (int)Math.Max(firstMilliseconds, this.secondSource.GetTotalDuration().TotalMilliseconds);
 			int firstBytesToRead = 0;
 			int secondBytesToRead = 0;
 			bool isLast = false;
@@ -323,18 +296,16 @@ internal sealed class Mp3Recorder
 			}
 			else if (availableMilliseconds > 2000)
 			{
-				duration = this.firstSource.GetTotalDuration();
 				// If one source has nothing buffered, only the other one is read, so the empty
 				// side does not count as a read of zero.
-				if (duration.TotalMilliseconds <= 0)
+				if (this.firstSource.GetTotalDuration().TotalMilliseconds <= 0)
 				{
 					secondBytesToRead = (availableMilliseconds - 1000) * this.secondSource.WaveFormat.SampleRate / 1000 * 2;
 					firstBytesToRead = 0;
 				}
 				else
 				{
-					duration = this.secondSource.GetTotalDuration();
-					if (duration.TotalMilliseconds <= 0)
+					if (this.secondSource.GetTotalDuration().TotalMilliseconds <= 0)
 					{
 						secondBytesToRead = 0;
 						firstBytesToRead = (availableMilliseconds - 1000) * this.firstSource.WaveFormat.SampleRate / 1000 * 2;

@@ -168,15 +168,15 @@ internal sealed class ProgressEventArgs : System.EventArgs {
 }
 internal static class Mp3Reader {
 	public static double GetDuration(string filename) {
-		double num = 0.0;
+		double seconds = 0.0;
 		using (System.IO.FileStream fileStream = System.IO.File.OpenRead(filename)) {
 			NAudio.Wave.Mp3Frame mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
 			while (mp3Frame != null) {
-				num += (double)mp3Frame.SampleCount / (double)mp3Frame.SampleRate;
+				seconds += (double)mp3Frame.SampleCount / (double)mp3Frame.SampleRate;
 				mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
 			}
 		}
-		return num;
+		return seconds;
 	}
 }
 internal struct EdgeRect {
