@@ -22,7 +22,7 @@ public sealed class AppBootstrapper : IDisposable
     /// <summary>The types the views and the main window look up through Splat.</summary>
     private static readonly Type[] LocatorTypes =
     {
-        typeof(IObservableState), typeof(IValueObservable), typeof(ICacheHost),
+        typeof(IObservableState), typeof(IValueObservable), typeof(INotificationCenter),
         typeof(RenewAlertViewModel), typeof(FairUsageViewModel), typeof(MenuViewModel),
         typeof(ManualRecordingControlsViewModel), typeof(CurrentRecordingViewModel), typeof(FolderAccessViewModel),
         typeof(NotificationsListViewModel), typeof(RecordingsListViewModel), typeof(LicenseViewModel),
@@ -35,7 +35,7 @@ public sealed class AppBootstrapper : IDisposable
     {
         var builder = new ContainerBuilder();
         builder.RegisterType<RecorderSettingsService>().AsSelf().As<IValueObservable>().SingleInstance();
-        builder.RegisterType<NotificationCenter>().As<ICacheHost>().SingleInstance();
+        builder.RegisterType<NotificationCenter>().As<INotificationCenter>().SingleInstance();
         builder.RegisterType<RefreshNotifier>().AsSelf().As<IObservableState>().SingleInstance();
         builder.Register(_ => RecordingDatabase.EnsureCreated()).As<DbContextOptions<NotificationDbContext>>().SingleInstance();
         // The service stores the answers the monitor reads: one cache for both.
@@ -137,7 +137,7 @@ public sealed class AppBootstrapper : IDisposable
     }
 
     /// <summary>The notification centre.</summary>
-    public ICacheHost GetCoreService() => container.Resolve<ICacheHost>();
+    public INotificationCenter GetNotificationCenter() => container.Resolve<INotificationCenter>();
 
     public IContainer GetContainer() => container;
 

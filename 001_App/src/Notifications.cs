@@ -14,7 +14,7 @@ public enum NotificationLevel
 }
 
 /// <summary>A notification card posted to the notification centre.</summary>
-public class HideStatusEntry
+public class InAppClientNotification
 {
     private static int _lastId;
 
@@ -28,7 +28,7 @@ public class HideStatusEntry
 }
 
 /// <summary>A card with a severity, progress, an action and an end of its own.</summary>
-public class NotificationViewModel2 : HideStatusEntry, INotifyPropertyChanged
+public class InAppAdvancedNotification : InAppClientNotification, INotifyPropertyChanged
 {
     private string _text;
     private int? _progress;
@@ -74,33 +74,33 @@ public class NotificationViewModel2 : HideStatusEntry, INotifyPropertyChanged
 }
 
 /// <summary>The notification centre: the cards being shown, by Id.</summary>
-public interface ICacheHost
+public interface INotificationCenter
 {
     /// <summary>Shows a card.</summary>
-    void Cache(HideStatusEntry entry);
+    void Show(InAppClientNotification entry);
 
     /// <summary>Takes a card away and calls its OnHide.</summary>
-    void Cache(int id);
+    void Hide(int id);
 
     /// <summary>The cards being shown.</summary>
-    IObservableCache<HideStatusEntry, int> Cache();
+    IObservableCache<InAppClientNotification, int> GetNotifications();
 }
 
 /// <summary>The notification centre; safe to use from any thread.</summary>
-public sealed class NotificationCenter : ICacheHost
+public sealed class NotificationCenter : INotificationCenter
 {
-    private readonly SourceCache<HideStatusEntry, int> _entries = new SourceCache<HideStatusEntry, int>(e => e.Id);
+    private readonly SourceCache<InAppClientNotification, int> _entries = new SourceCache<InAppClientNotification, int>(e => e.Id);
 
-    public void Cache(HideStatusEntry entry) => _entries.AddOrUpdate(entry);
+    public void Show(InAppClientNotification entry) => _entries.AddOrUpdate(entry);
 
-    public void Cache(int id)
+    public void Hide(int id)
     {
         var entry = _entries.Lookup(id);
         if (!entry.HasValue) return;
         _entries.RemoveKey(id);
-        try { (entry.Value as NotificationViewModel2)?.OnHide?.Invoke(); }
+        try { (entry.Value as InAppAdvancedNotification)?.OnHide?.Invoke(); }
         catch (Exception ex) { DiagnosticLog2.LogWarning("Notifications: OnHide failed. {message}", ex.Message); }
     }
 
-    public IObservableCache<HideStatusEntry, int> Cache() => _entries.AsObservableCache();
+    public IObservableCache<InAppClientNotification, int> GetNotifications() => _entries.AsObservableCache();
 }

@@ -96,8 +96,8 @@ namespace DesktopCallRecorder.Tests
             Assert.False(list.Visible);
 
             int hidden = 0;
-            var card = new NotificationViewModel2 { Severity = NotificationLevel.Progress, Title = "Model", Text = "0 MB", Progress = 0, OnHide = () => hidden++ };
-            center.Cache(card);
+            var card = new InAppAdvancedNotification { Severity = NotificationLevel.Progress, Title = "Model", Text = "0 MB", Progress = 0, OnHide = () => hidden++ };
+            center.Show(card);
             WaitFor(() => list.Visible && list.Notifications.Count == 1);
             var shown = list.Notifications.Single();
             card.Text = "5 MB";
@@ -107,12 +107,12 @@ namespace DesktopCallRecorder.Tests
             shown.Hide.Execute().Subscribe();
             WaitFor(() => !list.Visible);
             Assert.Equal(1, hidden);
-            center.Cache(card.Id);
+            center.Hide(card.Id);
             Assert.Equal(1, hidden);
 
             // A card with AutoHideSeconds goes by itself.
             bool autoHidden = false;
-            center.Cache(new NotificationViewModel2 { Severity = NotificationLevel.Success, Title = "Done", AutoHideSeconds = 1, OnHide = () => autoHidden = true });
+            center.Show(new InAppAdvancedNotification { Severity = NotificationLevel.Success, Title = "Done", AutoHideSeconds = 1, OnHide = () => autoHidden = true });
             WaitFor(() => autoHidden && !list.Visible && list.Notifications.Count == 0);
         }
     }

@@ -33,7 +33,7 @@ namespace DesktopCallRecorder.Tests
                 // Every service and view model that runs without WPF or audio devices.
                 foreach (var type in new[]
                 {
-                    typeof(IValueObservable), typeof(ICacheHost), typeof(IObservableState), typeof(DbContextOptions<NotificationDbContext>),
+                    typeof(IValueObservable), typeof(INotificationCenter), typeof(IObservableState), typeof(DbContextOptions<NotificationDbContext>),
                     typeof(KeyStore), typeof(ActivationFileStore), typeof(DeviceIdentityProvider), typeof(ActivationClient),
                     typeof(IFairUsageCalculator), typeof(INotifier), typeof(CallRecorder), typeof(IActivatable), typeof(IHotKeySource),
                     typeof(RenewAlertViewModel), typeof(FairUsageViewModel), typeof(MenuViewModel), typeof(CurrentRecordingViewModel),

@@ -77,7 +77,7 @@ namespace App.Views
             DiagnosticLog2.LogFormat("App.AutoUpdate: Updated to {version}; it runs from the next start.", task.Result.Version);
         }
 
-        private void OpenSetupFromCard(ICacheHost notificationCenter)
+        private void OpenSetupFromCard(INotificationCenter notificationCenter)
         {
             // The setup window raises SetupChanged when it is confirmed, which hides the card.
             Current.Dispatcher.BeginInvoke(new Action(() => TranscriptionSetupWindow.Open(Current.MainWindow)));
@@ -141,10 +141,10 @@ namespace App.Views
                     transcription_settings.Save();
                 }
 
-                var msg = bootstrapper.GetCoreService();
+                var msg = bootstrapper.GetNotificationCenter();
 
                 var message = CreateProgressNotification(StringTable.ape(-666980660));
-                msg.Cache(message);
+                msg.Show(message);
 
                 var id = message.Id;
 
@@ -168,8 +168,8 @@ namespace App.Views
 
                         // The progress card's id is passed before the completed card is posted.
                         // The failure path below does the same with the error card.
-                        msg.Cache(id);
-                        msg.Cache(CreateCompletedNotification(StringTable.ape(-666980660)));
+                        msg.Hide(id);
+                        msg.Show(CreateCompletedNotification(StringTable.ape(-666980660)));
 
                         // This runs on a pool thread. ShowSetupRecommendation moves itself onto
                         // the UI thread.
@@ -179,10 +179,10 @@ namespace App.Views
                     {
                         DiagnosticLog2.LogWarning("App.Model: Startup download failed. {message}", ex.Message);
 
-                        msg.Cache(id);
+                        msg.Hide(id);
                         // The error card's action calls StartModelDownload again with
                         // monthly_update set to true.
-                        msg.Cache(CreateErrorNotification(ex, RetryModelDownload));
+                        msg.Show(CreateErrorNotification(ex, RetryModelDownload));
                     }
                     finally
                     {
@@ -196,9 +196,9 @@ namespace App.Views
             }
         }
 
-        private static NotificationViewModel2 CreateProgressNotification(string model)
+        private static InAppAdvancedNotification CreateProgressNotification(string model)
         {
-            return new NotificationViewModel2()
+            return new InAppAdvancedNotification()
             {
                 Severity = NotificationLevel.Progress,
                 Title = $"汎用言語認識モデル({model})の更新",
@@ -207,7 +207,7 @@ namespace App.Views
             };
         }
 
-        private static void UpdateProgressNotification(NotificationViewModel2 notification, ModelDownloadEventArgs args)
+        private static void UpdateProgressNotification(InAppAdvancedNotification notification, ModelDownloadEventArgs args)
         {
             // A null Percent (unknown total) shows as 0 progress instead of leaving the old value.
             notification.Progress = args.Percent ?? 0;
@@ -225,9 +225,9 @@ namespace App.Views
                 : $"バックグラウンドでモデルを取得しています ... ( {(args.BytesRead / MB):F2} MB )";
         }
 
-        private static NotificationViewModel2 CreateCompletedNotification(string model)
+        private static InAppAdvancedNotification CreateCompletedNotification(string model)
         {
-            return new NotificationViewModel2()
+            return new InAppAdvancedNotification()
             {
                 Severity = NotificationLevel.Success,
                 Title = "モデルの更新完了",
@@ -236,9 +236,9 @@ namespace App.Views
             };
         }
 
-        private static NotificationViewModel2 CreateErrorNotification(Exception exception, Action retry)
+        private static InAppAdvancedNotification CreateErrorNotification(Exception exception, Action retry)
         {
-            return new NotificationViewModel2()
+            return new InAppAdvancedNotification()
             {
                 Severity = NotificationLevel.Error,
                 Title = "モデルの更新失敗",
@@ -277,9 +277,9 @@ namespace App.Views
                 // startup download to finish.
                 if (!WhisperModels.AnyModelDownloaded(options.ModelDirectory)) return;
 
-                var msg = bootstrapper.GetCoreService();
+                var msg = bootstrapper.GetNotificationCenter();
 
-                var card = new NotificationViewModel2()
+                var card = new InAppAdvancedNotification()
                 {
                     Severity = NotificationLevel.Info,
                     Title = "字幕の機能が追加されました",
@@ -290,7 +290,7 @@ namespace App.Views
                     OnAction = () => OpenSetupFromCard(msg),
                     OnHide = OnSetupCardHidden,
                 };
-                msg.Cache(card);
+                msg.Show(card);
                 setupCardId = card.Id;
             }
             catch (Exception ex)
@@ -299,13 +299,13 @@ namespace App.Views
             }
         }
 
-        private void HideSetupCard(ICacheHost notificationCenter)
+        private void HideSetupCard(INotificationCenter notificationCenter)
         {
             var id = setupCardId;
             // The field is cleared before the card is retired, so an OnHide callback fired by that
             // call finds no stale id.
             setupCardId = default;
-            if (id != null) notificationCenter.Cache(id.Value);
+            if (id != null) notificationCenter.Hide(id.Value);
         }
 
         private EvtaTec.RecorderPlayer.ViewModels.MainViewModel GetMainViewModel()
@@ -344,7 +344,7 @@ namespace App.Views
         {
             try
             {
-                var msg = bootstrapper.GetCoreService();
+                var msg = bootstrapper.GetNotificationCenter();
                 TranscriptionSetupWindow.SetupChanged += (sender, e) =>
                 {
                     HideSetupCard(msg);
@@ -360,10 +360,10 @@ namespace App.Views
         {
             try
             {
-                var notificationCenter = bootstrapper.GetCoreService();
+                var notificationCenter = bootstrapper.GetNotificationCenter();
                 // Cards are keyed by model name, ignoring case. The dictionary is concurrent
                 // because the download events can be raised from worker threads.
-                var notifications = new ConcurrentDictionary<string, NotificationViewModel2>(StringComparer.OrdinalIgnoreCase);
+                var notifications = new ConcurrentDictionary<string, InAppAdvancedNotification>(StringComparer.OrdinalIgnoreCase);
                 // The startup download posts its own cards (StartModelDownload), so it is left out
                 // here: one progress and one result card for each download.
                 WhisperModelProvider.DownloadStarted += (sender, e) =>
@@ -371,7 +371,7 @@ namespace App.Views
                     if (e.Origin == DownloadOrigin.AutoStartup) return;
                     var notification = CreateProgressNotification(e.ModelFileName);
                     notifications[e.ModelFileName] = notification;
-                    notificationCenter.Cache(notification);
+                    notificationCenter.Show(notification);
                 };
                 WhisperModelProvider.DownloadProgress += (sender, e) =>
                 {
@@ -387,18 +387,18 @@ namespace App.Views
                     // starts with a fresh card.
                     if (notifications.TryRemove(e.ModelFileName, out var notification))
                     {
-                        notificationCenter.Cache(notification.Id);
+                        notificationCenter.Hide(notification.Id);
                     }
-                    notificationCenter.Cache(CreateCompletedNotification(e.ModelFileName));
+                    notificationCenter.Show(CreateCompletedNotification(e.ModelFileName));
                 };
                 WhisperModelProvider.DownloadFailed += (sender, e) =>
                 {
                     if (e.Origin == DownloadOrigin.AutoStartup) return;
                     if (notifications.TryRemove(e.ModelFileName, out var notification))
                     {
-                        notificationCenter.Cache(notification.Id);
+                        notificationCenter.Hide(notification.Id);
                     }
-                    notificationCenter.Cache(CreateErrorNotification(e.Error, null));
+                    notificationCenter.Show(CreateErrorNotification(e.Error, null));
                 };
             }
             catch (Exception ex)

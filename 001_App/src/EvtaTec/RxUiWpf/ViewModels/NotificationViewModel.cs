@@ -9,18 +9,18 @@ namespace EvtaTec.RxUiWpf.ViewModels
 {
     /// <summary>
     /// Wraps one notification entry for display. Action, severity, progress and auto-hide come from
-    /// NotificationViewModel2 when the entry is one. Otherwise the defaults apply.
+    /// InAppAdvancedNotification when the entry is one. Otherwise the defaults apply.
     /// </summary>
     public partial class NotificationViewModel : ReactiveObject
     {
-        private readonly HideStatusEntry _inAppClientNotification;
-        private readonly NotificationViewModel2 InAppAdvancedNotification;
+        private readonly InAppClientNotification _inAppClientNotification;
+        private readonly InAppAdvancedNotification InAppAdvancedNotification;
         public string LinkText { get; } = string.Empty;
-        public NotificationViewModel(ICacheHost notificationManager, HideStatusEntry inAppClientNotification)
+        public NotificationViewModel(INotificationCenter notificationManager, InAppClientNotification inAppClientNotification)
         {
             _inAppClientNotification = inAppClientNotification;
-            InAppAdvancedNotification = inAppClientNotification as NotificationViewModel2;
-            // The pattern is false when the entry is not a NotificationViewModel2.
+            InAppAdvancedNotification = inAppClientNotification as InAppAdvancedNotification;
+            // The pattern is false when the entry is not an InAppAdvancedNotification.
             HasActionButton = InAppAdvancedNotification is { HasAction: true };
             Text = _inAppClientNotification.Text;
             // The link button shows for an action or a non-empty link. When there is an action,
@@ -58,7 +58,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 // A positive AutoHideSeconds hides the card after that many seconds on the UI
                 // thread. Null, zero or negative values set no timer.
                 if (InAppAdvancedNotification.AutoHideSeconds is { } a && a > 0)
-                    Observable.Timer(TimeSpan.FromSeconds(a), RxApp.MainThreadScheduler).Subscribe(_ => notificationManager.Cache(_inAppClientNotification.Id));
+                    Observable.Timer(TimeSpan.FromSeconds(a), RxApp.MainThreadScheduler).Subscribe(_ => notificationManager.Hide(_inAppClientNotification.Id));
             }
 
             OpenLink = ReactiveCommand.Create(() =>
@@ -72,7 +72,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             Hide = ReactiveCommand.Create(() =>
             {
                 // Hiding passes this entry's Id to the manager's Cache.
-                notificationManager.Cache(_inAppClientNotification.Id);
+                notificationManager.Hide(_inAppClientNotification.Id);
             });
         }
         

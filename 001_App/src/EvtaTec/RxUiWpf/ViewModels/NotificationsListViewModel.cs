@@ -19,12 +19,12 @@ namespace EvtaTec.RxUiWpf.ViewModels
         /// </summary>
         private SortExpressionComparer<NotificationViewModel> _sorter = SortExpressionComparer<NotificationViewModel>.Ascending(n => n.Id);
 
-        public NotificationsListViewModel(ICacheHost notificationManager)
+        public NotificationsListViewModel(INotificationCenter notificationManager)
         {
             // Each cached entry becomes a NotificationViewModel on the UI thread. The list is
             // sorted by Id and bound into Notifications, and the view models are rebuilt through
             // Transform as the cache changes. The list shows while it holds a card.
-            notificationManager.Cache().Connect()
+            notificationManager.GetNotifications().Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform(n => new NotificationViewModel(notificationManager, n))
                 .Do(_ => {})
