@@ -6,12 +6,12 @@ using System.Reactive.Linq;
 internal sealed class SessionTracker : System.IDisposable {
 	private WindowInfo session;
 	private int processId;
-	private string deviceName;
+	private string appName;
 	private System.IntPtr windowHandle;
 	private string content;
 	private System.Collections.Generic.List<CallWindow> windows;
-	private System.Collections.Generic.Dictionary<string, JsonListLoader> loaders;
-	private JsonListLoader activeLoader;
+	private System.Collections.Generic.Dictionary<string, CallAppRules> loaders;
+	private CallAppRules activeLoader;
 	private string preferredName;
 	private string defaultName;
 	private System.Nullable<CallInfo> call;
@@ -35,7 +35,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 	}
 	public WindowInfo FindSession() {
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.deviceName, this.processId });
+		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.appName, this.processId });
 		WindowInfo item = null;
 		try {
 			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
@@ -71,7 +71,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (!string.IsNullOrEmpty(this.preferredName) && this.loaders.ContainsKey(this.preferredName)) {
 			this.activeLoader = this.loaders[this.preferredName];
 		} else {
-			this.activeLoader = this.loaders.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, JsonListLoader>>(new System.Func<System.Collections.Generic.KeyValuePair<string, JsonListLoader>, bool>(this.MatchesDeviceName)).Value;
+			this.activeLoader = this.loaders.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, CallAppRules>>(new System.Func<System.Collections.Generic.KeyValuePair<string, CallAppRules>, bool>(this.MatchesAppName)).Value;
 		}
 		if (this.activeLoader == null) {
 			return null;
@@ -103,7 +103,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (settings != null) {
 			if (!this.initialized) {
 				CallInfo created = default(CallInfo);
-				created.AppName = this.preferredName ?? this.deviceName;
+				created.AppName = this.preferredName ?? this.appName;
 				created.Keys = settings.GetAllowedKeys();
 				created.KeyFilter = settings.GetKeyFilter();
 				created.Title = this.call?.Title ?? this.BuildDefaultName();
@@ -138,7 +138,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (!string.IsNullOrEmpty(this.preferredName)) {
 			return this.preferredName + StringLookup.ape(-666962992);
 		}
-		return this.deviceName + StringLookup.ape(-666962992);
+		return this.appName + StringLookup.ape(-666962992);
 	}
 	public string GetPreferredName() {
 		return this.preferredName;
@@ -146,8 +146,8 @@ internal sealed class SessionTracker : System.IDisposable {
 	public bool HasPreferredName() {
 		return !string.IsNullOrEmpty(this.preferredName);
 	}
-	public string GetDeviceName() {
-		return this.deviceName;
+	public string GetAppName() {
+		return this.appName;
 	}
 	public void Dispose() {
 		this.pollSubscription?.Dispose();
@@ -155,8 +155,8 @@ internal sealed class SessionTracker : System.IDisposable {
 	private bool MatchesHandle(CallWindow window) {
 		return window.GetHandle() == this.windowHandle;
 	}
-	private bool MatchesDeviceName(System.Collections.Generic.KeyValuePair<string, JsonListLoader> entry) {
-		return string.Equals(entry.Key, this.deviceName, System.StringComparison.OrdinalIgnoreCase);
+	private bool MatchesAppName(System.Collections.Generic.KeyValuePair<string, CallAppRules> entry) {
+		return string.Equals(entry.Key, this.appName, System.StringComparison.OrdinalIgnoreCase);
 	}
 	private void OnTick(long tick) {
 		this.Poll();

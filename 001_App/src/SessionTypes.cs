@@ -37,7 +37,7 @@ internal sealed class CallWindow
 }
 
 /// <summary>A call app's rules, as loaded from its JSON rule list: the keys that name a call's details.</summary>
-internal sealed class JsonListLoader
+internal sealed class CallAppRules
 {
     public List<string> Keys { get; set; } = new List<string>();
 }
@@ -75,7 +75,7 @@ internal static class UiAutomationHelper
     }
 
     /// <summary>The values the rules' keys name in a JSON document; null when none is there.</summary>
-    public static FilterSettings ExtractFromJson(string content, JsonListLoader loader)
+    public static FilterSettings ExtractFromJson(string content, CallAppRules loader)
     {
         if (string.IsNullOrWhiteSpace(content) || loader == null) return null;
         JToken root;
@@ -91,7 +91,7 @@ internal static class UiAutomationHelper
     }
 
     /// <summary>The rules' keys that the window's title contains; null when none does.</summary>
-    public static FilterSettings ExtractFromWindow(IntPtr window, JsonListLoader loader)
+    public static FilterSettings ExtractFromWindow(IntPtr window, CallAppRules loader)
     {
         if (loader == null) return null;
         string title = WindowTitle(window, 256);
