@@ -48,7 +48,7 @@ public sealed class AppBootstrapper : IDisposable
         // The recording state follows the fair usage's readings: a recording starts while some are left.
         builder.RegisterType<FairUsageMonitor>().AsSelf().As<IFairUsageCalculator>().SingleInstance()
             .OnActivated(e => e.Instance.Subscribe(e.Context.Resolve<RefreshNotifier>()));
-        builder.RegisterType<RecordingLibrary>().As<INotifier>().SingleInstance();
+        builder.RegisterType<RecordingLibrary>().As<IRecordingLibrary>().SingleInstance();
         builder.RegisterType<AudioDeviceMonitor>().As<AudioDeviceSource>().SingleInstance();
         builder.RegisterType<CallRecorder>().SingleInstance();
         builder.RegisterType<CurrentVersion>().As<IActivatable>().SingleInstance();

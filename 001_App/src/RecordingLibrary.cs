@@ -1,7 +1,7 @@
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 
-internal sealed partial class RecordingLibrary : INotifier {
+internal sealed partial class RecordingLibrary : IRecordingLibrary {
     private IValueObservable pathSource;
     private string folder;
     private System.IO.FileSystemWatcher watcher;

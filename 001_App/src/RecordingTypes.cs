@@ -1,5 +1,5 @@
 /// <summary>The recordings library: the recordings keyed by path, an event at the end of each scan, and the start.</summary>
-public interface INotifier
+public interface IRecordingLibrary
 {
     DynamicData.IObservableCache<RecordingItem, string> Recordings { get; }
 

@@ -85,7 +85,7 @@ namespace DesktopCallRecorder.Tests
             var container = bootstrapper.GetContainer();
             string folder = TestEnvironment.NewFolder();
             var recorder = ToneEncoder.Recorder(container, folder);
-            var library = container.Resolve<INotifier>();
+            var library = container.Resolve<IRecordingLibrary>();
             library.Start();
 
             // The 29th and the 30th, one right after the other.

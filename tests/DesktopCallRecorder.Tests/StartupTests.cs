@@ -35,7 +35,7 @@ namespace DesktopCallRecorder.Tests
                 {
                     typeof(IValueObservable), typeof(INotificationCenter), typeof(IObservableState), typeof(DbContextOptions<NotificationDbContext>),
                     typeof(KeyStore), typeof(ActivationFileStore), typeof(DeviceIdentityProvider), typeof(ActivationClient),
-                    typeof(IFairUsageCalculator), typeof(INotifier), typeof(CallRecorder), typeof(IActivatable), typeof(IHotKeySource),
+                    typeof(IFairUsageCalculator), typeof(IRecordingLibrary), typeof(CallRecorder), typeof(IActivatable), typeof(IHotKeySource),
                     typeof(RenewAlertViewModel), typeof(FairUsageViewModel), typeof(MenuViewModel), typeof(CurrentRecordingViewModel),
                     typeof(FolderAccessViewModel), typeof(NotificationsListViewModel), typeof(RecordingsListViewModel),
                     typeof(LicenseViewModel), typeof(BugReportViewModel),

@@ -473,7 +473,7 @@ namespace App.Views
                 splashWindow?.SetProgress(100);
                 splashWindow?.BeginFadeOut();
 
-                bootstrapper.GetContainer().Resolve<INotifier>().Start();
+                bootstrapper.GetContainer().Resolve<IRecordingLibrary>().Start();
 
                 bootstrapper.GetContainer().Resolve<IValueObservable>()
                     .Subscribe(Observer.Create<AppSettings>(settings =>

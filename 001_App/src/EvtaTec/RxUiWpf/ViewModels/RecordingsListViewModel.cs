@@ -12,7 +12,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
 {
     public partial class RecordingsListViewModel : ReactiveObject
     {
-        public RecordingsListViewModel(INotifier recordingsManager, IValueObservable? recorderSettingsService)
+        public RecordingsListViewModel(IRecordingLibrary recordingsManager, IValueObservable? recorderSettingsService)
         {
             // Newest recording first; the comparer is applied to every change set coming through
             // the pipeline below.
