@@ -363,14 +363,14 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
             }
         }
     }
-    private void OnPathChanged(AppSettings dirChanged) {
+    private void OnPathChanged(AppSettings settings) {
         // The same folder again is ignored. A new folder is watched on the thread pool, so the
         // settings callback returns at once.
-        if (dirChanged.Folder != this.folder)
+        if (settings.Folder != this.folder)
         {
             System.Threading.Tasks.Task.Run(async () => {
                 try {
-                    await this.WatchFolder(dirChanged.Folder);
+                    await this.WatchFolder(settings.Folder);
                 }
                 catch (System.Exception ex) {
                     // A folder that cannot be watched is tried again with the next settings value.
