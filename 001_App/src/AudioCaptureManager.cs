@@ -77,13 +77,13 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private FileStream outputStream;
 
-	public cx Status;
+	public RecordingState Status;
 
 	private ReconnectingRecorder captureRecorder;
 
 	private ReconnectingRecorder renderRecorder;
 
-	private AudioCapture2 combinedCapture;
+	private EchoCancelledCapture combinedCapture;
 
 	private RecordingBuffer captureBuffer;
 
@@ -205,7 +205,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	public ActivationReport StartCapture(string captureName, string renderName, string captureId, string renderId, string path, bool resume = false, IStringListSource names = null)
 	{
-		Status = cx.dcn;
+		Status = RecordingState.Recording;
 		isPaused = false;
 		isSuspended = false;
 		try
@@ -253,7 +253,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				outputStream.Close();
 			}
-			Status = cx.dci;
+			Status = RecordingState.Stopped;
 			if (report == null)
 			{
 				report = new ActivationReport
@@ -304,7 +304,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			renderTarget = context.target;
 		}
 		DiagnosticLog2.LogFormat(StringLookup.ape(-666972353), context.label, ((context.preference != null) ? StringLookup.ape(-666972302) : (StringLookup.ape(-666972388) + context.target.deviceName)));
-		ReconnectingRecorder source = new ReconnectingRecorder(context.label, context.cgc, context.cgc, null);
+		ReconnectingRecorder source = new ReconnectingRecorder(context.label, context.SelectDevice, context.CreateCapture, null);
 		// A new capture recorder inherits the current pause or suspend state at once, so no
 		// unmuted audio slips through between creation and the next ApplyMute.
 		if (context.isCapture)
@@ -343,7 +343,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		DeviceSelection selection = new DeviceSelection();
 		selection.targetId = currentId;
-		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.cge))
+		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
 		{
 			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, item);
 			if (device != null)
@@ -427,7 +427,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		if (source != null && target != null)
 		{
-			string currentId = source.GetSourceName();
+			string currentId = source.GetDeviceId();
 			if (currentId != null)
 			{
 				string newId = null;
@@ -435,7 +435,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				{
 					newId = AudioDeviceLocator.TryFindActiveDevice(flow, target.deviceName, target.deviceId)?.ID;
 				}
-				source.OnTitleChanged(newId, (newId == null) ? null : (StringLookup.ape(-666972639) + target.deviceName + StringLookup.ape(-666972658)));
+				source.SwitchToDevice(newId, (newId == null) ? null : (StringLookup.ape(-666972639) + target.deviceName + StringLookup.ape(-666972658)));
 			}
 		}
 	}
@@ -446,18 +446,18 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			DefaultDeviceLookup lookup = new DefaultDeviceLookup();
 			lookup.flow = flow;
-			lookup.deviceId = source.GetSourceName();
+			lookup.deviceId = source.GetDeviceId();
 			if (lookup.deviceId == null)
 			{
 				return;
 			}
 			IReadOnlyList<string> readOnlyList = names.GetNames(lookup.flow == DataFlow.Capture);
-			if (!readOnlyList.Any(lookup.cgh))
+			if (!readOnlyList.Any(lookup.IsRecordedDevice))
 			{
-				readOnlyList = readOnlyList.Where(lookup.cgi).ToList();
+				readOnlyList = readOnlyList.Where(lookup.IsActiveDevice).ToList();
 			}
 			string nextId = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
-			source.OnTitleChanged(nextId, (nextId == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(nextId)));
+			source.SwitchToDevice(nextId, (nextId == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(nextId)));
 			TrackDefaultDevice(source, lookup.flow, role, tracker);
 		}
 	}
@@ -488,7 +488,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			return;
 		}
-		string recordedId = source.GetSourceName();
+		string recordedId = source.GetDeviceId();
 		if (recordedId != null && !string.Equals(device.ID, recordedId, StringComparison.OrdinalIgnoreCase))
 		{
 			DiagnosticLog2.LogFormat(StringLookup.ape(-666972582), (flow == DataFlow.Capture) ? StringLookup.ape(-666964578) : StringLookup.ape(-666964576), device.FriendlyName, GetDeviceName(recordedId));
@@ -543,7 +543,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			MMDevice device = AudioDeviceLocator.FindDevice(DataFlow.Render, renderDeviceName, renderDeviceId);
 			renderDeviceId = device.ID;
 		}
-		combinedCapture = new AudioCapture2(captureDeviceName, renderDeviceName, captureDeviceId, renderDeviceId, settings);
+		combinedCapture = new EchoCancelledCapture(captureDeviceName, renderDeviceName, captureDeviceId, renderDeviceId, settings);
 		combinedCapture.GetStateChanges().ObserveOn(Scheduler.CurrentThread).Subscribe(observer);
 		RecordingBuffer buffer = combinedCapture.Start();
 		if (buffer != null)
@@ -660,7 +660,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				recorder.StopRecording();
 			}
-			Status = cx.dci;
+			Status = RecordingState.Stopped;
 		}
 		catch (Exception ex)
 		{
@@ -672,11 +672,11 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		try
 		{
-			captureRecorder?.RequestRestart();
-			renderRecorder?.RequestRestart();
+			captureRecorder?.StopSource();
+			renderRecorder?.StopSource();
 			combinedCapture?.Pause();
 			recorder?.StopTimer();
-			Status = cx.don;
+			Status = RecordingState.Paused;
 		}
 		catch (Exception ex)
 		{
@@ -692,7 +692,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			renderRecorder?.StartSource();
 			combinedCapture?.Resume();
 			recorder?.ResumeTimer();
-			Status = cx.dcn;
+			Status = RecordingState.Recording;
 		}
 		catch (Exception ex)
 		{
@@ -863,7 +863,7 @@ internal static partial class ShellHostHelper
 		void InitializeAt(IntPtr hwnd, ulong first, ulong second);
 
 		[PreserveSig]
-		void InitializeWithStyle(IntPtr hwnd, df style);
+		void InitializeWithStyle(IntPtr hwnd, TaskbarProgressState style);
 	}
 
 	private static IShellComObject comObject;
@@ -886,7 +886,7 @@ internal static partial class ShellHostHelper
 			{
 				if (comObject == null)
 				{
-					comObject = (IShellComObject)new se();
+					comObject = (IShellComObject)new TaskbarList();
 					comObject.Initialize();
 				}
 			}

@@ -1,7 +1,7 @@
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 
-internal sealed partial class RecordingLibrary : INotifier {
+internal sealed partial class RecordingLibrary : IRecordingLibrary {
     private IValueObservable pathSource;
     private string folder;
     private System.IO.FileSystemWatcher watcher;
@@ -9,13 +9,13 @@ internal sealed partial class RecordingLibrary : INotifier {
     private bool showDeleted;
     private readonly DynamicData.SourceCache<RecordingItem, string> cache;
     private event System.EventHandler scanCompleted;
-    public RecordingLibrary(IValueObservable a, Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> b) {
-        this.pathSource = a;
+    public RecordingLibrary(IValueObservable settings, Microsoft.EntityFrameworkCore.DbContextOptions<NotificationDbContext> options) {
+        this.pathSource = settings;
         this.folder = string.Empty;
         // The key selector is built once and kept in a static field, so every library instance
         // keys its cache the same way.
-        this.cache = new DynamicData.SourceCache<RecordingItem, string>(RecordingLibrary.Selectors.keySelector ?? (RecordingLibrary.Selectors.keySelector = new System.Func<RecordingItem, string>(RecordingLibrary.Selectors.instance.bkh)));
-        this.options = b;
+        this.cache = new DynamicData.SourceCache<RecordingItem, string>(RecordingLibrary.Selectors.keySelector ?? (RecordingLibrary.Selectors.keySelector = new System.Func<RecordingItem, string>(RecordingLibrary.Selectors.instance.GetPath)));
+        this.options = options;
     }
     public DynamicData.IObservableCache<RecordingItem, string> Items() {
         // Callers get a read-only view, so only this class can add or remove items.
@@ -31,8 +31,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         // Copying the handler to a local first means an unsubscribe on another thread between the
         // null check and the call cannot cause a null call.
         System.EventHandler eventHandler = this.scanCompleted;
-        bool flag = eventHandler != null;
-        if (flag)
+        if (eventHandler != null)
         {
             eventHandler(this, System.EventArgs.Empty);
         }
@@ -50,8 +49,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         this.folder = path;
         // The old watcher is disposed before the new one is made, so events from the previous
         // folder stop arriving.
-        bool flag = this.watcher != null;
-        if (flag)
+        if (this.watcher != null)
         {
             this.watcher.Dispose();
         }
@@ -93,14 +91,14 @@ internal sealed partial class RecordingLibrary : INotifier {
                     }
                 }
                 System.IO.DirectoryInfo directory = new System.IO.DirectoryInfo(this.folder);
-                System.Collections.Generic.IEnumerable<System.IO.FileInfo> files = directory.GetFiles().Where(RecordingLibrary.Selectors.fileFilter ?? (RecordingLibrary.Selectors.fileFilter = new System.Func<System.IO.FileInfo, bool>(RecordingLibrary.Selectors.instance.bkh)));
+                System.Collections.Generic.IEnumerable<System.IO.FileInfo> files = directory.GetFiles().Where(RecordingLibrary.Selectors.fileFilter ?? (RecordingLibrary.Selectors.fileFilter = new System.Func<System.IO.FileInfo, bool>(RecordingLibrary.Selectors.instance.IsRecordingFile)));
                 foreach (System.IO.FileInfo file in files)
                 {
                     RecordingLibrary.FileState state = new RecordingLibrary.FileState();
                     state.file = file;
                     // A file that already matches a loaded recording is skipped, so it is not
                     // added a second time.
-                    if (recordings.FirstOrDefault(new System.Func<EvtaTec.Data.Model.Recording, bool>(state.bkq)) != null)
+                    if (recordings.FirstOrDefault(new System.Func<EvtaTec.Data.Model.Recording, bool>(state.IsOfFile)) != null)
                     {
                         continue;
                     }
@@ -133,9 +131,7 @@ internal sealed partial class RecordingLibrary : INotifier {
             TagLib.File file = TagLib.File.Create(recording.Path);
             // The track number is written only when the tag holds zero, so an existing number is
             // never overwritten.
-            bool flag = file.Tag.Track != 0u;
-            bool flag2 = !flag;
-            if (flag2)
+            if (file.Tag.Track == 0u)
             {
                 file.Tag.Track = (uint)recording.Id;
                 file.Save();
@@ -165,19 +161,19 @@ internal sealed partial class RecordingLibrary : INotifier {
         state.recording = recording;
         state.owner = this;
         RecordingItem item = new RecordingItem();
-        item.baf = state.recording.Id;
-        item.bag = state.recording.Title;
-        item.bah = state.recording.App;
-        item.bai = state.recording.Path;
-        item.baj = state.recording.DateTimeOfCall;
+        item.id = state.recording.Id;
+        item.title = state.recording.Title;
+        item.app = state.recording.App;
+        item.path = state.recording.Path;
+        item.dateTimeOfCall = state.recording.DateTimeOfCall;
         // "{0:D}" is the long date pattern of the current culture, so the text depends on the
         // user's locale.
-        item.bak = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:D}", state.recording.DateTimeOfCall);
-        item.bal = state.recording.Length;
-        item.bam = state.recording.Comment;
+        item.dateStr = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:D}", state.recording.DateTimeOfCall);
+        item.length = state.recording.Length;
+        item.comment = state.recording.Comment;
         // Both delegates capture this recording and this library through the state object.
-        item.ban = new System.Action(state.bld);
-        item.bao = new System.Action<string>(state.bld);
+        item.writeTrackNumber = new System.Action(state.WriteTrackNumber);
+        item.saveComment = new System.Action<string>(state.SaveComment);
         return item;
     }
     private void OnFileChanged(object source, System.IO.FileSystemEventArgs e) {
@@ -186,8 +182,7 @@ internal sealed partial class RecordingLibrary : INotifier {
             e.Name
         });
         // The comparison ignores case, as the watcher filter does, so ".MP3" is handled too.
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             try {
                 EvtaTec.Data.Model.Recording fromFile = RecordingLibrary.ReadRecording(e.FullPath);
@@ -195,8 +190,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                     // The lookup matches on the full path, so the same file under another path
                     // counts as a new row.
                     EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                    bool flag2 = existing == null;
-                    if (flag2)
+                    if (existing == null)
                     {
                         db.Add<EvtaTec.Data.Model.Recording>(fromFile);
                     }
@@ -226,19 +220,16 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             try {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     // The row is found by its old path. When no row has that path, one is read
                     // from the new file, but only if no row already holds the new path.
                     EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.OldFullPath);
-                    bool flag2 = recording == null;
-                    if (flag2)
+                    if (recording == null)
                     {
-                        bool flag3 = !db.Recordings.Any((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                        if (flag3)
+                        if (!db.Recordings.Any((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath))
                         {
                             db.Add<EvtaTec.Data.Model.Recording>(recording = RecordingLibrary.ReadRecording(e.FullPath));
                         }
@@ -272,14 +263,12 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             try {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                    bool flag2 = recording != null;
-                    if (flag2)
+                    if (recording != null)
                     {
                         // The row is only flagged as deleted, never removed, so a full sync will
                         // not load it again.
@@ -305,8 +294,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         {
             e.Name
         });
-        bool flag = string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase);
-        if (flag)
+        if (string.Equals(System.IO.Path.GetExtension(e.FullPath), ".mp3", System.StringComparison.OrdinalIgnoreCase))
         {
             this.ImportFile(e);
         }
@@ -321,8 +309,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                 EvtaTec.Data.Model.Recording recording = RecordingLibrary.ReadRecording(e.FullPath);
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
-                    bool flag = existing == null;
-                    if (flag)
+                    if (existing == null)
                     {
                         db.Add<EvtaTec.Data.Model.Recording>(recording);
                     }
@@ -347,8 +334,7 @@ internal sealed partial class RecordingLibrary : INotifier {
                     ex.Message
                 });
                 attempts--;
-                bool flag2 = attempts > 0;
-                if (flag2)
+                if (attempts > 0)
                 {
                     // This blocks the watcher's event thread for the delay.
                     System.Threading.Tasks.Task.Delay(500).Wait();
@@ -368,8 +354,7 @@ internal sealed partial class RecordingLibrary : INotifier {
         using (NotificationDbContext db = new NotificationDbContext(this.options)) {
             // An unknown id changes nothing and raises no error.
             EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Id == id);
-            bool flag = recording != null;
-            if (flag)
+            if (recording != null)
             {
                 recording.Comment = comment;
                 db.SaveChanges();
@@ -378,15 +363,14 @@ internal sealed partial class RecordingLibrary : INotifier {
             }
         }
     }
-    private void OnPathChanged(AppSettings dirChanged) {
+    private void OnPathChanged(AppSettings settings) {
         // The same folder again is ignored. A new folder is watched on the thread pool, so the
         // settings callback returns at once.
-        bool flag = dirChanged.bhu != this.folder;
-        if (flag)
+        if (settings.Folder != this.folder)
         {
             System.Threading.Tasks.Task.Run(async () => {
                 try {
-                    await this.WatchFolder(dirChanged.bhu);
+                    await this.WatchFolder(settings.Folder);
                 }
                 catch (System.Exception ex) {
                     // A folder that cannot be watched is tried again with the next settings value.

@@ -33,9 +33,9 @@ namespace DesktopCallRecorder.Tests
                 // Every service and view model that runs without WPF or audio devices.
                 foreach (var type in new[]
                 {
-                    typeof(IValueObservable), typeof(ICacheHost), typeof(IObservableState), typeof(DbContextOptions<NotificationDbContext>),
+                    typeof(IValueObservable), typeof(INotificationCenter), typeof(IObservableState), typeof(DbContextOptions<NotificationDbContext>),
                     typeof(KeyStore), typeof(ActivationFileStore), typeof(DeviceIdentityProvider), typeof(ActivationClient),
-                    typeof(IFairUsageCalculator), typeof(INotifier), typeof(CallRecorder), typeof(IActivatable), typeof(IHotKeySource),
+                    typeof(IFairUsageCalculator), typeof(IRecordingLibrary), typeof(CallRecorder), typeof(IActivatable), typeof(IHotKeySource),
                     typeof(RenewAlertViewModel), typeof(FairUsageViewModel), typeof(MenuViewModel), typeof(CurrentRecordingViewModel),
                     typeof(FolderAccessViewModel), typeof(NotificationsListViewModel), typeof(RecordingsListViewModel),
                     typeof(LicenseViewModel), typeof(BugReportViewModel),
@@ -67,7 +67,7 @@ namespace DesktopCallRecorder.Tests
             bool? iconVisible = null;
 
             // As App.InitializeAsync subscribes, after the services have published.
-            settings.Subscribe(s => iconVisible = !s.bid());
+            settings.Subscribe(s => iconVisible = !s.TrayIconHidden);
 
             Assert.True(iconVisible);
         }

@@ -4,55 +4,55 @@ using System.Linq;
 using System.Reactive.Linq;
 
 internal sealed class SessionTracker : System.IDisposable {
-	private SettingItem session;
+	private WindowInfo session;
 	private int processId;
-	private string deviceName;
+	private string appName;
 	private System.IntPtr windowHandle;
 	private string content;
-	private System.Collections.Generic.List<AudioDevice> devices;
-	private System.Collections.Generic.Dictionary<string, JsonListLoader> loaders;
-	private JsonListLoader activeLoader;
+	private System.Collections.Generic.List<CallWindow> windows;
+	private System.Collections.Generic.Dictionary<string, CallAppRules> loaders;
+	private CallAppRules activeLoader;
 	private string preferredName;
 	private string defaultName;
-	private System.Nullable<ActivationRecord> activation;
+	private System.Nullable<CallInfo> call;
 	private System.IDisposable pollSubscription;
 	private bool initialized;
 	private readonly System.TimeSpan pollInterval;
-	public SettingItem GetSession() {
+	public WindowInfo GetSession() {
 		return this.session;
 	}
-	private void SetSession(SettingItem item) {
+	private void SetSession(WindowInfo item) {
 		this.session = item;
 	}
-	public ActivationRecord GetActivationOrDefault() {
-		return this.activation.GetValueOrDefault();
+	public CallInfo GetCallOrDefault() {
+		return this.call.GetValueOrDefault();
 	}
 	private void RefreshSession() {
-		SettingItem item = this.FindSession();
-		if (item != null && item.GetFlag()) {
+		WindowInfo item = this.FindSession();
+		if (item != null && item.IsUsable()) {
 			this.SetSession(item);
-			item.GetName();
+			item.GetTitle();
 		}
 	}
-	public SettingItem FindSession() {
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.deviceName, this.processId });
-		SettingItem item = null;
+	public WindowInfo FindSession() {
+		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.appName, this.processId });
+		WindowInfo item = null;
 		try {
 			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
 		}
 		catch (System.Exception ex) {
 			DiagnosticLog2.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
 		}
-		if (item != null && item.GetFlag()) {
+		if (item != null && item.IsUsable()) {
 			return item;
 		}
-		System.Collections.Generic.List<AudioDevice>.Enumerator enumerator = this.devices.GetEnumerator();
+		System.Collections.Generic.List<CallWindow>.Enumerator enumerator = this.windows.GetEnumerator();
 		while (enumerator.MoveNext()) {
-			AudioDevice current = enumerator.Current;
+			CallWindow current = enumerator.Current;
 			try {
-				item = UiAutomationHelper.ReadWindowInfo(current.__n6460e6ec1258602a1869a6fd(), 20);
-				if (item != null && item.GetFlag()) {
-					this.windowHandle = current.__n6460e6ec1258602a1869a6fd();
+				item = UiAutomationHelper.ReadWindowInfo(current.GetHandle(), 20);
+				if (item != null && item.IsUsable()) {
+					this.windowHandle = current.GetHandle();
 					return item;
 				}
 			}
@@ -71,7 +71,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (!string.IsNullOrEmpty(this.preferredName) && this.loaders.ContainsKey(this.preferredName)) {
 			this.activeLoader = this.loaders[this.preferredName];
 		} else {
-			this.activeLoader = this.loaders.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, JsonListLoader>>(new System.Func<System.Collections.Generic.KeyValuePair<string, JsonListLoader>, bool>(this.MatchesDeviceName)).Value;
+			this.activeLoader = this.loaders.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, CallAppRules>>(new System.Func<System.Collections.Generic.KeyValuePair<string, CallAppRules>, bool>(this.MatchesAppName)).Value;
 		}
 		if (this.activeLoader == null) {
 			return null;
@@ -91,10 +91,10 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeLoader);
 		if (settings == null) {
-			System.Collections.Generic.List<AudioDevice>.Enumerator enumerator = this.devices.GetEnumerator();
+			System.Collections.Generic.List<CallWindow>.Enumerator enumerator = this.windows.GetEnumerator();
 			while (enumerator.MoveNext()) {
-				AudioDevice current = enumerator.Current;
-				settings = UiAutomationHelper.ExtractFromWindow(current.__n6460e6ec1258602a1869a6fd(), this.activeLoader);
+				CallWindow current = enumerator.Current;
+				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeLoader);
 				if (settings != null) {
 					break;
 				}
@@ -102,33 +102,33 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 		if (settings != null) {
 			if (!this.initialized) {
-				ActivationRecord created = default(ActivationRecord);
-				created.bab = this.preferredName ?? this.deviceName;
-				created.bac = settings.GetAllowedKeys();
-				created.bae = settings.GetKeyFilter();
-				created.bad = this.activation?.bad ?? this.BuildDefaultName();
-				this.activation = new System.Nullable<ActivationRecord>(created);
+				CallInfo created = default(CallInfo);
+				created.AppName = this.preferredName ?? this.appName;
+				created.Keys = settings.GetAllowedKeys();
+				created.KeyFilter = settings.GetKeyFilter();
+				created.Title = this.call?.Title ?? this.BuildDefaultName();
+				this.call = new System.Nullable<CallInfo>(created);
 				this.initialized = true;
 				return;
 			}
-			ActivationRecord record = this.activation.Value;
-			if (string.IsNullOrEmpty(record.bab) && !string.IsNullOrEmpty(this.preferredName)) {
-				record.bab = this.preferredName;
+			CallInfo record = this.call.Value;
+			if (string.IsNullOrEmpty(record.AppName) && !string.IsNullOrEmpty(this.preferredName)) {
+				record.AppName = this.preferredName;
 			}
-			if (string.IsNullOrEmpty(record.bae) && !string.IsNullOrEmpty(settings.GetKeyFilter())) {
-				record.bae = settings.GetKeyFilter();
+			if (string.IsNullOrEmpty(record.KeyFilter) && !string.IsNullOrEmpty(settings.GetKeyFilter())) {
+				record.KeyFilter = settings.GetKeyFilter();
 			}
 			if (settings.GetAllowedKeys() != null && settings.GetAllowedKeys().Count > 0) {
-				if (record.bac == null) {
-					record.bac = new System.Collections.Generic.List<string>();
+				if (record.Keys == null) {
+					record.Keys = new System.Collections.Generic.List<string>();
 				}
 				foreach (string key in settings.GetAllowedKeys()) {
-					if (!record.bac.Contains(key)) {
-						record.bac.Add(key);
+					if (!record.Keys.Contains(key)) {
+						record.Keys.Add(key);
 					}
 				}
 			}
-			this.activation = new System.Nullable<ActivationRecord>(record);
+			this.call = new System.Nullable<CallInfo>(record);
 		}
 	}
 	private string BuildDefaultName() {
@@ -138,7 +138,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (!string.IsNullOrEmpty(this.preferredName)) {
 			return this.preferredName + StringLookup.ape(-666962992);
 		}
-		return this.deviceName + StringLookup.ape(-666962992);
+		return this.appName + StringLookup.ape(-666962992);
 	}
 	public string GetPreferredName() {
 		return this.preferredName;
@@ -146,17 +146,17 @@ internal sealed class SessionTracker : System.IDisposable {
 	public bool HasPreferredName() {
 		return !string.IsNullOrEmpty(this.preferredName);
 	}
-	public string GetDeviceName() {
-		return this.deviceName;
+	public string GetAppName() {
+		return this.appName;
 	}
 	public void Dispose() {
 		this.pollSubscription?.Dispose();
 	}
-	private bool MatchesHandle(AudioDevice device) {
-		return device.__n6460e6ec1258602a1869a6fd() == this.windowHandle;
+	private bool MatchesHandle(CallWindow window) {
+		return window.GetHandle() == this.windowHandle;
 	}
-	private bool MatchesDeviceName(System.Collections.Generic.KeyValuePair<string, JsonListLoader> entry) {
-		return string.Equals(entry.Key, this.deviceName, System.StringComparison.OrdinalIgnoreCase);
+	private bool MatchesAppName(System.Collections.Generic.KeyValuePair<string, CallAppRules> entry) {
+		return string.Equals(entry.Key, this.appName, System.StringComparison.OrdinalIgnoreCase);
 	}
 	private void OnTick(long tick) {
 		this.Poll();
@@ -168,15 +168,15 @@ internal sealed class ProgressEventArgs : System.EventArgs {
 }
 internal static class Mp3Reader {
 	public static double GetDuration(string filename) {
-		double num = 0.0;
+		double seconds = 0.0;
 		using (System.IO.FileStream fileStream = System.IO.File.OpenRead(filename)) {
 			NAudio.Wave.Mp3Frame mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
 			while (mp3Frame != null) {
-				num += (double)mp3Frame.SampleCount / (double)mp3Frame.SampleRate;
+				seconds += (double)mp3Frame.SampleCount / (double)mp3Frame.SampleRate;
 				mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
 			}
 		}
-		return num;
+		return seconds;
 	}
 }
 internal struct EdgeRect {
@@ -397,8 +397,8 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aul)) {
-			return this.Properties[PropertyKeys.aul];
+		if (this.Properties.Contains(PropertyKeys.DeviceIndexes)) {
+			return this.Properties[PropertyKeys.DeviceIndexes];
 		}
 		return null;
 	}
@@ -409,7 +409,7 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		}
 		int[] packed = new int[1];
 		bits.CopyTo(packed, 0);
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aul;
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.DeviceIndexes;
 		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(packed[0]);
 		try {
 			EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
@@ -441,83 +441,83 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetModeProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetSourceModeProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.auk)) {
-			return this.Properties[PropertyKeys.auk];
+		if (this.Properties.Contains(PropertyKeys.SourceMode)) {
+			return this.Properties[PropertyKeys.SourceMode];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetLevelProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetSystemModeProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.auj)) {
-			return this.Properties[PropertyKeys.auj];
+		if (this.Properties.Contains(PropertyKeys.SystemMode)) {
+			return this.Properties[PropertyKeys.SystemMode];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetEnabledProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetFeatureModeProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aum)) {
-			return this.Properties[PropertyKeys.aum];
+		if (this.Properties.Contains(PropertyKeys.FeatureMode)) {
+			return this.Properties[PropertyKeys.FeatureMode];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetFlagProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetGainControlProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.auq)) {
-			return this.Properties[PropertyKeys.auq];
+		if (this.Properties.Contains(PropertyKeys.GainControl)) {
+			return this.Properties[PropertyKeys.GainControl];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetThresholdProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetNoiseSuppressionProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aup)) {
-			return this.Properties[PropertyKeys.aup];
+		if (this.Properties.Contains(PropertyKeys.NoiseSuppression)) {
+			return this.Properties[PropertyKeys.NoiseSuppression];
 		}
 		return null;
 	}
-	public NAudio.CoreAudioApi.PropertyStoreProperty GetStrengthProperty() {
+	public NAudio.CoreAudioApi.PropertyStoreProperty GetEchoSuppressionProperty() {
 		if (this.Properties == null) {
 			return null;
 		}
-		if (this.Properties.Contains(PropertyKeys.aur)) {
-			return this.Properties[PropertyKeys.aur];
+		if (this.Properties.Contains(PropertyKeys.EchoSuppression)) {
+			return this.Properties[PropertyKeys.EchoSuppression];
 		}
 		return null;
 	}
-	public void SetEnabled(bool enabled) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aum;
+	public void SetFeatureMode(bool enabled) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.FeatureMode;
 		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(enabled);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetFlag(bool flag) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.auq;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(flag);
+	public void SetGainControl(bool enabled) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.GainControl;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromBool(enabled);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetLevel(AudioLevel level) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.auj;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt((int)level);
+	public void SetSystemMode(AecSystemMode mode) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.SystemMode;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt((int)mode);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetStrength(int strength) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aur;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(strength);
+	public void SetEchoSuppression(int passes) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.EchoSuppression;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(passes);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
-	public void SetThreshold(int threshold) {
-		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.aup;
-		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(threshold);
+	public void SetNoiseSuppression(int level) {
+		NAudio.CoreAudioApi.PropertyKey key = PropertyKeys.NoiseSuppression;
+		NAudio.CoreAudioApi.Interfaces.PropVariant value = NAudio.CoreAudioApi.Interfaces.PropVariant.FromInt(level);
 		EchoCancelerDevice.ThrowIfFailed(this.propertyStore.SetValue(ref key, ref value));
 	}
 	public void SetOutputFormat(int streamIndex, NAudio.Wave.WaveFormat format) {
@@ -590,22 +590,22 @@ internal struct DrawExtent {
 }
 [System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
 [System.Diagnostics.DebuggerNonUserCode]
-internal sealed class Resources2 {
+internal sealed class Resources {
 	private static System.Resources.ResourceManager resourceManager;
 	private static System.Globalization.CultureInfo resourceCulture;
-	internal Resources2() {
+	internal Resources() {
 	}
 	internal static System.Resources.ResourceManager GetResourceManager() {
-		if (Resources2.resourceManager == null) {
-			Resources2.resourceManager = new System.Resources.ResourceManager(StringLookup.ape(-666976296), typeof(Resources2).Assembly);
+		if (Resources.resourceManager == null) {
+			Resources.resourceManager = new System.Resources.ResourceManager(StringLookup.ape(-666976296), typeof(Resources).Assembly);
 		}
-		return Resources2.resourceManager;
+		return Resources.resourceManager;
 	}
 	internal static System.Globalization.CultureInfo GetCulture() {
-		return Resources2.resourceCulture;
+		return Resources.resourceCulture;
 	}
 	internal static void SetCulture(System.Globalization.CultureInfo culture) {
-		Resources2.resourceCulture = culture;
+		Resources.resourceCulture = culture;
 	}
 }
 [Marker]
