@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using DynamicData;
 using Microsoft.EntityFrameworkCore;
 
 internal sealed partial class RecordingLibrary : IRecordingLibrary {
@@ -14,12 +16,12 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         this.folder = string.Empty;
         // The key selector is built once and kept in a static field, so every library instance
         // keys its cache the same way.
-        this.cache = new DynamicData.SourceCache<RecordingItem, string>(RecordingLibrary.Selectors.keySelector ?? (RecordingLibrary.Selectors.keySelector = new System.Func<RecordingItem, string>(RecordingLibrary.Selectors.instance.GetPath)));
+        this.cache = new DynamicData.SourceCache<RecordingItem, string>(RecordingLibrary.Selectors.keySelector ?? (RecordingLibrary.Selectors.keySelector = RecordingLibrary.Selectors.instance.GetPath));
         this.options = options;
     }
     public DynamicData.IObservableCache<RecordingItem, string> Items() {
         // Callers get a read-only view, so only this class can add or remove items.
-        return DynamicData.ObservableCacheEx.AsObservableCache<RecordingItem, string>((DynamicData.IObservableCache<RecordingItem, string>)this.cache);
+        return this.cache.AsObservableCache();
     }
     public void Subscribe(System.EventHandler handler) {
         this.scanCompleted += handler;
@@ -39,7 +41,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
     public void Start() {
         // Each settings value is passed to OnPathChanged, and only a change of folder starts a new
         // watch and scan.
-        System.ObservableExtensions.Subscribe<AppSettings>(this.pathSource, new System.Action<AppSettings>(this.OnPathChanged));
+        this.pathSource.Subscribe(this.OnPathChanged);
     }
     private async System.Threading.Tasks.Task WatchFolder(string path) {
         DiagnosticLog2.LogFormat(StringLookup.ape(-666968247), new object[]
@@ -70,12 +72,12 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         DiagnosticLog2.LogFormat(StringLookup.ape(-666968290), System.Array.Empty<object>());
         // The cache is emptied first, so the scan rebuilds the whole visible list for the new
         // folder.
-        DynamicData.ObservableCacheEx.Clear<RecordingItem, string>(this.cache);
+        this.cache.Clear();
         try {
             using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                 // Only rows not marked deleted are loaded. A row whose file is gone is marked
                 // deleted and saved here.
-                System.Collections.Generic.List<EvtaTec.Data.Model.Recording> recordings = await db.Recordings.Where((EvtaTec.Data.Model.Recording x) => !x.IsDeleted).ToListAsync();
+                System.Collections.Generic.List<EvtaTec.Data.Model.Recording> recordings = await db.Recordings.Where(x => !x.IsDeleted).ToListAsync();
                 foreach (EvtaTec.Data.Model.Recording recording in recordings)
                 {
                     if (!System.IO.File.Exists(recording.Path))
@@ -87,18 +89,18 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                     // the cache.
                     if (this.showDeleted || !recording.IsDeleted)
                     {
-                        DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(recording));
+                        this.cache.AddOrUpdate(this.ToItem(recording));
                     }
                 }
                 System.IO.DirectoryInfo directory = new System.IO.DirectoryInfo(this.folder);
-                System.Collections.Generic.IEnumerable<System.IO.FileInfo> files = directory.GetFiles().Where(RecordingLibrary.Selectors.fileFilter ?? (RecordingLibrary.Selectors.fileFilter = new System.Func<System.IO.FileInfo, bool>(RecordingLibrary.Selectors.instance.IsRecordingFile)));
+                System.Collections.Generic.IEnumerable<System.IO.FileInfo> files = directory.GetFiles().Where(RecordingLibrary.Selectors.fileFilter ?? (RecordingLibrary.Selectors.fileFilter = RecordingLibrary.Selectors.instance.IsRecordingFile));
                 foreach (System.IO.FileInfo file in files)
                 {
                     RecordingLibrary.FileState state = new RecordingLibrary.FileState();
                     state.file = file;
                     // A file that already matches a loaded recording is skipped, so it is not
                     // added a second time.
-                    if (recordings.FirstOrDefault(new System.Func<EvtaTec.Data.Model.Recording, bool>(state.IsOfFile)) != null)
+                    if (recordings.FirstOrDefault(state.IsOfFile) != null)
                     {
                         continue;
                     }
@@ -106,7 +108,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                         EvtaTec.Data.Model.Recording recording = RecordingLibrary.ReadRecording(state.file.FullName);
                         db.Recordings.Add(recording);
                         await db.SaveChangesAsync();
-                        DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(recording));
+                        this.cache.AddOrUpdate(this.ToItem(recording));
                     }
                     catch (System.Exception ex) {
                         // The failed row is let go, so the saves of the files after it do not retry it.
@@ -172,8 +174,8 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         item.length = state.recording.Length;
         item.comment = state.recording.Comment;
         // Both delegates capture this recording and this library through the state object.
-        item.writeTrackNumber = new System.Action(state.WriteTrackNumber);
-        item.saveComment = new System.Action<string>(state.SaveComment);
+        item.writeTrackNumber = state.WriteTrackNumber;
+        item.saveComment = state.SaveComment;
         return item;
     }
     private void OnFileChanged(object source, System.IO.FileSystemEventArgs e) {
@@ -189,22 +191,22 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     // The lookup matches on the full path, so the same file under another path
                     // counts as a new row.
-                    EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
+                    EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault(x => x.Path == e.FullPath);
                     if (existing == null)
                     {
-                        db.Add<EvtaTec.Data.Model.Recording>(fromFile);
+                        db.Add(fromFile);
                     }
                     else
                     {
                         existing.App = fromFile.App;
                         existing.Title = fromFile.Title;
                         existing.Length = fromFile.Length;
-                        db.Update<EvtaTec.Data.Model.Recording>(existing);
+                        db.Update(existing);
                     }
                     db.SaveChanges();
                     // Only Title, App and Length are refreshed on an existing row. Path, call time
                     // and comment stay as stored.
-                    DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(existing ?? fromFile));
+                    this.cache.AddOrUpdate(this.ToItem(existing ?? fromFile));
                 }
             }
             catch (System.Exception ex) {
@@ -226,12 +228,12 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
                     // The row is found by its old path. When no row has that path, one is read
                     // from the new file, but only if no row already holds the new path.
-                    EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.OldFullPath);
+                    EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault(x => x.Path == e.OldFullPath);
                     if (recording == null)
                     {
-                        if (!db.Recordings.Any((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath))
+                        if (!db.Recordings.Any(x => x.Path == e.FullPath))
                         {
-                            db.Add<EvtaTec.Data.Model.Recording>(recording = RecordingLibrary.ReadRecording(e.FullPath));
+                            db.Add(recording = RecordingLibrary.ReadRecording(e.FullPath));
                         }
                     }
                     else
@@ -239,14 +241,14 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                         // Only the path changes, so the Id, comment and call time carry over to
                         // the renamed file.
                         recording.Path = e.FullPath;
-                        db.Update<EvtaTec.Data.Model.Recording>(recording);
+                        db.Update(recording);
                     }
                     db.SaveChanges();
                     // The list drops the old path and shows the row under the new one.
                     if (recording != null)
                     {
-                        DynamicData.ObservableCacheEx.RemoveKey<RecordingItem, string>(this.cache, e.OldFullPath);
-                        DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(recording));
+                        this.cache.RemoveKey(e.OldFullPath);
+                        this.cache.AddOrUpdate(this.ToItem(recording));
                     }
                 }
             }
@@ -267,17 +269,17 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         {
             try {
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
-                    EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
+                    EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault(x => x.Path == e.FullPath);
                     if (recording != null)
                     {
                         // The row is only flagged as deleted, never removed, so a full sync will
                         // not load it again.
                         recording.IsDeleted = true;
-                        db.Update<EvtaTec.Data.Model.Recording>(recording);
+                        db.Update(recording);
                         db.SaveChanges();
                         // The item leaves the cache only after the save succeeds. A failed save
                         // leaves it visible.
-                        DynamicData.ObservableCacheEx.RemoveKey<RecordingItem, string>(this.cache, recording.Path);
+                        this.cache.RemoveKey(recording.Path);
                     }
                 }
             }
@@ -308,22 +310,22 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
             try {
                 EvtaTec.Data.Model.Recording recording = RecordingLibrary.ReadRecording(e.FullPath);
                 using (NotificationDbContext db = new NotificationDbContext(this.options)) {
-                    EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Path == e.FullPath);
+                    EvtaTec.Data.Model.Recording existing = db.Recordings.FirstOrDefault(x => x.Path == e.FullPath);
                     if (existing == null)
                     {
-                        db.Add<EvtaTec.Data.Model.Recording>(recording);
+                        db.Add(recording);
                     }
                     else
                     {
                         existing.App = recording.App;
                         existing.Title = recording.Title;
                         existing.Length = recording.Length;
-                        db.Update<EvtaTec.Data.Model.Recording>(existing);
+                        db.Update(existing);
                     }
                     db.SaveChanges();
                     // The item is built from the stored row when there is one, so it keeps the row's
                     // Id and comment.
-                    DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, this.ToItem(existing ?? recording));
+                    this.cache.AddOrUpdate(this.ToItem(existing ?? recording));
                 }
             }
             catch (System.Exception ex) {
@@ -353,13 +355,13 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
     public void SetComment(int id, string comment) {
         using (NotificationDbContext db = new NotificationDbContext(this.options)) {
             // An unknown id changes nothing and raises no error.
-            EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault((EvtaTec.Data.Model.Recording x) => x.Id == id);
+            EvtaTec.Data.Model.Recording recording = db.Recordings.FirstOrDefault(x => x.Id == id);
             if (recording != null)
             {
                 recording.Comment = comment;
                 db.SaveChanges();
                 RecordingItem value = this.ToItem(recording);
-                DynamicData.ObservableCacheEx.AddOrUpdate<RecordingItem, string>(this.cache, value);
+                this.cache.AddOrUpdate(value);
             }
         }
     }

@@ -46,9 +46,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (item != null && item.IsUsable()) {
 			return item;
 		}
-		System.Collections.Generic.List<CallWindow>.Enumerator enumerator = this.windows.GetEnumerator();
-		while (enumerator.MoveNext()) {
-			CallWindow current = enumerator.Current;
+		foreach (CallWindow current in this.windows) {
 			try {
 				item = UiAutomationHelper.ReadWindowInfo(current.GetHandle(), 20);
 				if (item != null && item.IsUsable()) {
@@ -71,7 +69,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		if (!string.IsNullOrEmpty(this.preferredName) && this.loaders.ContainsKey(this.preferredName)) {
 			this.activeLoader = this.loaders[this.preferredName];
 		} else {
-			this.activeLoader = this.loaders.FirstOrDefault<System.Collections.Generic.KeyValuePair<string, CallAppRules>>(new System.Func<System.Collections.Generic.KeyValuePair<string, CallAppRules>, bool>(this.MatchesAppName)).Value;
+			this.activeLoader = this.loaders.FirstOrDefault(this.MatchesAppName).Value;
 		}
 		if (this.activeLoader == null) {
 			return null;
@@ -83,7 +81,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		return null;
 	}
 	private void StartPolling() {
-		this.pollSubscription = Observable.Interval(this.pollInterval).Subscribe<long>(new System.Action<long>(this.OnTick));
+		this.pollSubscription = Observable.Interval(this.pollInterval).Subscribe(this.OnTick);
 	}
 	private void Poll() {
 		if (this.activeLoader == null) {
@@ -91,9 +89,7 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeLoader);
 		if (settings == null) {
-			System.Collections.Generic.List<CallWindow>.Enumerator enumerator = this.windows.GetEnumerator();
-			while (enumerator.MoveNext()) {
-				CallWindow current = enumerator.Current;
+			foreach (CallWindow current in this.windows) {
 				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeLoader);
 				if (settings != null) {
 					break;
@@ -107,7 +103,7 @@ internal sealed class SessionTracker : System.IDisposable {
 				created.Keys = settings.GetAllowedKeys();
 				created.KeyFilter = settings.GetKeyFilter();
 				created.Title = this.call?.Title ?? this.BuildDefaultName();
-				this.call = new System.Nullable<CallInfo>(created);
+				this.call = created;
 				this.initialized = true;
 				return;
 			}
@@ -128,7 +124,7 @@ internal sealed class SessionTracker : System.IDisposable {
 					}
 				}
 			}
-			this.call = new System.Nullable<CallInfo>(record);
+			this.call = record;
 		}
 	}
 	private string BuildDefaultName() {
@@ -172,7 +168,7 @@ internal static class Mp3Reader {
 		using (System.IO.FileStream fileStream = System.IO.File.OpenRead(filename)) {
 			NAudio.Wave.Mp3Frame mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
 			while (mp3Frame != null) {
-				seconds += (double)mp3Frame.SampleCount / (double)mp3Frame.SampleRate;
+				seconds += (double)mp3Frame.SampleCount / mp3Frame.SampleRate;
 				mp3Frame = NAudio.Wave.Mp3Frame.LoadFromStream(fileStream);
 			}
 		}
@@ -311,7 +307,7 @@ internal struct DrawSize {
 		return new DrawSize(size.Width, size.Height);
 	}
 	public override string ToString() {
-		return string.Format(StringLookup.ape(-666975315), (object)this.Width, (object)this.Height);
+		return string.Format(StringLookup.ape(-666975315), this.Width, this.Height);
 	}
 }
 internal static class SampleMixer {
@@ -585,7 +581,7 @@ internal struct DrawExtent {
 		return new DrawExtent(size.Width, size.Height);
 	}
 	public override string ToString() {
-		return string.Format(StringLookup.ape(-666975315), (object)this.Width, (object)this.Height);
+		return string.Format(StringLookup.ape(-666975315), this.Width, this.Height);
 	}
 }
 [System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
