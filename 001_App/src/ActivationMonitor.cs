@@ -103,7 +103,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         {
             return Task.CompletedTask;
         }
-        DiagnosticLog2.LogFormat($"{nameof(ResumeAsync)}: Activation check forced");
+        DiagnosticLog.LogFormat($"{nameof(ResumeAsync)}: Activation check forced");
         return this.StartCheckAsync();
     }
 
@@ -146,7 +146,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         {
             // Exceptions are only logged, so the timer callbacks that await this never see a fault
             // and the state stays as last published.
-            DiagnosticLog2.LogWarning($"{nameof(ForceActivationCheckAsyncSub)}: Exception " + e.Message);
+            DiagnosticLog.LogWarning($"{nameof(ForceActivationCheckAsyncSub)}: Exception " + e.Message);
         }
     }
 
@@ -196,7 +196,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
                     this.ResolveCheckActivationAPIError(key, data, result, lastSeen, false);
                     return;
                 }
-                DiagnosticLog2.LogFormat($"{nameof(PerformActivationCheck)}: early OK from cache");
+                DiagnosticLog.LogFormat($"{nameof(PerformActivationCheck)}: early OK from cache");
                 this.activationServerCache_.TryStore(
                     key.ToString(),
                     this.deviceIdentification_.GetDeviceId().ToString(),
@@ -253,7 +253,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         {
             return;
         }
-        DiagnosticLog2.LogFormat($"{nameof(ActivateAsync)}: activation requested");
+        DiagnosticLog.LogFormat($"{nameof(ActivateAsync)}: activation requested");
         if (!Guid.TryParse(key, out Guid keyId))
         {
             this.SetState("Invalid activation key", ActivationStateStatus.BadActivationKey);
@@ -263,7 +263,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
             await this.activationServerAPI_.ActivateKeyAsync(keyId));
         if (r.Status == ActivationCodes.ActivationStatus.Error)
         {
-            DiagnosticLog2.LogFormat($"{nameof(ActivateAsync)}: activation call failed");
+            DiagnosticLog.LogFormat($"{nameof(ActivateAsync)}: activation call failed");
             // A failed call on a new key falls back to the previously stored key, and its cached
             // result decides the state, not the new key.
             if (this.activationKeyDB_.TryGetActivationKey(out Guid storedKey))
@@ -291,20 +291,20 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
 
     public async Task DeactivateAsync()
     {
-        DiagnosticLog2.LogFormat($"{nameof(DeactivateAsync)} BACKUP");
+        DiagnosticLog.LogFormat($"{nameof(DeactivateAsync)} BACKUP");
         try
         {
             if (this.activationKeyDB_.TryGetActivationKey(out Guid key))
             {
                 if (!await this.activationServerAPI_.DeactivateKeyAsync(key))
                 {
-                    DiagnosticLog2.LogWarning($"{nameof(DeactivateAsync)}: Failed DeactivateKeyAsync");
+                    DiagnosticLog.LogWarning($"{nameof(DeactivateAsync)}: Failed DeactivateKeyAsync");
                 }
             }
         }
         catch (Exception e)
         {
-            DiagnosticLog2.LogWarning($"{nameof(DeactivateAsync)}: Failed Exception {{0}}", e.Message);
+            DiagnosticLog.LogWarning($"{nameof(DeactivateAsync)}: Failed Exception {{0}}", e.Message);
         }
         // Local state is cleared even when the server deactivation fails or throws, so the device
         // always ends up NotActivated.
@@ -409,7 +409,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
                         // cannot keep recording going while the server is unreachable.
                         if (data.Status == ActivationCodes.ActivationStatus.Expired || data.IssuedAt < DateTime.UtcNow)
                         {
-                            DiagnosticLog2.LogFormat($"{nameof(ResolveExpiredCheckActivation)}: Expired lease {{0}} -> force expired probe from Error Code", data.IssuedAt);
+                            DiagnosticLog.LogFormat($"{nameof(ResolveExpiredCheckActivation)}: Expired lease {{0}} -> force expired probe from Error Code", data.IssuedAt);
                             this.PublishState(
                                 "Activation expired",
                                 ActivationStateStatus.Expired,
@@ -428,7 +428,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
                         {
                             // cachedLastSeen.Value assumes the resolver returns Active only when a
                             // last-seen range exists; a null here would throw.
-                            DiagnosticLog2.LogFormat($"{nameof(ResolveExpiredCheckActivation)}: Early acceptance period active, lagging local status {{0}}", cachedLastSeen.Value.GetEndTime());
+                            DiagnosticLog.LogFormat($"{nameof(ResolveExpiredCheckActivation)}: Early acceptance period active, lagging local status {{0}}", cachedLastSeen.Value.GetEndTime());
                             activationServerCache_.TryStore(
                                 key.ToString(),
                                 this.deviceIdentification_.GetDeviceId().ToString(),
@@ -473,24 +473,24 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
         LicenseRecord? r1 = activationCache_.TryRetrieve();
         if (r1.HasValue)
         {
-            DiagnosticLog2.LogFormat($"{nameof(TryGetAuthenticatedResponse)}: activation accepted on cached activation result");
+            DiagnosticLog.LogFormat($"{nameof(TryGetAuthenticatedResponse)}: activation accepted on cached activation result");
             try
             {
                 // The cache holds one record; a record for another key is purged, not kept
                 // alongside.
                 if (r1.Value.LicenseId == key)
                 {
-                    DiagnosticLog2.LogFormat($"{nameof(TryGetAuthenticatedResponse)}: activation cache and key accepted");
+                    DiagnosticLog.LogFormat($"{nameof(TryGetAuthenticatedResponse)}: activation cache and key accepted");
                     data = r1.Value;
                     return true;
                 }
-                DiagnosticLog2.LogFormat($"{nameof(TryGetAuthenticatedResponse)}: But the activation key don't match from the cache, purging cache");
+                DiagnosticLog.LogFormat($"{nameof(TryGetAuthenticatedResponse)}: But the activation key don't match from the cache, purging cache");
                 activationCache_.Clear();
                 data.Status = ActivationCodes.ActivationStatus.Error;
                 return false;
             } catch (Exception err)
             {
-                DiagnosticLog2.LogWarning($"{nameof(TryGetAuthenticatedResponse)}: Exception checking activation cache {{0}}", err.Message);
+                DiagnosticLog.LogWarning($"{nameof(TryGetAuthenticatedResponse)}: Exception checking activation cache {{0}}", err.Message);
                 data.Status = ActivationCodes.ActivationStatus.Error;
             }
         }
@@ -499,7 +499,7 @@ public sealed class ActivationMonitor : IObservable<ActivationRecord2>, Activati
 
     private void ResolveCheckActivationAPIError(Guid key, LicenseRecord data, RecordingStatus status, DateRange? lastSeen, bool fromServer)
     {
-        DiagnosticLog2.LogFormat($"{nameof(ResolveCheckActivationAPIError)}: Falling through to force paused status {{0}} ({{1}})", status, fromServer ? "server" : "cache");
+        DiagnosticLog.LogFormat($"{nameof(ResolveCheckActivationAPIError)}: Falling through to force paused status {{0}} ({{1}})", status, fromServer ? "server" : "cache");
         this.activationServerCache_.Clear();
         // The key is kept while paused so the 15-minute resume check and later checks can retry
         // it.

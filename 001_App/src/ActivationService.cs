@@ -40,7 +40,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
 
             // The override is logged on each request, so every call shows which server was
             // actually used.
-            DiagnosticLog2.LogFormat("Using custom API URL from environment: {0}", new object[] { url });
+            DiagnosticLog.LogFormat("Using custom API URL from environment: {0}", new object[] { url });
             return new Uri(url);
         }
         else
@@ -119,7 +119,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
         // by default.
         license.Status = ActivationCodes.ActivationStatus.Error;
         DateRange? dateRange = null;
-        DiagnosticLog2.LogFormat("[REFRESH] Calling POST {0} for device {1}", new object[] { "/api/v1/licenses/validate", deviceId.ToString() });
+        DiagnosticLog.LogFormat("[REFRESH] Calling POST {0} for device {1}", new object[] { "/api/v1/licenses/validate", deviceId.ToString() });
 
         var handler = new HttpClientHandler
         {
@@ -149,13 +149,13 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
                 // The leading "/" makes this path absolute from the host root, so any path segment
                 // in the base address is ignored.
                 var response = await client.PostAsync("/api/v1/licenses/validate", content);
-                DiagnosticLog2.LogFormat(response.StatusCode.ToString(), Array.Empty<object>());
+                DiagnosticLog.LogFormat(response.StatusCode.ToString(), Array.Empty<object>());
 
                 if (response.IsSuccessStatusCode)
                 {
                     var responseContent = await response.Content.ReadAsStringAsync();
                     var deserializedResponse = JsonConvert.DeserializeObject<ActivationCodes.ActivationResponse>(responseContent);
-                    DiagnosticLog2.LogFormat(string.Format("Server response status: {0}", deserializedResponse.Status), Array.Empty<object>());
+                    DiagnosticLog.LogFormat(string.Format("Server response status: {0}", deserializedResponse.Status), Array.Empty<object>());
 
                     if (deserializedResponse.Status == ActivationCodes.ActivationStatus.Activated)
                     {
@@ -187,7 +187,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
                 // Every exception is reported to observers with this TLS prefix, including errors
                 // that have nothing to do with TLS.
                 NotifyObservers("SSL/TLS Connection Error: " + ex.Message + ". Inner Exception: " + ex.InnerException?.Message);
-                DiagnosticLog2.LogWarning("[ACTIVATION] Exception occurred: {0}", new object[] { ex.Message });
+                DiagnosticLog.LogWarning("[ACTIVATION] Exception occurred: {0}", new object[] { ex.Message });
                 // Resets the record so that fields set before the exception do not leak into the
                 // result.
                 license = default(LicenseRecord);
@@ -206,7 +206,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
         NotifyObservers("[ACTIVATION] Starting ActivateLicense for device " + deviceId.ToString());
         var license = default(LicenseRecord);
         DateRange? dateRange = null;
-        DiagnosticLog2.LogFormat("[ACTIVATION] Calling POST {0} for device {1}", new object[] { "/api/v1/licenses/activate", deviceId.ToString() });
+        DiagnosticLog.LogFormat("[ACTIVATION] Calling POST {0} for device {1}", new object[] { "/api/v1/licenses/activate", deviceId.ToString() });
 
         var handler = new HttpClientHandler
         {
@@ -295,14 +295,14 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 var response = await client.PostAsync("/api/v1/licenses/activate", content);
-                DiagnosticLog2.LogFormat(response.StatusCode.ToString(), Array.Empty<object>());
+                DiagnosticLog.LogFormat(response.StatusCode.ToString(), Array.Empty<object>());
 
                 if (response.IsSuccessStatusCode)
                 {
                     var responseContent = await response.Content.ReadAsStringAsync();
                     var deserializedResponse = JsonConvert.DeserializeObject<ActivationCodes.ActivationResponse>(responseContent);
 
-                    DiagnosticLog2.LogFormat(string.Format("Server response status: {0}", deserializedResponse.Status), Array.Empty<object>());
+                    DiagnosticLog.LogFormat(string.Format("Server response status: {0}", deserializedResponse.Status), Array.Empty<object>());
                     NotifyObservers(string.Format("🚀 ACTIVATION: Server returned status: {0}", deserializedResponse.Status));
 
                     if (deserializedResponse.Status == ActivationCodes.ActivationStatus.Activated)
@@ -332,7 +332,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
             catch (Exception ex)
             {
                 NotifyObservers("SSL/TLS Connection Error: " + ex.Message + ". Inner Exception: " + ex.InnerException?.Message);
-                DiagnosticLog2.LogWarning("[ACTIVATION] Exception occurred: {0}", new object[] { ex.Message });
+                DiagnosticLog.LogWarning("[ACTIVATION] Exception occurred: {0}", new object[] { ex.Message });
                 license = default(LicenseRecord);
                 license.Status = ActivationCodes.ActivationStatus.Error;
             }
@@ -346,7 +346,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
     /// </summary>
     public async Task<bool> DeactivateKeyAsync(Guid deviceId)
     {
-        DiagnosticLog2.LogFormat("[DEACTIVATION] Starting deactivation for device {0}", new object[] { deviceId.ToString() });
+        DiagnosticLog.LogFormat("[DEACTIVATION] Starting deactivation for device {0}", new object[] { deviceId.ToString() });
 
         var handler = new HttpClientHandler
         {
@@ -372,7 +372,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
                 );
 
                 var response = await client.PostAsync("/api/v1/devices/deactivate", content);
-                DiagnosticLog2.LogFormat(response.StatusCode.ToString(), Array.Empty<object>());
+                DiagnosticLog.LogFormat(response.StatusCode.ToString(), Array.Empty<object>());
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -380,7 +380,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
                     var deserializedResponse =
                         JsonConvert.DeserializeObject<ActivationCodes.ActivationResponse>(responseContent);
 
-                    DiagnosticLog2.LogFormat(string.Format("***Server Message***\t{0}", deserializedResponse.Status), Array.Empty<object>());
+                    DiagnosticLog.LogFormat(string.Format("***Server Message***\t{0}", deserializedResponse.Status), Array.Empty<object>());
                     // A successful HTTP status with any other server status still counts as
                     // failure.
                     return deserializedResponse.Status == ActivationCodes.ActivationStatus.Deactivated;
@@ -388,7 +388,7 @@ public sealed class ActivationService : IObservable<string>, ActivationClient
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("***Dravevel Server Message*** During Deactivation: {0}", new object[] { ex.Message });
+                DiagnosticLog.LogWarning("***Dravevel Server Message*** During Deactivation: {0}", new object[] { ex.Message });
             }
         }
         return false;

@@ -35,7 +35,7 @@ internal sealed class ActivationKeyStore : KeyStore
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("KeyStore: could not read the key. {message}", ex.Message);
+            DiagnosticLog.LogWarning("KeyStore: could not read the key. {message}", ex.Message);
             return false;
         }
     }
@@ -54,7 +54,7 @@ internal sealed class ActivationKeyStore : KeyStore
     {
         if (!File.Exists(path) || TryGetActivationKey(out Guid key) && cache.TryGetLastSeen(key) != null) return;
         try { File.Delete(path); }
-        catch (Exception ex) { DiagnosticLog2.LogWarning("KeyStore: could not clear the key. {message}", ex.Message); }
+        catch (Exception ex) { DiagnosticLog.LogWarning("KeyStore: could not clear the key. {message}", ex.Message); }
     }
 }
 
@@ -78,7 +78,7 @@ internal sealed class ActivationStateFile : ActivationFileStore
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("ActivationStateFile: could not store the state. {message}", ex.Message);
+            DiagnosticLog.LogWarning("ActivationStateFile: could not store the state. {message}", ex.Message);
             return false;
         }
     }
@@ -130,7 +130,7 @@ internal sealed class MachineIdentity : DeviceIdentityProvider
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("MachineIdentity: WMI {className} failed. {message}", className, ex.Message);
+            DiagnosticLog.LogWarning("MachineIdentity: WMI {className} failed. {message}", className, ex.Message);
         }
         return "";
     }

@@ -121,7 +121,7 @@ public sealed class AppBootstrapper : IDisposable
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("Startup: toasts unavailable. {message}", ex.Message);
+            DiagnosticLog.LogWarning("Startup: toasts unavailable. {message}", ex.Message);
         }
         progress(90);
     }

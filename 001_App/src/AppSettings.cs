@@ -131,7 +131,7 @@ public sealed class RecorderSettingsService : IValueObservable
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("Settings: could not read {path}: {message}", path, ex.Message);
+            DiagnosticLog.LogWarning("Settings: could not read {path}: {message}", path, ex.Message);
         }
         return new Dictionary<string, string>();
     }

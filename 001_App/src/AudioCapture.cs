@@ -61,7 +61,7 @@ internal sealed class AudioCapture : IDeviceCapture
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning("Failed to initialize {$deviceType} capture {$exception}", new object[2]
+			DiagnosticLog.LogWarning("Failed to initialize {$deviceType} capture {$exception}", new object[2]
 			{
 				GetDeviceType(),
 				ex
@@ -112,7 +112,7 @@ internal sealed class AudioCapture : IDeviceCapture
 	{
 		if (e.Exception != null)
 		{
-			DiagnosticLog2.LogWarning("{$deviceType} device raised RecordingStopped with error {$exception}", new object[2]
+			DiagnosticLog.LogWarning("{$deviceType} device raised RecordingStopped with error {$exception}", new object[2]
 			{
 				GetDeviceType(),
 				e.Exception
@@ -120,7 +120,7 @@ internal sealed class AudioCapture : IDeviceCapture
 		}
 		else
 		{
-			DiagnosticLog2.LogFormat("{$deviceType} device raised RecordingStopped", new object[1] { GetDeviceType() });
+			DiagnosticLog.LogFormat("{$deviceType} device raised RecordingStopped", new object[1] { GetDeviceType() });
 		}
 		// Errors are forwarded only for unrequested stops; Cancel and Pause set stopRequested
 		// first so their stops stay silent.
@@ -152,7 +152,7 @@ internal sealed class AudioCapture : IDeviceCapture
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning("{$deviceType} device DataAvailable failed. {$exception}", new object[2]
+			DiagnosticLog.LogWarning("{$deviceType} device DataAvailable failed. {$exception}", new object[2]
 			{
 				GetDeviceType(),
 				ex

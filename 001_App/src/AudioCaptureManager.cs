@@ -231,7 +231,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				}
 				catch (Exception ex)
 				{
-					DiagnosticLog2.LogWarning(StringLookup.ape(-666972976) + ex.Message + ex.InnerException?.ToString());
+					DiagnosticLog.LogWarning(StringLookup.ape(-666972976) + ex.Message + ex.InnerException?.ToString());
 					combinedCapture?.Dispose();
 					combinedCapture = null;
 					outputStream?.Close();
@@ -246,7 +246,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		}
 		catch (Exception ex2)
 		{
-			DiagnosticLog2.LogWarning(ex2.Message + ex2.InnerException?.ToString());
+			DiagnosticLog.LogWarning(ex2.Message + ex2.InnerException?.ToString());
 			StopWatchTimer();
 			StopRecorders();
 			if (outputStream != null)
@@ -303,7 +303,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			renderTarget = context.target;
 		}
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666972353), context.label, ((context.preference != null) ? StringLookup.ape(-666972302) : (StringLookup.ape(-666972388) + context.target.deviceName)));
+		DiagnosticLog.LogFormat(StringLookup.ape(-666972353), context.label, ((context.preference != null) ? StringLookup.ape(-666972302) : (StringLookup.ape(-666972388) + context.target.deviceName)));
 		ReconnectingRecorder source = new ReconnectingRecorder(context.label, context.SelectDevice, context.CreateCapture, null);
 		// A new capture recorder inherits the current pause or suspend state at once, so no
 		// unmuted audio slips through between creation and the next ApplyMute.
@@ -334,7 +334,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		device = AudioDeviceLocator.GetDefaultDevice(flow, Role.Communications) ?? AudioDeviceLocator.GetDefaultDevice(flow, Role.Multimedia);
 		if (device != null)
 		{
-			DiagnosticLog2.LogFormat(StringLookup.ape(-666972330), label, target.deviceName, device.FriendlyName);
+			DiagnosticLog.LogFormat(StringLookup.ape(-666972330), label, target.deviceName, device.FriendlyName);
 		}
 		return device;
 	}
@@ -366,7 +366,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning(StringLookup.ape(-666972172), ex.Message);
+			DiagnosticLog.LogWarning(StringLookup.ape(-666972172), ex.Message);
 			return null;
 		}
 	}
@@ -411,7 +411,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning(StringLookup.ape(-666972218), ex.Message);
+			DiagnosticLog.LogWarning(StringLookup.ape(-666972218), ex.Message);
 		}
 		finally
 		{
@@ -491,7 +491,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		string recordedId = source.GetDeviceId();
 		if (recordedId != null && !string.Equals(device.ID, recordedId, StringComparison.OrdinalIgnoreCase))
 		{
-			DiagnosticLog2.LogFormat(StringLookup.ape(-666972582), (flow == DataFlow.Capture) ? StringLookup.ape(-666964578) : StringLookup.ape(-666964576), device.FriendlyName, GetDeviceName(recordedId));
+			DiagnosticLog.LogFormat(StringLookup.ape(-666972582), (flow == DataFlow.Capture) ? StringLookup.ape(-666964578) : StringLookup.ape(-666964576), device.FriendlyName, GetDeviceName(recordedId));
 		}
 	}
 
@@ -522,7 +522,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	private void StartCombinedCapture()
 	{
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666972423), captureDeviceName, renderDeviceName);
+		DiagnosticLog.LogFormat(StringLookup.ape(-666972423), captureDeviceName, renderDeviceName);
 		report = new ActivationReport
 		{
 			IsCleared = false,
@@ -574,7 +574,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private void StartRecorders(bool reuseExisting)
 	{
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666972458), captureDeviceName, renderDeviceName);
+		DiagnosticLog.LogFormat(StringLookup.ape(-666972458), captureDeviceName, renderDeviceName);
 		report = new ActivationReport
 		{
 			IsCleared = false,
@@ -664,7 +664,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning(ex.Message + ex.InnerException?.ToString());
+			DiagnosticLog.LogWarning(ex.Message + ex.InnerException?.ToString());
 		}
 	}
 
@@ -680,7 +680,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning(ex.Message + ex.InnerException?.ToString());
+			DiagnosticLog.LogWarning(ex.Message + ex.InnerException?.ToString());
 		}
 	}
 
@@ -696,7 +696,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning(ex.Message + ex.InnerException?.ToString());
+			DiagnosticLog.LogWarning(ex.Message + ex.InnerException?.ToString());
 		}
 	}
 
@@ -722,7 +722,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		if ((int)state == DeviceLostState)
 		{
-			DiagnosticLog2.LogWarning(StringLookup.ape(-666975852));
+			DiagnosticLog.LogWarning(StringLookup.ape(-666975852));
 			combinedCapture?.Dispose();
 			combinedCapture = null;
 			recorder?.StopRecording();

@@ -35,7 +35,7 @@ internal static class AudioDeviceLocator
 			}
 			catch
 			{
-				DiagnosticLog2.LogWarning("MMDeviceEnumerator.GetDevice $id failed. Falling back to friendly name", new object[1] { deviceId });
+				DiagnosticLog.LogWarning("MMDeviceEnumerator.GetDevice $id failed. Falling back to friendly name", new object[1] { deviceId });
 			}
 		}
 		if (!string.IsNullOrEmpty(friendlyName))
@@ -48,7 +48,7 @@ internal static class AudioDeviceLocator
 			}
 			catch (Exception)
 			{
-				DiagnosticLog2.LogWarning("MMDeviceEnumerator.GetDevice $filename failed. Falling back to default device", new object[1] { friendlyName });
+				DiagnosticLog.LogWarning("MMDeviceEnumerator.GetDevice $filename failed. Falling back to default device", new object[1] { friendlyName });
 			}
 		}
 		try
@@ -57,7 +57,7 @@ internal static class AudioDeviceLocator
 		}
 		catch (Exception)
 		{
-			DiagnosticLog2.LogWarning("_mmDeviceEnumerator.GetDefaultAudioEndpoint Multimedia failed. Falling back to communications role", new object[0]);
+			DiagnosticLog.LogWarning("_mmDeviceEnumerator.GetDefaultAudioEndpoint Multimedia failed. Falling back to communications role", new object[0]);
 		}
 		try
 		{
@@ -65,7 +65,7 @@ internal static class AudioDeviceLocator
 		}
 		catch (Exception)
 		{
-			DiagnosticLog2.LogWarning("_mmDeviceEnumerator.GetDefaultAudioEndpoint Console failed", new object[0]);
+			DiagnosticLog.LogWarning("_mmDeviceEnumerator.GetDefaultAudioEndpoint Console failed", new object[0]);
 		}
 		return null;
 	}

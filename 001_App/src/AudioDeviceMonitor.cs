@@ -38,7 +38,7 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
         {
             // If registration fails, the snapshot stays as it was at construction and is never
             // refreshed.
-            DiagnosticLog2.LogWarning("Unable to register audio device notification callback: {0}", new object[] { ex.Message });
+            DiagnosticLog.LogWarning("Unable to register audio device notification callback: {0}", new object[] { ex.Message });
         }
     }
 
@@ -96,11 +96,11 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
             if (defaultOutputDevice == null)
                 defaultOutputDevice = devices.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).FriendlyName;
 
-            DiagnosticLog2.LogFormat("[NOTIFY] Default Output Device is : {0}", new object[] { defaultOutputDevice });
+            DiagnosticLog.LogFormat("[NOTIFY] Default Output Device is : {0}", new object[] { defaultOutputDevice });
         }
         catch (Exception e)
         {
-            DiagnosticLog2.LogWarning("[NOTIFY] Okay eh?: {0}", new object[] { e.Message });
+            DiagnosticLog.LogWarning("[NOTIFY] Okay eh?: {0}", new object[] { e.Message });
         }
 
         // Returns an empty string when there is no default device or the lookup throws.
@@ -119,11 +119,11 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
             if (defaultRecordDevice == null)
                 defaultRecordDevice = devices.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia).FriendlyName;
 
-            DiagnosticLog2.LogFormat("[NOTIFY] Default Capture Device is : {0}", new object[] { defaultRecordDevice });
+            DiagnosticLog.LogFormat("[NOTIFY] Default Capture Device is : {0}", new object[] { defaultRecordDevice });
         }
         catch (Exception e)
         {
-            DiagnosticLog2.LogWarning("[NOTIFY] Okay eh?: {0}", new object[] { e.Message });
+            DiagnosticLog.LogWarning("[NOTIFY] Okay eh?: {0}", new object[] { e.Message });
         }
 
         return defaultRecordDevice;

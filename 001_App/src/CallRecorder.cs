@@ -58,7 +58,7 @@ public sealed class CallRecorder : IDisposable
             if (!current.toRecord)
             {
                 const string off = "Recording is not possible: the recorder is off. Turn it on in the menu or the settings to record.";
-                DiagnosticLog2.LogWarning("Recorder: {message}", off);
+                DiagnosticLog.LogWarning("Recorder: {message}", off);
                 return off;
             }
             // The recordings in the database now, the one just finished included.
@@ -66,7 +66,7 @@ public sealed class CallRecorder : IDisposable
             if (!state.RecordingAllowed())
             {
                 const string refused = "Recording is not possible: the free version's 30 recordings in 30 days are used up. Activate a licence to record again.";
-                DiagnosticLog2.LogWarning("Recorder: {message}", refused);
+                DiagnosticLog.LogWarning("Recorder: {message}", refused);
                 return refused;
             }
 
@@ -78,7 +78,7 @@ public sealed class CallRecorder : IDisposable
             if (!report.IsCleared)
             {
                 capture.Shutdown();
-                DiagnosticLog2.LogWarning("Recorder: could not start. {message}", report.message);
+                DiagnosticLog.LogWarning("Recorder: could not start. {message}", report.message);
                 return report.message;
             }
 
@@ -92,7 +92,7 @@ public sealed class CallRecorder : IDisposable
             pausedFor = TimeSpan.Zero;
             ticker = new Timer(_ => Publish(), null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
         }
-        DiagnosticLog2.LogFormat("Recorder: recording {path}", CurrentPath);
+        DiagnosticLog.LogFormat("Recorder: recording {path}", CurrentPath);
         Toast(() => ToasterMethods.ShowStartOfRecordingToast(appName));
         return null;
     }
@@ -159,10 +159,10 @@ public sealed class CallRecorder : IDisposable
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("Recorder: could not tag {path}. {message}", path, ex.Message);
+            DiagnosticLog.LogWarning("Recorder: could not tag {path}. {message}", path, ex.Message);
         }
         Publish();
-        DiagnosticLog2.LogFormat("Recorder: finished {path}", path);
+        DiagnosticLog.LogFormat("Recorder: finished {path}", path);
         Toast(() => ToasterMethods.ShowEndOfRecordingToast(appName, path));
         return path;
     }
@@ -198,7 +198,7 @@ public sealed class CallRecorder : IDisposable
         // Toasts are Windows' own; elsewhere (the tests) touching WinRT ends the process at exit.
         if (!OperatingSystem.IsWindows()) return;
         try { show(); }
-        catch (Exception ex) { DiagnosticLog2.LogWarning("Recorder: no toast. {message}", ex.Message); }
+        catch (Exception ex) { DiagnosticLog.LogWarning("Recorder: no toast. {message}", ex.Message); }
     }
 
     public void Dispose()

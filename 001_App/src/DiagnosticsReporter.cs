@@ -29,13 +29,13 @@ internal sealed partial class DiagnosticsReporter {
 	}
 	public static string GetLogText() {
 		System.Text.StringBuilder builder = new System.Text.StringBuilder();
-		string currentMessage = DiagnosticLog2.GetCurrentMessage();
+		string currentMessage = DiagnosticLog.GetCurrentMessage();
 		if (currentMessage != null) {
 			builder.AppendLine(StringLookup.ape(-666976925));
 			builder.AppendLine(currentMessage);
 			builder.AppendLine(StringLookup.ape(-666976841));
 		}
-		foreach (string entry in DiagnosticLog2.GetEntries()) {
+		foreach (string entry in DiagnosticLog.GetEntries()) {
 			builder.AppendLine(entry);
 		}
 		return builder.ToString();

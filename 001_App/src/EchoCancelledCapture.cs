@@ -129,7 +129,7 @@ internal sealed class EchoCancelledCapture : IDisposable
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("Echo-cancelled capture of {capture} and {render} stopped: {message}", captureName, renderName, ex.Message);
+            DiagnosticLog.LogWarning("Echo-cancelled capture of {capture} and {render} stopped: {message}", captureName, renderName, ex.Message);
             running = false;
             states.OnNext(DeviceLost);
         }

@@ -58,7 +58,7 @@ internal sealed class HandlerFactory : IConnectionSource
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.LogWarning("Failed to create AutoExportProfilesRepository: {0}", new object[1] { ex.Message });
+			DiagnosticLog.LogWarning("Failed to create AutoExportProfilesRepository: {0}", new object[1] { ex.Message });
 		}
 		return result;
 	}

@@ -33,11 +33,11 @@ internal sealed class GlobalHotKey : IHotKeySource, IDisposable
                 if (RegisterHotKey(IntPtr.Zero, HotKeyId, ModControl | ModAlt | ModNoRepeat, KeyR))
                     ComponentDispatcher.ThreadFilterMessage += OnThreadMessage;
                 else
-                    DiagnosticLog2.LogWarning("HotKey: Ctrl+Alt+R is taken by another program.");
+                    DiagnosticLog.LogWarning("HotKey: Ctrl+Alt+R is taken by another program.");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("HotKey: not registered. {message}", ex.Message);
+                DiagnosticLog.LogWarning("HotKey: not registered. {message}", ex.Message);
             }
         }
         return pressed.Subscribe(observer);

@@ -152,7 +152,7 @@ internal sealed class Mp3Recorder
 		this.firstSource = first;
 		this.secondSource = second;
 		this.outputWriter = new BinaryWriter(output);
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666962621), new object[] { output.Name });
+		DiagnosticLog.LogFormat(StringLookup.ape(-666962621), new object[] { output.Name });
 		this.Start(encoderSettings);
 	}
 
@@ -181,7 +181,7 @@ internal sealed class Mp3Recorder
 		// Guards against a zero elapsed time. For example, 60 s of audio over 62 s of wall time
 		// gives a ratio of about 0.97.
 		double ratio = (elapsedSeconds > 0 ? audioSeconds / elapsedSeconds : 0);
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666962034), new object[] { label, audioSeconds, elapsedSeconds, ratio, overrunSeconds, source.GetSwitchCount(), source.GetOffset().TotalSeconds });
+		DiagnosticLog.LogFormat(StringLookup.ape(-666962034), new object[] { label, audioSeconds, elapsedSeconds, ratio, overrunSeconds, source.GetSwitchCount(), source.GetOffset().TotalSeconds });
 	}
 
 	private void LogRate(string label, long samplesRead, int sampleRate)
@@ -189,7 +189,7 @@ internal sealed class Mp3Recorder
 		double audioSeconds = (double)samplesRead / (double)sampleRate;
 		double totalSeconds = this.GetElapsed().TotalSeconds;
 		double ratio = (totalSeconds > 0 ? audioSeconds / totalSeconds : 0);
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666962085), new object[] { label, audioSeconds, totalSeconds, ratio });
+		DiagnosticLog.LogFormat(StringLookup.ape(-666962085), new object[] { label, audioSeconds, totalSeconds, ratio });
 	}
 
 	private void WriteWaveData(WaveBuffer firstBuffer, WaveBuffer secondBuffer, int count)
@@ -214,11 +214,11 @@ internal sealed class Mp3Recorder
 		}
 		catch (Exception exception)
 		{
-			DiagnosticLog2.LogWarning(StringLookup.ape(-666962539), new object[] { exception });
+			DiagnosticLog.LogWarning(StringLookup.ape(-666962539), new object[] { exception });
 		}
 		finally
 		{
-			DiagnosticLog2.LogFormat(StringLookup.ape(-666962463), new object[0]);
+			DiagnosticLog.LogFormat(StringLookup.ape(-666962463), new object[0]);
 			// The timer is stopped before the summaries are logged, so the elapsed time matches
 			// the recording and not the teardown.
 			this.StopTimer();
@@ -230,7 +230,7 @@ internal sealed class Mp3Recorder
 			}
 			catch (Exception exception)
 			{
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962881), new object[] { exception });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962881), new object[] { exception });
 			}
 			try
 			{
@@ -239,7 +239,7 @@ internal sealed class Mp3Recorder
 			}
 			catch (Exception exception)
 			{
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962930), new object[] { exception });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962930), new object[] { exception });
 			}
 			try
 			{
@@ -248,7 +248,7 @@ internal sealed class Mp3Recorder
 			}
 			catch (Exception exception)
 			{
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962860), new object[] { exception });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962860), new object[] { exception });
 			}
 			try
 			{
@@ -257,12 +257,12 @@ internal sealed class Mp3Recorder
 			}
 			catch (Exception exception)
 			{
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962798), new object[] { exception });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962798), new object[] { exception });
 			}
 			// Set only after every writer is closed, so a caller watching isStopped never sees the
 			// files still open.
 			this.isStopped = true;
-			DiagnosticLog2.LogFormat(StringLookup.ape(-666962716), new object[0]);
+			DiagnosticLog.LogFormat(StringLookup.ape(-666962716), new object[0]);
 		}
 	}
 
@@ -331,7 +331,7 @@ internal sealed class Mp3Recorder
 			}
 			catch (Exception exception)
 			{
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962115), new object[] { exception });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962115), new object[] { exception });
 			}
 			int secondRead = 0;
 			try
@@ -341,7 +341,7 @@ internal sealed class Mp3Recorder
 			}
 			catch (Exception exception)
 			{
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962162), new object[] { exception });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962162), new object[] { exception });
 			}
 			this.firstSamplesRead = this.firstSamplesRead + (long)firstRead;
 			this.secondSamplesRead = this.secondSamplesRead + (long)secondRead;
@@ -566,7 +566,7 @@ internal sealed class Mp3Recorder
 		Thread thread = this.workerThread;
 		if (thread != null && thread.IsAlive && !thread.Join(TimeSpan.FromSeconds(15)))
 		{
-			DiagnosticLog2.LogWarning(StringLookup.ape(-666962184), new object[0]);
+			DiagnosticLog.LogWarning(StringLookup.ape(-666962184), new object[0]);
 		}
 	}
 

@@ -43,10 +43,10 @@ internal static class NativeLoader
 			if (LoadLibraryEx(path, IntPtr.Zero, 8u) == IntPtr.Zero)
 			{
 				Win32Exception ex = new Win32Exception(Marshal.GetLastWin32Error());
-				DiagnosticLog2.LogWarning("Could not load {$path}: {$message}", new object[2] { path, ex.Message });
+				DiagnosticLog.LogWarning("Could not load {$path}: {$message}", new object[2] { path, ex.Message });
 				throw new DllNotFoundException("Could not load " + path + ": " + ex.Message, ex);
 			}
-			DiagnosticLog2.LogFormat("Loaded {$path}", new object[1] { path });
+			DiagnosticLog.LogFormat("Loaded {$path}", new object[1] { path });
 			// Set only after a successful load, so a failed attempt is retried on the next call.
 			loaded = true;
 		}

@@ -99,7 +99,7 @@ public sealed class NotificationCenter : INotificationCenter
         if (!entry.HasValue) return;
         _entries.RemoveKey(id);
         try { (entry.Value as InAppAdvancedNotification)?.OnHide?.Invoke(); }
-        catch (Exception ex) { DiagnosticLog2.LogWarning("Notifications: OnHide failed. {message}", ex.Message); }
+        catch (Exception ex) { DiagnosticLog.LogWarning("Notifications: OnHide failed. {message}", ex.Message); }
     }
 
     public IObservableCache<InAppClientNotification, int> GetNotifications() => _entries.AsObservableCache();

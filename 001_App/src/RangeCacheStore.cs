@@ -33,7 +33,7 @@ internal sealed class RangeCacheStore : ActivationCache
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning(StringLookup.ape(-666971704), new object[] { ex.Message });
+            DiagnosticLog.LogWarning(StringLookup.ape(-666971704), new object[] { ex.Message });
             return default(DateRange?);
         }
     }
@@ -77,7 +77,7 @@ internal sealed class RangeCacheStore : ActivationCache
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning(StringLookup.ape(-666971704), new object[] { ex.Message });
+            DiagnosticLog.LogWarning(StringLookup.ape(-666971704), new object[] { ex.Message });
             return null;
         }
     }

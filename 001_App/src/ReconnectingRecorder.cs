@@ -123,7 +123,7 @@ internal sealed class ReconnectingRecorder
             playback?.Switch(convert(nextBuffer), nextBuffer);
             previous?.Cancel();
         }
-        DiagnosticLog2.LogFormat("{label} records from {device}", label, next.DisplayName);
+        DiagnosticLog.LogFormat("{label} records from {device}", label, next.DisplayName);
         return true;
     }
 
@@ -154,14 +154,14 @@ internal sealed class ReconnectingRecorder
         {
             return;
         }
-        DiagnosticLog2.LogFormat("{label}: {reason}", label, reason);
+        DiagnosticLog.LogFormat("{label}: {reason}", label, reason);
         try
         {
             Connect(new MMDeviceEnumerator().GetDevice(deviceId));
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.LogWarning("{label} could not move to {device}: {message}", label, deviceId, ex.Message);
+            DiagnosticLog.LogWarning("{label} could not move to {device}: {message}", label, deviceId, ex.Message);
         }
     }
 
@@ -195,10 +195,10 @@ internal sealed class ReconnectingRecorder
 
     private void OnCaptureError(Exception ex)
     {
-        DiagnosticLog2.LogWarning("{label} lost its device, reconnecting: {message}", label, ex.Message);
+        DiagnosticLog.LogWarning("{label} lost its device, reconnecting: {message}", label, ex.Message);
         if (!stopped && !TryConnect(true))
         {
-            DiagnosticLog2.LogWarning("{label} found no device to record", label);
+            DiagnosticLog.LogWarning("{label} found no device to record", label);
         }
     }
 }

@@ -44,7 +44,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         this.pathSource.Subscribe(this.OnPathChanged);
     }
     private async System.Threading.Tasks.Task WatchFolder(string path) {
-        DiagnosticLog2.LogFormat(StringLookup.ape(-666968247), new object[]
+        DiagnosticLog.LogFormat(StringLookup.ape(-666968247), new object[]
         {
             path
         });
@@ -69,7 +69,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         await this.Sync();
     }
     private async System.Threading.Tasks.Task Sync() {
-        DiagnosticLog2.LogFormat(StringLookup.ape(-666968290), System.Array.Empty<object>());
+        DiagnosticLog.LogFormat(StringLookup.ape(-666968290), System.Array.Empty<object>());
         // The cache is emptied first, so the scan rebuilds the whole visible list for the new
         // folder.
         this.cache.Clear();
@@ -113,7 +113,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                     catch (System.Exception ex) {
                         // The failed row is let go, so the saves of the files after it do not retry it.
                         db.ChangeTracker.Clear();
-                        DiagnosticLog2.LogWarning(StringLookup.ape(-666968213), new object[]
+                        DiagnosticLog.LogWarning(StringLookup.ape(-666968213), new object[]
                         {
                             ex.Message
                         });
@@ -125,7 +125,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
             }
         }
         catch (System.Exception ex) {
-            DiagnosticLog2.LogWarning(ex.Message, System.Array.Empty<object>());
+            DiagnosticLog.LogWarning(ex.Message, System.Array.Empty<object>());
         }
     }
     private void WriteTrackNumber(EvtaTec.Data.Model.Recording recording) {
@@ -179,7 +179,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         return item;
     }
     private void OnFileChanged(object source, System.IO.FileSystemEventArgs e) {
-        DiagnosticLog2.LogFormat("DBUpdater.OnCreated, File Created {name}", new object[]
+        DiagnosticLog.LogFormat("DBUpdater.OnCreated, File Created {name}", new object[]
         {
             e.Name
         });
@@ -210,7 +210,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                 }
             }
             catch (System.Exception ex) {
-                DiagnosticLog2.LogWarning("DBUpdater.OnCreated, Exception {e}", new object[]
+                DiagnosticLog.LogWarning("DBUpdater.OnCreated, Exception {e}", new object[]
                 {
                     ex.Message
                 });
@@ -218,7 +218,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         }
     }
     private void OnFileRenamed(object source, System.IO.RenamedEventArgs e) {
-        DiagnosticLog2.LogFormat("DBUpdater.OnRenamed, File renamed {name}", new object[]
+        DiagnosticLog.LogFormat("DBUpdater.OnRenamed, File renamed {name}", new object[]
         {
             e.Name
         });
@@ -253,7 +253,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                 }
             }
             catch (System.Exception ex) {
-                DiagnosticLog2.LogWarning("DBUpdater.OnRenamed, Exception {e}", new object[]
+                DiagnosticLog.LogWarning("DBUpdater.OnRenamed, Exception {e}", new object[]
                 {
                     ex.Message
                 });
@@ -261,7 +261,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         }
     }
     private void OnFileDeleted(object source, System.IO.FileSystemEventArgs e) {
-        DiagnosticLog2.LogFormat("DBUpdater.OnDeleted, File deleted {name}", new object[]
+        DiagnosticLog.LogFormat("DBUpdater.OnDeleted, File deleted {name}", new object[]
         {
             e.Name
         });
@@ -284,7 +284,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                 }
             }
             catch (System.Exception ex) {
-                DiagnosticLog2.LogWarning("DBUpdater.OnDeleted, Exception {e}", new object[]
+                DiagnosticLog.LogWarning("DBUpdater.OnDeleted, Exception {e}", new object[]
                 {
                     ex.Message
                 });
@@ -292,7 +292,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
         }
     }
     private void OnFileCreated(object source, System.IO.FileSystemEventArgs e) {
-        DiagnosticLog2.LogFormat("DBUpdater.OnCreated, FileSystemEventArgs name {name}", new object[]
+        DiagnosticLog.LogFormat("DBUpdater.OnCreated, FileSystemEventArgs name {name}", new object[]
         {
             e.Name
         });
@@ -330,7 +330,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
             }
             catch (System.Exception ex) {
                 // "6 - attempts" gives try numbers 1 to 5 in the log.
-                DiagnosticLog2.LogWarning("DBUpdater.OnCreateExt, Exception {#count} {e}", new object[]
+                DiagnosticLog.LogWarning("DBUpdater.OnCreateExt, Exception {#count} {e}", new object[]
                 {
                     6 - attempts,
                     ex.Message
@@ -347,7 +347,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
             // warning.
             return;
         }
-        DiagnosticLog2.LogWarning("DBUpdater.OnCreateExt, Exception - finally give up {name}", new object[]
+        DiagnosticLog.LogWarning("DBUpdater.OnCreateExt, Exception - finally give up {name}", new object[]
         {
             e.FullPath
         });
@@ -377,7 +377,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
                 catch (System.Exception ex) {
                     // A folder that cannot be watched is tried again with the next settings value.
                     this.folder = string.Empty;
-                    DiagnosticLog2.LogWarning(ex.Message, System.Array.Empty<object>());
+                    DiagnosticLog.LogWarning(ex.Message, System.Array.Empty<object>());
                 }
             });
         }

@@ -35,13 +35,13 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 	}
 	public WindowInfo FindSession() {
-		DiagnosticLog2.LogFormat(StringLookup.ape(-666963136), new object[] { this.appName, this.processId });
+		DiagnosticLog.LogFormat(StringLookup.ape(-666963136), new object[] { this.appName, this.processId });
 		WindowInfo item = null;
 		try {
 			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
 		}
 		catch (System.Exception ex) {
-			DiagnosticLog2.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
+			DiagnosticLog.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
 		}
 		if (item != null && item.IsUsable()) {
 			return item;
@@ -55,7 +55,7 @@ internal sealed class SessionTracker : System.IDisposable {
 				}
 			}
 			catch (System.Exception ex) {
-				DiagnosticLog2.LogWarning(StringLookup.ape(-666962953), new object[] { ex.Message });
+				DiagnosticLog.LogWarning(StringLookup.ape(-666962953), new object[] { ex.Message });
 			}
 		}
 		this.content = null;

@@ -17,20 +17,20 @@ namespace DesktopCallRecorder.Tests
         public void TheLogFillsTemplatesWritesItsFileAndKeepsTheEntries()
         {
             // Before Start and after Stop a message is kept in memory only, and nothing throws.
-            DiagnosticLog2.LogFormat("early {0}", 1);
+            DiagnosticLog.LogFormat("early {0}", 1);
             string file = Path.Combine(TestEnvironment.NewFolder(), "logs", "App.log");
-            DiagnosticLog2.Start(file, "header");
-            DiagnosticLog2.LogFormat("DBUpdater.OnCreated, File Created {name}", "a.mp3");
-            DiagnosticLog2.LogWarning("{$deviceType} capture failed {$exception} after {#count}", "Mic", "boom", 3);
-            DiagnosticLog2.LogError("[REFRESH] Calling POST {0} for device {1}", "/api", "dev");
-            DiagnosticLog2.LogWarning("#-666962539", new InvalidOperationException("lost"));
-            DiagnosticLog2.LogFormat("{message} {isTerminating}", "only one");
-            DiagnosticLog2.Stop();
-            DiagnosticLog2.LogFormat("after stop");
-            DiagnosticLog2.Stop();
+            DiagnosticLog.Start(file, "header");
+            DiagnosticLog.LogFormat("DBUpdater.OnCreated, File Created {name}", "a.mp3");
+            DiagnosticLog.LogWarning("{$deviceType} capture failed {$exception} after {#count}", "Mic", "boom", 3);
+            DiagnosticLog.LogError("[REFRESH] Calling POST {0} for device {1}", "/api", "dev");
+            DiagnosticLog.LogWarning("#-666962539", new InvalidOperationException("lost"));
+            DiagnosticLog.LogFormat("{message} {isTerminating}", "only one");
+            DiagnosticLog.Stop();
+            DiagnosticLog.LogFormat("after stop");
+            DiagnosticLog.Stop();
 
-            var entries = DiagnosticLog2.GetEntries().ToList();
-            Assert.Null(DiagnosticLog2.GetCurrentMessage());
+            var entries = DiagnosticLog.GetEntries().ToList();
+            Assert.Null(DiagnosticLog.GetCurrentMessage());
             Assert.Contains(entries, e => e.EndsWith("[INF] DBUpdater.OnCreated, File Created a.mp3"));
             Assert.Contains(entries, e => e.EndsWith("[WRN] Mic capture failed boom after 3"));
             Assert.Contains(entries, e => e.EndsWith("[ERR] [REFRESH] Calling POST /api for device dev"));
@@ -49,12 +49,12 @@ namespace DesktopCallRecorder.Tests
         {
             string blocker = Path.Combine(TestEnvironment.NewFolder(), "file");
             File.WriteAllText(blocker, "");
-            DiagnosticLog2.Start(Path.Combine(blocker, "App.log"), "header");
-            DiagnosticLog2.LogFormat("still kept");
+            DiagnosticLog.Start(Path.Combine(blocker, "App.log"), "header");
+            DiagnosticLog.LogFormat("still kept");
 
-            Assert.StartsWith("The log file", DiagnosticLog2.GetCurrentMessage());
-            Assert.EndsWith("still kept", DiagnosticLog2.GetEntries().Last());
-            DiagnosticLog2.Stop();
+            Assert.StartsWith("The log file", DiagnosticLog.GetCurrentMessage());
+            Assert.EndsWith("still kept", DiagnosticLog.GetEntries().Last());
+            DiagnosticLog.Stop();
         }
 
         [Fact]

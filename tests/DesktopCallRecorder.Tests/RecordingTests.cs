@@ -21,7 +21,7 @@ namespace DesktopCallRecorder.Tests
     /// the microphone's and the speakers' RecordingBuffers, read through ConcatenatedWaveProvider by
     /// Mp3Recorder as AudioCaptureManager.StartWriting starts it, encoded by LAME, decoded by NLayer.
     /// </summary>
-    [Collection("Shared files")] // Mp3Recorder logs through DiagnosticLog2, whose file the log test counts.
+    [Collection("Shared files")] // Mp3Recorder logs through DiagnosticLog, whose file the log test counts.
     public class RecordingTests
     {
         private const int Rate = ReconnectingRecorder.SampleRate;
@@ -154,7 +154,7 @@ namespace DesktopCallRecorder.Tests
 
             Assert.InRange(Decode(path, out _, out _, out _).Length / 2 / 32000.0, 2.85, 3.2);
             // The writer's summary gives, after its label, the audio read and the time recorded.
-            string[] summary = DiagnosticLog2.GetEntries().Last(e => e.Contains("#-666962034 (#-666964578,")).Split('(', ')')[1].Split(", ");
+            string[] summary = DiagnosticLog.GetEntries().Last(e => e.Contains("#-666962034 (#-666964578,")).Split('(', ')')[1].Split(", ");
             Assert.InRange(double.Parse(summary[1], CultureInfo.InvariantCulture), 2.9, 3.01);
             Assert.InRange(double.Parse(summary[2], CultureInfo.InvariantCulture), 0, 1.0);
         }

@@ -77,7 +77,7 @@ namespace DesktopCallRecorder.Tests
         {
             RxApp.MainThreadScheduler = ImmediateScheduler.Instance;
             string marker = Guid.NewGuid().ToString();
-            DiagnosticLog2.LogFormat("marker {0}", marker);
+            DiagnosticLog.LogFormat("marker {0}", marker);
             var report = new BugReportViewModel();
 
             report.SendReport.Execute().Subscribe();

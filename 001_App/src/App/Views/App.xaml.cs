@@ -67,14 +67,14 @@ namespace App.Views
         {
             if (task.IsFaulted)
             {
-                DiagnosticLog2.LogWarning("App.AutoUpdate: Update failed. {message}", task.Exception?.GetBaseException().Message);
+                DiagnosticLog.LogWarning("App.AutoUpdate: Update failed. {message}", task.Exception?.GetBaseException().Message);
                 return;
             }
             if (task.Result == null) return;
             updateApplied = true;
             if (bootstrapper.GetContainer().Resolve<EvtaTec.RxUiWpf.Models.IActivatable>() is EvtaTec.RxUiWpf.Models.CurrentVersion version)
                 version.NewerVersionFound = true;
-            DiagnosticLog2.LogFormat("App.AutoUpdate: Updated to {version}; it runs from the next start.", task.Result.Version);
+            DiagnosticLog.LogFormat("App.AutoUpdate: Updated to {version}; it runs from the next start.", task.Result.Version);
         }
 
         private void OpenSetupFromCard(INotificationCenter notificationCenter)
@@ -102,11 +102,11 @@ namespace App.Views
                         await updateManager.UpdateApp()
                             .ContinueWith(task => OnUpdateCompleted(task));
                     }
-                    DiagnosticLog2.LogFormat("App.AutoUpdate: Check update done.");
+                    DiagnosticLog.LogFormat("App.AutoUpdate: Check update done.");
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.LogWarning("App.AutoUpdate: Check update error. {message}", ex.Message);
+                    DiagnosticLog.LogWarning("App.AutoUpdate: Check update error. {message}", ex.Message);
                 }
             });
         }
@@ -162,7 +162,7 @@ namespace App.Views
                     {
                         await WhisperModelProvider.EnsureModelAsync(
                             GgmlModelType.Base, model_directory,
-                            status => DiagnosticLog2.LogFormat("App.Model: {msg}", status),
+                            status => DiagnosticLog.LogFormat("App.Model: {msg}", status),
                             CancellationToken.None,
                             DownloadOrigin.AutoStartup);
 
@@ -177,7 +177,7 @@ namespace App.Views
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog2.LogWarning("App.Model: Startup download failed. {message}", ex.Message);
+                        DiagnosticLog.LogWarning("App.Model: Startup download failed. {message}", ex.Message);
 
                         notificationCenter.Hide(id);
                         // The error card's action calls StartModelDownload again with
@@ -192,7 +192,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Model: Startup download init failed. {message}", ex.Message);
+                DiagnosticLog.LogWarning("App.Model: Startup download init failed. {message}", ex.Message);
             }
         }
 
@@ -295,7 +295,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Recommendation: Check 2026 setup error. {message}", ex.Message);
+                DiagnosticLog.LogWarning("App.Recommendation: Check 2026 setup error. {message}", ex.Message);
             }
         }
 
@@ -330,13 +330,13 @@ namespace App.Views
                     // appear as soon as the first recording exists.
                     if (e.PropertyName == nameof(EvtaTec.RecorderPlayer.ViewModels.MainViewModel.HasRecordings))
                         try { ShowSetupRecommendation(); }
-                        catch (Exception ex) { DiagnosticLog2.LogWarning("App.Recommendation: HasRecordings trigger error. {message}", ex.Message); }
+                        catch (Exception ex) { DiagnosticLog.LogWarning("App.Recommendation: HasRecordings trigger error. {message}", ex.Message); }
                 };
                 ShowSetupRecommendation();
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Recommendation: Hook HasRecordings error. {message}", ex.Message);
+                DiagnosticLog.LogWarning("App.Recommendation: Hook HasRecordings error. {message}", ex.Message);
             }
         }
 
@@ -352,7 +352,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Recommendation: Hook setup change error. {message}", ex.Message);
+                DiagnosticLog.LogWarning("App.Recommendation: Hook setup change error. {message}", ex.Message);
             }
         }
 
@@ -403,7 +403,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Model: Startup download report error. {message}", ex.Message);
+                DiagnosticLog.LogWarning("App.Model: Startup download report error. {message}", ex.Message);
             }
         }
 
@@ -456,7 +456,7 @@ namespace App.Views
                 // days.
                 CheckForUpdates();
 
-                PendingModelDownloads.Start(line => DiagnosticLog2.LogWarning(line));
+                PendingModelDownloads.Start(line => DiagnosticLog.LogWarning(line));
                 PendingModelDownloads.ResumeAtLaunch();
 
                 StartModelDownload(false);
@@ -531,7 +531,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Init: {ex}", ex);
+                DiagnosticLog.LogWarning("App.Init: {ex}", ex);
                 splashWindow?.Close();
                 // Because this is async void, the rethrown exception reaches the dispatcher
                 // handler, which logs it and shows the error box.
@@ -546,12 +546,12 @@ namespace App.Views
                 "DesktopCallRecorder", "logs", "App.log");
 
             var version = Assembly.GetExecutingAssembly().GetName().Version;
-            DiagnosticLog2.Start(path, string.Format(StringTable.ape(-666983414),
+            DiagnosticLog.Start(path, string.Format(StringTable.ape(-666983414),
                 version, Environment.Is64BitProcess ? "yes" : "no", Environment.OSVersion));
 
-            if (DiagnosticLog2.GetCurrentMessage() != null)
+            if (DiagnosticLog.GetCurrentMessage() != null)
             {
-                DiagnosticLog2.LogError(StringTable.ape(-666983332));
+                DiagnosticLog.LogError(StringTable.ape(-666983332));
             }
         }
 
@@ -579,7 +579,7 @@ namespace App.Views
                     // to be an Exception, and nothing may throw from this handler.
                     Exception exceptionObject = (Exception)e.ExceptionObject;
                     LogUnhandledException(exceptionObject.Message, exceptionObject, e.IsTerminating);
-                    DiagnosticLog2.Stop();
+                    DiagnosticLog.Stop();
                 }
                 catch { }
             };
@@ -597,7 +597,7 @@ namespace App.Views
         {
             try
             {
-                DiagnosticLog2.LogWarning("UnhandledException: {message} {isTerminating} {exception}",
+                DiagnosticLog.LogWarning("UnhandledException: {message} {isTerminating} {exception}",
                     message, isTerminating ? "Terminated" : string.Empty, ex?.ToString() ?? "{null}");
             }
             catch { }
@@ -605,15 +605,15 @@ namespace App.Views
 
         protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
         {
-            DiagnosticLog2.Stop();
+            DiagnosticLog.Stop();
 
             base.OnSessionEnding(e);
         }
 
         protected override void OnExit(ExitEventArgs e)
         {
-            DiagnosticLog2.LogFormat("App.Exit: Exit application. {code}", e.ApplicationExitCode);
-            DiagnosticLog2.Stop();
+            DiagnosticLog.LogFormat("App.Exit: Exit application. {code}", e.ApplicationExitCode);
+            DiagnosticLog.Stop();
 
             try
             {
@@ -694,7 +694,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("App.Recommendation: Save dismissed error. {message}", ex.Message);
+                DiagnosticLog.LogWarning("App.Recommendation: Save dismissed error. {message}", ex.Message);
             }
         }
 

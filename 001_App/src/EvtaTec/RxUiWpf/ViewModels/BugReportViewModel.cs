@@ -68,7 +68,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.LogWarning("BugReport: not sent. {message}", ex.Message);
+                DiagnosticLog.LogWarning("BugReport: not sent. {message}", ex.Message);
                 ResultString = "The report could not be sent: " + ex.Message;
             }
         }

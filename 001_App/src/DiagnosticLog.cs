@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 /// a template whose holes ({0}, {name}, {$name}, {#name}) take the arguments in order; arguments no
 /// hole takes are put after the text. Logging never throws, before Start and after Stop too.
 /// </summary>
-internal static class DiagnosticLog2
+internal static class DiagnosticLog
 {
     private const int KeptEntries = 1000;
     private static readonly Regex Hole = new Regex(@"\{\{|\}\}|\{([$#@]?)([A-Za-z0-9_]+)(?:[,:][^{}]*)?\}", RegexOptions.Compiled);
@@ -124,5 +124,5 @@ internal static class DiagnosticLog2
 internal static class Diagnostics
 {
     /// <summary>Logs a line of the player's diagnostics.</summary>
-    public static void HangLog(string line) => DiagnosticLog2.LogFormat("{message}", line);
+    public static void HangLog(string line) => DiagnosticLog.LogFormat("{message}", line);
 }
