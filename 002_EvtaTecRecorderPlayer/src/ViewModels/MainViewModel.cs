@@ -78,8 +78,8 @@ namespace EvtaTec.RecorderPlayer.ViewModels
         private bool _suppressFilter;
         private bool _isTranscribing;
         private int _transcribeProgress;
-        private ITranscriptionService _whisper;
-        private string _whisperKey;
+        private ITranscriptionService _transcriptionService;
+        private string _transcriptionServiceKey;
         private TranscriptionRun _runningTranscription;
         private int _scanGeneration;
         private bool _initialScanDone;
@@ -450,18 +450,18 @@ namespace EvtaTec.RecorderPlayer.ViewModels
         //   The transcription service is cached and rebuilt only when its
         //   settings key changes; the last one is disposed in Dispose().
         // ---------------------------------------------------------------------
-        private ITranscriptionService GetWhisperService(TranscriptionSettings settings)
+        private ITranscriptionService GetTranscriptionService(TranscriptionSettings settings)
         {
             string key = settings.ServiceKey;
             // The service is rebuilt only when the settings key changes, so changing the model or
             // other settings takes effect on the next run.
-            if (_whisper == null || key != _whisperKey)
+            if (_transcriptionService == null || key != _transcriptionServiceKey)
             {
-                (_whisper as IDisposable)?.Dispose();
-                _whisper = TranscriptionServiceFactory.Create(settings.ToOptions(), line => Log("Transcription: " + line), null);
-                _whisperKey = key;
+                (_transcriptionService as IDisposable)?.Dispose();
+                _transcriptionService = TranscriptionServiceFactory.Create(settings.ToOptions(), line => Log("Transcription: " + line), null);
+                _transcriptionServiceKey = key;
             }
-            return _whisper;
+            return _transcriptionService;
         }
 
         private async Task TranscribeRowAsync(RecordingItemViewModel item)
@@ -490,7 +490,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
             _runningTranscription = run;
             try
             {
-                var service = GetWhisperService(settings);
+                var service = GetTranscriptionService(settings);
                 var progress = new Progress<int>(pct =>
                 {
                     TranscribeProgress = pct;
@@ -2044,7 +2044,7 @@ namespace EvtaTec.RecorderPlayer.ViewModels
             _searchDebounce?.Stop();
             _searchCts?.Cancel();
             _waveformCts?.Cancel();
-            (_whisper as IDisposable)?.Dispose();
+            (_transcriptionService as IDisposable)?.Dispose();
             _player.Dispose();
         }
 
