@@ -64,7 +64,7 @@ namespace EvtaTec.RecorderPlayer.Views
             }
         }
 
-        private IReadOnlyList<string> TickedCodes => _chips.Select(c => c.Code).ToArray();
+        private IReadOnlyList<string> ChosenCodes => _chips.Select(c => c.Code).ToArray();
 
         // ---------------------------------------------------------------- languages
 
@@ -82,7 +82,7 @@ namespace EvtaTec.RecorderPlayer.Views
             if (code == null) return;
             // Rebuilding through SetLanguages renormalises the list and refreshes the model
             // recommendations.
-            SetLanguages(TickedCodes.Where(c => !string.Equals(c, code, StringComparison.OrdinalIgnoreCase)));
+            SetLanguages(ChosenCodes.Where(c => !string.Equals(c, code, StringComparison.OrdinalIgnoreCase)));
         }
 
         private void OnAddLanguageClick(object sender, RoutedEventArgs e)
@@ -95,12 +95,12 @@ namespace EvtaTec.RecorderPlayer.Views
 
         private void FillAddList(string filter)
         {
-            HashSet<string> ticked = new HashSet<string>(TickedCodes, StringComparer.OrdinalIgnoreCase);
+            HashSet<string> chosen = new HashSet<string>(ChosenCodes, StringComparer.OrdinalIgnoreCase);
             // Resetting ItemsSource and SelectedIndex raises SelectionChanged; without the guard
             // that would add a language while the list is only being refilled.
             _refreshing = true;
             AddList.ItemsSource = CallLanguageCatalogue.All
-                .Where(p => !ticked.Contains(p.Key))
+                .Where(p => !chosen.Contains(p.Key))
                 .Where(p => string.IsNullOrEmpty(filter) || p.Value.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
                 .Select(p => new AddLanguageItem { Code = p.Key, Name = p.Value })
                 .ToList();
@@ -137,14 +137,14 @@ namespace EvtaTec.RecorderPlayer.Views
         private void AddLanguage(string code)
         {
             AddPopup.IsOpen = false;
-            SetLanguages(TickedCodes.Concat(new[] { code }));
+            SetLanguages(ChosenCodes.Concat(new[] { code }));
         }
 
         // ---------------------------------------------------------------- models
 
         private void RefreshModels()
         {
-            IReadOnlyList<string> languages = TickedCodes;
+            IReadOnlyList<string> languages = ChosenCodes;
 
             WhisperModels.TryParse(_settings.Model, out GgmlModelType current);
             List<ModelRow> rows = ModelAdvisor.Choices(languages, _machine, current)
@@ -238,7 +238,7 @@ namespace EvtaTec.RecorderPlayer.Views
 
             // Cover every group in the setup, but keep whatever else is already saved.
             _settings = TranscriptionSettings.Load();
-            _settings.CallLanguages = TickedCodes.ToList();
+            _settings.CallLanguages = ChosenCodes.ToList();
             _settings.SetupDone = true;
             _settings.SetupCardDismissed = true;
 
