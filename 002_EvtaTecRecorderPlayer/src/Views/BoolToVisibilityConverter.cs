@@ -14,13 +14,13 @@ namespace EvtaTec.RecorderPlayer.Views
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // A null or non-bool value counts as false.
-            bool flag = value is bool && (bool)value;
+            bool visible = value is bool && (bool)value;
             if (string.Equals(parameter as string, "invert", StringComparison.OrdinalIgnoreCase))
             {
-                flag = !flag;
+                visible = !visible;
             }
 
-            return flag ? Visibility.Visible : Visibility.Collapsed;
+            return visible ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
