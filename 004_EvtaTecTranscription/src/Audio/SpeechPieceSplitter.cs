@@ -92,19 +92,19 @@ namespace EvtaTec.Transcription.Audio
 
             // Pass 1: regions as window intervals, silences shorter than the minimum bridged.
             var regions = new List<int[]>();
-            int region = 0;
-            while (region < profile.Windows)
+            int window = 0;
+            while (window < profile.Windows)
             {
-                if (!profile.IsSpeech(region))
+                if (!profile.IsSpeech(window))
                 {
-                    region++;
+                    window++;
                     continue;
                 }
 
-                int start = region;
-                int end = region + 1;
+                int start = window;
+                int end = window + 1;
                 int gap = 0;
-                for (int w = region + 1; w < profile.Windows; w++)
+                for (int w = window + 1; w < profile.Windows; w++)
                 {
                     if (profile.IsSpeech(w))
                     {
@@ -122,7 +122,7 @@ namespace EvtaTec.Transcription.Audio
                 regions.Add(new[] { start, end });
                 // Scanning resumes at the region's end, so trailing silence is scanned again and
                 // skipped.
-                region = end;
+                window = end;
             }
 
             // Each candidate is { start window, end window, cut before, cut after }.
