@@ -203,7 +203,7 @@ namespace EvtaTec.Transcription
                     Downloads[path] = created;
                     // Task.Run keeps the download from running synchronously inside the lock, and
                     // keeps it off the caller's context.
-                    downloading = created.Task = Task.Run<string>(
+                    downloading = created.Task = Task.Run(
                         async () => await DownloadAsync(created, baseUrl, handler, log).ConfigureAwait(false));
                 }
             }
