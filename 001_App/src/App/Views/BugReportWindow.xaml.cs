@@ -16,7 +16,7 @@ public sealed partial class BugReportWindow : MahApps.Metro.Controls.MetroWindow
         // BindControls attach to this instance from the start.
         ViewModel = viewModel;
         this.InitializeComponent();
-        ReactiveUI.ViewForMixins.WhenActivated(this, this.BindControls);
+        this.WhenActivated(this.BindControls);
     }
 
     public EvtaTec.RxUiWpf.ViewModels.BugReportViewModel ViewModel

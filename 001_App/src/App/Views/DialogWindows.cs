@@ -8,7 +8,7 @@ using ReactiveUI;
 
 namespace App.Views
 {
-	public sealed partial class FocusDismissWindow : MetroWindow, IViewFor<ActivationViewModel>, IViewFor, IActivatableView
+	public sealed partial class FocusDismissWindow : MetroWindow, IViewFor<ActivationViewModel>
 	{
 		private bool isClosing;
 
