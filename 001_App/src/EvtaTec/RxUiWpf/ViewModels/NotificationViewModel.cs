@@ -14,58 +14,58 @@ namespace EvtaTec.RxUiWpf.ViewModels
     public partial class NotificationViewModel : ReactiveObject
     {
         private readonly InAppClientNotification _inAppClientNotification;
-        private readonly InAppAdvancedNotification InAppAdvancedNotification;
+        private readonly InAppAdvancedNotification _inAppAdvancedNotification;
         public string LinkText { get; } = string.Empty;
         public NotificationViewModel(INotificationCenter notificationManager, InAppClientNotification inAppClientNotification)
         {
             _inAppClientNotification = inAppClientNotification;
-            InAppAdvancedNotification = inAppClientNotification as InAppAdvancedNotification;
+            _inAppAdvancedNotification = inAppClientNotification as InAppAdvancedNotification;
             // The pattern is false when the entry is not an InAppAdvancedNotification.
-            HasActionButton = InAppAdvancedNotification is { HasAction: true };
+            HasActionButton = _inAppAdvancedNotification is { HasAction: true };
             Text = _inAppClientNotification.Text;
             // The link button shows for an action or a non-empty link. When there is an action,
             // its text labels the button instead of "Open Link".
             HasLink = HasActionButton || !string.IsNullOrEmpty(_inAppClientNotification.Link);
             if(HasActionButton)
-                LinkText = InAppAdvancedNotification.ActionText;
+                LinkText = _inAppAdvancedNotification.ActionText;
             else if (HasLink)
                 LinkText = "Open Link";
             // The advanced entry's severity is used when present. Otherwise the Warning flag
             // selects Warning or Info.
-            Severity = InAppAdvancedNotification != null
-                ? InAppAdvancedNotification.Severity.ToString()
+            Severity = _inAppAdvancedNotification != null
+                ? _inAppAdvancedNotification.Severity.ToString()
                 : _inAppClientNotification.Warning ? NotificationLevel.Warning.ToString() : NotificationLevel.Info.ToString();
-            HasProgress = InAppAdvancedNotification?.Progress != null;
+            HasProgress = _inAppAdvancedNotification?.Progress != null;
             // A null progress shows as 0 with HasProgress false.
-            Progress = InAppAdvancedNotification?.Progress ?? default(int);
-            ProgressText = InAppAdvancedNotification?.ProgressText;
+            Progress = _inAppAdvancedNotification?.Progress ?? 0;
+            ProgressText = _inAppAdvancedNotification?.ProgressText;
 
-            ActionIsPrimary = InAppAdvancedNotification?.ActionIsPrimary == true;
+            ActionIsPrimary = _inAppAdvancedNotification?.ActionIsPrimary == true;
 
             // Re-reads the text and progress. It dereferences the advanced entry, so it is wired
             // up only when that entry is non-null.
             Action RefreshProgress = () =>
             {
                 Text = _inAppClientNotification.Text;
-                HasProgress = InAppAdvancedNotification.Progress != null;
-                Progress = InAppAdvancedNotification.Progress ?? default(int);
-                ProgressText = InAppAdvancedNotification.ProgressText;
+                HasProgress = _inAppAdvancedNotification.Progress != null;
+                Progress = _inAppAdvancedNotification.Progress ?? 0;
+                ProgressText = _inAppAdvancedNotification.ProgressText;
             };
 
-            if (InAppAdvancedNotification != null)
+            if (_inAppAdvancedNotification != null)
             {
-                InAppAdvancedNotification.PropertyChanged += (_, __) => RefreshProgress();
+                _inAppAdvancedNotification.PropertyChanged += (_, __) => RefreshProgress();
                 // A positive AutoHideSeconds hides the card after that many seconds on the UI
                 // thread. Null, zero or negative values set no timer.
-                if (InAppAdvancedNotification.AutoHideSeconds is { } a && a > 0)
-                    Observable.Timer(TimeSpan.FromSeconds(a), RxApp.MainThreadScheduler).Subscribe(_ => notificationManager.Hide(_inAppClientNotification.Id));
+                if (_inAppAdvancedNotification.AutoHideSeconds is { } seconds && seconds > 0)
+                    Observable.Timer(TimeSpan.FromSeconds(seconds), RxApp.MainThreadScheduler).Subscribe(_ => notificationManager.Hide(_inAppClientNotification.Id));
             }
 
             OpenLink = ReactiveCommand.Create(() =>
             {
                 // When there is both an action and a link, both run, the action first.
                 if(HasActionButton)
-                    InAppAdvancedNotification.InvokeAction();
+                    _inAppAdvancedNotification.InvokeAction();
                 if (!string.IsNullOrEmpty(_inAppClientNotification.Link))
                     WindowService.OpenLink.Handle(_inAppClientNotification.Link);
             });
