@@ -16,7 +16,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             // Newest recording first; the comparer is applied to every change set coming through
             // the pipeline below.
             _sortHandler = DynamicData.Binding.SortExpressionComparer<RecordingViewModel>
-                .Descending(hp => hp.DateTimeOfCall);
+                .Descending(recording => recording.DateTimeOfCall);
 
             recordingsManager.Subscribe((_, _) => ListLoaded = true);
             ShowTips = true;
@@ -26,7 +26,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
             recordingsManager.Recordings
                 .Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Transform(hp => new RecordingViewModel(hp))
+                .Transform(recording => new RecordingViewModel(recording))
                 .Sort(_sortHandler)
                 .Bind(out _recordings)
                 .Do(_ =>
@@ -50,7 +50,7 @@ namespace EvtaTec.RxUiWpf.ViewModels
                 ShowRecordingList = true;
             }
 
-            recorderSettingsService.Subscribe(o => RecPath = o.RecordFolderPath);
+            recorderSettingsService.Subscribe(settings => RecPath = settings.RecordFolderPath);
         }
 
         public ReadOnlyObservableCollection<RecordingViewModel> Recordings => _recordings;
