@@ -196,7 +196,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog.LogWarning("MainWindow bindings failed: {0}", new object[] { ex.Message });
+                DiagnosticLog.LogWarning("MainWindow bindings failed: {0}", ex.Message);
             }
         }
 
@@ -434,7 +434,7 @@ namespace App.Views
             if (transcriptVisible)
             {
                 var targetWidth = MathHelpers.ClampWithLimit(currentWidth, controlsWidth, playerWidth, transcriptWidth, workArea.Width);
-                DiagnosticLog.LogFormat(StringTable.Get(-666991817), new object[] { currentWidth, targetWidth, controlsWidth, playerWidth, transcriptWidth, PlayerView.LastWidthBreakdown });
+                DiagnosticLog.LogFormat(StringTable.Get(-666991817), currentWidth, targetWidth, controlsWidth, playerWidth, transcriptWidth, PlayerView.LastWidthBreakdown);
                 // The growth is stored so the width can be given back later. If the window already
                 // fits, the growth is stored as zero and nothing is given back.
                 _transcriptWidthGrowth = targetWidth - currentWidth;
@@ -459,7 +459,7 @@ namespace App.Views
             // the transcript returns the window to the band it started in.
             var designWidth = MathHelpers.Clamp(controlsWidth, playerWidth, workArea.Width, DesignWidth);
             var restoredWidth = MathHelpers.ClampWithinBand(currentWidth, _transcriptWidthGrowth, designWidth);
-            DiagnosticLog.LogFormat(StringTable.Get(-666991796), new object[] { currentWidth, restoredWidth, _transcriptWidthGrowth, designWidth, DesignWidth, controlsWidth, playerWidth, PlayerView.LastWidthBreakdown });
+            DiagnosticLog.LogFormat(StringTable.Get(-666991796), currentWidth, restoredWidth, _transcriptWidthGrowth, designWidth, DesignWidth, controlsWidth, playerWidth, PlayerView.LastWidthBreakdown);
             _transcriptWidthGrowth = 0d;
             // The window only ever shrinks here, and the half-unit tolerance keeps rounding noise
             // from causing a resize. A window the user made narrower than the restored width stays
@@ -483,7 +483,7 @@ namespace App.Views
             var controlsWidth = ControlsWidth();
             var playerWidth = PlayerWidth();
             var width = MathHelpers.Clamp(controlsWidth, playerWidth, workArea.Width, DesignWidth);
-            DiagnosticLog.LogFormat(StringTable.Get(-666992072), new object[] { width, DesignWidth, controlsWidth, playerWidth, workArea.Width, PlayerView.LastWidthBreakdown });
+            DiagnosticLog.LogFormat(StringTable.Get(-666992072), width, DesignWidth, controlsWidth, playerWidth, workArea.Width, PlayerView.LastWidthBreakdown);
             // A result under one unit, or within one unit of the current width, is treated as
             // nothing applied. The caller then falls back to ActualWidth.
             if (width < 1d || Math.Abs(width - ActualWidth) < 1d)
@@ -534,7 +534,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog.LogWarning("Minimise failed: {0}", new object[] { ex.Message });
+                DiagnosticLog.LogWarning("Minimise failed: {0}", ex.Message);
             }
         }
 
@@ -549,7 +549,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog.LogWarning(StringTable.Get(-666991177), new object[] { ex.Message });
+                DiagnosticLog.LogWarning(StringTable.Get(-666991177), ex.Message);
             }
         }
 
@@ -601,7 +601,7 @@ namespace App.Views
             }
             catch (Exception ex)
             {
-                DiagnosticLog.LogWarning("RestoreFromTray failed: {0}", new object[] { ex.Message });
+                DiagnosticLog.LogWarning("RestoreFromTray failed: {0}", ex.Message);
             }
         }
 
