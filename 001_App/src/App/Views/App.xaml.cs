@@ -432,13 +432,13 @@ namespace App.Views
                 splashWindow.SetProgress(15);
             }
 
-            string directoryName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets");
+            string assetsFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets");
             var smallIconSize = System.Windows.Forms.SystemInformation.SmallIconSize;
             // The tray icons load at the system small-icon size, so they stay sharp at any DPI
             // setting.
-            idleIcon = new Icon(Path.Combine(directoryName, "zt.ico"), smallIconSize);
-            microphoneIcon = new Icon(Path.Combine(directoryName, "zt_usingmic_transparent.ico"), smallIconSize);
-            loopbackIcon = new Icon(Path.Combine(directoryName, "zt_usingloopback_transparent.ico"), smallIconSize);
+            idleIcon = new Icon(Path.Combine(assetsFolder, "zt.ico"), smallIconSize);
+            microphoneIcon = new Icon(Path.Combine(assetsFolder, "zt_usingmic_transparent.ico"), smallIconSize);
+            loopbackIcon = new Icon(Path.Combine(assetsFolder, "zt_usingloopback_transparent.ico"), smallIconSize);
             notifyIcon.Icon = idleIcon;
             notifyIcon.Text = "Zoom Transcriber Recorder/Player";
             notifyIcon.Click += OnTrayIconClick;
