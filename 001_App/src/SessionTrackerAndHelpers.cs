@@ -10,8 +10,8 @@ internal sealed class SessionTracker : System.IDisposable {
 	private System.IntPtr windowHandle;
 	private string content;
 	private System.Collections.Generic.List<CallWindow> windows;
-	private System.Collections.Generic.Dictionary<string, CallAppRules> loaders;
-	private CallAppRules activeLoader;
+	private System.Collections.Generic.Dictionary<string, CallAppRules> appRules;
+	private CallAppRules activeRules;
 	private string preferredName;
 	private string defaultName;
 	private System.Nullable<CallInfo> call;
@@ -65,32 +65,28 @@ internal sealed class SessionTracker : System.IDisposable {
 		return UiAutomationHelper.GetSecondLevelDomain(url);
 	}
 	private FilterSettings LoadFilterSettings() {
-		this.activeLoader = null;
-		if (!string.IsNullOrEmpty(this.preferredName) && this.loaders.ContainsKey(this.preferredName)) {
-			this.activeLoader = this.loaders[this.preferredName];
+		this.activeRules = null;
+		if (!string.IsNullOrEmpty(this.preferredName) && this.appRules.ContainsKey(this.preferredName)) {
+			this.activeRules = this.appRules[this.preferredName];
 		} else {
-			this.activeLoader = this.loaders.FirstOrDefault(this.MatchesAppName).Value;
+			this.activeRules = this.appRules.FirstOrDefault(this.MatchesAppName).Value;
 		}
-		if (this.activeLoader == null) {
+		if (this.activeRules == null) {
 			return null;
 		}
-		FilterSettings settings = UiAutomationHelper.ExtractFromJson(this.content, this.activeLoader);
-		if (settings != null) {
-			return settings;
-		}
-		return null;
+		return UiAutomationHelper.ExtractFromJson(this.content, this.activeRules);
 	}
 	private void StartPolling() {
 		this.pollSubscription = Observable.Interval(this.pollInterval).Subscribe(this.OnTick);
 	}
 	private void Poll() {
-		if (this.activeLoader == null) {
+		if (this.activeRules == null) {
 			return;
 		}
-		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeLoader);
+		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeRules);
 		if (settings == null) {
 			foreach (CallWindow current in this.windows) {
-				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeLoader);
+				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeRules);
 				if (settings != null) {
 					break;
 				}

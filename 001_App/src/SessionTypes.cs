@@ -75,13 +75,13 @@ internal static class UiAutomationHelper
     }
 
     /// <summary>The values the rules' keys name in a JSON document; null when none is there.</summary>
-    public static FilterSettings ExtractFromJson(string content, CallAppRules loader)
+    public static FilterSettings ExtractFromJson(string content, CallAppRules rules)
     {
-        if (string.IsNullOrWhiteSpace(content) || loader == null) return null;
+        if (string.IsNullOrWhiteSpace(content) || rules == null) return null;
         JToken root;
         try { root = JToken.Parse(content); }
         catch (Newtonsoft.Json.JsonException) { return null; }
-        var keys = loader.Keys
+        var keys = rules.Keys
             .Select(key => root.SelectToken(key ?? ""))
             .Where(token => token != null)
             .SelectMany(token => token.Type == JTokenType.Array ? token.Children() : (IEnumerable<JToken>)new[] { token })
@@ -91,11 +91,11 @@ internal static class UiAutomationHelper
     }
 
     /// <summary>The rules' keys that the window's title contains; null when none does.</summary>
-    public static FilterSettings ExtractFromWindow(IntPtr window, CallAppRules loader)
+    public static FilterSettings ExtractFromWindow(IntPtr window, CallAppRules rules)
     {
-        if (loader == null) return null;
+        if (rules == null) return null;
         string title = WindowTitle(window, 256);
-        return Found(loader.Keys
+        return Found(rules.Keys
             .Where(key => !string.IsNullOrEmpty(key) && title.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
             .ToList());
     }
