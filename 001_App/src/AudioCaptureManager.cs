@@ -839,34 +839,34 @@ internal static partial class ShellHostHelper
 	[Guid("c43dc798-95d1-4bea-9030-bb99e2983a1a")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	[ComImport]
-	private interface IShellComObject
+	private interface ITaskbarList4
 	{
 		[PreserveSig]
-		void Initialize();
+		void HrInit();
 
 		[PreserveSig]
-		void InitializeWithWindow(IntPtr hwnd);
+		void AddTab(IntPtr hwnd);
 
 		[PreserveSig]
-		void DetachWindow(IntPtr hwnd);
+		void DeleteTab(IntPtr hwnd);
 
 		[PreserveSig]
-		void AttachWindow(IntPtr hwnd);
+		void ActivateTab(IntPtr hwnd);
 
 		[PreserveSig]
-		void SetOwnerWindow(IntPtr hwnd);
+		void SetActiveAlt(IntPtr hwnd);
 
 		[PreserveSig]
-		void InitializeVisible(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] bool visible);
+		void MarkFullscreenWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] bool fullscreen);
 
 		[PreserveSig]
-		void InitializeAt(IntPtr hwnd, ulong first, ulong second);
+		void SetProgressValue(IntPtr hwnd, ulong completed, ulong total);
 
 		[PreserveSig]
-		void InitializeWithStyle(IntPtr hwnd, TaskbarProgressState style);
+		void SetProgressState(IntPtr hwnd, TaskbarProgressState state);
 	}
 
-	private static IShellComObject comObject;
+	private static ITaskbarList4 comObject;
 
 	private static readonly object syncRoot = new object();
 
@@ -878,7 +878,7 @@ internal static partial class ShellHostHelper
 	/// Double-checked lock: the COM object is created and initialized at most once, even with
 	/// concurrent callers.
 	/// </summary>
-	private static IShellComObject GetComObject()
+	private static ITaskbarList4 GetComObject()
 	{
 		if (comObject == null)
 		{
@@ -886,8 +886,8 @@ internal static partial class ShellHostHelper
 			{
 				if (comObject == null)
 				{
-					comObject = (IShellComObject)new TaskbarList();
-					comObject.Initialize();
+					comObject = (ITaskbarList4)new TaskbarList();
+					comObject.HrInit();
 				}
 			}
 		}
