@@ -140,8 +140,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	public float GetRenderVolume()
 	{
-		float? peak = renderRecorder?.GetCurrentBuffer()?.TakePeak();
-		return peak.GetValueOrDefault();
+		return renderRecorder?.GetCurrentBuffer()?.TakePeak() ?? 0f;
 	}
 
 	public bool IsPaused
@@ -244,9 +243,9 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			}
 			return report;
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			DiagnosticLog.LogWarning(ex2.Message + ex2.InnerException?.ToString());
+			DiagnosticLog.LogWarning(ex.Message + ex.InnerException?.ToString());
 			StopWatchTimer();
 			StopRecorders();
 			if (outputStream != null)
@@ -263,7 +262,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				};
 			}
 			report.IsCleared = false;
-			report.message = ex2.Message + ex2.InnerException?.ToString();
+			report.message = ex.Message + ex.InnerException?.ToString();
 			return report;
 		}
 	}
@@ -451,12 +450,12 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				return;
 			}
-			IReadOnlyList<string> readOnlyList = names.GetNames(lookup.flow == DataFlow.Capture);
-			if (!readOnlyList.Any(lookup.IsRecordedDevice))
+			IReadOnlyList<string> candidates = names.GetNames(lookup.flow == DataFlow.Capture);
+			if (!candidates.Any(lookup.IsRecordedDevice))
 			{
-				readOnlyList = readOnlyList.Where(lookup.IsActiveDevice).ToList();
+				candidates = candidates.Where(lookup.IsActiveDevice).ToList();
 			}
-			string nextId = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
+			string nextId = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, candidates);
 			source.SwitchToDevice(nextId, (nextId == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(nextId)));
 			TrackDefaultDevice(source, lookup.flow, role, tracker);
 		}
@@ -567,7 +566,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			// The capture buffer is resampled to 16000 Hz mono 16-bit and joined with the buffer
 			// itself, giving the first input of the writer.
-			ConcatenatedWaveProvider provider = new ConcatenatedWaveProvider(CreateResampledProvider(buffer, 16000, captureGain), buffer);
+			ConcatenatedWaveProvider provider = new ConcatenatedWaveProvider(CreateResampledProvider(buffer, ReconnectingRecorder.SampleRate, captureGain), buffer);
 			StartWriting(provider, renderRecorder.GetPlaybackHandle(), false);
 		}
 	}
@@ -637,7 +636,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		StartWatchTimer();
 		// The watch timer and the success flag are set only after writing has started.
 		report.IsCleared = true;
-		report.message = string.Format(StringLookup.ape(-666975961), report.key, report.machineName, 16000);
+		report.message = string.Format(StringLookup.ape(-666975961), report.key, report.machineName, ReconnectingRecorder.SampleRate);
 	}
 
 	private IWaveProvider CreateResampledProvider(RecordingBuffer buffer, int sampleRate, float gain)
@@ -702,10 +701,10 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private void SetTrackPaths(FileStream stream)
 	{
-		string arg = Path.GetFileNameWithoutExtension(stream.Name);
+		string baseName = Path.GetFileNameWithoutExtension(stream.Name);
 		string directoryName = Path.GetDirectoryName(stream.Name);
-		firstTrackPath = Path.Combine(directoryName, arg + StringLookup.ape(-666975830));
-		secondTrackPath = Path.Combine(directoryName, arg + StringLookup.ape(-666975835));
+		firstTrackPath = Path.Combine(directoryName, baseName + StringLookup.ape(-666975830));
+		secondTrackPath = Path.Combine(directoryName, baseName + StringLookup.ape(-666975835));
 	}
 
 	private void OnWatchTimer(object state)
@@ -726,8 +725,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			combinedCapture?.Dispose();
 			combinedCapture = null;
 			recorder?.StopRecording();
-			// Separate recorders are not started when Status holds its zero value.
-			if (Status != 0)
+			// Separate recorders are not started once Status is Stopped.
+			if (Status != RecordingState.Stopped)
 			{
 				StartRecorders(true);
 			}
