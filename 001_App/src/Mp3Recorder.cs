@@ -79,7 +79,7 @@ internal sealed class Mp3Recorder
 		{
 			previous = current;
 			Mp3Recorder.ProgressHandler combined = (Mp3Recorder.ProgressHandler)Delegate.Combine(previous, handler);
-			current = Interlocked.CompareExchange<Mp3Recorder.ProgressHandler>(ref this.progressHandler, combined, previous);
+			current = Interlocked.CompareExchange(ref this.progressHandler, combined, previous);
 		}
 		while ((object)current != (object)previous);
 	}
@@ -94,7 +94,7 @@ internal sealed class Mp3Recorder
 		{
 			previous = current;
 			Mp3Recorder.ProgressHandler remaining = (Mp3Recorder.ProgressHandler)Delegate.Remove(previous, handler);
-			current = Interlocked.CompareExchange<Mp3Recorder.ProgressHandler>(ref this.progressHandler, remaining, previous);
+			current = Interlocked.CompareExchange(ref this.progressHandler, remaining, previous);
 		}
 		while ((object)current != (object)previous);
 	}
@@ -139,7 +139,7 @@ internal sealed class Mp3Recorder
 		this.isRecording = true;
 		this.isStopped = false;
 		this.stopwatch.Start();
-		this.workerThread = new Thread(new ThreadStart(this.Run));
+		this.workerThread = new Thread(this.Run);
 		this.workerThread.Start();
 	}
 
@@ -164,19 +164,19 @@ internal sealed class Mp3Recorder
 	{
 		if (firstConsumed > firstCount)
 		{
-			this.firstOverrun += (long)(firstConsumed - firstCount);
+			this.firstOverrun += firstConsumed - firstCount;
 		}
 		if (secondConsumed > secondCount)
 		{
-			this.secondOverrun += (long)(secondConsumed - secondCount);
+			this.secondOverrun += secondConsumed - secondCount;
 		}
 	}
 
 	private void LogSummary(string label, long samplesRead, long overrun, ConcatenatedWaveProvider source)
 	{
 		int sampleRate = source.WaveFormat.SampleRate;
-		double audioSeconds = (double)samplesRead / (double)sampleRate;
-		double overrunSeconds = (double)overrun / (double)sampleRate;
+		double audioSeconds = (double)samplesRead / sampleRate;
+		double overrunSeconds = (double)overrun / sampleRate;
 		double elapsedSeconds = this.GetElapsed().TotalSeconds;
 		// Guards against a zero elapsed time. For example, 60 s of audio over 62 s of wall time
 		// gives a ratio of about 0.97.
@@ -186,7 +186,7 @@ internal sealed class Mp3Recorder
 
 	private void LogRate(string label, long samplesRead, int sampleRate)
 	{
-		double audioSeconds = (double)samplesRead / (double)sampleRate;
+		double audioSeconds = (double)samplesRead / sampleRate;
 		double totalSeconds = this.GetElapsed().TotalSeconds;
 		double ratio = (totalSeconds > 0 ? audioSeconds / totalSeconds : 0);
 		DiagnosticLog.LogFormat(StringLookup.ape(-666962085), new object[] { label, audioSeconds, totalSeconds, ratio });
@@ -319,15 +319,15 @@ internal sealed class Mp3Recorder
 			}
 			// Clamps each read to the free space left in the buffer. Counts are in 16-bit samples,
 			// which is why they are doubled to get bytes.
-			firstBytesToRead = Math.Min(firstBytesToRead, (int)firstBytes.Length - (firstCount * 2));
-			secondBytesToRead = Math.Min(secondBytesToRead, (int)secondBytes.Length - (secondCount * 2));
+			firstBytesToRead = Math.Min(firstBytesToRead, firstBytes.Length - (firstCount * 2));
+			secondBytesToRead = Math.Min(secondBytesToRead, secondBytes.Length - (secondCount * 2));
 			int firstRead = 0;
 			try
 			{
 				// A failed read is logged and skipped, so one faulty source does not stop
 				// recording the other.
 				firstRead = this.firstSource.Read(firstBytes, firstCount * 2, firstBytesToRead) / 2;
-				firstCount = firstCount + firstRead;
+				firstCount += firstRead;
 			}
 			catch (Exception exception)
 			{
@@ -337,17 +337,17 @@ internal sealed class Mp3Recorder
 			try
 			{
 				secondRead = this.secondSource.Read(secondBytes, secondCount * 2, secondBytesToRead) / 2;
-				secondCount = secondCount + secondRead;
+				secondCount += secondRead;
 			}
 			catch (Exception exception)
 			{
 				DiagnosticLog.LogWarning(StringLookup.ape(-666962162), new object[] { exception });
 			}
-			this.firstSamplesRead = this.firstSamplesRead + (long)firstRead;
-			this.secondSamplesRead = this.secondSamplesRead + (long)secondRead;
+			this.firstSamplesRead += firstRead;
+			this.secondSamplesRead += secondRead;
 			// Encoding starts only once either side holds more than one encoder chunk. Any
 			// leftover is shifted to the front of the buffer for the next pass.
-			if ((long)firstCount > (long)this.samplesPerChunk || (long)secondCount > (long)this.samplesPerChunk)
+			if (firstCount > this.samplesPerChunk || secondCount > this.samplesPerChunk)
 			{
 				if (this.settings.Mode != AudioStreamer.Mp3.MpegMode.MONO)
 				{
@@ -391,13 +391,13 @@ internal sealed class Mp3Recorder
 		short[] secondSamples = secondBuffer.ShortBuffer;
 		short[] pcm = this.pcmBuffer;
 		int halfChunk = (int)this.samplesPerChunk / 2;
-		while ((long)(processed + this.samplesPerChunk) < (long)available)
+		while (processed + this.samplesPerChunk < available)
 		{
 			SampleMixer.InterleaveSamples(firstSamples, firstOffset, secondSamples, secondOffset, pcm, 0, halfChunk);
-			firstOffset = firstOffset + halfChunk;
-			secondOffset = secondOffset + halfChunk;
+			firstOffset += halfChunk;
+			secondOffset += halfChunk;
 			this.EncodeChunk();
-			processed = processed + (int)this.samplesPerChunk;
+			processed += (int)this.samplesPerChunk;
 		}
 		if (this.settings.WriteWaveCopies)
 		{
@@ -418,13 +418,13 @@ internal sealed class Mp3Recorder
 		short[] firstSamples = firstBuffer.ShortBuffer;
 		short[] secondSamples = secondBuffer.ShortBuffer;
 		short[] pcm = this.pcmBuffer;
-		while ((long)(processed + this.samplesPerChunk) < (long)available)
+		while (processed + this.samplesPerChunk < available)
 		{
 			SampleMixer.AverageSamples(firstSamples, firstOffset, secondSamples, secondOffset, pcm, 0, (int)this.samplesPerChunk);
-			firstOffset = firstOffset + (int)this.samplesPerChunk;
-			secondOffset = secondOffset + (int)this.samplesPerChunk;
+			firstOffset += (int)this.samplesPerChunk;
+			secondOffset += (int)this.samplesPerChunk;
 			this.EncodeChunk();
-			processed = processed + (int)this.samplesPerChunk;
+			processed += (int)this.samplesPerChunk;
 		}
 		if (this.settings.WriteWaveCopies)
 		{
@@ -449,14 +449,12 @@ internal sealed class Mp3Recorder
 
 	private TimeSpan GetElapsed()
 	{
-		TimeSpan elapsed;
 		// The stopwatch is locked because the timer can be paused or resumed from other threads
 		// while the worker reads it.
 		lock (this.stopwatch)
 		{
-			elapsed = this.stopwatch.Elapsed;
+			return this.stopwatch.Elapsed;
 		}
-		return elapsed;
 	}
 
 	private void EncodeChunk()
