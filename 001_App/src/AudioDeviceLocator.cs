@@ -44,7 +44,7 @@ internal static class AudioDeviceLocator
 			{
 				// First throws when no active endpoint matches, which is what drops through to the
 				// default-device fallbacks.
-				return enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active).ToList().First((MMDevice ep) => ep.FriendlyName == friendlyName);
+				return enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active).ToList().First(ep => ep.FriendlyName == friendlyName);
 			}
 			catch (Exception)
 			{
@@ -97,7 +97,7 @@ internal static class AudioDeviceLocator
 		{
 			try
 			{
-				return enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active).FirstOrDefault((MMDevice ep) => ep.FriendlyName == friendlyName);
+				return enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active).FirstOrDefault(ep => ep.FriendlyName == friendlyName);
 			}
 			catch
 			{
@@ -125,12 +125,11 @@ internal static class AudioDeviceLocator
 	public static Role? FindRoleByDeviceId(DataFlow flow, string deviceId)
 	{
 		Role[] roles = new Role[2] { Role.Communications, Role.Console };
-		for (int i = 0; i < roles.Length; i++)
+		foreach (Role role in roles)
 		{
-			Role role = roles[i];
 			if (GetDefaultDevice(flow, role)?.ID == deviceId)
 			{
-				return new Role?(role);
+				return role;
 			}
 		}
 		return null;

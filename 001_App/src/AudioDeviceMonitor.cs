@@ -28,7 +28,7 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
         deviceEnumerator = new MMDeviceEnumerator();
         mDeviceNotificationClient = new DeviceChangeNotifier();
         // The notifier is kept in a field so it stays referenced while registered for callbacks.
-        mDeviceNotificationClient.Subscribe(new EventHandler(OnDevicesChanged));
+        mDeviceNotificationClient.Subscribe(OnDevicesChanged);
 
         try
         {
@@ -68,18 +68,18 @@ public sealed class AudioDeviceMonitor : IObservable<AudioDeviceSnapshot>, Audio
 
     private List<string> GetDevicesNamesList(List<MMDevice> devices)
     {
-        var playbackDevices = new List<string>();
+        var names = new List<string>();
         foreach (var device in devices)
         {
             try
             {
                 // A device whose name cannot be read is skipped, so the name list can be shorter
                 // than the device list.
-                playbackDevices.Add(device.FriendlyName);
+                names.Add(device.FriendlyName);
             }
             catch { }
         }
-        return playbackDevices;
+        return names;
     }
 
     public string GetDefaultRenderDeviceName()

@@ -48,7 +48,7 @@ internal sealed partial class DiagnosticsReporter {
 		state.webClient.Headers[System.Net.HttpRequestHeader.ContentType] = StringLookup.ape(-666976811);
 		state.webClient.Encoding = System.Text.Encoding.UTF8;
 		string body = Newtonsoft.Json.JsonConvert.SerializeObject(report);
-		state.webClient.UploadStringCompleted += new System.Net.UploadStringCompletedEventHandler(state.OnUploadCompleted);
+		state.webClient.UploadStringCompleted += state.OnUploadCompleted;
 		try {
 			state.webClient.UploadStringAsync(uri, body);
 		}

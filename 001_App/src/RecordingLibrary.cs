@@ -360,8 +360,7 @@ internal sealed partial class RecordingLibrary : IRecordingLibrary {
             {
                 recording.Comment = comment;
                 db.SaveChanges();
-                RecordingItem value = this.ToItem(recording);
-                this.cache.AddOrUpdate(value);
+                this.cache.AddOrUpdate(this.ToItem(recording));
             }
         }
     }

@@ -363,8 +363,8 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 	public NAudio.CoreAudioApi.PropertyStore Properties;
 	public EchoCancelerDevice() {
 		this.comObject = new PropertyMediaObject();
-		this.mediaObject = (IMediaObject)(object)this.comObject;
-		this.propertyStore = (IPropertyStore)(object)this.comObject;
+		this.mediaObject = (IMediaObject)this.comObject;
+		this.propertyStore = (IPropertyStore)this.comObject;
 		// NAudio makes a PropertyStore only from its own internal interface, which the DSP answers to as well.
 		this.Properties = (NAudio.CoreAudioApi.PropertyStore)System.Activator.CreateInstance(typeof(NAudio.CoreAudioApi.PropertyStore), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { this.comObject }, null);
 	}
@@ -525,7 +525,7 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 	}
 	private NAudio.Dmo.DmoMediaType CreateMediaType(NAudio.Wave.WaveFormat format) {
 		NAudio.Dmo.DmoMediaType mediaType = default(NAudio.Dmo.DmoMediaType);
-		int size = System.Runtime.InteropServices.Marshal.SizeOf<NAudio.Wave.WaveFormat>(format);
+		int size = System.Runtime.InteropServices.Marshal.SizeOf(format);
 		DmoInterop.MoInitMediaType(ref mediaType, size);
 		mediaType.SetWaveFormat(format);
 		return mediaType;
