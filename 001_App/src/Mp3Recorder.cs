@@ -181,7 +181,7 @@ internal sealed class Mp3Recorder
 		// Guards against a zero elapsed time. For example, 60 s of audio over 62 s of wall time
 		// gives a ratio of about 0.97.
 		double ratio = (elapsedSeconds > 0 ? audioSeconds / elapsedSeconds : 0);
-		DiagnosticLog.LogFormat(StringLookup.ape(-666962034), new object[] { label, audioSeconds, elapsedSeconds, ratio, overrunSeconds, source.GetSwitchCount(), source.GetOffset().TotalSeconds });
+		DiagnosticLog.LogFormat(StringLookup.ape(-666962034), new object[] { label, audioSeconds, elapsedSeconds, ratio, overrunSeconds, source.GetSwitchCount(), source.GetLastSwitchOffset().TotalSeconds });
 	}
 
 	private void LogRate(string label, long samplesRead, int sampleRate)
@@ -269,20 +269,20 @@ internal sealed class Mp3Recorder
 	private void ProcessAudio()
 	{
 		double firstBytesPerSecond = this.firstSource.WaveFormat.AverageBytesPerSecond;
-		// Each buffer holds as many bytes as the source's current time span at its byte rate.
+		// Each buffer holds as many bytes as the source's buffer capacity at its byte rate.
 		// Reads are clamped to this size below, so it is never grown.
-		byte[] firstBytes = new byte[(int)(firstBytesPerSecond * this.firstSource.GetCurrentTime().TotalSeconds)];
+		byte[] firstBytes = new byte[(int)(firstBytesPerSecond * this.firstSource.GetBufferCapacity().TotalSeconds)];
 		double secondBytesPerSecond = this.secondSource.WaveFormat.AverageBytesPerSecond;
-		byte[] secondBytes = new byte[(int)(secondBytesPerSecond * this.secondSource.GetCurrentTime().TotalSeconds)];
+		byte[] secondBytes = new byte[(int)(secondBytesPerSecond * this.secondSource.GetBufferCapacity().TotalSeconds)];
 		WaveBuffer firstBuffer = new WaveBuffer(firstBytes);
 		WaveBuffer secondBuffer = new WaveBuffer(secondBytes);
 		int firstCount = 0;
 		int secondCount = 0;
 		while (true)
 		{
-			double firstMilliseconds = this.firstSource.GetTotalDuration().TotalMilliseconds;
+			double firstMilliseconds = this.firstSource.GetBufferedDuration().TotalMilliseconds;
 			// Decisions use whichever source has the most data buffered.
-			int availableMilliseconds = (int)Math.Max(firstMilliseconds, this.secondSource.GetTotalDuration().TotalMilliseconds);
+			int availableMilliseconds = (int)Math.Max(firstMilliseconds, this.secondSource.GetBufferedDuration().TotalMilliseconds);
 			int firstBytesToRead = 0;
 			int secondBytesToRead = 0;
 			bool isLast = false;
@@ -290,22 +290,22 @@ internal sealed class Mp3Recorder
 			// ends.
 			if (!this.isRecording)
 			{
-				firstBytesToRead = this.firstSource.GetTotalSampleCount();
-				secondBytesToRead = this.secondSource.GetTotalSampleCount();
+				firstBytesToRead = this.firstSource.GetBufferedByteCount();
+				secondBytesToRead = this.secondSource.GetBufferedByteCount();
 				isLast = true;
 			}
 			else if (availableMilliseconds > 2000)
 			{
 				// If one source has nothing buffered, only the other one is read, so the empty
 				// side does not count as a read of zero.
-				if (this.firstSource.GetTotalDuration().TotalMilliseconds <= 0)
+				if (this.firstSource.GetBufferedDuration().TotalMilliseconds <= 0)
 				{
 					secondBytesToRead = (availableMilliseconds - 1000) * this.secondSource.WaveFormat.SampleRate / 1000 * 2;
 					firstBytesToRead = 0;
 				}
 				else
 				{
-					if (this.secondSource.GetTotalDuration().TotalMilliseconds <= 0)
+					if (this.secondSource.GetBufferedDuration().TotalMilliseconds <= 0)
 					{
 						secondBytesToRead = 0;
 						firstBytesToRead = (availableMilliseconds - 1000) * this.firstSource.WaveFormat.SampleRate / 1000 * 2;

@@ -133,21 +133,21 @@ internal sealed class ConcatenatedWaveProvider : IWaveProvider
     }
 
     /// <summary>The buffer's capacity: the most the writer may have to hold from this side at once.</summary>
-    public TimeSpan GetCurrentTime()
+    public TimeSpan GetBufferCapacity()
     {
         return buffer.BufferDuration;
     }
 
     /// <summary>The audio waiting to be read.</summary>
-    public TimeSpan GetTotalDuration()
+    public TimeSpan GetBufferedDuration()
     {
         return buffer.BufferedDuration;
     }
 
     /// <summary>The audio waiting to be read, in bytes of this provider's format (the count Read takes).</summary>
-    public int GetTotalSampleCount()
+    public int GetBufferedByteCount()
     {
-        return (int)(GetTotalDuration().TotalSeconds * WaveFormat.SampleRate) * WaveFormat.BlockAlign;
+        return (int)(GetBufferedDuration().TotalSeconds * WaveFormat.SampleRate) * WaveFormat.BlockAlign;
     }
 
     /// <summary>How many times the stream moved to another device.</summary>
@@ -157,7 +157,7 @@ internal sealed class ConcatenatedWaveProvider : IWaveProvider
     }
 
     /// <summary>Where in the stream the last move to another device happened.</summary>
-    public TimeSpan GetOffset()
+    public TimeSpan GetLastSwitchOffset()
     {
         return TimeSpan.FromSeconds((double)switchPosition / WaveFormat.AverageBytesPerSecond);
     }

@@ -188,15 +188,15 @@ namespace DesktopCallRecorder.Tests
             RecordingBuffer first = NewBuffer(), second = NewBuffer();
             WriteTone(first, 440, 1);
             var stream = new ConcatenatedWaveProvider(first, first);
-            Assert.Equal(60, stream.GetCurrentTime().TotalSeconds);
-            Assert.Equal(Rate * 2, stream.GetTotalSampleCount());
+            Assert.Equal(60, stream.GetBufferCapacity().TotalSeconds);
+            Assert.Equal(Rate * 2, stream.GetBufferedByteCount());
             stream.Read(new byte[Rate], 0, Rate);
 
             WriteTone(second, 440, 2);
             stream.Switch(second, second);
-            Assert.Equal(2, stream.GetTotalDuration().TotalSeconds, 3);
+            Assert.Equal(2, stream.GetBufferedDuration().TotalSeconds, 3);
             Assert.Equal(1, stream.GetSwitchCount());
-            Assert.Equal(0.5, stream.GetOffset().TotalSeconds, 3);
+            Assert.Equal(0.5, stream.GetLastSwitchOffset().TotalSeconds, 3);
 
             Assert.Null(CandidateSelector.SelectFirstUnlisted("b", new[] { "a", "B" }));
             Assert.Equal("a", CandidateSelector.SelectFirstUnlisted("c", new[] { "a", "b" }));
