@@ -342,9 +342,9 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		DeviceSelection selection = new DeviceSelection();
 		selection.targetId = currentId;
-		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
+		foreach (string id in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
 		{
-			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, item);
+			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, id);
 			if (device != null)
 			{
 				return device;

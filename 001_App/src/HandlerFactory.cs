@@ -33,15 +33,15 @@ internal static class ResourceKeys
 }
 internal sealed class HandlerFactory : IConnectionSource
 {
-	private readonly IValueObservable observable;
+	private readonly IValueObservable settings;
 
 	private readonly IMapper mapper;
 
 	private readonly IMessageSink sink;
 
-	public HandlerFactory(IValueObservable observable, IMapper mapper, IMessageSink sink)
+	public HandlerFactory(IValueObservable settings, IMapper mapper, IMessageSink sink)
 	{
-		this.observable = observable;
+		this.settings = settings;
 		this.mapper = mapper;
 		this.sink = sink;
 	}
@@ -54,7 +54,7 @@ internal sealed class HandlerFactory : IConnectionSource
 			// Any exception from mapping or from the session constructor is caught here, so this
 			// method returns null on failure and callers must check for it. Only the exception
 			// message is logged, not the stack trace.
-			result = new RecordingSession(mapper.Map(observable.GetValue()), observable, sink);
+			result = new RecordingSession(mapper.Map(settings.GetValue()), settings, sink);
 		}
 		catch (Exception ex)
 		{

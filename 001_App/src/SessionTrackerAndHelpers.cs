@@ -21,37 +21,37 @@ internal sealed class SessionTracker : System.IDisposable {
 	public WindowInfo GetSession() {
 		return this.session;
 	}
-	private void SetSession(WindowInfo item) {
-		this.session = item;
+	private void SetSession(WindowInfo info) {
+		this.session = info;
 	}
 	public CallInfo GetCallOrDefault() {
 		return this.call.GetValueOrDefault();
 	}
 	private void RefreshSession() {
-		WindowInfo item = this.FindSession();
-		if (item != null && item.IsUsable()) {
-			this.SetSession(item);
-			item.GetTitle();
+		WindowInfo info = this.FindSession();
+		if (info != null && info.IsUsable()) {
+			this.SetSession(info);
+			info.GetTitle();
 		}
 	}
 	public WindowInfo FindSession() {
 		DiagnosticLog.LogFormat(StringLookup.ape(-666963136), new object[] { this.appName, this.processId });
-		WindowInfo item = null;
+		WindowInfo info = null;
 		try {
-			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
+			info = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
 		}
 		catch (System.Exception ex) {
 			DiagnosticLog.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
 		}
-		if (item != null && item.IsUsable()) {
-			return item;
+		if (info != null && info.IsUsable()) {
+			return info;
 		}
-		foreach (CallWindow current in this.windows) {
+		foreach (CallWindow window in this.windows) {
 			try {
-				item = UiAutomationHelper.ReadWindowInfo(current.GetHandle(), 20);
-				if (item != null && item.IsUsable()) {
-					this.windowHandle = current.GetHandle();
-					return item;
+				info = UiAutomationHelper.ReadWindowInfo(window.GetHandle(), 20);
+				if (info != null && info.IsUsable()) {
+					this.windowHandle = window.GetHandle();
+					return info;
 				}
 			}
 			catch (System.Exception ex) {
@@ -85,8 +85,8 @@ internal sealed class SessionTracker : System.IDisposable {
 		}
 		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeRules);
 		if (settings == null) {
-			foreach (CallWindow current in this.windows) {
-				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeRules);
+			foreach (CallWindow window in this.windows) {
+				settings = UiAutomationHelper.ExtractFromWindow(window.GetHandle(), this.activeRules);
 				if (settings != null) {
 					break;
 				}
