@@ -140,8 +140,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	/// </summary>
 	public float GetRenderVolume()
 	{
-		float? peak = renderRecorder?.GetCurrentBuffer()?.TakePeak();
-		return peak.GetValueOrDefault();
+		return renderRecorder?.GetCurrentBuffer()?.TakePeak() ?? 0f;
 	}
 
 	public bool IsPaused
@@ -244,9 +243,9 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			}
 			return report;
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			DiagnosticLog.LogWarning(ex2.Message + ex2.InnerException?.ToString());
+			DiagnosticLog.LogWarning(ex.Message + ex.InnerException?.ToString());
 			StopWatchTimer();
 			StopRecorders();
 			if (outputStream != null)
@@ -263,7 +262,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 				};
 			}
 			report.IsCleared = false;
-			report.message = ex2.Message + ex2.InnerException?.ToString();
+			report.message = ex.Message + ex.InnerException?.ToString();
 			return report;
 		}
 	}
@@ -343,9 +342,9 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		DeviceSelection selection = new DeviceSelection();
 		selection.targetId = currentId;
-		foreach (string item in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
+		foreach (string id in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
 		{
-			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, item);
+			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, id);
 			if (device != null)
 			{
 				return device;
@@ -451,12 +450,12 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				return;
 			}
-			IReadOnlyList<string> readOnlyList = names.GetNames(lookup.flow == DataFlow.Capture);
-			if (!readOnlyList.Any(lookup.IsRecordedDevice))
+			IReadOnlyList<string> candidates = names.GetNames(lookup.flow == DataFlow.Capture);
+			if (!candidates.Any(lookup.IsRecordedDevice))
 			{
-				readOnlyList = readOnlyList.Where(lookup.IsActiveDevice).ToList();
+				candidates = candidates.Where(lookup.IsActiveDevice).ToList();
 			}
-			string nextId = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, readOnlyList);
+			string nextId = CandidateSelector.SelectFirstUnlisted(lookup.deviceId, candidates);
 			source.SwitchToDevice(nextId, (nextId == null) ? null : (StringLookup.ape(-666972551) + GetDeviceName(nextId)));
 			TrackDefaultDevice(source, lookup.flow, role, tracker);
 		}
@@ -567,7 +566,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		{
 			// The capture buffer is resampled to 16000 Hz mono 16-bit and joined with the buffer
 			// itself, giving the first input of the writer.
-			ConcatenatedWaveProvider provider = new ConcatenatedWaveProvider(CreateResampledProvider(buffer, 16000, captureGain), buffer);
+			ConcatenatedWaveProvider provider = new ConcatenatedWaveProvider(CreateResampledProvider(buffer, ReconnectingRecorder.SampleRate, captureGain), buffer);
 			StartWriting(provider, renderRecorder.GetPlaybackHandle(), false);
 		}
 	}
@@ -637,7 +636,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 		StartWatchTimer();
 		// The watch timer and the success flag are set only after writing has started.
 		report.IsCleared = true;
-		report.message = string.Format(StringLookup.ape(-666975961), report.key, report.machineName, 16000);
+		report.message = string.Format(StringLookup.ape(-666975961), report.key, report.machineName, ReconnectingRecorder.SampleRate);
 	}
 
 	private IWaveProvider CreateResampledProvider(RecordingBuffer buffer, int sampleRate, float gain)
@@ -702,10 +701,10 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 
 	private void SetTrackPaths(FileStream stream)
 	{
-		string arg = Path.GetFileNameWithoutExtension(stream.Name);
+		string baseName = Path.GetFileNameWithoutExtension(stream.Name);
 		string directoryName = Path.GetDirectoryName(stream.Name);
-		firstTrackPath = Path.Combine(directoryName, arg + StringLookup.ape(-666975830));
-		secondTrackPath = Path.Combine(directoryName, arg + StringLookup.ape(-666975835));
+		firstTrackPath = Path.Combine(directoryName, baseName + StringLookup.ape(-666975830));
+		secondTrackPath = Path.Combine(directoryName, baseName + StringLookup.ape(-666975835));
 	}
 
 	private void OnWatchTimer(object state)
@@ -726,8 +725,8 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			combinedCapture?.Dispose();
 			combinedCapture = null;
 			recorder?.StopRecording();
-			// Separate recorders are not started when Status holds its zero value.
-			if (Status != 0)
+			// Separate recorders are not started once Status is Stopped.
+			if (Status != RecordingState.Stopped)
 			{
 				StartRecorders(true);
 			}
@@ -839,34 +838,34 @@ internal static partial class ShellHostHelper
 	[Guid("c43dc798-95d1-4bea-9030-bb99e2983a1a")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	[ComImport]
-	private interface IShellComObject
+	private interface ITaskbarList4
 	{
 		[PreserveSig]
-		void Initialize();
+		void HrInit();
 
 		[PreserveSig]
-		void InitializeWithWindow(IntPtr hwnd);
+		void AddTab(IntPtr hwnd);
 
 		[PreserveSig]
-		void DetachWindow(IntPtr hwnd);
+		void DeleteTab(IntPtr hwnd);
 
 		[PreserveSig]
-		void AttachWindow(IntPtr hwnd);
+		void ActivateTab(IntPtr hwnd);
 
 		[PreserveSig]
-		void SetOwnerWindow(IntPtr hwnd);
+		void SetActiveAlt(IntPtr hwnd);
 
 		[PreserveSig]
-		void InitializeVisible(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] bool visible);
+		void MarkFullscreenWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] bool fullscreen);
 
 		[PreserveSig]
-		void InitializeAt(IntPtr hwnd, ulong first, ulong second);
+		void SetProgressValue(IntPtr hwnd, ulong completed, ulong total);
 
 		[PreserveSig]
-		void InitializeWithStyle(IntPtr hwnd, TaskbarProgressState style);
+		void SetProgressState(IntPtr hwnd, TaskbarProgressState state);
 	}
 
-	private static IShellComObject comObject;
+	private static ITaskbarList4 comObject;
 
 	private static readonly object syncRoot = new object();
 
@@ -878,7 +877,7 @@ internal static partial class ShellHostHelper
 	/// Double-checked lock: the COM object is created and initialized at most once, even with
 	/// concurrent callers.
 	/// </summary>
-	private static IShellComObject GetComObject()
+	private static ITaskbarList4 GetComObject()
 	{
 		if (comObject == null)
 		{
@@ -886,8 +885,8 @@ internal static partial class ShellHostHelper
 			{
 				if (comObject == null)
 				{
-					comObject = (IShellComObject)new TaskbarList();
-					comObject.Initialize();
+					comObject = (ITaskbarList4)new TaskbarList();
+					comObject.HrInit();
 				}
 			}
 		}

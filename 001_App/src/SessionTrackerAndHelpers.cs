@@ -10,8 +10,8 @@ internal sealed class SessionTracker : System.IDisposable {
 	private System.IntPtr windowHandle;
 	private string content;
 	private System.Collections.Generic.List<CallWindow> windows;
-	private System.Collections.Generic.Dictionary<string, CallAppRules> loaders;
-	private CallAppRules activeLoader;
+	private System.Collections.Generic.Dictionary<string, CallAppRules> appRules;
+	private CallAppRules activeRules;
 	private string preferredName;
 	private string defaultName;
 	private System.Nullable<CallInfo> call;
@@ -21,37 +21,37 @@ internal sealed class SessionTracker : System.IDisposable {
 	public WindowInfo GetSession() {
 		return this.session;
 	}
-	private void SetSession(WindowInfo item) {
-		this.session = item;
+	private void SetSession(WindowInfo info) {
+		this.session = info;
 	}
 	public CallInfo GetCallOrDefault() {
 		return this.call.GetValueOrDefault();
 	}
 	private void RefreshSession() {
-		WindowInfo item = this.FindSession();
-		if (item != null && item.IsUsable()) {
-			this.SetSession(item);
-			item.GetTitle();
+		WindowInfo info = this.FindSession();
+		if (info != null && info.IsUsable()) {
+			this.SetSession(info);
+			info.GetTitle();
 		}
 	}
 	public WindowInfo FindSession() {
 		DiagnosticLog.LogFormat(StringLookup.ape(-666963136), new object[] { this.appName, this.processId });
-		WindowInfo item = null;
+		WindowInfo info = null;
 		try {
-			item = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
+			info = UiAutomationHelper.ReadWindowInfo(this.windowHandle, 20);
 		}
 		catch (System.Exception ex) {
 			DiagnosticLog.LogWarning(StringLookup.ape(-666963062), new object[] { ex.Message });
 		}
-		if (item != null && item.IsUsable()) {
-			return item;
+		if (info != null && info.IsUsable()) {
+			return info;
 		}
-		foreach (CallWindow current in this.windows) {
+		foreach (CallWindow window in this.windows) {
 			try {
-				item = UiAutomationHelper.ReadWindowInfo(current.GetHandle(), 20);
-				if (item != null && item.IsUsable()) {
-					this.windowHandle = current.GetHandle();
-					return item;
+				info = UiAutomationHelper.ReadWindowInfo(window.GetHandle(), 20);
+				if (info != null && info.IsUsable()) {
+					this.windowHandle = window.GetHandle();
+					return info;
 				}
 			}
 			catch (System.Exception ex) {
@@ -65,32 +65,28 @@ internal sealed class SessionTracker : System.IDisposable {
 		return UiAutomationHelper.GetSecondLevelDomain(url);
 	}
 	private FilterSettings LoadFilterSettings() {
-		this.activeLoader = null;
-		if (!string.IsNullOrEmpty(this.preferredName) && this.loaders.ContainsKey(this.preferredName)) {
-			this.activeLoader = this.loaders[this.preferredName];
+		this.activeRules = null;
+		if (!string.IsNullOrEmpty(this.preferredName) && this.appRules.ContainsKey(this.preferredName)) {
+			this.activeRules = this.appRules[this.preferredName];
 		} else {
-			this.activeLoader = this.loaders.FirstOrDefault(this.MatchesAppName).Value;
+			this.activeRules = this.appRules.FirstOrDefault(this.MatchesAppName).Value;
 		}
-		if (this.activeLoader == null) {
+		if (this.activeRules == null) {
 			return null;
 		}
-		FilterSettings settings = UiAutomationHelper.ExtractFromJson(this.content, this.activeLoader);
-		if (settings != null) {
-			return settings;
-		}
-		return null;
+		return UiAutomationHelper.ExtractFromJson(this.content, this.activeRules);
 	}
 	private void StartPolling() {
 		this.pollSubscription = Observable.Interval(this.pollInterval).Subscribe(this.OnTick);
 	}
 	private void Poll() {
-		if (this.activeLoader == null) {
+		if (this.activeRules == null) {
 			return;
 		}
-		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeLoader);
+		FilterSettings settings = UiAutomationHelper.ExtractFromWindow(this.windowHandle, this.activeRules);
 		if (settings == null) {
-			foreach (CallWindow current in this.windows) {
-				settings = UiAutomationHelper.ExtractFromWindow(current.GetHandle(), this.activeLoader);
+			foreach (CallWindow window in this.windows) {
+				settings = UiAutomationHelper.ExtractFromWindow(window.GetHandle(), this.activeRules);
 				if (settings != null) {
 					break;
 				}
@@ -367,8 +363,8 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 	public NAudio.CoreAudioApi.PropertyStore Properties;
 	public EchoCancelerDevice() {
 		this.comObject = new PropertyMediaObject();
-		this.mediaObject = (IMediaObject)(object)this.comObject;
-		this.propertyStore = (IPropertyStore)(object)this.comObject;
+		this.mediaObject = (IMediaObject)this.comObject;
+		this.propertyStore = (IPropertyStore)this.comObject;
 		// NAudio makes a PropertyStore only from its own internal interface, which the DSP answers to as well.
 		this.Properties = (NAudio.CoreAudioApi.PropertyStore)System.Activator.CreateInstance(typeof(NAudio.CoreAudioApi.PropertyStore), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { this.comObject }, null);
 	}
@@ -529,7 +525,7 @@ internal sealed class EchoCancelerDevice : System.IDisposable {
 	}
 	private NAudio.Dmo.DmoMediaType CreateMediaType(NAudio.Wave.WaveFormat format) {
 		NAudio.Dmo.DmoMediaType mediaType = default(NAudio.Dmo.DmoMediaType);
-		int size = System.Runtime.InteropServices.Marshal.SizeOf<NAudio.Wave.WaveFormat>(format);
+		int size = System.Runtime.InteropServices.Marshal.SizeOf(format);
 		DmoInterop.MoInitMediaType(ref mediaType, size);
 		mediaType.SetWaveFormat(format);
 		return mediaType;
