@@ -492,15 +492,15 @@ namespace App.Views
                     .Subscribe(Observer.Create<SelectionState>(selection =>
                     {
                         var state = TrayIconState.Idle;
-                        // The tray icon follows one rule. A selected track that is not muted shows
-                        // loopback when enabled and microphone when disabled. Anything else shows
-                        // idle.
+                        // The tray icon follows one rule. A selected track that is not paused shows
+                        // loopback while the microphone is muted and microphone otherwise. Anything
+                        // else shows idle.
                         if (selection.Selected.HasValue && selection.Selected.Value.state.HasValue)
                         {
                             var track = selection.Selected.Value.state.Value;
-                            if (!track.IsMuted)
+                            if (!track.IsPaused)
                             {
-                                state = track.IsEnabled ? TrayIconState.Loopback : TrayIconState.Microphone;
+                                state = track.IsMicMuted ? TrayIconState.Loopback : TrayIconState.Microphone;
                             }
                         }
 

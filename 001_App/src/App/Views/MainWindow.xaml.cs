@@ -639,7 +639,7 @@ namespace App.Views
         /// </summary>
         private void RecorderStateChanged(SelectionState selection)
         {
-            // No selection, no track state, or a muted track all leave this null, which clears the
+            // No selection, no track state, or a paused track all leave this null, which clears the
             // overlay.
             ImageSource requested = null;
             if (selection.Selected.HasValue)
@@ -648,8 +648,8 @@ namespace App.Views
                 if (session.state.HasValue)
                 {
                     var track = session.state.Value;
-                    if (!track.IsMuted)
-                        requested = track.IsEnabled ? PauseOverlayIcon : RecOverlayIcon;
+                    if (!track.IsPaused)
+                        requested = track.IsMicMuted ? PauseOverlayIcon : RecOverlayIcon;
                 }
             }
 

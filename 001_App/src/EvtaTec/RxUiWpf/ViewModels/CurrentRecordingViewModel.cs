@@ -240,14 +240,14 @@ namespace EvtaTec.RxUiWpf.ViewModels
             SetRecording();
             this.IsOnCall = true;
             this.CallStatus = _selection.Selected.Value.name;
-            this.RecStatus = track.IsMuted ? "Paused" : "Recording";
+            this.RecStatus = track.IsPaused ? "Paused" : "Recording";
             this.RecTime = GetRecordingTime(track.Offset, _bitsPerSecond);
             this.RecSize = string.Format("{0:0.0} MB", track.Offset / (1024.0 * 1024.0));
             this.StartVisible = false;
             this.PauseVisible = true;
             this.StopVisible = true;
             this.MuteVisible = true;
-            this.IsMicMuted = track.IsEnabled;
+            this.IsMicMuted = track.IsMicMuted;
             this.MicLevel = track.Volume;
             this.SpkLevel = track.Gain;
         }
