@@ -342,7 +342,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 	{
 		DeviceSelection selection = new DeviceSelection();
 		selection.targetId = currentId;
-		foreach (string id in names.GetNames(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
+		foreach (string id in names.GetDeviceIds(flow == DataFlow.Capture).OrderBy(selection.IsNotTarget))
 		{
 			MMDevice device = AudioDeviceLocator.TryFindActiveDevice(flow, null, id);
 			if (device != null)
@@ -450,7 +450,7 @@ internal sealed partial class AudioCaptureManager : AudioEncoder
 			{
 				return;
 			}
-			IReadOnlyList<string> candidates = names.GetNames(lookup.flow == DataFlow.Capture);
+			IReadOnlyList<string> candidates = names.GetDeviceIds(lookup.flow == DataFlow.Capture);
 			if (!candidates.Any(lookup.IsRecordedDevice))
 			{
 				candidates = candidates.Where(lookup.IsActiveDevice).ToList();

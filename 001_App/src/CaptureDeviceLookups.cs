@@ -54,7 +54,7 @@ internal sealed partial class AudioCaptureManager
 /// <summary>Device IDs to record from, in order of preference.</summary>
 internal interface IStringListSource
 {
-    IReadOnlyList<string> GetNames(bool isCapture);
+    IReadOnlyList<string> GetDeviceIds(bool isCapture);
 }
 
 internal static class CandidateSelector
