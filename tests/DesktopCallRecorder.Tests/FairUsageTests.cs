@@ -87,10 +87,7 @@ namespace DesktopCallRecorder.Tests
             var recorder = ToneEncoder.Recorder(container, folder);
             var library = container.Resolve<IRecordingLibrary>();
             // The first scan of the empty folder ends before recording, so only the watcher adds the rows.
-            using var scanned = new System.Threading.ManualResetEventSlim();
-            library.Subscribe((_, _) => scanned.Set());
-            library.Start();
-            Assert.True(scanned.Wait(TimeSpan.FromSeconds(10)));
+            TestEnvironment.StartAfterFirstScan(library);
 
             // The 29th and the 30th, one right after the other.
             for (int i = 0; i < 2; i++)

@@ -26,10 +26,7 @@ namespace DesktopCallRecorder.Tests
             var settings = new RecorderSettingsService();
             settings.Change(s => s.Folder = folder);
             var library = new RecordingLibrary(settings, options);
-            var scanned = new ManualResetEventSlim();
-            library.Subscribe((_, _) => scanned.Set());
-            library.Start();
-            Assert.True(scanned.Wait(TimeSpan.FromSeconds(10)));
+            TestEnvironment.StartAfterFirstScan(library);
             return library;
         }
 

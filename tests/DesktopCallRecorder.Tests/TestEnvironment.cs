@@ -35,6 +35,15 @@ namespace DesktopCallRecorder.Tests
             File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "call.mp3"), path, true);
             return path;
         }
+
+        /// <summary>Starts the library and waits until its first scan of the folder is done.</summary>
+        public static void StartAfterFirstScan(IRecordingLibrary library)
+        {
+            var scanned = new System.Threading.ManualResetEventSlim();
+            library.Subscribe((_, _) => scanned.Set());
+            library.Start();
+            Assert.True(scanned.Wait(TimeSpan.FromSeconds(10)));
+        }
     }
 
     /// <summary>Tests that share the settings files and the database run one at a time.</summary>
