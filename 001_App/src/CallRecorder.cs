@@ -145,21 +145,31 @@ public sealed class CallRecorder : IDisposable
             path = CurrentPath;
             appName = app;
         }
-        try
+        // The library may be reading the new file and keep it from being saved: up to 5 tries, 500 ms apart, as its import does.
+        for (int attempt = 1; ; attempt++)
         {
-            using (var file = TagLib.File.Create(path))
+            try
             {
-                file.Tag.Title = appName + " recording";
-                file.Tag.Album = "mic+loopback|" + appName;
-                file.Tag.DateTagged = StartedAt;
-                file.Save();
+                using (var file = TagLib.File.Create(path))
+                {
+                    file.Tag.Title = appName + " recording";
+                    file.Tag.Album = "mic+loopback|" + appName;
+                    file.Tag.DateTagged = StartedAt;
+                    file.Save();
+                }
+                // Once more after the tags are in: the library's read on the tagging can meet the file still held.
+                File.SetLastWriteTime(path, DateTime.Now);
+                break;
             }
-            // Once more after the tags are in: the library's read on the tagging can meet the file still held.
-            File.SetLastWriteTime(path, DateTime.Now);
-        }
-        catch (Exception ex)
-        {
-            DiagnosticLog.LogWarning("Recorder: could not tag {path}. {message}", path, ex.Message);
+            catch (IOException) when (attempt < 5)
+            {
+                Thread.Sleep(500);
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog.LogWarning("Recorder: could not tag {path}. {message}", path, ex.Message);
+                break;
+            }
         }
         Publish();
         DiagnosticLog.LogFormat("Recorder: finished {path}", path);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Reactive.Concurrency;
 using Autofac;
+using DynamicData.Kernel;
 using EvtaTec.RxUiWpf.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using ReactiveUI;
@@ -233,6 +234,36 @@ namespace DesktopCallRecorder.Tests
             Assert.Null(recorder.Start());
             recorder.Stop();
             Assert.Equal(1, started);
+        }
+
+        [Fact]
+        public void ARecordingTheLibraryIsStillReadingIsTaggedOnceTheReadLetsGo()
+        {
+            using var bootstrapper = new AppBootstrapper();
+            bootstrapper.InitializeState();
+            var container = bootstrapper.GetContainer();
+            using (var db = new NotificationDbContext(container.Resolve<DbContextOptions<NotificationDbContext>>()))
+            {
+                db.Recordings.RemoveRange(db.Recordings);
+                db.SaveChanges();
+            }
+            var recorder = ToneEncoder.Recorder(container, TestEnvironment.NewFolder());
+            var library = container.Resolve<IRecordingLibrary>();
+            TestEnvironment.StartAfterFirstScan(library);
+            Assert.Null(recorder.Start());
+
+            // A read such as the library's on the new file, let go a second after the recording stops.
+            var read = new FileStream(recorder.CurrentPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            System.Threading.Tasks.Task.Delay(1000).ContinueWith(_ => read.Dispose());
+            string path = recorder.Stop();
+
+            using (var file = TagLib.File.Create(path))
+                Assert.Equal(("Manual recording", "mic+loopback|Manual"), (file.Tag.Title, file.Tag.Album));
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (library.Recordings.Lookup(path).ValueOrDefault()?.Title != "Manual recording" && DateTime.UtcNow < deadline)
+                Thread.Sleep(50);
+            RecordingItem item = library.Recordings.Lookup(path).ValueOrDefault();
+            Assert.Equal(("Manual recording", "mic+loopback|Manual"), (item?.Title, item?.App));
         }
     }
 
