@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using EvtaTec.RecorderPlayer.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -30,14 +29,6 @@ namespace DesktopCallRecorder.Tests
             return library;
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!condition() && DateTime.UtcNow < deadline)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void AnMp3PutInTheFolderGetsTheRowThePlayerReads()
         {
@@ -56,7 +47,7 @@ namespace DesktopCallRecorder.Tests
 
             File.Move(tagged, path);
 
-            WaitFor(() => library.Recordings.Lookup(path).HasValue);
+            TestEnvironment.WaitFor(() => library.Recordings.Lookup(path).HasValue);
             var row = RecorderDatabase.LoadRecordings().Single();
             Assert.Equal((path, "Ann | Skype recording", "mic|Skype", new DateTime(2026, 1, 2, 10, 0, 0)),
                 (row.Path, row.Title, row.App, row.DateTimeOfCall));
@@ -73,7 +64,7 @@ namespace DesktopCallRecorder.Tests
 
             File.Delete(path);
 
-            WaitFor(() => !library.Recordings.Lookup(path).HasValue);
+            TestEnvironment.WaitFor(() => !library.Recordings.Lookup(path).HasValue);
             Assert.Empty(RecorderDatabase.LoadRecordings());
             using var db = new NotificationDbContext(options);
             Assert.True(db.Recordings.Single().IsDeleted);
@@ -121,11 +112,11 @@ namespace DesktopCallRecorder.Tests
             var library = Start(options, folder);
 
             File.Move(ann, bob);
-            WaitFor(() => library.Recordings.Lookup(bob).HasValue && !library.Recordings.Lookup(ann).HasValue);
+            TestEnvironment.WaitFor(() => library.Recordings.Lookup(bob).HasValue && !library.Recordings.Lookup(ann).HasValue);
 
             RecorderDatabase.SaveComment(new RecordingInfo { Path = cid, Title = "Cid", Comment = "keep" });
             File.Move(TestEnvironment.CopyCall(TestEnvironment.NewFolder(), "cid.mp3"), cid);
-            WaitFor(() => library.Recordings.Lookup(cid).HasValue);
+            TestEnvironment.WaitFor(() => library.Recordings.Lookup(cid).HasValue);
             using var db = new NotificationDbContext(options);
             Assert.Equal((db.Recordings.Single(r => r.Path == cid).Id, "keep"), (library.Recordings.Lookup(cid).Value.id, library.Recordings.Lookup(cid).Value.Comment));
             Assert.Equal(db.Recordings.Single(r => r.Path == bob).Id, library.Recordings.Lookup(bob).Value.id);

@@ -259,9 +259,7 @@ namespace DesktopCallRecorder.Tests
 
             using (var file = TagLib.File.Create(path))
                 Assert.Equal(("Manual recording", "mic+loopback|Manual"), (file.Tag.Title, file.Tag.Album));
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (library.Recordings.Lookup(path).ValueOrDefault()?.Title != "Manual recording" && DateTime.UtcNow < deadline)
-                Thread.Sleep(50);
+            TestEnvironment.WaitFor(() => library.Recordings.Lookup(path).ValueOrDefault()?.Title == "Manual recording");
             RecordingItem item = library.Recordings.Lookup(path).ValueOrDefault();
             Assert.Equal(("Manual recording", "mic+loopback|Manual"), (item?.Title, item?.App));
         }

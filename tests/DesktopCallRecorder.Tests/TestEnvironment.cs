@@ -44,6 +44,15 @@ namespace DesktopCallRecorder.Tests
             library.Start();
             Assert.True(scanned.Wait(TimeSpan.FromSeconds(10)));
         }
+
+        /// <summary>Waits up to 10 s for the condition, and asserts it.</summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition() && DateTime.UtcNow < deadline)
+                System.Threading.Thread.Sleep(50);
+            Assert.True(condition());
+        }
     }
 
     /// <summary>Tests that share the settings files and the database run one at a time.</summary>
